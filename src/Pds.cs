@@ -26,8 +26,6 @@ using System.Linq;
 using Utility;
 using MilleBridge;
 using Utility.SMTPEmail;
-using MilleBridge.QueueAdapter;
-using DAO_BASE.ConfigFileReader;
 using System.Xml.Linq;
 using Elvetia.Millewin.Contract;
 using System.Security.Cryptography.X509Certificates;
@@ -40,14 +38,12 @@ using System.Collections.Concurrent;
 using System.Net;
 using Eu.Teltaza.MilleCommons.Beans;
 using Eu.Teltaza.MilleCommons.Beans.Beans;
-using Eu.Teltaza.MilleCommons.Contract;
 using System.Runtime.CompilerServices;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using Microsoft.Win32;
 using Beans;
 using Beans.Commons;
-using Beans.ConfigManager;
 
 namespace Elvetia.PDS.Framework
 {

@@ -1,4 +1,4 @@
-using Elvetia.PDS.Framework.Beans;
+using Beans;
 using System.Collections.Generic;
 using System.Linq;
 

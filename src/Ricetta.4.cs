@@ -7,10 +7,10 @@ using System.Windows.Forms;
 using Beans;
 using Beans.Commons;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans;
 using MilleBridge.Queue;
 using Elvetia.PDS.Contract;
-using LogLevel = Eu.Dedalus.MilleCommons.Beans.LogLevel;
+using LogLevel = Eu.Teltaza.MilleCommons.Beans.LogLevel;
 
 
 namespace Elvetia.PDS.Framework
@@ -942,7 +942,7 @@ namespace Elvetia.PDS.Framework
                     String motivazione = string.Empty;
                     if (conMotivazione)
                     {
-                        motivazione = Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.ShowInputBox("Motivazione: ", "Eliminazione ricetta", MessageBoxButtons.OK, "", "", -1, true, "", false);
+                        motivazione = Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.ShowInputBox("Motivazione: ", "Eliminazione ricetta", MessageBoxButtons.OK, "", "", -1, true, "", false);
                     }
                     foreach (QueueRow qr in prescriptionToDelete)
                     {

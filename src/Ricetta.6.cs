@@ -14,12 +14,11 @@ using Elvetia.PDS.Contract;
 using Elvetia.PDS.Framework.forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
-using MilleBridge.DBModel;
 using MilleBridge.Queue;
 
 namespace Elvetia.PDS.Framework

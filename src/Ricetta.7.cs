@@ -5,28 +5,19 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using Elvetia.PDS.DematClient;
-using PDS.Framework.manager;
 using System.Linq;
-using Elvetia.PDS.Framework.Gestione_Cloud;
 using Elvetia.PDS.Framework.forms;
 using System.Xml.Serialization;
 using Eu.Teltaza.MilleCommons.Beans;
 using Eu.Teltaza.MilleCommons.Utility;
 using Eu.Teltaza.MilleCommons.Resources;
 using MilleBridge.Adapter;
-using MilleBridgeBeans;
-using Elvetia.PDS.Framework.Exceptions;
-using MyHealthBook.Client.Connections;
 
 namespace Elvetia.PDS.Framework
 {
     using MilleBridge;
     using MilleSMS;
-    using MilleTEXT;
-    using MyHealthBookBeans.It.Bologna.Ausl;
     using PDS.Contract.Firma;
-    using PDS.Gate.Bridges;
-    using PDS.Gate.Prestazioni.It.Endoscor.BackEnd;
     using System.Diagnostics.Eventing.Reader;
     using System.Runtime.CompilerServices;
 

@@ -5,27 +5,10 @@ using System.ComponentModel;
 using System.Collections.Generic;
 using System.Drawing;
 
-using ML = MilleText;
-using Dt = Elvetia.Data;
-using PU = Elvetia.PDS.Utility;
-using ds = Elvetia.PDS.Beans;
-using prop = Elvetia.Framework;
-using mb = Elvetia.PDS.Beans.I18N;
-using mbb = MyHealthBook.Beans;
-using Teltaza.MilleCommons.Beans;
-using Teltaza.MilleCommons.Utility;
-using Teltaza.MilleCommons.Enums;
-using Teltaza.MilleCommons.Security.ActiveDirectory;
-using mbr = Elvetia.PDS.MilleBridge;
-using mbq = Elvetia.PDS.MilleBridge.Query;
-using mbw = Elvetia.PDS.MilleBridge.Wizard;
-using nw = Elvetia.PDS.Framework.NotificationForm;
-using emcue = Teltaza.MilleCommons.Native.Userdesk;
-using clpb = Elvetia.PDS.BusinessLogic.MyHealthBook.BOL;
-using Elvetia.PDS.BusinessLogic.MyHealthBook.BOL;
-using Elvetia.PDS.BusinessLogic.MyHealthBook.Utility;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
 using Newtonsoft.Json;
-using Teltaza.MilleCommons.Resources;
+using Eu.Teltaza.MilleCommons.Resources;
 using Elvetia.PDS.Framework.forms;
 
 namespace Elvetia.PDS.Framework

@@ -9,14 +9,12 @@ using Microsoft.Win32;
 
 using log4net;
 
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
 
-using Beans = Elvetia.PDS.Contract.Beans;
 using Elvetia.PDS.Contract;
 using Elvetia.PDS.BusinessLogic;
-using Elvetia.PDS.Utility;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -191,22 +189,22 @@ namespace Elvetia.PDS.Framework
 		private Beans.IdMwUser _userIdMw;
 		private string _user_cf;
 		private string _userName_rrs;
-		private Eu.Dedalus.MilleCommons.Beans.PrescriptionStatus _status;
-		private List<Eu.Dedalus.MilleCommons.Beans.PrescriptionStatus> _statusList;
+		private Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus _status;
+		private List<Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus> _statusList;
 
 		private string _prescriptions_stream;
 		private int _prescriptionsCount;
 
-		public prescriptionCloudArgs(Beans.IdMwUser userIdMw, string userName_rrs, string user_cf, Eu.Dedalus.MilleCommons.Beans.PrescriptionStatus status)
+		public prescriptionCloudArgs(Beans.IdMwUser userIdMw, string userName_rrs, string user_cf, Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus status)
 		{
 			_userIdMw = userIdMw;
 			_user_cf = user_cf;
 			_userName_rrs = userName_rrs;
 			_status = status;
-			_statusList = new List<Eu.Dedalus.MilleCommons.Beans.PrescriptionStatus>();
+			_statusList = new List<Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus>();
 		}
 
-		public prescriptionCloudArgs(Beans.IdMwUser userIdMw, string userName_rrs, string user_cf, List<Eu.Dedalus.MilleCommons.Beans.PrescriptionStatus> statusList)
+		public prescriptionCloudArgs(Beans.IdMwUser userIdMw, string userName_rrs, string user_cf, List<Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus> statusList)
 		{
 			_userIdMw = userIdMw;
 			_user_cf = user_cf;
@@ -261,7 +259,7 @@ namespace Elvetia.PDS.Framework
 			}
 		}
 
-		public Eu.Dedalus.MilleCommons.Beans.PrescriptionStatus Status
+		public Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus Status
 		{
 			get
 			{
@@ -269,7 +267,7 @@ namespace Elvetia.PDS.Framework
 			}
 		}
 
-		public List<Eu.Dedalus.MilleCommons.Beans.PrescriptionStatus> StatusList
+		public List<Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus> StatusList
 		{
 			get
 			{

@@ -13,30 +13,19 @@ using Beans;
 using Beans.Commons;
 using DAO;
 using DAO.Millewin;
-using Eu.Teltaza.DcbClient;
 using Eu.Teltaza.MilleCommons.Beans;
-using Eu.Teltaza.MilleCommons.Beans.DossierElettronico;
-using Eu.Teltaza.MilleCommons.Exception;
 using Eu.Teltaza.MilleCommons.Utility;
 using log4net;
 using MilleBridge;
-using MilleBridge.Cloud;
 using MilleBridge.Queue;
 using Elvetia.PDS.Framework.forms;
 using Utility;
 using Resources = Eu.Teltaza.MilleCommons.Resources.Resources;
-using Eu.Teltaza.MilleCommons.Utility.Newtonsoft.Json;
-using Eu.Teltaza.NetModel.Component.RestModel;
-using Eu.Teltaza.NetModel.RestModel.Utility;
 using Elvetia.PDS.Contract;
-using Elvetia.PDS.Contract.OttieniCup;
 using Elvetia.PDS.Framework;
 using Elvetia.PDS.Gate;
-using PDS.BusinessLogic.Search.Queue;
-using PDS.Contract;
+using Elvetia.PDS.Contract;
 using File = System.IO.File;
-using MyHealthBook.Client.DataAccess;
-using MyHealthBook.Client.Wrappers;
 
 namespace Elvetia.PDS.Framework {
   public partial class Ricetta : Form {

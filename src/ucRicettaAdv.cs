@@ -30,14 +30,6 @@ using System.IO;
 
 namespace Elvetia.PDS.Framework
 {
-    public delegate void PrintEventHandler(object sender, EventHandler e);
-    public delegate void PrintCupEventHandler(object sender, EventHandler e);
-    public delegate void PrintRtfEventHandler(object sender, EventHandler e);
-    public delegate void MailEventHandler(object sender, EventHandler e);
-    public delegate void SmsEventHandler(object sender, EventHandler e);
-    public delegate void MilleBookEventHandler(object sender, prescriptionArgs e);
-    public delegate void SaveEventHandler(object sender, EventHandler e);
-    public delegate void SaveRtfEventHandler(object sender, EventHandler e);
 
     public class ucRicettaAdv : System.Windows.Forms.UserControl
     {

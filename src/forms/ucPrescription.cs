@@ -4,8 +4,8 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Beans.Commons;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
 
 namespace Elvetia.PDS.Framework.forms
 {
