@@ -145,7 +145,7 @@ namespace Elvetia.PDS.Framework
             // comboBox2_SelectedIndexChanged while settings are still half loaded.
             CaricaAmbulatori();
             CaricaMenuStampanti();
-            if (_userMw.Tipo != TipoUtente.Collaboratore)
+            if (_userMw.Tipo != TipoUtente.Segretaria)
             {
                 CaricaGrigliaStampanti();
             }
@@ -318,7 +318,7 @@ namespace Elvetia.PDS.Framework
 
             foreach (User o in list)
             {
-                if (o.Tipo == TipoUtente.Collaboratore)
+                if (o.Tipo == TipoUtente.Segretaria)
                 {
                     using (MilleBridge.Queue.AdoFiguraDao daoToUse = new MilleBridge.Queue.AdoFiguraDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                     {
@@ -574,7 +574,7 @@ namespace Elvetia.PDS.Framework
 
             // Collaborator slots are editable only by non-collaborators. For a collaborator, the
             // second tab (collaborator printers) is removed.
-            if (_userMw.Tipo != TipoUtente.Collaboratore)
+            if (_userMw.Tipo != TipoUtente.Segretaria)
             {
                 this.button2.Click += new System.EventHandler(this.button_Click);
                 this.button2.Tag = lblSsnCollaboratore;

@@ -261,11 +261,11 @@ namespace Elvetia.PDS.Framework
             string firstRowId = string.Empty;
             string cupMessage = null;
 
-            if (DataManager.Base.User.Tipo != TipoUtente.SEGRETARIA)
+            if (DataManager.Base.User.Tipo != TipoUtente.Segretaria)
             {
                 foreach (BwResult result in results)
                 {
-                    if (result.row.DataSetVersion.StartsWith("2.") && result.row.Status == PrescriptionStatus.WAITING_FOR_DOWNLOAD)
+                    if (result.row.DataSetVersion.StartsWith("2.") && result.row.Status == PrescriptionStatus.Processed)
                     {
                         Dictionary<String, QueueParameter> parameters = result.row.DataExt.DecodeParameters();
                         if (parameters.ContainsKey("Prenota") && parameters["Prenota"].Value == "1")
@@ -305,7 +305,7 @@ namespace Elvetia.PDS.Framework
 
                 foreach (BwResult result in results)
                 {
-                    if (result.row.Status == PrescriptionStatus.WAITING_FOR_VALIDATION && DataManager.Base.User.Tipo != TipoUtente.SEGRETARIA)
+                    if (result.row.Status == PrescriptionStatus.Sent && DataManager.Base.User.Tipo != TipoUtente.Segretaria)
                     {
                         rowsToValidate.Add(result.row);
                     }
@@ -317,7 +317,7 @@ namespace Elvetia.PDS.Framework
                 }
 
                 List<string> rowIds = results.Select(r => r.row.Id).ToList();
-                cfManager.GestisciInvioEStampa(rowsToValidate, summaries, rows, rowIds, DataManager.Base.User.Tipo == TipoUtente.SEGRETARIA, false, false);
+                cfManager.GestisciInvioEStampa(rowsToValidate, summaries, rows, rowIds, DataManager.Base.User.Tipo == TipoUtente.Segretaria, false, false);
                 cfManager = null;
 
                 if (rows.Count > 0)
@@ -518,7 +518,7 @@ namespace Elvetia.PDS.Framework
                     }
 
                     else {
-                        if (DataManager.Base.User.Tipo == TipoUtente.SEGRETARIA)
+                        if (DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                         {
 
                             String project_from_preferences = parameters.GetParameter("Progetto");
@@ -610,7 +610,7 @@ namespace Elvetia.PDS.Framework
             using (var impspec_dao = new MilleBridge.Queue.AdoQueueDao(_backEnd.CloneToDbConnectionParams()))
             {
                 QueueRow rowFromDb = impspec_dao.FindById(row_id);
-                rowFromDb.Status = PrescriptionStatus.ERROR;
+                rowFromDb.Status = PrescriptionStatus.Deleted;
                 rowFromDb.Info = message;
                 rowFromDb.Note = message;
                 rowFromDb.DateUpd = DateTime.Now;
@@ -774,7 +774,7 @@ namespace Elvetia.PDS.Framework
                     QueueRow row = dao.SelectSingleByField("prescription_id", prescription_id, DbType.String);
                     if (row != null && (user_id == prescriptor_id || user_id == row.SenderId.StringToHex()))
                     {
-                        row.Status = PrescriptionStatus.ERROR;
+                        row.Status = PrescriptionStatus.Deleted;
                         row.Info = "";
                         row.Note = "Cancellata da Millewin.";
                         dao.Update(row);
@@ -817,7 +817,7 @@ namespace Elvetia.PDS.Framework
                 {
                     QueueRow row = dao.SelectSingleByField("prescription_id", prescription_id, DbType.String);
                     if (row != null
-                        && row.Status != PrescriptionStatus.WAITING_FOR_DOWNLOAD)
+                        && row.Status != PrescriptionStatus.Processed)
                     {
                         ret = PrescriptionDelete(prescription_id, user_id, prescriptor_id, prescription_time_yyyymmdd_hhmmss);
                     }
@@ -1304,7 +1304,7 @@ namespace Elvetia.PDS.Framework
 
                 //Se il  millewin dell'utente che sta effettuando il push non è il master 
                 //Tutte le prescrizioni sono stampate dal dell'utente collaboratore
-                if (_dataManager.Base.User.Tipo == TipoUtente.SEGRETARIA)
+                if (_dataManager.Base.User.Tipo == TipoUtente.Segretaria)
                 {
                     if (!dataSetVersion.StartsWith("2"))
                     {
@@ -1327,10 +1327,10 @@ namespace Elvetia.PDS.Framework
                 //Se non è in corso di generazione SAASPE mi interessa l'errore e esco con False
                 if (!_inizioCiclo && servizioMessaggioStanpaDirecta.Equals("SAASPE"))
                 {
-                    if (_dataManager.Base.User.Tipo != TipoUtente.SEGRETARIA)
+                    if (_dataManager.Base.User.Tipo != TipoUtente.Segretaria)
                     {
                         // GESTIONE MESSAGGIO ERRORE
-                        if (row.Status == PrescriptionStatus.WAITING_FOR_TRANSPORT_TO_MASTER || row.Status == PrescriptionStatus.WAITING_FOR_TRANSPORT_TO_STUDIO)
+                        if (row.Status == PrescriptionStatus.Sent || row.Status == PrescriptionStatus.Sent)
                         {
                             bool isAsyncCancellation = false;
 
@@ -1369,7 +1369,7 @@ namespace Elvetia.PDS.Framework
                     }
                     else
                     {
-                        if (row.Status == PrescriptionStatus.WAITING_FOR_TRANSPORT_TO_MASTER)
+                        if (row.Status == PrescriptionStatus.Sent)
                         {
                             CommonFeature.showBalloon("", "Cancellazione predisposta dalla segretaria in attesa di validazione");
                         }
@@ -1558,7 +1558,7 @@ namespace Elvetia.PDS.Framework
                 newRow.PrescriptionId = prescriptionId; // #4 PRE->prescriptionId,POST->?
                 newRow.ReceiverId = receiverId.IdStr; // #5 PRE->receiverIdMw,POST->?
                 newRow.SenderId = senderId.IdStr; // #6 PRE->senderIdMw,  POST->?
-                newRow.Status = (senderId.IdEsa == receiverId.IdEsa) ? PrescriptionStatus.WAITING_FOR_TRANSPORT_TO_STUDIO : PrescriptionStatus.WAITING_FOR_TRANSPORT_TO_MASTER; // #7 PRE->PdsConst.PRE_PRESCRIPTION_STATUS,POST->?
+                newRow.Status = (senderId.IdEsa == receiverId.IdEsa) ? PrescriptionStatus.Sent : PrescriptionStatus.Sent; // #7 PRE->PdsConst.PRE_PRESCRIPTION_STATUS,POST->?
                 newRow.DateUpd = DateTime.Now; // #8 PRE->DateTime.Now, POST->?
                 newRow.TimeLast = DateTime.Now; //
                 newRow.PrintBuffer = qDataPrint; // #9 PRE->qDataPrint,   POST->?
@@ -1606,7 +1606,7 @@ namespace Elvetia.PDS.Framework
                     newRow.Note = newRow.Note + aus + "STAMPATA";
                     newRow.Printed = true;
                     newRow.PrintedBySender = true;
-                    newRow.Status = PrescriptionStatus.WAITING_FOR_DOWNLOAD;
+                    newRow.Status = PrescriptionStatus.Processed;
                 }
                 else
                 {

@@ -44,7 +44,7 @@ namespace Elvetia.PDS.Framework {
                         // Only confirmed 2.x prescriptions qualify for SMS; 3.x rows and facsimile
                         // rows are counted as invalid here, and only facsimile rows change the
                         // warning text.
-                        if (g.Status == PrescriptionStatus.confermata && g.DataSetVersion.StartsWith("2.")) {
+                        if (g.Status == PrescriptionStatus.Processed && g.DataSetVersion.StartsWith("2.")) {
                             Dictionary<string, QueueParameter> parameters = g.DataExt.DecodeParameters();
                             string no_nre = parameters.GetParameter("Stampa_facsimile")?.Trim()?.ToLower();
                             // The parameter is trimmed and lower-cased first, so "True " also
@@ -173,7 +173,7 @@ namespace Elvetia.PDS.Framework {
                 int num_recordipendenti = 0;
                 if (selected_prescriptions.Count > 0) {
                     foreach (Beans.QueueRow p in selected_prescriptions) {
-                        if (p.Status != PrescriptionStatus.confermata) {
+                        if (p.Status != PrescriptionStatus.Processed) {
                             continue;
                         } else if (!p.DataSetVersion.StartsWith("2.") && !p.DataSetVersion.StartsWith("3.")) {
                             continue;
@@ -319,7 +319,7 @@ namespace Elvetia.PDS.Framework {
                 List<Beans.QueueRow> selected_prescriptions = ucPrescriprion1.SelectedPrescriptions();
                 if (selected_prescriptions.Count > 0) {
                     foreach (Beans.QueueRow p in selected_prescriptions) {
-                        if (p.Status != PrescriptionStatus.confermata) {
+                        if (p.Status != PrescriptionStatus.Processed) {
                             continue;
                         } else if (!p.DataSetVersion.StartsWith("2.") && !p.DataSetVersion.StartsWith("3.")) {
                             continue;
@@ -601,7 +601,7 @@ namespace Elvetia.PDS.Framework {
                         queue.Printed = true;
                         queue.Note = "STAMPATA - INVIATA AL PROGETTO " + lastProject;
                         // Only an admin user marks the row as printed by the sender.
-                        queue.PrintedBySender = PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.admin;
+                        queue.PrintedBySender = PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria;
 
                         // STP-514: In fase di stampa l'NRE non è ancora stato assegnato
                         // quindi se la versione dei dati è 2.x non occorre modificare lo stato (viene fatto direttamente dalll'api /render_prescription)

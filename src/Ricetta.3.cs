@@ -169,7 +169,7 @@ namespace Elvetia.PDS.Framework
                                 // new values without reopening the window.
                                 using (MilleDbStorage _milleDb = new MilleDbStorage(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                                 {
-                                    _milleDb.GetCredenzialiRRSNet(PdsFrmwk.DataManager.Base.User.IdMw.IdStr, ref withBlock._rrs_user, ref withBlock._rrs_pwd);
+                                    _milleDb.GetCredenzialiRRSNet(PdsFrmwk.DataManager.Base.User.IdMw.IdStr, ref _rrs_user, ref _rrs_pwd);
                                 }
                             }
 
@@ -180,7 +180,7 @@ namespace Elvetia.PDS.Framework
                             // for this tick.
                             User window_owner = cmb_utenti.Items.Cast<User>().FirstOrDefault(u => (object)u.IdMw == (object)SelectedID);
                             // appena effettuo il login ricordarsi di aggiornare la variabile di stato con l'esito dell'operazione; devo mettere un timer controlli
-                            withBlock._cloudActive = GenericUtils.IsCloudUsable(isSSOActive, window_owner.CodiceFiscale, withBlock._rrs_user, withBlock._rrs_pwd);
+                            withBlock._cloudActive = GenericUtils.IsCloudUsable(isSSOActive, window_owner.CodiceFiscale, _rrs_user, _rrs_pwd);
                         }
 
                         withBlock._check_pendings(false);
@@ -255,7 +255,7 @@ namespace Elvetia.PDS.Framework
             foreach (User single_user in users)
             {
                 // Secretary accounts are never shown as doctors that can be chosen.
-                if (single_user.Tipo == TipoUtente.Segreteria)
+                if (single_user.Tipo == TipoUtente.Segretaria)
                     continue;
 
                 if (excludedID != null && excludedID.Count > 0 && excludedID.Contains(single_user.IdMw))
@@ -271,7 +271,7 @@ namespace Elvetia.PDS.Framework
                     users_to_show.Add(single_user);
 
                 // se l'utente connesso è segretaria, allora cerco anche i sostituti dei medici ad essa collegati
-                if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segreteria)
+                if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                 {
                     // Substitute doctors are appended to users_to_show while the loop is still
                     // running. They are not added to _list_assosciati, and they are not checked
@@ -288,7 +288,7 @@ namespace Elvetia.PDS.Framework
             _skip_SelectedIndexChanged = false;
 
             // seleziono il medico corrente
-            if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segreteria)
+            if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segretaria)
             {
                 int i = -1;
 
@@ -471,7 +471,7 @@ namespace Elvetia.PDS.Framework
             _abortLoadPrescriptionListview = true;
             try
             {
-                if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segreteria)
+                if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                 {
                     // For secretaries, preview on direct print is turned off and the change is
                     // saved at once. This changes the stored preference, not only what this window
@@ -659,7 +659,7 @@ namespace Elvetia.PDS.Framework
                 if (!stop)
                 {
                     vars = WindowsHelper.FlashWindowFlags.FLASHW_TRAY;
-                    if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segreteria)
+                    if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segretaria)
                     {
                         testo = (nrPrescrizioniInAttesa == 1) ? "C'è una prescrizione in attesa!" : String.Format("Ci sono {0} prescrizioni in attesa!", nrPrescrizioniInAttesa.ToString());
                     }
@@ -709,7 +709,7 @@ namespace Elvetia.PDS.Framework
                 if (chk_pending.Checked)
                     p = GetPrescriptionsFromDbPending();
                 else
-                    p = GetPrescriptionsFromDB(start, end, PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segreteria, (int)nupd_dgQueryLimit.Value); // 190314
+                    p = GetPrescriptionsFromDB(start, end, PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria, (int)nupd_dgQueryLimit.Value); // 190314
 
                 // Se non ci sono dati ritornati, svuoto anche il rowricetta
                 if (p.Count == 0)
@@ -844,19 +844,19 @@ namespace Elvetia.PDS.Framework
 
             if (chk_prescrNuove.Checked)
             {
-                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.MILLE_Stored);
-                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.MILLE_InitialState);
+                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.Sent);
+                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.InWaitingRequest);
             }
 
             if (chk_prescrCancellate.Checked)
-                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.MILLE_Deleted);
+                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.Deleted);
 
             // darò visibilità alle ricette dematerializzate di fascia a anche se è disattivato il checkbox delle nuove
             // [sempre che non siano già state marcate come n.d.s.p., quelle vengono filtrate lato client]
-            ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.MILLE_Prepared);
+            ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.ReadyForCollaborator);
 
             if (chk_prescrElaborate.Checked)
-                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.MILLE_Printed);
+                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.Processed);
 
             return ret;
         }
@@ -871,7 +871,7 @@ namespace Elvetia.PDS.Framework
 
             // A secretary with no doctor selected gets an empty list. For other users, the
             // logged-in user is used.
-            if (SelectedID == null && PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segreteria)
+            if (SelectedID == null && PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                 return p;
 
             selected_user = SelectedID == null ? PdsFrmwk.DataManager.Base.User.IdMw : SelectedID;
@@ -890,7 +890,7 @@ namespace Elvetia.PDS.Framework
                 if (GetPrescriptionsFromCloud != null)
                 {
                     prescriptionCloudArgs @params = new prescriptionCloudArgs(selected_user, user.RrsnetUsername, ((IPdsUser)user).CodiceFiscale,
-                        Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.MILLE_Printed);
+                        Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.Processed);
 
                     GetPrescriptionsFromCloud(null, @params);
 
@@ -911,7 +911,7 @@ namespace Elvetia.PDS.Framework
             }
             catch (Exception ex)
             {
-                ManagerProxy.getInstance().DebugMessageManager.MsgDbg(ex.Message, LogLevel.SEVERE, "GetPrescriptionsFromCloudEX");
+                ManagerProxy.getInstance().DebugMessageManager.MsgDbg(ex.Message, Eu.Teltaza.MilleCommons.Beans.LogLevel.SEVERE, "GetPrescriptionsFromCloudEX");
                 logger.Error(ex);
             }
             finally

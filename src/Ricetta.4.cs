@@ -37,13 +37,13 @@ namespace Elvetia.PDS.Framework
                 {
                     // Operators have no secretary queue, so the three queries below are skipped
                     // for them.
-                    if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Operatore)
+                    if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segretaria)
                     {
                         // With no patient selected, an empty patient id is passed, so the query is
                         // not limited to one patient.
-                        p_source_in_attesa = m_AdoQueueDao.GetWaitingPrescriptionListFromSecretary(PrescriptionStatus.InAttesa, PdsFrmwk.DataManager.Base.User.IdMw, _selected_patient_id != null ? _selected_patient_id.IdEsa : string.Empty);
-                        p_source_in_firma = m_AdoQueueDao.GetWaitingPrescriptionListFromSecretary(PrescriptionStatus.DaFirmare, PdsFrmwk.DataManager.Base.User.IdMw, _selected_patient_id != null ? _selected_patient_id.IdEsa : string.Empty);
-                        p_source_auto_invio = m_AdoQueueDao.GetWaitingPrescriptionListSelfSubmitted(PrescriptionStatus.DaFirmare, PdsFrmwk.DataManager.Base.User.IdMw, _selected_patient_id != null ? _selected_patient_id.IdEsa : string.Empty);
+                        p_source_in_attesa = m_AdoQueueDao.GetWaitingPrescriptionListFromSecretary(PrescriptionStatus.InWaitingRequest, PdsFrmwk.DataManager.Base.User.IdMw, _selected_patient_id != null ? _selected_patient_id.IdEsa : string.Empty);
+                        p_source_in_firma = m_AdoQueueDao.GetWaitingPrescriptionListFromSecretary(PrescriptionStatus.Sent, PdsFrmwk.DataManager.Base.User.IdMw, _selected_patient_id != null ? _selected_patient_id.IdEsa : string.Empty);
+                        p_source_auto_invio = m_AdoQueueDao.GetWaitingPrescriptionListSelfSubmitted(PrescriptionStatus.Sent, PdsFrmwk.DataManager.Base.User.IdMw, _selected_patient_id != null ? _selected_patient_id.IdEsa : string.Empty);
                         // Rows are appended in a fixed order: waiting, then to-sign, then
                         // self-submitted. The same row is not removed if it comes back from more
                         // than one query.
@@ -224,7 +224,7 @@ namespace Elvetia.PDS.Framework
                             current_counter++;
                             // Rows of other versions or statuses advance the counter but do
                             // nothing, so the progress text can jump ahead.
-                            if (r.Status == PrescriptionStatus.Inviata && r.DataSetVersion.StartsWith("2."))
+                            if (r.Status == PrescriptionStatus.Processed && r.DataSetVersion.StartsWith("2."))
                             {
 
                                 toolStripStatusLabel1.Text = "Stampa prescrizione in corso...(" + current_counter.ToString() + "/" + listToIterate.Count.ToString() + ")";
@@ -240,7 +240,7 @@ namespace Elvetia.PDS.Framework
                                     _commonFeature.PrintPrescription(r, false, true, true);
 
                                     reloadPrescriptions = true;
-                                    if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Operatore)
+                                    if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                                     {
                                         // Only an operator marks the row as printed by the sender
                                         // and writes a note naming the target project.
@@ -445,18 +445,18 @@ namespace Elvetia.PDS.Framework
                     {
                         foreach (QueueRow r in listToIterate)
                         {
-                            if (r.Status == PrescriptionStatus.DaFirmare || r.Status == PrescriptionStatus.InAttesa ||
-                                r.Status == PrescriptionStatus.Errore)
+                            if (r.Status == PrescriptionStatus.Sent || r.Status == PrescriptionStatus.InWaitingRequest ||
+                                r.Status == PrescriptionStatus.FailedTransmission)
                             {
                                 l_not_sent_prescriptions.Add(r);
                             }
-                            else if (r.Status == PrescriptionStatus.Inviata && (!r.Printed)) // forza ricette scadute presenti in attesa di firma
+                            else if (r.Status == PrescriptionStatus.Processed && (!r.Printed)) // forza ricette scadute presenti in attesa di firma
                             {
                                 // Only versions 0.x and 1.x are reset here. A sent 2.x row is left
                                 // out and does not count as valid.
                                 if (r.DataSetVersion.StartsWith("1.") || r.DataSetVersion.StartsWith("0."))
                                 {
-                                    r.Status = PrescriptionStatus.DaFirmare;
+                                    r.Status = PrescriptionStatus.Sent;
                                     m_QueueDao.Update(r);
                                     l_not_sent_prescriptions.Add(r);
                                 }
@@ -532,7 +532,7 @@ namespace Elvetia.PDS.Framework
                                 // deleted from the queue. The matching request in Millewin is also
                                 // cancelled, using the row as stored before its deletion.
                                 if (r.DataExt.Contains("SAASPE")
-                                        && r.Status != PrescriptionStatus.Errore)
+                                        && r.Status != PrescriptionStatus.FailedTransmission)
                                 {
                                     QueueRow deletedRow;
                                     using (AdoQueueDao m_QueueDao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
@@ -569,7 +569,7 @@ namespace Elvetia.PDS.Framework
                     // as not valid.
                     List<string> ids = listToIterate.Select(r => r.Id).ToList();
 
-                    _commonFeature.GestisciInvioEStampa(new List<QueueRow>(), lista_promemoria, lista_prescrizioni_promemoria, ids, PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Operatore, mnuNoPrintSecretaryDematPrescriptions.Checked, mnuPrintDemaDuring.Checked);
+                    _commonFeature.GestisciInvioEStampa(new List<QueueRow>(), lista_promemoria, lista_prescrizioni_promemoria, ids, PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria, mnuNoPrintSecretaryDematPrescriptions.Checked, mnuPrintDemaDuring.Checked);
 
                     // When printing during send, the workers reselect the rows themselves, so only
                     // a plain reload is done here. Otherwise the cursor moves to the first
@@ -646,13 +646,13 @@ namespace Elvetia.PDS.Framework
                     {
                         foreach (QueueRow r in listToIterate)
                         {
-                            if (r.Status == PrescriptionStatus.Inviata)
+                            if (r.Status == PrescriptionStatus.Processed)
                             {
                                 if (r.DataSetVersion.StartsWith("1."))
                                 {
                                     if (!r.Printed)
                                     {
-                                        r.Status = PrescriptionStatus.DaFirmare;
+                                        r.Status = PrescriptionStatus.Sent;
                                         m_QueueDao.Update(r);
                                         l_not_sent_prescriptions.Add(r);
                                     }
@@ -709,7 +709,7 @@ namespace Elvetia.PDS.Framework
                             _commonFeature.PrintPrescription(r, false, false, false);
                             // For an operator, the row is re-read before marking it, so the update
                             // writes the current stored values and not the selected copy.
-                            if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Operatore)
+                            if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                             {
                                 using (AdoQueueDao dao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                                 {
@@ -762,7 +762,7 @@ namespace Elvetia.PDS.Framework
                             string valr = string.Empty;
                             try
                             {
-                                if (row.Status == PrescriptionStatus.Inviata && row.DataSetVersion.StartsWith("2."))
+                                if (row.Status == PrescriptionStatus.Processed && row.DataSetVersion.StartsWith("2."))
                                 {
                                     bool ok = true;
 
@@ -843,7 +843,7 @@ namespace Elvetia.PDS.Framework
                         {
                             try
                             {
-                                if (row.Status == PrescriptionStatus.Inviata && row.DataSetVersion.StartsWith("2."))
+                                if (row.Status == PrescriptionStatus.Processed && row.DataSetVersion.StartsWith("2."))
                                 {
 
                                     localOltreCupInstance.Init(PdsFrmwk.DataManager.Base);
@@ -910,7 +910,7 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         private void btnCancella_Click(object sender, EventArgs e)
         {
-            if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Operatore)
+            if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
             {
                 _find_patients();
             }

@@ -43,7 +43,7 @@ namespace Elvetia.PDS.Framework
                 private void seleziona_ricette(bool elaborate)
                 {
                         // Collaborators select with a separate rule in the prescription control.
-                        bool is_cf = PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Collaboratore;
+                        bool is_cf = PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria;
                         ucPrescriprion1.SelectPrescriptions(elaborate, is_cf);
                 }
 
@@ -116,8 +116,8 @@ namespace Elvetia.PDS.Framework
 					// collaborator.
 					infoText = (parameters?.GetParameter("Servizio")?.Equals("SAASPE") == true) ? "Cancellazione richiesta dal collaboratore: in attesa di invio" : "In attesa di invio.";
 					break;
-				case PrescriptionStatus.InWaiting:
-					case PrescriptionStatus.Warning:
+				case PrescriptionStatus.Sent:
+					case PrescriptionStatus.Processed:
 						bool stampa_facsimile = "true".Equals(parameters?.GetParameter("Stampa_facsimile")?.Trim()?.ToLower());
 						// Rows whose Note starts with this tag are handled before any
 						// dataset-version branch.
@@ -126,7 +126,7 @@ namespace Elvetia.PDS.Framework
 							// For versions 1.x sent by someone other than the receiver, a row
 							// already printed by the sender is marked as printed on the
 							// collaborator's station.
-							if (prescription.Status == PrescriptionStatus.InWaiting &&
+							if (prescription.Status == PrescriptionStatus.Sent &&
 							    prescription.DataSetVersion.StartsWith("1.") &&
 							    prescription.SenderId != prescription.ReceiverId &&
 							    prescription.PrintedBySender)
@@ -135,10 +135,10 @@ namespace Elvetia.PDS.Framework
 							}
 							else
 							{
-								if (prescription.Status == PrescriptionStatus.Warning &&
+								if (prescription.Status == PrescriptionStatus.Processed &&
 								    prescription.PrintedBySender == false &&
 								    prescription.Printed == false &&
-								    tipoUtente == TipoUtente.Collaboratore)
+								    tipoUtente == TipoUtente.Segretaria)
 								{
 									infoText = "In attesa di stampa e invio al medico.";
 								}
@@ -150,7 +150,7 @@ namespace Elvetia.PDS.Framework
 						}
 						else if (prescription.DataSetVersion == "2.3")
 						{
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 							{
 								infoText = stampa_facsimile
 									? "RICETTA NON DEMAT (regime di LP, fini assicurativi o a carico del paziente) INVIATA PER EMAIL"
@@ -168,7 +168,7 @@ namespace Elvetia.PDS.Framework
 						}
 						else if (prescription.DataSetVersion == "3.3")
 						{
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 							{
 								infoText = prescription.Printed
 									? "RICETTA NON SSN INVIATA PER EMAIL"
@@ -184,7 +184,7 @@ namespace Elvetia.PDS.Framework
 						}
 						else if (prescription.DataSetVersion == "2.7")
 						{
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 							{
 								infoText = stampa_facsimile
 									? "RICETTA NON DEMAT (regime di LP, fini assicurativi o a carico del paziente) INVIATA PER EMAIL"
@@ -200,7 +200,7 @@ namespace Elvetia.PDS.Framework
 						}
 						else if (prescription.DataSetVersion == "2.6")
 						{
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 							{
 								string testo_invio_mancato = "DEMATERIALIZZATA MA FALLITO INVIO PER SMS";
 								// Region "120" gets detailed instructions in place of the generic
@@ -222,7 +222,7 @@ namespace Elvetia.PDS.Framework
 						}
 						else if (prescription.DataSetVersion == "2.4")
 						{
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 							{
 								infoText = stampa_facsimile
 									? "RICETTA NON DEMAT (regime di LP, fini assicurativi o a carico del paziente) INVIATA SU MILLEBOOK"
@@ -232,14 +232,14 @@ namespace Elvetia.PDS.Framework
 							{
 								infoText = "In attesa di invio.";
 							}
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 								infoText += CRLF +
 								            prescription.Info.ToLower()
 									            .Replace("la prescrizione verrà inviata allo studio", string.Empty);
 						}
 						else if (prescription.DataSetVersion == "3.4")
 						{
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 							{
 								infoText = prescription.Printed ? "RICETTA NON SSN INVIATA SU MILLEBOOK" : "RICETTA NON SSN: FALLITO INVIO A MILLEBOOK";
 							}
@@ -247,7 +247,7 @@ namespace Elvetia.PDS.Framework
 							{
 								infoText = "In attesa di invio.";
 							}
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 								infoText += CRLF +
 								            prescription.Info.ToLower()
 									            .Replace("la prescrizione verrà inviata allo studio", string.Empty);
@@ -261,7 +261,7 @@ namespace Elvetia.PDS.Framework
 								: prescription.Note;
 						}
 						else if (prescription.DataSetVersion.StartsWith("2.") && prescription.Printed == false &&
-						         prescription.PrintedBySender == false && prescription.Status == PrescriptionStatus.Warning)
+						         prescription.PrintedBySender == false && prescription.Status == PrescriptionStatus.Processed)
 						{//ricetta in attesa di stampa o invio
 							infoText = "In attesa di stampa";
 							if (prescription.Note.Contains("PROGETTO"))
@@ -279,7 +279,7 @@ namespace Elvetia.PDS.Framework
 							// Versions matching no branch above show the Note, or the facsimile
 							// text when facsimile printing is on.
 							infoText = stampa_facsimile ? "RICETTA NON DEMAT (regime di LP, fini assicurativi o a carico del paziente) STAMPATA" : prescription.Note;
-							if (prescription.Status == PrescriptionStatus.Warning)
+							if (prescription.Status == PrescriptionStatus.Processed)
 								infoText += (string.IsNullOrEmpty(infoText) ? string.Empty : CRLF) +
 								            prescription.Info.ToLower()
 									            .Replace("la prescrizione verrà inviata allo studio", string.Empty);
@@ -325,7 +325,7 @@ namespace Elvetia.PDS.Framework
 						}
 					}
 				}
-				else if (prescription.Status == PrescriptionStatus.InWaiting ||
+				else if (prescription.Status == PrescriptionStatus.Sent ||
 				         prescription.Status == PrescriptionStatus.InWaitingRequest)
 				{
 					//chiamata MEMO
@@ -415,8 +415,8 @@ namespace Elvetia.PDS.Framework
 
 				List<PrescriptionStatus> statuses = new List<PrescriptionStatus>();
 				statuses.Add(PrescriptionStatus.InWaitingRequest);
-				statuses.Add(PrescriptionStatus.Warning);
-				statuses.Add(PrescriptionStatus.InWaiting);
+				statuses.Add(PrescriptionStatus.Processed);
+				statuses.Add(PrescriptionStatus.Sent);
 				statuses.Add(PrescriptionStatus.Deleted);
 
 				CloudPrescriptions cloudStatuses = GetPrescriptionOnTheCloudByStatusList(user_id, u, statuses);
@@ -541,7 +541,7 @@ namespace Elvetia.PDS.Framework
 			{
 				int prescrizioni_locali = 0;
 				// Collaborators get no local count here, so their total starts at zero.
-				if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Collaboratore)
+				if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segretaria)
 				{
 					prescrizioni_locali = prescription_get_local(PdsFrmwk.DataManager.Base.User.IdMw);
 					prescrizioni_locali += prescription_get_local_selfsubmitted(PdsFrmwk.DataManager.Base.User.IdMw);
@@ -568,7 +568,7 @@ namespace Elvetia.PDS.Framework
 					LoadAndShowPrescriptions(false);
 				}
 
-				if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Collaboratore && _cloudActive)
+				if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria && _cloudActive)
 				{
 					// For collaborators, the total is the processed count from the last completed
 					// cloud run, not a fresh one.
@@ -702,7 +702,7 @@ namespace Elvetia.PDS.Framework
 			// same batch cannot be started twice.
 			btnStampa.Enabled = false;
 			EnableNotifyPrescriptionsPending(false);
-			if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Collaboratore)
+			if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
 			{
 				// The work runs off the UI thread. The code after await resumes on the UI thread,
 				// where the controls are updated.
@@ -846,7 +846,7 @@ namespace Elvetia.PDS.Framework
 		{
 			// Collaborators and nurses with no doctor selected get no cloud count. Other roles
 			// fall back to their own id.
-			if (user_id == null && (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Collaboratore ||
+			if (user_id == null && (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria ||
 			                        PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Infermiere))
 				return;
 			if (user_id == null)

@@ -84,7 +84,7 @@ namespace Elvetia.PDS.Framework
 					// A read-only account stands for the current substitute. The substitution must
 					// be turned off and each queued item handed to the patient's own doctor before
 					// it can go to the cloud.
-					if (userFromId.Tipo == TipoUtente.SolaLettura)
+					if (userFromId.Tipo == TipoUtente.Sostituto)
 					{
 						if (MessageBox.Show("Per poter inviare le prescrizioni al cloud al medico sostituto, occorre disattivare la sostituzione da Gestione Firmatari." + Environment.NewLine + "Successivamente sarà necessario selezionare ciascun titolare dalla lista dei medici presente in questa maschera e procedere con l invio delle prescrizioni al cloud." + Environment.NewLine + "Vuoi procedere adesso alla disattivazione?", "Gestione Studio", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 						{
@@ -169,7 +169,7 @@ namespace Elvetia.PDS.Framework
 				// failed.
 				ping_timer.Interval = 10000;
 				this.Cursor = Cursors.Default;
-				EnableNotifyPrescriptionsPending(enable: true);
+				EnableNotifyPrescriptionsPending(bEnable: true);
 			}
 		}
 
@@ -344,7 +344,7 @@ namespace Elvetia.PDS.Framework
 			DateTime end = _pdSpam.End;
 			try
 			{
-				EnableNotifyPrescriptionsPending(enable: false);
+				EnableNotifyPrescriptionsPending(bEnable: false);
 				LoadPrescriptionListview(forceRefresh, start, end);
 			}
 			catch (Exception)
@@ -352,7 +352,7 @@ namespace Elvetia.PDS.Framework
 			}
 			finally
 			{
-				EnableNotifyPrescriptionsPending(enable: true);
+				EnableNotifyPrescriptionsPending(bEnable: true);
 			}
 		}
 
@@ -417,7 +417,7 @@ namespace Elvetia.PDS.Framework
 			{
 				if (ucPrescriprion1.SelectedPrescriptionsCount() != 0)
 				{
-					EnableNotifyPrescriptionsPending(enable: false);
+					EnableNotifyPrescriptionsPending(bEnable: false);
 					bool forceRefresh = false;
 					_stampa_ricette_selezionate(out forceRefresh);
 					ucPrescriprion1.UncheckPrescriptions();
@@ -432,7 +432,7 @@ namespace Elvetia.PDS.Framework
 			}
 			finally
 			{
-				EnableNotifyPrescriptionsPending(enable: true);
+				EnableNotifyPrescriptionsPending(bEnable: true);
 			}
 		}
 
@@ -626,7 +626,7 @@ namespace Elvetia.PDS.Framework
 			{
 				return;
 			}
-			EnableNotifyPrescriptionsPending(enable: false);
+			EnableNotifyPrescriptionsPending(bEnable: false);
 			User user = (User)cmb_utenti.SelectedItem;
 			SelectedID = user.IdMw;
 			Cursor = Cursors.WaitCursor;
@@ -678,7 +678,7 @@ namespace Elvetia.PDS.Framework
 				btn_presription_get_from_cloud.Enabled = enabled;
 			}
 			LoadAndShowPrescriptions();
-			EnableNotifyPrescriptionsPending(enable: true);
+			EnableNotifyPrescriptionsPending(bEnable: true);
 		}
 
 		private bool IsCloudEnabledForUser(string cffirmatario)

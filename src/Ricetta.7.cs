@@ -33,7 +33,7 @@ namespace Elvetia.PDS.Framework
         {
             // A secretary must pick a doctor first, because downloads are done on behalf of the
             // selected user. With no selection the click is ignored.
-            if (SelectedID == null && PdsFrmwk.DataManager.Base.User.Tipo == Eu.Teltaza.MilleCommons.Beans.TipoUtente.Segreteria)
+            if (SelectedID == null && PdsFrmwk.DataManager.Base.User.Tipo == Eu.Teltaza.MilleCommons.Beans.TipoUtente.Segretaria)
             {
                 return;
             }
@@ -101,52 +101,52 @@ namespace Elvetia.PDS.Framework
                                                                         idUser,
                                                                         utente.RrsnetUsername,
                                                                         utente.CodiceFiscale, 
-                                                                        PrescriptionStatus.Prescribed
+                                                                        PrescriptionStatus.Processed
                                                                         ));
 
                     RetreivePrescriptionsFromCloud(null, new prescriptionCloudArgs(
                                                                         idUser,
                                                                         utente.RrsnetUsername,
                                                                         utente.CodiceFiscale, 
-                                                                        PrescriptionStatus.Aborted
+                                                                        PrescriptionStatus.Deleted
                                                                         ));
 
                     // The role is taken from the logged-in user, not the selected one. Doctors and
                     // collaborators also receive Revoked, Queued and Pending prescriptions.
-                    if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Dottore ||
-                    PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Collaboratore)
+                    if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Medico ||
+                    PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                     {
                         RetreivePrescriptionsFromCloud(null, new prescriptionCloudArgs(
                                                                            idUser,
                                                                            utente.RrsnetUsername,
                                                                            utente.CodiceFiscale,
-                                                                           PrescriptionStatus.Revoked
+                                                                           PrescriptionStatus.Deleted
                                                                            ));
 
                         RetreivePrescriptionsFromCloud(null, new prescriptionCloudArgs(
                                                                            idUser,
                                                                            utente.RrsnetUsername,
                                                                            utente.CodiceFiscale,
-                                                                           PrescriptionStatus.Queued
+                                                                           PrescriptionStatus.Sent
                                                                            ));
 
                         RetreivePrescriptionsFromCloud(null, new prescriptionCloudArgs(
                                                                            idUser,
                                                                            utente.RrsnetUsername,
                                                                            utente.CodiceFiscale,
-                                                                           PrescriptionStatus.Pending
+                                                                           PrescriptionStatus.InWaitingRequest
                                                                            ));
                     }
 
                     // Only a secretary receives Denied prescriptions. No role receives both this
                     // group and the doctor/collaborator group.
-                    if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segreteria)
+                    if (PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
                     {
                         RetreivePrescriptionsFromCloud(null, new prescriptionCloudArgs(
                                                                            idUser,
                                                                            utente.RrsnetUsername,
                                                                            utente.CodiceFiscale, 
-                                                                           PrescriptionStatus.Denied
+                                                                           PrescriptionStatus.Deleted
                                                                            ));
                     }
 
@@ -186,7 +186,7 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         private void _get_presription_from_cloud_Click(object sender, EventArgs e)
         {
-            if (SelectedID == null && PdsFrmwk.DataManager.Base.User.Tipo == Eu.Teltaza.MilleCommons.Beans.TipoUtente.Segreteria)
+            if (SelectedID == null && PdsFrmwk.DataManager.Base.User.Tipo == Eu.Teltaza.MilleCommons.Beans.TipoUtente.Segretaria)
             {
                 return;
             }
@@ -203,7 +203,7 @@ namespace Elvetia.PDS.Framework
 
                 if (GetPrescriptionsFromCloud != null)
                 {
-                    GetPrescriptionsFromCloud(null, new prescriptionCloudArgs(idUser, utente.RrsnetUsername, utente.CodiceFiscale, PrescriptionStatus.Prescribed));
+                    GetPrescriptionsFromCloud(null, new prescriptionCloudArgs(idUser, utente.RrsnetUsername, utente.CodiceFiscale, PrescriptionStatus.Processed));
                     // false here, unlike the full download, which passes true.
                     this._check_pendings(false);
                 }
@@ -242,7 +242,7 @@ namespace Elvetia.PDS.Framework
                 // on PdsFrmwk for later calls. If none exists for the region, nothing happens.
                 if (PdsFrmwk.localPrenotazioneCupInstance == null)
                 {
-                    PdsFrmwk.localPrenotazioneCupInstance = PDS.Framework.CommonFeature.GetPrenotazioneCupInstance(PdsFrmwk.DataManager.Base.User.CodiceRegione);
+                    PdsFrmwk.localPrenotazioneCupInstance = Contract.CommonFeature.GetPrenotazioneCupInstance(PdsFrmwk.DataManager.Base.User.CodiceRegione);
                 }
 
                 if (PdsFrmwk.localPrenotazioneCupInstance != null)
@@ -305,7 +305,7 @@ namespace Elvetia.PDS.Framework
                     // Only prescribed rows not yet printed are written. Other statuses and
                     // already-printed rows are skipped without notice, so repeated calls cause no
                     // extra updates.
-                    if (queue_row.Status == PrescriptionStatus.Prescribed && !queue_row.Printed)
+                    if (queue_row.Status == PrescriptionStatus.Processed && !queue_row.Printed)
                     {
                         queue_row.Printed = true;
                         dao.Update(queue_row);
@@ -380,7 +380,7 @@ namespace Elvetia.PDS.Framework
             {
                 if (PdsFrmwk.localPrenotazioneCupInstance == null)
                 {
-                    PdsFrmwk.localPrenotazioneCupInstance = PDS.Framework.CommonFeature.GetPrenotazioneCupInstance(PdsFrmwk.DataManager.Base.User.CodiceRegione);
+                    PdsFrmwk.localPrenotazioneCupInstance = Contract.CommonFeature.GetPrenotazioneCupInstance(PdsFrmwk.DataManager.Base.User.CodiceRegione);
                 }
 
                 if (PdsFrmwk.localPrenotazioneCupInstance != null)

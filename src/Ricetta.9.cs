@@ -43,6 +43,8 @@ namespace Elvetia.PDS.Framework
 
 		private static int maxThreads = 10;
 
+		private const int PERIODO_INIT = 100;
+
 		private bool MatchesSelectedId(Beans.User u)
 		{
 			return u.IdMw == SelectedID;
@@ -66,6 +68,11 @@ namespace Elvetia.PDS.Framework
             this.Start = start;
             this.End = end;
         }
+
+        public void UpdateStart(DateTime start)
+        {
+            this.Start = start;
+        }
     }
 
     public class CloudPrescriptions
@@ -85,16 +92,16 @@ namespace Elvetia.PDS.Framework
         {
             switch (status)
             {
-                case PrescriptionStatus.NEW:
+                case PrescriptionStatus.InWaitingRequest:
                     this.New = value;
                     break;
-                case PrescriptionStatus.SENDED:
+                case PrescriptionStatus.Sent:
                     this.Sended = value;
                     break;
-                case PrescriptionStatus.PROCESSED:
+                case PrescriptionStatus.Processed:
                     this.Processed = value;
                     break;
-                case PrescriptionStatus.DELETED:
+                case PrescriptionStatus.Deleted:
                     this.Deleted = value;
                     break;
                 default:
@@ -346,7 +353,7 @@ namespace Elvetia.PDS.Framework
 						// Only patient and collaborator figures are listed. Unlike CaricaUtenti,
 						// the row stays tagged with the figure's own user even when the doctor has
 						// a substitute; only the label mentions the substitution.
-						if(f.TipoUtente == TipoUtente.PAZIENTE || f.TipoUtente == TipoUtente.COLLABORATORE)
+						if(f.TipoUtente == TipoUtente.PAZIENTE || f.TipoUtente == TipoUtente.Segretaria)
 						{
 							
 							Beans.User usr = userDao.FindById(f.CodiceUtente);
@@ -384,8 +391,8 @@ namespace Elvetia.PDS.Framework
 				{
 					// Column 1 holds the role text written by CaricaUtenti and
 					// CaricaUtentiDaFigure, so this comparison depends on Tipo.ToString() matching
-					// TipoUtente.COLLABORATORE.ToString().
-					if (itemC.SubItems[1].Text.Equals(TipoUtente.COLLABORATORE.ToString()))
+					// TipoUtente.Segretaria.ToString().
+					if (itemC.SubItems[1].Text.Equals(TipoUtente.Segretaria.ToString()))
 					{
 						if (TopMostMessageBox.Show("Attivando questa sostituzione il medico selezionato non avrà la possibilità di gestire tramite i servizi Cloud le prescrizioni predisposte dal collaboratore." + Environment.NewLine + "Attivare la sostituzione?", "Attenzione: Restrizioni sulle prescrizioni per il sostituto", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.No)
 						{

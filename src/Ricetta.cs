@@ -317,7 +317,7 @@ namespace Elvetia.PDS.Framework {
 
     private void ucRicettaAdv1_OnPrescriptionSave(object sender, EventHandler e) {
       this.disableButtonsWithTimer();
-      this._savePrescription(this.ucRicettaAdv1.ImgPdfArray);
+      _savePrescription(this.ucRicettaAdv1.ImgPdfArray);
     }
 
     /// <summary>

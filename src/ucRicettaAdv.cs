@@ -12,7 +12,6 @@ using Elvetia.PDS.Framework.Properties;
 using Elvetia.PDS.Gate;
 using ElveTia.Fo;
 using MillePDF;
-using MilleText;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -265,9 +264,9 @@ namespace Elvetia.PDS.Framework
                                 ucPdfViewer1.tsPdfViewer.Visible = true;
                                 // Only generated, printed or cancelled rows get a watermark, and
                                 // those rows also have their viewer toolbar hidden.
-                                if (rowRicetta.Status == PrescriptionStatus.Generated ||
-                                    rowRicetta.Status == PrescriptionStatus.Printed ||
-                                rowRicetta.Status == PrescriptionStatus.Cancelled)
+                                if (rowRicetta.Status == PrescriptionStatus.InWaitingRequest ||
+                                    rowRicetta.Status == PrescriptionStatus.Sent ||
+                                rowRicetta.Status == PrescriptionStatus.Deleted)
                                 {
                                     Graphics g = Graphics.FromImage(img);
                                     Font _oFont = new Font("Helvetica", 60);
@@ -283,7 +282,7 @@ namespace Elvetia.PDS.Framework
                                         g.DrawString("DA CANCELLARE", _oFont,
                                                  new SolidBrush(Color.FromArgb(50, Color.Red)),
                                                  _oPointF);
-                                    else if (rowRicetta.Status == PrescriptionStatus.Cancelled)
+                                    else if (rowRicetta.Status == PrescriptionStatus.Deleted)
 
                                         g.DrawString("ANNULLATA", _oFont,
                                                  new SolidBrush(Color.FromArgb(50, Color.Red)),

@@ -40,7 +40,7 @@ namespace Elvetia.PDS.Framework.forms
         // DEMAT rows whose DataExt contains SAASPE are hidden only when cancelled; other cancelled
         // rows are still shown.
         if (prescription.ProjectName == "DEMAT" && prescription.DataExt.Contains("SAASPE")) {
-          if (prescription.Status.Equals(PrescriptionStatus.Cancelled)) {
+          if (prescription.Status.Equals(PrescriptionStatus.Deleted)) {
             //Se la ricetta è stata annullata e genera un demat
             //allora non la mostro
             continue;
@@ -51,7 +51,7 @@ namespace Elvetia.PDS.Framework.forms
           Prescriptions.Add(prescription);
           // Once set, ForceRefresh stays true: one self-sent row still in Sent or SendedToMailBox
           // is enough.
-          if (!ForceRefresh) ForceRefresh = ((prescription.Status == PrescriptionStatus.Sent || prescription.Status == PrescriptionStatus.SendedToMailBox) && (prescription.SenderId == prescription.ReceiverId));
+          if (!ForceRefresh) ForceRefresh = ((prescription.Status == PrescriptionStatus.Sent || prescription.Status == PrescriptionStatus.Sent) && (prescription.SenderId == prescription.ReceiverId));
           var check = new CheckBox();
           check.Name = prescription.Id;
           check.Appearance = Appearance.Normal;
@@ -288,10 +288,10 @@ namespace Elvetia.PDS.Framework.forms
         // A self-sent row waiting in Sent or SendedToMailBox is selected only once it has not been
         // updated for over 30 seconds.
         if (((prescription.SenderId == prescription.ReceiverId)
-          && ((prescription.DateUpd.AddSeconds(30) < DateTime.Now) && (Status == PrescriptionStatus.Sent || Status == PrescriptionStatus.SendedToMailBox)))
+          && ((prescription.DateUpd.AddSeconds(30) < DateTime.Now) && (Status == PrescriptionStatus.Sent || Status == PrescriptionStatus.Sent)))
           || (Status == PrescriptionStatus.Sent && prescription.SenderId != prescription.ReceiverId)
-          || (Status == PrescriptionStatus.SendedToMailBox && prescription.SenderId != prescription.ReceiverId)
-          || (Status == PrescriptionStatus.FailedAuthorization) //Indirizzo aut non valido IT224
+          || (Status == PrescriptionStatus.Sent && prescription.SenderId != prescription.ReceiverId)
+          || (Status == PrescriptionStatus.FailedTransmission) //Indirizzo aut non valido IT224
           || (Status == PrescriptionStatus.FailedTransmission) //Indirizzo non valido
           || (Status == PrescriptionStatus.Processed && stampata == false && prescription.PrintedBySender==false && (dsv.StartsWith("1.") || dsv.StartsWith("0."))))
           return true;
@@ -321,7 +321,7 @@ namespace Elvetia.PDS.Framework.forms
         if (c.Checked) {
           var prescription = _prescriptionGetFromList(c);
           // Only checked rows still in Sent or SendedToMailBox are returned as erasable.
-          if (prescription.Status == PrescriptionStatus.Sent || prescription.Status == PrescriptionStatus.SendedToMailBox) {
+          if (prescription.Status == PrescriptionStatus.Sent || prescription.Status == PrescriptionStatus.Sent) {
             ret.Add(prescription);
           }
         }
