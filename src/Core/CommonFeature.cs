@@ -16,7 +16,7 @@ namespace Elvetia.PDS.Contract
     /// Funzioni comuni del PDS e di Gestione Studio: invio, stampa, mail, SMS, MilleBook, prenotazione
     /// CUP delle prescrizioni e le notifiche all'utente.
     /// </summary>
-    public class CommonFeature
+    public partial class CommonFeature
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(CommonFeature));
 

@@ -124,20 +124,46 @@ namespace Utility
         public static bool IsProcessRunning(string name)
         {
             int session = Process.GetCurrentProcess().SessionId;
-            return Process.GetProcessesByName(name).Any(p => p.SessionId == session);
+            return ProcessesByName(name).Any(p => p.SessionId == session);
+        }
+
+        /// <summary>
+        /// I processi di quel nome; sotto Mono un programma .NET gira come "mono", quindi vale anche il
+        /// nome del suo .exe nella riga di comando (/proc/&lt;pid&gt;/cmdline).
+        /// </summary>
+        private static IEnumerable<Process> ProcessesByName(string name)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix)
+            {
+                return Process.GetProcessesByName(name);
+            }
+            return Process.GetProcesses().Where(p => p.ProcessName == name || CommandLineRuns(p.Id, name + ".exe")).ToList();
+        }
+
+        private static bool CommandLineRuns(int pid, string exe)
+        {
+            try
+            {
+                string[] args = System.IO.File.ReadAllText("/proc/" + pid + "/cmdline").Split('\0');
+                return args.Take(3).Any(a => System.IO.Path.GetFileName(a) == exe);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>Vera se il processo gira, in qualsiasi sessione.</summary>
         public static bool IsProcessRunningByName(string name)
         {
-            return Process.GetProcessesByName(name).Length > 0;
+            return ProcessesByName(name).Any();
         }
 
         /// <summary>Termina le istanze del processo avviate in questa sessione.</summary>
         public static void FindAndKillProcess(string name)
         {
             int session = Process.GetCurrentProcess().SessionId;
-            foreach (Process p in Process.GetProcessesByName(name).Where(p => p.SessionId == session))
+            foreach (Process p in ProcessesByName(name).Where(p => p.SessionId == session))
             {
                 try
                 {

@@ -18,7 +18,7 @@ using Utility;
 
 namespace DAO.Millewin
 {
-    public static class DaoTools
+    public static partial class DaoTools
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(DaoTools));
 
