@@ -43,9 +43,10 @@ namespace PdsHost
 
         private static void Call(object target, string name, string[] values)
         {
-            MethodInfo method = typeof(IPdsCom).GetMethods()
+            // IPdsCom first; the class interface (AutoDual) exposes the other public members too.
+            MethodInfo method = typeof(IPdsCom).GetMethods().Concat(target.GetType().GetMethods())
                 .Where(m => m.Name == name && m.GetParameters().Length >= values.Length)
-                .OrderBy(m => m.GetParameters().Length).FirstOrDefault();
+                .OrderBy(m => m.DeclaringType == typeof(IPdsCom) ? 0 : 1).ThenBy(m => m.GetParameters().Length).FirstOrDefault();
             if (method == null)
                 throw new MissingMethodException("IPdsCom", name);
             ParameterInfo[] pars = method.GetParameters();

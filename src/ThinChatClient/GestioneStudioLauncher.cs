@@ -88,7 +88,7 @@ namespace Elvetia.PDS.Framework
                 context.Response.Close();
                 if (func != null && func.FuncName == "LOGOUT")
                 {
-                    _ui.BeginInvoke(new MethodInvoker(ExitThread));
+                    _ui.BeginInvoke(new MethodInvoker(Chiudi));
                 }
             }
         }
@@ -131,6 +131,14 @@ namespace Elvetia.PDS.Framework
             }
         }
 
+        /// <summary>Chiude la finestra e l'icona nel thread dell'interfaccia, poi termina il programma.</summary>
+        private void Chiudi()
+        {
+            _ricetta?.Dispose();
+            _notifyIcon?.Dispose();
+            ExitThread();
+        }
+
         private string Login(JObject parameters, JObject backEndJson)
         {
             var backEnd = new BackEndConnectionsParams
@@ -149,6 +157,7 @@ namespace Elvetia.PDS.Framework
             }
             _ricetta?.Dispose();
             _ricetta = new Ricetta(_notifyIcon, _pds, false, null);
+            _pds.SelectVisualPrescription += (s, e) => _ricetta.Riposiziona_su_ricetta_corrente(e.PrescriptionId);
             _ricetta.Show();
             return "READY";
         }

@@ -220,7 +220,7 @@ namespace Elvetia.PDS.Framework.forms
       // black.
       check.BackColor = Color.Black;
       check.ForeColor = Color.Black;
-      var Status = prescription.Status.ToString();
+      var Status = "NSPDEO"[(int)prescription.Status].ToString();
       string dsv = prescription.DataSetVersion;
       var stampata = prescription.Printed;
       var stampataOrigine = prescription.PrintedBySender;

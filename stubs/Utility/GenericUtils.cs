@@ -137,7 +137,19 @@ namespace Utility
             {
                 return Process.GetProcessesByName(name);
             }
-            return Process.GetProcesses().Where(p => p.ProcessName == name || CommandLineRuns(p.Id, name + ".exe")).ToList();
+            return Process.GetProcesses().Where(p => CommandLineRuns(p.Id, name + ".exe") || Named(p, name)).ToList();
+        }
+
+        private static bool Named(Process p, string name)
+        {
+            try
+            {
+                return p.ProcessName == name;
+            }
+            catch (InvalidOperationException)
+            {
+                return false; // terminato nel frattempo
+            }
         }
 
         private static bool CommandLineRuns(int pid, string exe)

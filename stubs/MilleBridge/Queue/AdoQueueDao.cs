@@ -110,7 +110,7 @@ namespace MilleBridge.Queue
         }
 
         /// <summary>
-        /// Le righe con uno degli stati, ricevute da uno degli utenti, inserite tra start e end (più
+        /// Le righe con uno degli stati, ricevute da uno degli utenti, dei giorni da start a end (più
         /// recenti prima). projectName e patientId vuoti non filtrano; offset e limit (0 = tutte)
         /// scorrono l'elenco.
         /// </summary>
@@ -139,7 +139,7 @@ namespace MilleBridge.Queue
             return rows;
         }
 
-        private const string ListWhere = " WHERE status = ANY(@statuses) AND receiver_id = ANY(@users) AND time_last >= @start AND time_last <= @end AND (@project = '' OR project_name = @project) AND (@patient = '' OR patient_id = @patient) ORDER BY time_last DESC";
+        private const string ListWhere = " WHERE status = ANY(@statuses) AND receiver_id = ANY(@users) AND time_last >= @start::date AND time_last < @end::date + 1 AND (@project = '' OR project_name = @project) AND (@patient = '' OR patient_id = @patient) ORDER BY time_last DESC";
 
         private static string ListPage(int offset, int limit)
         {

@@ -1,0 +1,148 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Beans;
+using Elvetia.PDS.Framework;
+using Elvetia.PDS.Framework.forms;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
+using Npgsql;
+using Utility;
+using Xunit;
+
+namespace PDS.Tests
+{
+    /// <summary>Session, patient guard and merge (P1, P2, P6, P8, P9, P12) and the Gestione Studio list (G1, G2, G12).</summary>
+    public class SessionTests
+    {
+        internal static BackEndConnectionsParams BackEnd()
+        {
+            return BackEndConnectionsParams.CloneFromDbConnectionParams(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
+        }
+
+        internal static object Sql(string sql, params object[] nameValues)
+        {
+            using (var conn = new NpgsqlConnection(BackEnd().CloneToDbConnectionParams().ConnectionString()))
+            using (var cmd = new NpgsqlCommand(sql, conn))
+            {
+                conn.Open();
+                for (int i = 0; i < nameValues.Length; i += 2)
+                    cmd.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1]);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void Login_starts_Gestione_Studio_and_Logout_ends_it()
+        {
+            var pds = new Pds();
+            try
+            {
+                Assert.True(pds.Login("rossi", "rossi", "M001", "Medico"));
+                Assert.Equal("RUNNING", pds.GetChatStatus());
+                Assert.True(pds.SelectPatient("P001"));
+                Assert.True(pds.Logout("M001"));
+                for (int i = 0; i < 50 && pds.GetChatStatus() == "RUNNING"; i++)
+                    Thread.Sleep(100);
+                Assert.Equal("CLOSED", pds.GetChatStatus());
+            }
+            finally
+            {
+                GenericUtils.FindAndKillProcess("PDS.ThinChatClient");
+            }
+        }
+
+        [Fact]
+        public void Login_with_a_wrong_password_is_refused()
+        {
+            var pds = new Pds();
+            try
+            {
+                Assert.False(pds.Login("rossi", "sbagliata", "M001", "Medico"));
+                Assert.Throws<UnauthorizedAccessException>(() => new Pds("Medico", "rossi", "sbagliata", BackEnd()));
+            }
+            finally
+            {
+                GenericUtils.FindAndKillProcess("PDS.ThinChatClient");
+            }
+        }
+
+        [Fact]
+        public void Patient_access_waits_for_a_pending_sync_and_the_lock_is_set_and_cleared()
+        {
+            var pds = new Pds("Medico", "rossi", "rossi", BackEnd());
+            string hex = "P002".StringToHex();
+            Sql("DELETE FROM sync_queue WHERE patient_id = @p; DELETE FROM sync_lock WHERE id = 'P002'", "p", hex);
+            Assert.Equal(string.Empty, pds.IsAccessToPatientAllowed("P002"));
+
+            Sql("INSERT INTO sync_queue (patient_id, direction, status) VALUES (@p, 'R', 'P'), (@p, 'S', 'D')", "p", hex);
+            Assert.Equal(string.Empty, pds.IsAccessToPatientAllowed("P002"));
+            Sql("INSERT INTO sync_queue (patient_id, direction, status) VALUES (@p, 'S', 'P')", "p", hex);
+            Assert.NotEqual(string.Empty, pds.IsAccessToPatientAllowed("P002"));
+            Sql("DELETE FROM sync_queue WHERE patient_id = @p", "p", hex);
+
+            pds.LockPatient("P002");
+            var scadenza = (DateTime)Sql("SELECT scadenza FROM sync_lock WHERE tipo = 'PATIENT' AND id = 'P002'");
+            Assert.InRange((scadenza - DateTime.Now).TotalSeconds, 200, 260);
+            pds.UnlockPatient("P002");
+            Assert.Null(Sql("SELECT scadenza FROM sync_lock WHERE id = 'P002'"));
+        }
+
+        [Fact]
+        public void MergePatient_merges_into_the_duplicate_or_keeps_the_patient()
+        {
+            var pds = new Pds("Medico", "rossi", "rossi", BackEnd());
+            try
+            {
+                Assert.Equal("P003".StringToHex(), pds.MergePatient("M001", "P001"));
+                Assert.Equal("P003", Sql("SELECT pa_accorpato_in FROM pazienti WHERE codice = 'P001'"));
+                Assert.Equal("P002", pds.MergePatient("M001", "P002"));
+            }
+            finally
+            {
+                Sql("UPDATE pazienti SET pa_accorpato_in = NULL");
+            }
+        }
+
+        [Fact]
+        public void Secretary_sees_her_doctor_and_his_substitute_and_the_schema_is_current()
+        {
+            var pds = new Pds("Segretaria", "bianchi", "bianchi", BackEnd());
+            IPdsCom com = pds;
+            Assert.Equal("M001", com.GetMySostituteIdMwEsa("M001"));
+            com.UpdateDbSchema();
+            Assert.Contains("<nome>Mario</nome>", Pds.get_user_figure_info(IdMwUser.GetIdMw("S001")));
+        }
+
+        [Fact]
+        public void The_window_lists_the_doctors_rows_and_filters_them_by_patient()
+        {
+            Sql("DELETE FROM app_queue WHERE id LIKE 'SESS%'");
+            Sql("INSERT INTO app_queue (id, data_ext, patient_id, prescription_id, receiver_id, sender_id, status, dataset_version) VALUES " +
+                "('SESS1', '', @p1, 'RX-SESS1', 'M001', 'M001', 0, '1.0'), ('SESS2', '', @p2, 'RX-SESS2', 'M001', 'M001', 2, '1.0'), " +
+                "('SESS3', '', @p2, 'RX-SESS3', 'M001', 'M001', 3, '1.0'), ('SESS4', '', @p1, 'RX-SESS4', 'S001', 'S001', 0, '1.0')",
+                "p1", "P001".StringToHex(), "p2", "P002".StringToHex());
+            var pds = new Pds("Medico", "rossi", "rossi", BackEnd());
+            using (var icon = new NotifyIcon())
+            using (var window = new Ricetta(icon, pds, false, null))
+            {
+                try
+                {
+                    window.Show();
+                    Application.DoEvents();
+                    var list = window.Controls.Find("ucPrescriprion1", true).OfType<ucPrescription>().Single();
+                    Assert.Equal(new[] { "SESS1", "SESS2" }, list.Prescriptions.Select(r => r.Id).Where(id => id.StartsWith("SESS")).OrderBy(id => id));
+
+                    list.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Name == "attivaFiltroPazienteToolStripMenuItem").PerformClick();
+                    window.SelectPatient("P002");
+                    Assert.Equal(new[] { "SESS2" }, list.Prescriptions.Select(r => r.Id));
+                }
+                finally
+                {
+                    Sql("DELETE FROM app_queue WHERE id LIKE 'SESS%'");
+                }
+            }
+        }
+
+    }
+}
