@@ -41,6 +41,12 @@ namespace PDS.Tests
                 Assert.True(pds.Login("rossi", "rossi", "M001", "Medico"));
                 Assert.Equal("RUNNING", pds.GetChatStatus());
                 Assert.True(pds.SelectPatient("P001"));
+                string richiesta = System.IO.Path.Combine(System.IO.Directory.CreateDirectory("notifiche").FullName, "SISS_TOKEN_test");
+                System.IO.File.WriteAllText(richiesta + ".req", "empty");
+                Assert.Equal("OK", pds.NotificaEvento("SISS_TOKEN", "<token/>", ""));
+                Assert.Equal("<token/>", System.IO.File.ReadAllText(richiesta + ".resp"));
+                System.IO.File.Delete(richiesta + ".req");
+                System.IO.File.Delete(richiesta + ".resp");
                 Assert.True(pds.Logout("M001"));
                 for (int i = 0; i < 50 && pds.GetChatStatus() == "RUNNING"; i++)
                     Thread.Sleep(100);
