@@ -126,7 +126,8 @@ namespace PDS.Tests
             Sql("DELETE FROM app_queue WHERE id LIKE 'SESS%'");
             Sql("INSERT INTO app_queue (id, data_ext, patient_id, prescription_id, receiver_id, sender_id, status, dataset_version) VALUES " +
                 "('SESS1', '', @p1, 'RX-SESS1', 'M001', 'M001', 0, '1.0'), ('SESS2', '', @p2, 'RX-SESS2', 'M001', 'M001', 2, '1.0'), " +
-                "('SESS3', '', @p2, 'RX-SESS3', 'M001', 'M001', 3, '1.0'), ('SESS4', '', @p1, 'RX-SESS4', 'S001', 'S001', 0, '1.0')",
+                "('SESS3', '', @p2, 'RX-SESS3', 'M001', 'M001', 3, '1.0'), ('SESS4', '', @p1, 'RX-SESS4', 'S001', 'S001', 0, '1.0'), " +
+                "('SESS5', '', @p1, 'RX-SESS5', 'M001', 'S001', 2, '1.0')",
                 "p1", "P001".StringToHex(), "p2", "P002".StringToHex());
             var pds = new Pds("Medico", "rossi", "rossi", BackEnd());
             using (var icon = new NotifyIcon())
@@ -137,11 +138,25 @@ namespace PDS.Tests
                     window.Show();
                     Application.DoEvents();
                     var list = window.Controls.Find("ucPrescriprion1", true).OfType<ucPrescription>().Single();
-                    Assert.Equal(new[] { "SESS1", "SESS2" }, list.Prescriptions.Select(r => r.Id).Where(id => id.StartsWith("SESS")).OrderBy(id => id));
+                    Assert.Equal(new[] { "SESS1", "SESS2", "SESS5" }, list.Prescriptions.Select(r => r.Id).Where(id => id.StartsWith("SESS")).OrderBy(id => id));
 
-                    list.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Name == "attivaFiltroPazienteToolStripMenuItem").PerformClick();
+                    Menu(list, "attivaFiltroPazienteToolStripMenuItem").PerformClick();
                     window.SelectPatient("P002");
                     Assert.Equal(new[] { "SESS2" }, list.Prescriptions.Select(r => r.Id));
+
+                    Menu(list, "cercaPazienteToolStripMenuItem").PerformClick();
+                    var cerca = Application.OpenForms.OfType<FindPatient>().Single();
+                    cerca.Controls.OfType<TextBox>().Single().Text = "verdi";
+                    cerca.Controls.OfType<Button>().Single(b => b.Text == "Cerca").PerformClick();
+                    var grid = cerca.Controls.OfType<DataGridView>().Single();
+                    Assert.Equal(new[] { "P001", "P003" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag).OrderBy(t => t));
+                    grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Tag == "P001").Cells[0];
+                    cerca.Controls.OfType<Button>().Single(b => b.Text == "Seleziona").PerformClick();
+                    Assert.Equal(new[] { "SESS1", "SESS5" }, list.Prescriptions.Select(r => r.Id).OrderBy(id => id));
+                    cerca.CloseForm();
+
+                    Menu(list, "eliminaFiltroPazienteToolStripMenuItem").PerformClick();
+                    Assert.Equal(3, list.Prescriptions.Count(r => r.Id.StartsWith("SESS")));
                 }
                 finally
                 {
@@ -150,5 +165,9 @@ namespace PDS.Tests
             }
         }
 
+        private static ToolStripMenuItem Menu(Control list, string name)
+        {
+            return list.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Name == name);
+        }
     }
 }
