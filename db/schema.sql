@@ -183,3 +183,104 @@ CREATE TABLE IF NOT EXISTS rg_regole (
     valore    text
 );
 CREATE INDEX IF NOT EXISTS rg_regole_nome_idx ON rg_regole (nome);
+
+-- Dictionaries of the FSE (electronic health record) document metadata: dizionario is TypeCode
+-- (tipologia documento, LOINC), ClassCode, PracticeSettingCode (disciplina), ActiveTypeCode
+-- (attività clinica), ManagedTypeCode (regime di erogazione).
+CREATE TABLE IF NOT EXISTS fse_dizionari (
+    dizionario   varchar(40)  NOT NULL,
+    codice       varchar(40)  NOT NULL,
+    descrizione  text         NOT NULL,
+    PRIMARY KEY (dizionario, codice)
+);
+INSERT INTO fse_dizionari (dizionario, codice, descrizione) VALUES
+    ('TypeCode', '57833-6', 'Prescrizione farmaceutica'),
+    ('TypeCode', '57832-8', 'Prescrizione per prestazioni diagnostiche o specialistiche'),
+    ('TypeCode', '57829-4', 'Prescrizione per prodotti o apparecchiature mediche'),
+    ('TypeCode', '29304-3', 'Erogazione farmaceutica'),
+    ('TypeCode', '11502-2', 'Referto di laboratorio'),
+    ('TypeCode', '11488-4', 'Referto specialistico'),
+    ('TypeCode', '68604-8', 'Referto di radiologia'),
+    ('TypeCode', '11526-1', 'Referto di anatomia patologica'),
+    ('TypeCode', '34105-7', 'Lettera di dimissione ospedaliera'),
+    ('TypeCode', '18842-5', 'Lettera di dimissione non ospedaliera'),
+    ('TypeCode', '59258-4', 'Verbale di pronto soccorso'),
+    ('TypeCode', '60591-5', 'Profilo sanitario sintetico'),
+    ('TypeCode', '87273-9', 'Scheda della singola vaccinazione'),
+    ('TypeCode', '82593-5', 'Certificato vaccinale'),
+    ('ClassCode', 'WOR', 'Documento di workflow'),
+    ('ClassCode', 'REF', 'Referto'),
+    ('ClassCode', 'LDO', 'Lettera di dimissione ospedaliera'),
+    ('ClassCode', 'RIC', 'Richiesta'),
+    ('ClassCode', 'SUM', 'Sommario'),
+    ('ClassCode', 'TAC', 'Taccuino'),
+    ('ClassCode', 'PRS', 'Prescrizione'),
+    ('ClassCode', 'PRE', 'Prestazioni'),
+    ('ClassCode', 'ESE', 'Esenzione'),
+    ('ClassCode', 'PDC', 'Piano di cura'),
+    ('ClassCode', 'VAC', 'Vaccino'),
+    ('ClassCode', 'CER', 'Certificato per DGC'),
+    ('ClassCode', 'VRB', 'Verbale'),
+    ('PracticeSettingCode', 'AD_PSC001', 'Allergologia'),
+    ('PracticeSettingCode', 'AD_PSC002', 'Day Hospital'),
+    ('PracticeSettingCode', 'AD_PSC003', 'Anatomia e istologia patologica'),
+    ('PracticeSettingCode', 'AD_PSC008', 'Cardiologia'),
+    ('PracticeSettingCode', 'AD_PSC009', 'Chirurgia generale'),
+    ('PracticeSettingCode', 'AD_PSC018', 'Ematologia'),
+    ('PracticeSettingCode', 'AD_PSC019', 'Malattie endocrine, del ricambio e della nutrizione'),
+    ('PracticeSettingCode', 'AD_PSC021', 'Geriatria'),
+    ('PracticeSettingCode', 'AD_PSC024', 'Malattie infettive e tropicali'),
+    ('PracticeSettingCode', 'AD_PSC026', 'Medicina generale'),
+    ('PracticeSettingCode', 'AD_PSC029', 'Nefrologia'),
+    ('PracticeSettingCode', 'AD_PSC032', 'Neurologia'),
+    ('PracticeSettingCode', 'AD_PSC034', 'Oculistica'),
+    ('PracticeSettingCode', 'AD_PSC036', 'Ortopedia e traumatologia'),
+    ('PracticeSettingCode', 'AD_PSC037', 'Ostetricia e ginecologia'),
+    ('PracticeSettingCode', 'AD_PSC038', 'Otorinolaringoiatria'),
+    ('PracticeSettingCode', 'AD_PSC039', 'Pediatria'),
+    ('PracticeSettingCode', 'AD_PSC040', 'Psichiatria'),
+    ('PracticeSettingCode', 'AD_PSC043', 'Urologia'),
+    ('PracticeSettingCode', 'AD_PSC052', 'Dermatologia'),
+    ('PracticeSettingCode', 'AD_PSC058', 'Gastroenterologia'),
+    ('PracticeSettingCode', 'AD_PSC064', 'Oncologia'),
+    ('PracticeSettingCode', 'AD_PSC068', 'Pneumologia'),
+    ('PracticeSettingCode', 'AD_PSC069', 'Radiologia'),
+    ('PracticeSettingCode', 'AD_PSC071', 'Reumatologia'),
+    ('ActiveTypeCode', 'PHR', 'Personal Health Record Update'),
+    ('ActiveTypeCode', 'CON', 'Consulto'),
+    ('ActiveTypeCode', 'DIS', 'Discharge'),
+    ('ActiveTypeCode', 'ERP', 'Erogazione Prestazione Prenotata'),
+    ('ActiveTypeCode', 'SistemaTS', 'Documenti sistema TS'),
+    ('ActiveTypeCode', 'INI', 'Documenti INI'),
+    ('ActiveTypeCode', 'PN-DGC', 'Documenti PN-DGC'),
+    ('ActiveTypeCode', 'OBS', 'Documento stato di salute'),
+    ('ManagedTypeCode', 'SSN', 'Regime SSN'),
+    ('ManagedTypeCode', 'SSR', 'Regime SSR'),
+    ('ManagedTypeCode', 'INPATIENT', 'Regime di ricovero'),
+    ('ManagedTypeCode', 'NOSSN', 'Regime privato'),
+    ('ManagedTypeCode', 'DONOR', 'Regime donatori')
+ON CONFLICT DO NOTHING;
+
+-- Lab analytes of Millewin by LOINC code; codice_padre is the analyte (panel) that groups it;
+-- regione '' = all regions.
+CREATE TABLE IF NOT EXISTS analiti_mw (
+    codice        varchar(20)  NOT NULL,
+    regione       varchar(10)  NOT NULL DEFAULT '',
+    descrizione   text         NOT NULL,
+    codice_loinc  varchar(20),
+    codice_padre  varchar(20),
+    PRIMARY KEY (codice, regione)
+);
+INSERT INTO analiti_mw (codice, descrizione, codice_loinc, codice_padre) VALUES
+    ('90.62.2', 'Emocromo: Hb, GR, GB, HCT, PLT, indici derivati, formula leucocitaria', '58410-2', NULL),
+    ('EMO.HB', 'Emoglobina', '718-7', '90.62.2'),
+    ('EMO.GR', 'Eritrociti', '789-8', '90.62.2'),
+    ('EMO.GB', 'Leucociti', '6690-2', '90.62.2'),
+    ('EMO.HCT', 'Ematocrito', '4544-3', '90.62.2'),
+    ('EMO.PLT', 'Piastrine', '777-3', '90.62.2'),
+    ('90.27.1', 'Glucosio', '2345-7', NULL),
+    ('90.16.3', 'Creatinina', '2160-0', NULL),
+    ('90.14.3', 'Colesterolo totale', '2093-3', NULL),
+    ('90.14.1', 'Colesterolo HDL', '2085-9', NULL),
+    ('90.43.2', 'Trigliceridi', '2571-8', NULL)
+ON CONFLICT DO NOTHING;

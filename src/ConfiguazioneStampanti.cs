@@ -674,7 +674,7 @@ namespace Elvetia.PDS.Framework
             {
                 try
                 {
-                    File.Move("PDS.printers.xml", @"PDS\Ambulatori\PDS.printers.xml");
+                    File.Move("PDS.printers.xml", Path.Combine("PDS", "Ambulatori", "PDS.printers.xml"));
                 }
                 catch (Exception ex)
                 {
@@ -682,7 +682,7 @@ namespace Elvetia.PDS.Framework
                 }
             }
             cmbAmbulatori.Items.Clear();
-            var files = Directory.GetFiles(@"PDS\Ambulatori", "*.xml");
+            var files = Directory.GetFiles(Path.Combine("PDS", "Ambulatori"), "*.xml");
             foreach (var file in files)
             {
                 try
@@ -1073,7 +1073,7 @@ namespace Elvetia.PDS.Framework
             refreshDiasbled = true;
             if (((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString() != "#")
             {
-                var files = Directory.GetFiles(@"PDS\Ambulatori", "*.xml");
+                var files = Directory.GetFiles(Path.Combine("PDS", "Ambulatori"), "*.xml");
                 foreach (var file in files)
                 {
                     PrintersInfo pi = Contract.PrintersInfo.Deserialize(File.ReadAllText(file));
@@ -1099,10 +1099,9 @@ namespace Elvetia.PDS.Framework
                 string strStab = Interaction.InputBox("Nuova configurazione stampanti ambulatorio", "Ambulatorio", "", -1, -1);
                 if (strStab != string.Empty)
                 {
-                    // The current room is saved as not in use under the selected entry's Value.
-                    // That Value is "#" here, not the current room's file path.
+                    // The current room is saved as not in use in its own file.
                     GlobalsPds.PrinterSettings.InUso = false;
-                    GlobalsPds.PrinterSettings.SaveXml(((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString());
+                    GlobalsPds.PrinterSettings.SaveXml(GlobalsPds.PrinterSettings.FileName);
                     GlobalsPds.PrinterSettings.InUso = true;
                     GlobalsPds.PrinterSettings.Ambulatorio = strStab;
                     // Name pattern PDS.Printers.<room>.<guid>.xml. For example, "Sala 1" becomes
@@ -1110,7 +1109,7 @@ namespace Elvetia.PDS.Framework
                     // GUID keeps files unique when two rooms share a name.
                     string newfile = string.Format(@"PDS.Printers.{1}.{0}.xml", System.Guid.NewGuid(), strStab);
                     newfile = RemoveInvalidChars(newfile);
-                    newfile = string.Format(@"PDS\Ambulatori\{0}", newfile);
+                    newfile = Path.Combine("PDS", "Ambulatori", newfile);
                     GlobalsPds.PrinterSettings.SaveXml(newfile);
                     Configura();
                 }
@@ -1150,13 +1149,14 @@ namespace Elvetia.PDS.Framework
         }
 
         /// <summary>
-        /// Deletes the selected room's file, selects the first entry with the guard raised, then
+        /// Deletes the selected room's file and entry, selects the first entry with the guard raised, then
         /// runs the selection handler once to load it and mark it in use.
         /// </summary>
         private void button9_Click(object sender, EventArgs e)
         {
             refreshDiasbled = true;
             File.Delete(((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString());
+            cmbAmbulatori.Items.Remove(cmbAmbulatori.SelectedItem);
             cmbAmbulatori.SelectedIndex = 0;
             refreshDiasbled = false;
             comboBox2_SelectedIndexChanged(null, null);
@@ -1263,7 +1263,7 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         private void ConfiguazioneStampanti_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (_closeWithMessage && Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Uscita forzata dalla configurazione stampanti.\r\nPerderai tutte le eventuali modifiche non salvate. Continuare?", "Configurazione stampanti", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
+            if (_closeWithMessage && DialogResult != DialogResult.OK && Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Uscita forzata dalla configurazione stampanti.\r\nPerderai tutte le eventuali modifiche non salvate. Continuare?", "Configurazione stampanti", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
             {
                 e.Cancel = true;
             }

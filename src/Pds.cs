@@ -1400,6 +1400,8 @@ namespace Elvetia.PDS.Framework
             if (String.IsNullOrEmpty(prescriptionId))
                 return ASYNC_OUTCOME_NOTFOUND;
 
+            // L'esito è conservato con l'id convertito come in PrescriptionPush
+            prescriptionId = Utility.Tools.ConvertToHexIfNeeded(prescriptionId, 7);
             if (_asyncPrescriptionOutcome.TryGetValue(prescriptionId, out var result))
             {
                 // Rimuovere il record appena si prende un risultato finale
@@ -1671,7 +1673,7 @@ namespace Elvetia.PDS.Framework
         {
             Configurazione cfg = null;
 
-            String cfgPath = Path.Combine(Application.StartupPath, "temp") + "\\cfg.xml";
+            String cfgPath = Path.Combine(Application.StartupPath, "temp", "cfg.xml");
 
             logger.Debug("Path file configurazione millewin: " + cfgPath);
 
@@ -1720,7 +1722,7 @@ namespace Elvetia.PDS.Framework
             String printerPath = String.Empty;
             PrintersInfo pInfo = new PrintersInfo();
 
-            String[] files = Directory.GetFiles("PDS\\Ambulatori", "*.xml");
+            String[] files = Directory.GetFiles(Path.Combine("PDS", "Ambulatori"), "*.xml");
 
             foreach (String file in files)
             {
@@ -1768,7 +1770,7 @@ namespace Elvetia.PDS.Framework
             }
             else
             {
-                printerPath = string.Format(@"PDS\Ambulatori\PDS.Printers.{0}.xml", Guid.NewGuid());
+                printerPath = Path.Combine("PDS", "Ambulatori", string.Format("PDS.Printers.{0}.xml", Guid.NewGuid()));
 
                 GlobalsPds.PrinterSettings = new PrintersInfo();
                 GlobalsPds.PrinterSettings.FileName = printerPath;
@@ -2307,14 +2309,14 @@ namespace Elvetia.PDS.Framework
 
         public void GestioneAmbulatori()
         {
-            if (!Directory.Exists(@"PDS\Ambulatori"))
+            if (!Directory.Exists(Path.Combine("PDS", "Ambulatori")))
             {
-                Directory.CreateDirectory(@"PDS\Ambulatori");
+                Directory.CreateDirectory(Path.Combine("PDS", "Ambulatori"));
             }
 
             using (frmAmbulatorio frm_gs_ambulatorio = new frmAmbulatorio())
             {
-                if (Directory.GetFiles(@"PDS\Ambulatori", "*.xml").Length > 1)
+                if (Directory.GetFiles(Path.Combine("PDS", "Ambulatori"), "*.xml").Length > 1)
                 {
                     frm_gs_ambulatorio.ShowDialog();
                 }
@@ -3039,7 +3041,7 @@ namespace Elvetia.PDS.Framework
                 {
                     string userId = new IdMwUser(currentUserId).IdStr;
 
-                    if (GlobalsPds.PrinterSettings.UserSelectedPrinters.FindAll(u => u.UserId == userId).Count > 0 && !string.IsNullOrEmpty(GlobalsPds.PrinterSettings.UserSelectedPrinters.FirstOrDefault(u => u.UserId == userId).InheritedUserSettings))
+                    if (GlobalsPds.PrinterSettings != null && GlobalsPds.PrinterSettings.UserSelectedPrinters.FindAll(u => u.UserId == userId).Count > 0 && !string.IsNullOrEmpty(GlobalsPds.PrinterSettings.UserSelectedPrinters.FirstOrDefault(u => u.UserId == userId).InheritedUserSettings))
                     {
                         GlobalsPds.UserIdPrinterSettings = GlobalsPds.PrinterSettings.UserSelectedPrinters.FirstOrDefault(u => u.UserId == userId).InheritedUserSettings;
                     }

@@ -234,20 +234,12 @@ namespace Elvetia.PDS.Framework {
                         List<string> ids = new List<string>();
 
                         foreach (var item in el_list) {
-                            // Recorded before the status change so the catch block can restore
-                            // this row even if adjust_status_and_dataset itself throws.
-                            sended_rows.Add(item);
-
-                            // Adjust stato della ricetta da inviare
-                            _commonFeature.adjust_status_and_dataset(item.Id, datasetVersion, item.Printed);
-
                             ids.Add(item.Id);
                         }
 
                         // q.id = prescriction id
                         Paziente paziente = PdsFrmwk.DataManager.Base.GetPaziente(patient_id.ConvertToHexIfNeeded());
-                        // Patients that cannot be loaded are skipped silently, yet their rows were
-                        // already moved to the new dataset version above.
+                        // Patients that cannot be loaded are skipped silently.
                         if (paziente != null) {
                             if ("yes".Equals((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_email", PdsFrmwk.DataManager.Base.User.CodiceRegione))) {
 
@@ -275,6 +267,15 @@ namespace Elvetia.PDS.Framework {
                                         continue;
                                     }
                                 }
+                            }
+
+                            foreach (var item in el_list) {
+                                // Recorded before the status change so the catch block can restore
+                                // this row even if adjust_status_and_dataset itself throws.
+                                sended_rows.Add(item);
+
+                                // Adjust stato della ricetta da inviare
+                                _commonFeature.adjust_status_and_dataset(item.Id, datasetVersion, item.Printed);
                             }
 
                             // Manda email
@@ -469,6 +470,9 @@ namespace Elvetia.PDS.Framework {
                 // change.
                 _commonFeature.adjust_status_and_dataset(ricetta.Id, datasetVersion, ricetta.Printed);
                 _send_mail_for_selected_item(out reloadPrescriptions);
+                // Nothing sent (dialog cancelled, no patient): the row gets its status back.
+                if (!reloadPrescriptions)
+                    _commonFeature.adjust_status_and_dataset(ricetta.Id, ricetta.DataSetVersion, ricetta.Printed);
             } catch (System.Exception ex) {
                 // se errore reimposta status
                 _commonFeature.adjust_status_and_dataset(ricetta.Id, ricetta.DataSetVersion, ricetta.Printed);
@@ -518,6 +522,9 @@ namespace Elvetia.PDS.Framework {
                 // version.
                 _commonFeature.adjust_status_and_dataset(ricetta.Id, "2.7", ricetta.Printed);
                 _send_mail_for_selected_item(out reloadPrescriptions);
+                // Nothing sent (dialog cancelled, no patient): the row gets its status back.
+                if (!reloadPrescriptions)
+                    _commonFeature.adjust_status_and_dataset(ricetta.Id, ricetta.DataSetVersion, ricetta.Printed);
             } catch (System.Exception ex) {
                 // se errore reimposta status
                 _commonFeature.adjust_status_and_dataset(ricetta.Id, ricetta.DataSetVersion, ricetta.Printed);

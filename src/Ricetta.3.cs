@@ -632,7 +632,7 @@ namespace Elvetia.PDS.Framework
         /// Reads the doctor's 'mail_promemoria_in_chiaro' option. When there is no row, more than
         /// one row, or an empty value, the result is true.
         /// </summary>
-        private bool SendPromemoriaByMailInChiaro(IdMwUser idMedico)
+        internal static bool SendPromemoriaByMailInChiaro(IdMwUser idMedico)
         {
             using (MilleDbStorage _milleDb = new MilleDbStorage(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
             {

@@ -549,7 +549,7 @@ namespace Elvetia.PDS.Framework
 
 		/// <summary>
 		/// Builds the barcode XML, transforms it with NRE_to_OneEmergenza.xsl, then renders the PDF
-		/// through XML_COPY.xsl, read relative to the current directory.
+		/// through XML_COPY.xsl.
 		/// </summary>
 		public static byte[] GetPDF_OneEmergenza(List<PrescriptionSummary> selectedPrescriptions, string cfMedico, string cfPaziente)
 		{
@@ -615,7 +615,7 @@ namespace Elvetia.PDS.Framework
 			string s = MilleUtils.TransformXml(xmlDocument.InnerXml, resource, ManagerProxy.getInstance().XmlResolver);
 			byte[] bytes = Encoding.UTF8.GetBytes(s);
 			ElveTia.Fo.FOEngine fOEngine = new ElveTia.Fo.FOEngine();
-			string xslt = File.ReadAllText("xslt\\XML_COPY.xsl", Encoding.UTF8);
+			string xslt = ManagerProxy.getInstance().XsltManager.getResource("XML_COPY.xsl");
 			return Convert.FromBase64String(fOEngine.RenderBase64(xslt, Encoding.UTF8.GetString(bytes)));
 		}
 

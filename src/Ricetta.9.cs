@@ -550,7 +550,7 @@ namespace Elvetia.PDS.Framework
 			return res;
 		}
 
-		private static string BsRestApiCaller(string base_url, string funcName, JObject param, string auth, int timeout, System.Net.WebProxy proxy)
+		internal static string BsRestApiCaller(string base_url, string funcName, JObject param, string auth, int timeout, System.Net.WebProxy proxy)
 		{
 			string tb_response = string.Empty;
 			string apiURL = base_url + "/" + "bs/rest" + "/" + funcName + ".do";
@@ -576,7 +576,7 @@ namespace Elvetia.PDS.Framework
 		/// <summary>
 		/// Helper function to calculate JSon connection parameters
 		/// </summary>
-		private static JObject GetJsonConnectionParameters(bool findOnMillenet, string userName, string CodiceFiscale,
+		internal static JObject GetJsonConnectionParameters(bool findOnMillenet, string userName, string CodiceFiscale,
 			string hostName, string dbName, string UserPassword, int PortNumber)
 		{
 			JObject param = new JObject();

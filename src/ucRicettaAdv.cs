@@ -335,12 +335,11 @@ namespace Elvetia.PDS.Framework
                     if (rowRicetta.PrintBuffer.StartsWith("RTF") || prtStream.Value.StartsWith("RTF"))
                     {
                         var plainTextRtf = rowRicetta.PrintBuffer.StartsWith("RTF") ? RichTextBoxExtensions.DecodeFrom64(rowRicetta.PrintBuffer.Substring(3)) : RichTextBoxExtensions.DecodeFrom64(prtStream.Value.Substring(3));
-                        using (Bitmap fascia = ImageFromRTF(prtStream.Value))
+                        using (Bitmap fascia = ImageFromRTF(plainTextRtf))
                         {
                             // FasciaC routes print and save to the RTF events.
                             _renderPrescriptionType = RenderPrescriptionType.FasciaC;
                             _imgPdfFileName = rowRicetta.Id + "_FasciaC" + (concessoSSN ? rowRicetta.Nre: rowRicetta.Nrbe) + ".rtf";
-                            var image= ImageFromRTF(plainTextRtf);
                             ucPdfViewer1.EnableButtons(true, true, IsMailButtonActive(rowRicetta.DataSetVersion, rowRicetta.ConcessoSSN == "NO" ? rowRicetta.Nrbe : rowRicetta.Nre, rowRicetta.ConcessoSSN), true, false, false, false);
                             ucPdfViewer1.setPdfImage(fascia);
                             return;
@@ -372,7 +371,7 @@ namespace Elvetia.PDS.Framework
                     }
                     // Only a millelight caller with a "bianca" prescription gets a PDF built from
                     // the bitmap. This enables print and save and tags the file name as "bitmap".
-                    bool isPrintableWithQRCodes = rowRicetta.DataExt.DecodeParameters().GetParameter("Caller").ToLower()== "millelight" && prescriptionType?.ToLower() == "bianca";
+                    bool isPrintableWithQRCodes = rowRicetta.DataExt.DecodeParameters().GetParameter("Caller")?.ToLower()== "millelight" && prescriptionType?.ToLower() == "bianca";
                     using (Bitmap promemoria = ImageFromPrintBuffer(printBuffer, nre, TesseraSanitariaElettronica))
                     {
                         // For these rows the save handler matches the "bitmap" name, and the print

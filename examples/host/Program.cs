@@ -71,8 +71,10 @@ namespace PdsHost
 
         private static object Convert(string value, Type type)
         {
-            if (type == typeof(string) || type == typeof(object))
+            if (type == typeof(string))
                 return value;
+            if (type == typeof(object)) // a COM VARIANT: @file gives the file's bytes, a|b|c an array of texts
+                return value.StartsWith("@") ? (object)System.IO.File.ReadAllBytes(value.Substring(1)) : value.Split('|');
             if (type.IsEnum)
                 return Enum.Parse(type, value, true);
             if (type.IsArray)
@@ -88,7 +90,9 @@ namespace PdsHost
 
         private static void Print(object value)
         {
-            if (value is IEnumerable items && !(value is string))
+            if (value is byte[] bytes)
+                Console.WriteLine(System.Convert.ToBase64String(bytes));
+            else if (value is IEnumerable items && !(value is string))
                 foreach (object item in items)
                     Console.WriteLine(item);
             else

@@ -12,7 +12,8 @@ namespace Elvetia.PDS.Contract
     /// La configurazione delle stampanti di un ambulatorio, un file XML in PDS\Ambulatori
     /// (PDS.Printers.&lt;ambulatorio&gt;.&lt;guid&gt;.xml). InUso marca l'ambulatorio della postazione.
     /// Contiene le stampanti scelte da ogni utente (UserSelectedPrinters) e i margini del formato
-    /// interno delle stampanti di ogni utente (Printers). I metodi _get restituiscono gli oggetti
+    /// interno delle stampanti di ogni utente (Printers). FileName è il file in cui è stata salvata
+    /// l'ultima volta. I metodi _get restituiscono gli oggetti
     /// della configurazione, non copie: le modifiche vanno nel file al SaveXml.
     /// </summary>
     [Serializable]
@@ -37,6 +38,7 @@ namespace Elvetia.PDS.Contract
 
         public void SaveXml(string file)
         {
+            FileName = file;
             using (XmlWriter writer = XmlWriter.Create(file, new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) }))
             {
                 serializer.Serialize(writer, this);

@@ -6,9 +6,11 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Beans;
+using Beans.Commons;
 using Elvetia.PDS.Framework;
 using Eu.Teltaza.MilleCommons.Beans;
 using log4net;
+using MilleBridge.Queue;
 
 namespace Elvetia.PDS.Contract
 {
@@ -93,108 +95,134 @@ namespace Elvetia.PDS.Contract
         /// <summary>Il messaggio per l'utente sull'esito dell'invio della riga (vuoto se non c'è esito).</summary>
         public static string BuildNotifyPrescriptionMessage(QueueRow rowAfterStoreAndPush, PrescriptionSummary promemoria)
         {
-            throw new NotImplementedException();
+            if (rowAfterStoreAndPush == null || promemoria == null)
+            {
+                return string.Empty;
+            }
+            switch (promemoria.Status)
+            {
+                case Core.ESITO_OK:
+                    return rowAfterStoreAndPush.Note;
+                case Core.ESITO_IN_SOSPESO:
+                    return "Invio della prescrizione già in corso";
+                default:
+                    return "Prescrizione non inviata: " + rowAfterStoreAndPush.Note;
+            }
         }
 
+        /// <summary>Riassume all'utente gli esiti degli invii della fase prescrittiva.</summary>
         public void NotificaEsitoFineFasePtrescrittiva(List<PrescriptionSummary> lista_promemoria)
         {
-            throw new NotImplementedException();
+            List<string> nre = lista_promemoria.Where(p => p.Status == Core.ESITO_OK).Select(p => p.NRE).ToList();
+            int nonInviate = lista_promemoria.Count - nre.Count;
+            if (lista_promemoria.Count > 0)
+            {
+                showBalloon("Fine fase prescrittiva", "Prescrizioni inviate: " + nre.Count + (nre.Count > 0 ? " (NRE " + string.Join(", ", nre) + ")" : "")
+                    + (nonInviate > 0 ? Environment.NewLine + "Prescrizioni non inviate: " + nonInviate : ""));
+            }
         }
 
+        /// <summary>Avvisa delle prescrizioni annullate dall'ultimo controllo (gli ultimi _ping_period ms).</summary>
         public void ManageDeletedPrescriptionNotifications(List<QueueRow> prescrizioniCancellate, int _ping_period)
         {
-            throw new NotImplementedException();
+            foreach (QueueRow r in prescrizioniCancellate.Where(r => r.DateUpd > DateTime.Now.AddMilliseconds(-_ping_period)))
+            {
+                Paziente paziente = _pds.DataManager.Base.GetPaziente(r.PatientId);
+                showBalloon("Prescrizione annullata", (paziente != null ? paziente.Cognome + " " + paziente.Nome + ": " : "") + (string.IsNullOrEmpty(r.Note) ? "Prescrizione annullata." : r.Note));
+            }
         }
 
         #endregion
 
         #region Invio e stampa
 
+        /// <summary>La riga della prescrizione inviata, come è ora in coda.</summary>
         public QueueRow ManageAfterPrescriptioPush(PrescriptionSummary promemoria)
         {
-            throw new NotImplementedException();
+            using (AdoQueueDao dao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
+            {
+                return dao.FindById(promemoria.Id);
+            }
         }
 
+        /// <summary>
+        /// Dopo l'invio: avvisa dell'esito e delle prescrizioni da convalidare, consegna le inviate
+        /// come chiede il loro dataset (2.3 mail, 2.6 SMS, 2.4 MilleBook) e stampa le altre inviate,
+        /// tranne quelle già stampate durante l'invio (le non dematerializzate vere), e quelle da
+        /// stampare sulla postazione del mittente.
+        /// </summary>
         public void GestisciInvioEStampa(List<QueueRow> rowsToValidate, List<PrescriptionSummary> summaries, List<QueueRow> rows, List<string> rowIds,
             bool isSegretaria, bool noPrintSecretaryDematPrescriptions, bool printDematPrescriptionsDuring)
         {
-            throw new NotImplementedException();
+            NotificaEsitoFineFasePtrescrittiva(summaries);
+            if (rowsToValidate.Count > 0)
+            {
+                showBalloon("Gestione Studio", "Prescrizioni in attesa di convalida: " + rowsToValidate.Count);
+            }
+            List<QueueRow> inviate = rows.Where(r => r != null && r.Status == PrescriptionStatus.Processed).ToList();
+            foreach (IGrouping<string, QueueRow> g in inviate.Where(r => r.DataSetVersion == "2.3").GroupBy(r => r.PatientId))
+            {
+                Send_mail_do(g.Key, g.First().DataExt.DecodeParameters().GetParameter("EMAIL_address") ?? _pds.DataManager.Base.GetPaziente(g.Key)?.Email, g.Select(r => r.Id).ToList());
+            }
+            foreach (IGrouping<string, QueueRow> g in inviate.Where(r => r.DataSetVersion == "2.6").GroupBy(r => r.PatientId))
+            {
+                Send_sms_do(g.Key, g.First().DataExt.DecodeParameters().GetParameter("SMS_number") ?? _pds.DataManager.Base.GetPaziente(g.Key)?.Cellulare, g.Select(r => r.Id).ToList());
+            }
+            foreach (QueueRow r in inviate.Where(r => r.DataSetVersion == "2.4"))
+            {
+                SendDocumentToMilleBook(r.PatientId, r.PrescriptionId);
+            }
+            GestioneStampa(rows.Where(r => r != null && (r.PrintedBySender && !r.Printed
+                || inviate.Contains(r) && !new[] { "2.3", "2.6", "2.4" }.Contains(r.DataSetVersion) && !(printDematPrescriptionsDuring && !r.isTrueDematPrescription()))).ToList(),
+                noPrintSecretaryDematPrescriptions);
         }
 
+        /// <summary>
+        /// Le prescrizioni rimaste in sospeso perché un altro invio in corso le teneva bloccate:
+        /// attende (al più 30 s) che quell'invio finisca e restituisce i promemoria di quelle inviate.
+        /// </summary>
         public IEnumerable<PrescriptionSummary> Gestisci_ricette_sospese(List<QueueRow> l_not_sent_prescriptions)
         {
-            throw new NotImplementedException();
+            List<QueueRow> sospese = l_not_sent_prescriptions.Where(r => _pds.LockedPrescriptions.ContainsKey(r.PrescriptionId)).ToList();
+            DateTime limite = DateTime.Now.AddSeconds(30);
+            while (sospese.Any(r => _pds.LockedPrescriptions.ContainsKey(r.PrescriptionId)) && DateTime.Now < limite)
+            {
+                System.Threading.Thread.Sleep(250);
+            }
+            return PrescriptionInfoGetById(sospese.Select(r => r.Id).ToList(), true).Where(p => p.Status == Core.ESITO_OK);
         }
 
+        /// <summary>I promemoria delle righe (per id), con l'esito del loro stato; con i dettagli anche NRE e data.</summary>
         public List<PrescriptionSummary> PrescriptionInfoGetById(List<string> ids, bool includiDettagli)
         {
-            throw new NotImplementedException();
+            using (AdoQueueDao dao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
+            {
+                return ids.Select(dao.FindById).Where(r => r != null).Select(r =>
+                {
+                    PrescriptionSummary p = Core.Promemoria(r, Core.EsitoDaStato(r.Status));
+                    if (!includiDettagli)
+                    {
+                        p.NRE = null;
+                        p.DataInserimento = DateTime.MinValue;
+                    }
+                    return p;
+                }).ToList();
+            }
         }
 
+        /// <summary>Porta la riga alla versione del dataset (che dice come è stata consegnata) e allo stato di stampa dati.</summary>
         public void adjust_status_and_dataset(string id, string datasetVersion, bool printed)
         {
-            throw new NotImplementedException();
-        }
-
-        public void GestioneStampa(QueueRow row, bool noPrintSecretaryDematPrescriptions)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void GestioneStampa(List<QueueRow> rows, bool noPrintSecretaryDematPrescriptions)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void PrintPrescription(QueueRow rowAfterStoreAndPush, bool anteprima, bool ristampa, bool forzaStampa)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void PrinterDMPrescriptionAfterFirstOne(QueueRow r)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Stampa_nre_do(string patient_id, List<string> ids)
-        {
-            throw new NotImplementedException();
-        }
-
-        #endregion
-
-        #region Mail, SMS, MilleBook
-
-        public void Send_mail_do(string patient_id, string email, List<string> ids)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Send_mail_to_OneEmergenza(byte[] bytes, string name, string patientId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Send_sms_do(string patient_id, string mobilenumber, List<string> ids)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void SendDocumentToMilleBook(string patientId, string prescriptionIdMw)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>Il token JWT di MilleBook del medico per il titolare; vuoto se non c'è.</summary>
-        public string SP_GetJwtToken(string userIdStr, string codiceFiscaleTitolare)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>I progetti regionali (es. integrazione_marche) del medico.</summary>
-        public List<string> GetListaProgettiMedico(IdMwUser idMedico)
-        {
-            throw new NotImplementedException();
+            using (AdoQueueDao dao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
+            {
+                QueueRow row = dao.FindById(id);
+                if (row != null)
+                {
+                    row.DataSetVersion = datasetVersion;
+                    row.Printed = printed;
+                    dao.Update(row);
+                }
+            }
         }
 
         #endregion

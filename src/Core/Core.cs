@@ -3,9 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Beans;
+using Beans.Commons;
 using Elvetia.PDS.BusinessLogic;
 using Elvetia.PDS.Contract;
+using Eu.Teltaza.MilleCommons.Beans;
 using log4net;
+using MilleBridge.Queue;
+using Regione;
 
 namespace Elvetia.PDS.Framework
 {
@@ -38,6 +42,19 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>Worker dell'elaborazione in background delle righe di coda.</summary>
         protected readonly BackgroundWorker[] threadArray = new BackgroundWorker[MAX_WORKERS];
+
+        /// <summary>
+        /// Esiti dell'invio nel promemoria (PrescriptionSummary.Status): inviata; in sospeso (non
+        /// inviata ora: attende chi la convalida o un altro invio in corso, che ne tiene il blocco);
+        /// rifiutata dal servizio regionale; errore.
+        /// </summary>
+        public const int ESITO_OK = 0;
+        public const int ESITO_IN_SOSPESO = 2;
+        public const int ESITO_RIFIUTATA = 4;
+        public const int ESITO_ERRORE = 8;
+
+        /// <summary>Parametro di DataExt: ora da cui la riga è bloccata per l'elaborazione del ciclo prescrittivo.</summary>
+        private const string LOCK_CICLO = "locked_per_avvio_ciclo_prescrittivo";
 
         /// <summary>Prescrizioni (id) in corso di invio, bloccate per altri invii o cancellazioni.</summary>
         public ConcurrentDictionary<string, byte> LockedPrescriptions { get; } = new ConcurrentDictionary<string, byte>();
@@ -78,27 +95,120 @@ namespace Elvetia.PDS.Framework
             logger.Info(string.Format("Init|{0}|{1}", role, milleUserName));
         }
 
-        /// <summary>Invia le righe e restituisce, per ognuna, la riga col suo promemoria.</summary>
+        /// <summary>
+        /// Elabora le righe di un ciclo prescrittivo: durante l'elaborazione le blocca (parametro
+        /// locked_per_avvio_ciclo_prescrittivo con l'ora), invia quelle che il medico collegato ha
+        /// messo in coda per sé e restituisce, per ognuna, la riga col suo promemoria.
+        /// </summary>
         public List<BwResult> _DoWork(List<QueueRow> rows)
         {
             List<BwResult> results = new List<BwResult>();
-            foreach (QueueRow row in rows)
+            using (AdoQueueDao dao = new AdoQueueDao(_backEnd.CloneToDbConnectionParams()))
             {
-                results.Add(new BwResult { row = row, promemoria = SendPrescription(row) });
+                foreach (QueueRow row in rows)
+                {
+                    row.DataExt = row.DataExt.DecodeParameters().AddParameter(LOCK_CICLO, DateTime.Now.ToString("s")).EncodeParameters();
+                    dao.Update(row);
+                }
+                foreach (QueueRow row in rows)
+                {
+                    Dictionary<string, QueueParameter> parametri = row.DataExt.DecodeParameters();
+                    parametri.Remove(LOCK_CICLO);
+                    row.DataExt = parametri.EncodeParameters();
+
+                    PrescriptionSummary promemoria;
+                    if (DaInviare(row))
+                    {
+                        promemoria = SendSelectedPrescriptionsMgr(row)[0];
+                        if (promemoria.Status != ESITO_IN_SOSPESO)
+                        {
+                            LockedPrescriptions.TryRemove(row.PrescriptionId, out byte _);
+                        }
+                    }
+                    else
+                    {
+                        dao.Update(row);
+                        promemoria = Promemoria(row, EsitoDaStato(row.Status));
+                    }
+                    results.Add(new BwResult { row = row, promemoria = promemoria });
+                }
             }
             return results;
         }
 
-        /// <summary>Invia la prescrizione della riga al servizio del suo progetto e ne restituisce il promemoria.</summary>
-        public PrescriptionSummary SendPrescription(QueueRow row)
+        /// <summary>Si invia subito la riga che il medico collegato ha messo in coda per sé; le altre aspettano chi le convalida.</summary>
+        private bool DaInviare(QueueRow row)
         {
-            throw new NotImplementedException();
+            User user = _dataManager.Base.User;
+            return user.Tipo != TipoUtente.Segretaria && row.Status == PrescriptionStatus.Sent
+                && row.SenderId == row.ReceiverId && row.ReceiverId == user.IdMw.IdStr;
         }
 
-        /// <summary>Invia una prescrizione selezionata in Gestione Studio; restituisce i promemoria ottenuti.</summary>
+        /// <summary>
+        /// Invia la prescrizione della riga al servizio regionale (l'annullamento dell'NRE in Iup per
+        /// Servizio = SAASPE), ne salva l'esito nella riga e ne restituisce il promemoria. La
+        /// prescrizione resta in LockedPrescriptions: la sblocca chi ha chiesto l'invio; se era già
+        /// bloccata da un altro invio, la riga resta com'è e l'esito è ESITO_IN_SOSPESO.
+        /// </summary>
+        public PrescriptionSummary SendPrescription(QueueRow row)
+        {
+            if (!LockedPrescriptions.TryAdd(row.PrescriptionId, 0))
+            {
+                logger.Info("Prescrizione " + row.PrescriptionId + " già in invio");
+                return Promemoria(row, ESITO_IN_SOSPESO);
+            }
+            bool annullamento = "SAASPE".Equals(row.DataExt.DecodeParameters().GetParameter("Servizio"));
+            EsitoRegione esito;
+            try
+            {
+                esito = annullamento ? ServizioRicette.Annulla(row.Iup)
+                    : ServizioRicette.Invia(((IPdsUser)_dataManager.Base.User).CodiceRegione, row.PatientId, row.PrescriptionId, row.DataInt);
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Invio della prescrizione " + row.PrescriptionId, ex);
+                esito = new EsitoRegione { Codice = ESITO_ERRORE, Messaggio = "Servizio regionale non disponibile: " + ex.Message };
+            }
+            row.Status = esito.Codice == ServizioRicette.Accettata ? PrescriptionStatus.Processed : PrescriptionStatus.FailedTransmission;
+            row.Nre = esito.Nre ?? row.Nre;
+            row.Note = esito.Messaggio;
+            using (AdoQueueDao dao = new AdoQueueDao(_backEnd.CloneToDbConnectionParams()))
+            {
+                dao.Update(row);
+            }
+            if (esito.Codice == ServizioRicette.Accettata && !annullamento)
+            {
+                _dataManager.Base.SetExtendedImpegnativa(row.PatientId, row.PrescriptionId, "NRE", esito.Nre);
+            }
+            return Promemoria(row, esito.Codice);
+        }
+
+        /// <summary>Invia una prescrizione selezionata in Gestione Studio; un errore dà un promemoria con ESITO_ERRORE.</summary>
         public List<PrescriptionSummary> SendSelectedPrescriptionsMgr(QueueRow r)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return new List<PrescriptionSummary> { SendPrescription(r) };
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Invio della prescrizione selezionata " + r.PrescriptionId, ex);
+                return new List<PrescriptionSummary> { Promemoria(r, ESITO_ERRORE) };
+            }
+        }
+
+        /// <summary>Il promemoria della riga con l'esito dato.</summary>
+        public static PrescriptionSummary Promemoria(QueueRow row, int esito)
+        {
+            return new PrescriptionSummary { Id = row.Id, IdPrescrizione = row.PrescriptionId, NRE = row.Nre, DataInserimento = row.TimeLast, Status = esito };
+        }
+
+        /// <summary>L'esito che lo stato della riga rappresenta.</summary>
+        public static int EsitoDaStato(PrescriptionStatus status)
+        {
+            return status == PrescriptionStatus.Processed ? ESITO_OK
+                : status == PrescriptionStatus.FailedTransmission || status == PrescriptionStatus.Deleted ? ESITO_RIFIUTATA
+                : ESITO_IN_SOSPESO;
         }
     }
 }

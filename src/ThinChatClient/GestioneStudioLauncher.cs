@@ -150,6 +150,7 @@ namespace Elvetia.PDS.Framework
                 UserPassword = (string)backEndJson["UserPassword"]
             };
             _pds = new Pds((string)parameters["role"], (string)parameters["username"], (string)parameters["password"], backEnd);
+            _pds.RetrievePrinterInfo();
             if (_notifyIcon == null)
             {
                 _notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = "Gestione Studio", Visible = true };

@@ -38,7 +38,7 @@ namespace Elvetia.PDS.Framework.forms
             AcceptButton = btnOk;
             CancelButton = btnCancel;
 
-            string[] nomi = Directory.GetFiles(@"PDS\Ambulatori", "*.xml");
+            string[] nomi = Directory.GetFiles(Path.Combine("PDS", "Ambulatori"), "*.xml");
             Array.Sort(nomi, StringComparer.OrdinalIgnoreCase);
             foreach (string file in nomi)
             {

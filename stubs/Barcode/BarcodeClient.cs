@@ -33,6 +33,7 @@ namespace Barcode.Client
         private const int StatusOk = 0;
         private const int StatusErroreFile = 1;
         private const int LunghezzaBarcode = 15;
+        private const string Code39 = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-. $/+%";
 
         private string _server;
         private int _port;
@@ -98,16 +99,26 @@ namespace Barcode.Client
         }
 
         /// <summary>
-        /// Il servizio non c'è e la sua regola del carattere di controllo non è nota: qui si controlla che il
-        /// barcode sia di 15 cifre e che finisca con il carattere di controllo dato.
+        /// Il codice a barre della ricetta è un Code 39: il carattere di controllo è quello del Code 39 (modulo 43),
+        /// la somma dei valori dei primi 14 caratteri modulo 43. Vero se codiceControllo è quel carattere.
         /// </summary>
         public bool CheckCodiceControllo(string barCode, string codiceControllo)
         {
-            return !string.IsNullOrEmpty(barCode)
-                && barCode.Length == LunghezzaBarcode
-                && barCode.All(char.IsDigit)
-                && !string.IsNullOrEmpty(codiceControllo)
-                && barCode.EndsWith(codiceControllo);
+            if (barCode == null || barCode.Length != LunghezzaBarcode || codiceControllo == null || codiceControllo.Length != 1)
+            {
+                return false;
+            }
+            int somma = 0;
+            foreach (char c in barCode.Substring(0, LunghezzaBarcode - 1).ToUpperInvariant())
+            {
+                int valore = Code39.IndexOf(c);
+                if (valore < 0)
+                {
+                    return false;
+                }
+                somma += valore;
+            }
+            return Code39[somma % Code39.Length] == char.ToUpperInvariant(codiceControllo[0]);
         }
 
         /// <summary>Aggiunge al registro dei blocchetti: data e ora, stampante, barcode, utente.</summary>

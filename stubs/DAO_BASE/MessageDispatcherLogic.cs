@@ -1,7 +1,6 @@
 // Stand-in for the maker's DAO_BASE library: the bulk mail gateway. Mails go to a pickup folder (System.Net.Mail) and are recorded in mail_inviate.
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -11,13 +10,14 @@ using log4net;
 using MilleBridge;
 using Newtonsoft.Json;
 using Utility;
+using Utility.SMTPEmail;
 
 namespace DAO_BASE
 {
     /// <summary>
-    /// Il servizio di invio mail dello studio. Qui ogni mail è scritta come file .eml nella cartella
-    /// MailPickupDirectory del .config (predefinita "mail" accanto al programma) e registrata in
-    /// mail_inviate; stato e resoconto si leggono da lì. Il proxy non serve, non c'è rete.
+    /// Il servizio di invio mail dello studio. Qui ogni mail è consegnata da SmtpMail (un file .eml
+    /// nella cartella MailPickupDirectory) e registrata in mail_inviate; stato e resoconto si leggono
+    /// da lì. Il proxy non serve, non c'è rete.
     /// </summary>
     public static class MessageDispatcherLogic
     {
@@ -26,17 +26,6 @@ namespace DAO_BASE
         private static MilleDb Open()
         {
             return new MilleDb(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
-        }
-
-        private static string PickupDirectory()
-        {
-            string dir = ConfigurationManager.AppSettings["MailPickupDirectory"];
-            if (string.IsNullOrWhiteSpace(dir))
-            {
-                dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mail");
-            }
-            Directory.CreateDirectory(dir);
-            return dir;
         }
 
         /// <summary>
@@ -48,7 +37,6 @@ namespace DAO_BASE
             string idInvio = Guid.NewGuid().ToString();
             var errori = new List<string>();
             int inviate = 0;
-            using (var smtp = new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = PickupDirectory() })
             using (var db = Open())
             {
                 foreach (string to in toValidMails)
@@ -67,7 +55,7 @@ namespace DAO_BASE
                             {
                                 mail.Attachments.Add(new Attachment(new MemoryStream(Convert.FromBase64String(attachBase64)), string.IsNullOrEmpty(attachName) ? "allegato" : attachName));
                             }
-                            smtp.Send(mail);
+                            SmtpMail.Send(mail);
                         }
                         inviate++;
                     }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
 using System.Runtime.InteropServices;
 using Docnet.Core;
 using Docnet.Core.Models;
@@ -13,6 +14,18 @@ namespace MillePDF
     internal static class Pdfium
     {
         private static readonly object _lock = new object();
+
+        [DllImport("libdl.so.2")]
+        private static extern IntPtr dlopen(string file, int mode);
+
+        // The library beside the program is loaded first, so that Docnet.Core finds it even when its
+        // assembly runs from a shadow copy (as under the test runner).
+        static Pdfium()
+        {
+            string so = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libpdfium.so");
+            if (File.Exists(so))
+                dlopen(so, 0x102); // RTLD_NOW | RTLD_GLOBAL
+        }
 
         /// <summary>Pages first..last (1-based; last 0 = to the end) at dpi, on a white background.</summary>
         internal static List<Bitmap> Render(byte[] pdf, string password, int dpi, int first, int last)
