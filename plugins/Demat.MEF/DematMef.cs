@@ -1,3 +1,4 @@
+// Stand-in for the regional DEMAT viewing plug-in (project MEF): answers from what the regional service stand-in stored.
 using System;
 using System.Configuration;
 using System.IO;

@@ -1,3 +1,4 @@
+// Stand-in for the Veneto ACN data-flow plug-in (FlussiAcnVeneto.dll): the regional flow is written to a folder.
 using Elvetia.Millewin.Contract;
 using Elvetia.PDS.Plugins;
 

@@ -1,3 +1,4 @@
+// Stand-in for the ACN extractor plug-in (MilleExtractor.dll): the regional flow is written to a folder.
 using Elvetia.PDS.Plugins;
 
 namespace MilleExtractor

@@ -1,3 +1,4 @@
+// Stand-in for the IVAQC regional data-flow plug-in (Plugin_IVAQC.dll): the regional flow is written to a folder.
 using Elvetia.Millewin.Contract;
 using Elvetia.PDS.Contract;
 using Elvetia.PDS.Plugins;
