@@ -196,19 +196,7 @@ namespace Utility
         /// <summary>"si", "s", "yes", "y", "true", "1" (maiuscole indifferenti) sono vere; il resto è falso.</summary>
         public static bool string2logic(string value)
         {
-            switch ((value ?? string.Empty).Trim().ToLowerInvariant())
-            {
-                case "si":
-                case "sì":
-                case "s":
-                case "yes":
-                case "y":
-                case "true":
-                case "1":
-                    return true;
-                default:
-                    return false;
-            }
+            return Eu.Teltaza.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToLogic(value);
         }
 
         public static byte[] base64Decode(string data)
