@@ -157,7 +157,12 @@ namespace Elvetia.PDS.Framework
                 _notifyIcon.DoubleClick += (s, e) => { _ricetta.Show(); _ricetta.Activate(); };
             }
             _ricetta?.Dispose();
-            _ricetta = new Ricetta(_notifyIcon, _pds, false, null);
+            _ricetta = new Ricetta(_notifyIcon, _pds, CommonFeature.IsCloudConfigurato(), null);
+            var invio = new CommonFeature(_pds);
+            _ricetta.SendPrescriptionsToCloud += invio.InviaAlCloud;
+            _ricetta.RetreivePrescriptionsFromCloud += invio.RecuperaDalCloud;
+            _ricetta.GetPrescriptionsFromCloud += invio.LeggiDalCloud;
+            _ricetta.MultiCountPrescriptionsFromCloud += invio.ContaSulCloud;
             _pds.SelectVisualPrescription += (s, e) => _ricetta.Riposiziona_su_ricetta_corrente(e.PrescriptionId);
             _ricetta.Show();
             return "READY";
