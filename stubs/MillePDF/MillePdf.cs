@@ -12,13 +12,22 @@ namespace MillePDF
             /// <summary>The RTF document laid out as a PDF, read from the start.</summary>
             public static Stream RtfToPdfStream(string rtf)
             {
-                string dir = Path.Combine(Path.GetTempPath(), "rtf-" + Guid.NewGuid().ToString("N"));
+                return new MemoryStream(LibreOfficePdf(System.Text.Encoding.UTF8.GetBytes(rtf), "rtf", "", "pdf"));
+            }
+
+            /// <summary>
+            /// The document (extension ext) laid out by LibreOffice headless and exported as PDF with the
+            /// given conversion (e.g. "pdf" or a writer_pdf_Export with options); infilter picks the import filter.
+            /// </summary>
+            internal static byte[] LibreOfficePdf(byte[] document, string ext, string infilter, string conversion)
+            {
+                string dir = Path.Combine(Path.GetTempPath(), "soffice-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(dir);
                 try
                 {
-                    File.WriteAllText(Path.Combine(dir, "doc.rtf"), rtf);
+                    File.WriteAllBytes(Path.Combine(dir, "doc." + ext), document);
                     // A profile of its own, so that a running LibreOffice does not take the job.
-                    string args = string.Format("-env:UserInstallation=file://{0}/profile --headless --norestore --convert-to pdf --outdir \"{0}\" \"{0}/doc.rtf\"", dir);
+                    string args = string.Format("-env:UserInstallation=file://{0}/profile --headless --norestore {1} --convert-to {2} --outdir \"{0}\" \"{0}/doc.{3}\"", dir, infilter, conversion, ext);
                     var psi = new ProcessStartInfo("soffice", args)
                     {
                         UseShellExecute = false,
@@ -34,7 +43,7 @@ namespace MillePDF
                         string pdf = Path.Combine(dir, "doc.pdf");
                         if (!File.Exists(pdf))
                             throw new InvalidOperationException("soffice: " + err.Trim());
-                        return new MemoryStream(File.ReadAllBytes(pdf));
+                        return File.ReadAllBytes(pdf);
                     }
                 }
                 finally

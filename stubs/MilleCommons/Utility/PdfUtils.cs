@@ -244,32 +244,9 @@ namespace Eu.Teltaza.MilleCommons.Utility
         /// <summary>L'html impaginato da LibreOffice headless ed esportato come PDF/A-parte (conformità B).</summary>
         private static byte[] HtmlToPdf(byte[] html, int parte)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "pdfa-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                File.WriteAllBytes(Path.Combine(dir, "doc.html"), html);
-                // Un profilo suo, così un LibreOffice già aperto non prende il lavoro; l'html si impagina in Writer.
-                string args = string.Format("-env:UserInstallation=file://{0}/profile --headless --norestore --infilter=\"HTML (StarWriter)\" --convert-to "
-                    + "\"pdf:writer_pdf_Export:{{\\\"SelectPdfVersion\\\":{{\\\"type\\\":\\\"long\\\",\\\"value\\\":\\\"{1}\\\"}}}}\" --outdir \"{0}\" \"{0}/doc.html\"", dir, parte);
-                var psi = new ProcessStartInfo("soffice", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                using (Process p = Process.Start(psi))
-                {
-                    p.StandardOutput.ReadToEndAsync();
-                    string err = p.StandardError.ReadToEnd();
-                    p.WaitForExit();
-                    string pdf = Path.Combine(dir, "doc.pdf");
-                    if (!File.Exists(pdf))
-                    {
-                        throw new InvalidOperationException("soffice: " + err.Trim());
-                    }
-                    return File.ReadAllBytes(pdf);
-                }
-            }
-            finally
-            {
-                try { Directory.Delete(dir, true); } catch { }
-            }
+            // L'html si impagina in Writer.
+            return MillePDF.MillePdf.Utils.LibreOfficePdf(html, "html", "--infilter=\"HTML (StarWriter)\"",
+                "\"pdf:writer_pdf_Export:{\\\"SelectPdfVersion\\\":{\\\"type\\\":\\\"long\\\",\\\"value\\\":\\\"" + parte + "\\\"}}\"");
         }
 
         #endregion
