@@ -1,4 +1,3 @@
-// Shared by the regional data-flow stand-ins: the window that writes the flow of processed prescriptions to a folder.
 // Shared by the stand-ins of the regional data-flow plug-ins (Plugin_IVAQC, MilleExtractor, FlussiAcnVeneto): the regional receiving services can't be reached, so the flow is written to a folder.
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using Beans;
 using DAO.Millewin;
@@ -52,7 +51,7 @@ namespace Elvetia.PDS.Contract
             {
                 return;
             }
-            byte[] pdf = PdfDellaRiga(row);
+            byte[] pdf = PdfPromemoria(row);
             if (pdf != null)
             {
                 Ricetta.printPdfPrescriptionCore(row.Id + "_" + row.Nre + ".pdf", pdf, _pds.DataManager.Base.User.IdMw, _pds.DataManager.Base);
@@ -68,22 +67,6 @@ namespace Elvetia.PDS.Contract
                 stored.Printed = row.Printed = true;
                 stored.PrintedBySender = row.PrintedBySender |= _pds.DataManager.Base.User.Tipo == TipoUtente.Segretaria;
                 dao.Update(stored);
-            }
-        }
-
-        /// <summary>Il PDF del promemoria della riga (flusso pdf, o XSL-FO reso con XML_COPY.xsl); null per gli altri buffer.</summary>
-        private static byte[] PdfDellaRiga(QueueRow row)
-        {
-            KeyValuePair<string, string> stream = GenericUtils.GetPrintStream(row.PrintBuffer);
-            switch (stream.Key.ToLower())
-            {
-                case "pdf":
-                    return Convert.FromBase64String(stream.Value);
-                case "fop":
-                    string xml = Encoding.UTF8.GetString(GenericUtils.base64Decode(stream.Value));
-                    return Convert.FromBase64String(new FOEngine().RenderBase64(ManagerProxy.getInstance().XsltManager.getResource("XML_COPY.xsl"), xml));
-                default:
-                    return null;
             }
         }
 

@@ -4,8 +4,8 @@ using System.Xml.Linq;
 using Beans;
 using Elvetia.Millewin.Contract;
 using log4net;
+using MilleBridge;
 using MilleBridge.Queue;
-using Npgsql;
 
 namespace Elvetia.PDS.BusinessLogic
 {
@@ -32,8 +32,12 @@ namespace Elvetia.PDS.BusinessLogic
         {
             _connectionParams = connectionParams ?? throw new ArgumentNullException("connectionParams");
 
-            object id = Scalar("SELECT id FROM utenti WHERE lower(username) = lower(@username) AND password = @password",
-                "username", username ?? string.Empty, "password", password ?? string.Empty);
+            object id;
+            using (var db = new MilleDb(_connectionParams))
+            {
+                id = db.Scalar("SELECT id FROM utenti WHERE lower(username) = lower(@username) AND password = @password",
+                    "username", username ?? string.Empty, "password", password ?? string.Empty);
+            }
             if (id == null)
             {
                 logger.Warn("Accesso negato all'utente Millewin " + username);
@@ -92,25 +96,32 @@ namespace Elvetia.PDS.BusinessLogic
 
         public void SetOpzione(TipoOpzione tipo, string nome, string valore)
         {
-            Execute("INSERT INTO opzioni (tipo, utente, chiave, valore) VALUES (@tipo, @utente, @chiave, @valore) " +
-                "ON CONFLICT (tipo, utente, chiave) DO UPDATE SET valore = EXCLUDED.valore",
-                "tipo", tipo.ToString(), "utente", User.IdMw.IdStr, "chiave", nome, "valore", valore);
+            using (var db = new MilleDb(_connectionParams))
+            {
+                db.Execute("INSERT INTO opzioni (tipo, utente, chiave, valore) VALUES (@tipo, @utente, @chiave, @valore) " +
+                    "ON CONFLICT (tipo, utente, chiave) DO UPDATE SET valore = EXCLUDED.valore",
+                    "tipo", tipo.ToString(), "utente", User.IdMw.IdStr, "chiave", nome, "valore", valore);
+            }
             _opzioni[ChiaveOpzione(tipo, User.IdMw.IdStr, nome)] = valore;
         }
 
         public string GetOpzionePerAssociante(string codiceFiscaleAssociante, string nome)
         {
-            object valore = Scalar("SELECT o.valore FROM opzioni o LEFT JOIN utenti u ON u.id = o.utente " +
-                "WHERE o.chiave = @chiave AND (upper(u.codice_fiscale) = upper(@cf) OR o.utente = '') ORDER BY (o.utente = '') LIMIT 1",
-                "chiave", nome, "cf", codiceFiscaleAssociante ?? string.Empty);
+            object valore;
+            using (var db = new MilleDb(_connectionParams))
+            {
+                valore = db.Scalar("SELECT o.valore FROM opzioni o LEFT JOIN utenti u ON u.id = o.utente " +
+                    "WHERE o.chiave = @chiave AND (upper(u.codice_fiscale) = upper(@cf) OR o.utente = '') ORDER BY (o.utente = '') LIMIT 1",
+                    "chiave", nome, "cf", codiceFiscaleAssociante ?? string.Empty);
+            }
             return valore != null ? Convert.ToString(valore) : string.Empty;
         }
 
         public void RefreshOpzioni()
         {
             var opzioni = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            using (var conn = Open())
-            using (var cmd = Command(conn, "SELECT tipo, utente, chiave, valore FROM opzioni WHERE utente IN ('', @utente)", "utente", User.IdMw.IdStr))
+            using (var db = new MilleDb(_connectionParams))
+            using (var cmd = db.Command("SELECT tipo, utente, chiave, valore FROM opzioni WHERE utente IN ('', @utente)", "utente", User.IdMw.IdStr))
             using (var dr = cmd.ExecuteReader())
             {
                 while (dr.Read())
@@ -137,8 +148,8 @@ namespace Elvetia.PDS.BusinessLogic
             {
                 return null;
             }
-            using (var conn = Open())
-            using (var cmd = Command(conn, "SELECT pa_nome, pa_cogn, pa_codfisc, pa_cell, pa_email FROM pazienti WHERE codice = @codice",
+            using (var db = new MilleDb(_connectionParams))
+            using (var cmd = db.Command("SELECT pa_nome, pa_cogn, pa_codfisc, pa_cell, pa_email FROM pazienti WHERE codice = @codice",
                 "codice", codice))
             using (var dr = cmd.ExecuteReader())
             {
@@ -148,11 +159,11 @@ namespace Elvetia.PDS.BusinessLogic
                 }
                 return new Paziente
                 {
-                    Nome = Str(dr, 0),
-                    Cognome = Str(dr, 1),
-                    CodiceFiscale = Str(dr, 2),
-                    Cellulare = Str(dr, 3),
-                    Email = Str(dr, 4)
+                    Nome = MilleDb.Str(dr, "pa_nome"),
+                    Cognome = MilleDb.Str(dr, "pa_cogn"),
+                    CodiceFiscale = MilleDb.Str(dr, "pa_codfisc"),
+                    Cellulare = MilleDb.Str(dr, "pa_cell"),
+                    Email = MilleDb.Str(dr, "pa_email")
                 };
             }
         }
@@ -173,14 +184,14 @@ namespace Elvetia.PDS.BusinessLogic
         {
             Paziente p = GetPaziente(idPaziente) ?? new Paziente();
             var impegnativa = new XElement("impegnativa", new XElement("id_impegnativa", idImpegnativa));
-            using (var conn = Open())
-            using (var cmd = Command(conn, "SELECT chiave, valore FROM impegnative_ext WHERE patient_id = @paziente AND prescription_id = @impegnativa ORDER BY chiave",
+            using (var db = new MilleDb(_connectionParams))
+            using (var cmd = db.Command("SELECT chiave, valore FROM impegnative_ext WHERE patient_id = @paziente AND prescription_id = @impegnativa ORDER BY chiave",
                 "paziente", new IdMwPatient(idPaziente).IdEsa, "impegnativa", idImpegnativa ?? string.Empty))
             using (var dr = cmd.ExecuteReader())
             {
                 while (dr.Read())
                 {
-                    impegnativa.Add(new XElement(XmlConvert(dr.GetString(0)), Str(dr, 1)));
+                    impegnativa.Add(new XElement(XmlConvert(dr.GetString(0)), MilleDb.Str(dr, "valore")));
                 }
             }
             var xml = new XElement("publ_impegnativa",
@@ -200,9 +211,12 @@ namespace Elvetia.PDS.BusinessLogic
 
         public void SetExtendedImpegnativa(string idPaziente, string idImpegnativa, string chiave, string valore)
         {
-            Execute("INSERT INTO impegnative_ext (patient_id, prescription_id, chiave, valore) VALUES (@paziente, @impegnativa, @chiave, @valore) " +
-                "ON CONFLICT (patient_id, prescription_id, chiave) DO UPDATE SET valore = EXCLUDED.valore",
-                "paziente", new IdMwPatient(idPaziente).IdEsa, "impegnativa", idImpegnativa, "chiave", chiave, "valore", valore);
+            using (var db = new MilleDb(_connectionParams))
+            {
+                db.Execute("INSERT INTO impegnative_ext (patient_id, prescription_id, chiave, valore) VALUES (@paziente, @impegnativa, @chiave, @valore) " +
+                    "ON CONFLICT (patient_id, prescription_id, chiave) DO UPDATE SET valore = EXCLUDED.valore",
+                    "paziente", new IdMwPatient(idPaziente).IdEsa, "impegnativa", idImpegnativa, "chiave", chiave, "valore", valore);
+            }
         }
 
         public void InserisciIupNre(string idPaziente, string idImpegnativa, string iup, string nre)
@@ -215,14 +229,20 @@ namespace Elvetia.PDS.BusinessLogic
         {
             // Regione (3) + anno (2) + blocchetto (7): le ricette dello stesso blocchetto.
             string blocchetto = barCode.Length > 12 ? barCode.Substring(0, 12) : barCode;
-            return Scalar("SELECT 1 FROM app_queue WHERE nre LIKE @blocchetto || '%' OR iup LIKE @blocchetto || '%' " +
-                "UNION SELECT 1 FROM impegnative_ext WHERE chiave IN ('NRE', 'IUP') AND valore LIKE @blocchetto || '%' LIMIT 1",
-                "blocchetto", blocchetto) != null;
+            using (var db = new MilleDb(_connectionParams))
+            {
+                return db.Scalar("SELECT 1 FROM app_queue WHERE nre LIKE @blocchetto || '%' OR iup LIKE @blocchetto || '%' " +
+                    "UNION SELECT 1 FROM impegnative_ext WHERE chiave IN ('NRE', 'IUP') AND valore LIKE @blocchetto || '%' LIMIT 1",
+                    "blocchetto", blocchetto) != null;
+            }
         }
 
         public bool IsRrsSyncInProgress()
         {
-            return Scalar("SELECT 1 FROM sync_lock WHERE tipo = 'RRS' AND id = @utente AND scadenza > now()", "utente", User.IdMw.IdStr) != null;
+            using (var db = new MilleDb(_connectionParams))
+            {
+                return db.Scalar("SELECT 1 FROM sync_lock WHERE tipo = 'RRS' AND id = @utente AND scadenza > now()", "utente", User.IdMw.IdStr) != null;
+            }
         }
 
         #endregion
@@ -243,47 +263,6 @@ namespace Elvetia.PDS.BusinessLogic
         private static string XmlConvert(string nome)
         {
             return System.Xml.XmlConvert.EncodeLocalName(nome);
-        }
-
-        private static string Str(NpgsqlDataReader dr, int i)
-        {
-            return dr.IsDBNull(i) ? null : Convert.ToString(dr.GetValue(i));
-        }
-
-        private NpgsqlConnection Open()
-        {
-            var conn = new NpgsqlConnection(_connectionParams.ConnectionString());
-            conn.Open();
-            return conn;
-        }
-
-        private static NpgsqlCommand Command(NpgsqlConnection conn, string sql, params object[] nameValues)
-        {
-            var cmd = new NpgsqlCommand(sql, conn);
-            for (int i = 0; i + 1 < nameValues.Length; i += 2)
-            {
-                cmd.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
-            }
-            return cmd;
-        }
-
-        private object Scalar(string sql, params object[] nameValues)
-        {
-            using (var conn = Open())
-            using (var cmd = Command(conn, sql, nameValues))
-            {
-                object o = cmd.ExecuteScalar();
-                return o == DBNull.Value ? null : o;
-            }
-        }
-
-        private void Execute(string sql, params object[] nameValues)
-        {
-            using (var conn = Open())
-            using (var cmd = Command(conn, sql, nameValues))
-            {
-                cmd.ExecuteNonQuery();
-            }
         }
 
         #endregion

@@ -12,7 +12,7 @@ namespace MilleBridge
     /// Connessione al database Millewin (PostgreSQL, Npgsql) e lettura delle righe nei bean.
     /// Ogni DAO apre la sua connessione alla creazione e la chiude nel Dispose.
     /// </summary>
-    internal class MilleDb : IDisposable
+    public class MilleDb : IDisposable
     {
         private readonly NpgsqlConnection _conn;
 

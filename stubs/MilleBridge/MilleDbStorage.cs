@@ -91,8 +91,8 @@ namespace MilleBridge
         /// </summary>
         public string GetPrescriptions(string userIdStr, string fromId, int limit, bool compress, int version, string fromDate)
         {
-            List<app_queue> rows = _db.Query("SELECT " + MilleDb.QueueColumns + " FROM app_queue WHERE receiver_id = @id ORDER BY time_last DESC" + (limit > 0 ? " LIMIT " + limit : ""),
-                r => ToBean(MilleDb.ReadQueueRow(r)), "id", userIdStr);
+            List<app_queue> rows = _db.Query("SELECT " + MilleDb.QueueColumns + " FROM app_queue WHERE receiver_id = @id ORDER BY time_last DESC LIMIT @limit",
+                r => ToBean(MilleDb.ReadQueueRow(r)), "id", userIdStr, "limit", limit > 0 ? (object)limit : null);
             return new JObject { { "app_queue", JsonConvert.SerializeObject(rows) } }.ToString(Formatting.None);
         }
 

@@ -1,30 +1,23 @@
-// Stand-in for the maker's MilleImporter library (the data importer started at login for some regions).
-using System;
-using System.Configuration;
-using System.Linq;
+// Stand-in for the maker's MilleImporter library (the data importer started at login for some regions):
+// the importer service is not available here, so the import is only logged.
+using log4net;
 
 namespace MilleImporter
 {
     public static class MilleImporter
     {
-        /// <summary>
-        /// Vero se l'import è attivo per la regione: i codici regione attivi sono nell'impostazione
-        /// MilleImporterRegioni, separati da virgola o punto e virgola.
-        /// </summary>
+        private static readonly ILog logger = LogManager.GetLogger(typeof(MilleImporter));
+
+        /// <summary>Vero se c'è una regione: quali regioni importano lo sa il servizio, che qui non c'è.</summary>
         public static bool IsImportActive(string codiceRegione)
         {
-            string regioni = ConfigurationManager.AppSettings["MilleImporterRegioni"];
-            if (string.IsNullOrEmpty(codiceRegione) || string.IsNullOrEmpty(regioni))
-            {
-                return false;
-            }
-            return regioni.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(r => r.Trim()).Contains(codiceRegione);
+            return !string.IsNullOrEmpty(codiceRegione);
         }
 
-        /// <summary>Avvia l'import via http per l'utente.</summary>
+        /// <summary>Scrive nel log l'import via http che avvierebbe per l'utente.</summary>
         public static void InitOnHttp(Beans.IUser user)
         {
-            throw new NotImplementedException();
+            logger.Info("Import via http per l'utente " + (user != null && user.IdMw != null ? user.IdMw.IdStr : "(nessuno)") + " non avviato: servizio MilleImporter non disponibile");
         }
     }
 }

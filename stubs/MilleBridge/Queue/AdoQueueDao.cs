@@ -116,8 +116,8 @@ namespace MilleBridge.Queue
         /// </summary>
         public List<QueueRow> GetList(List<PrescriptionStatus> statuses, List<IdMwUser> idmw_list, string projectName, string patientId, int offset, DateTime start, DateTime end, int limit)
         {
-            return _db.Query(Select + ListWhere + ListPage(offset, limit), MilleDb.ReadQueueRow,
-                ListValues(statuses, idmw_list, projectName, patientId, start, end));
+            return _db.Query(Select + ListWhere + ListPage, MilleDb.ReadQueueRow,
+                ListValues(statuses, idmw_list, projectName, patientId, start, end, offset, limit));
         }
 
         /// <summary>
@@ -141,19 +141,18 @@ namespace MilleBridge.Queue
 
         private const string ListWhere = " WHERE status = ANY(@statuses) AND receiver_id = ANY(@users) AND time_last >= @start::date AND time_last < @end::date + 1 AND (@project = '' OR project_name = @project) AND (@patient = '' OR patient_id = @patient) ORDER BY time_last DESC";
 
-        private static string ListPage(int offset, int limit)
-        {
-            return (limit > 0 ? " LIMIT " + limit : "") + (offset > 0 ? " OFFSET " + offset : "");
-        }
+        /// <summary>LIMIT NULL = tutte le righe, OFFSET 0 = dalla prima.</summary>
+        private const string ListPage = " LIMIT @limit OFFSET @offset";
 
-        private static object[] ListValues(List<PrescriptionStatus> statuses, List<IdMwUser> users, string projectName, string patientId, DateTime start, DateTime end)
+        private static object[] ListValues(List<PrescriptionStatus> statuses, List<IdMwUser> users, string projectName, string patientId, DateTime start, DateTime end, int offset, int limit)
         {
             return new object[]
             {
                 "statuses", statuses.Select(s => (int)s).ToArray(),
                 "users", users.Where(u => u != null).Select(u => u.IdStr).ToArray(),
                 "start", start, "end", end,
-                "project", projectName ?? string.Empty, "patient", patientId ?? string.Empty
+                "project", projectName ?? string.Empty, "patient", patientId ?? string.Empty,
+                "limit", limit > 0 ? (object)limit : null, "offset", Math.Max(offset, 0)
             };
         }
 
