@@ -1124,6 +1124,8 @@ namespace Elvetia.PDS.Framework
                 if (_dataManager != null) _dataManager.Dispose();
 
                 _dataManager = null;
+                _glbParams.Parameter.Remove("datamanager");
+                _glbParams.Parameter.Remove("backEnd");
 
                 return r == "OK";
             }
@@ -1330,7 +1332,7 @@ namespace Elvetia.PDS.Framework
                     if (_dataManager.Base.User.Tipo != TipoUtente.Segretaria)
                     {
                         // GESTIONE MESSAGGIO ERRORE
-                        if (row.Status == PrescriptionStatus.Sent || row.Status == PrescriptionStatus.Sent)
+                        if (row.Status == PrescriptionStatus.Sent)
                         {
                             bool isAsyncCancellation = false;
 

@@ -607,7 +607,7 @@ namespace Elvetia.PDS.Framework {
                         string lastProject = queue.ProjectName;
                         queue.Printed = true;
                         queue.Note = "STAMPATA - INVIATA AL PROGETTO " + lastProject;
-                        // Only an admin user marks the row as printed by the sender.
+                        // Only a secretary marks the row as printed by the sender.
                         queue.PrintedBySender = PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria;
 
                         // STP-514: In fase di stampa l'NRE non è ancora stato assegnato

@@ -367,17 +367,17 @@ namespace Elvetia.PDS.Framework
         /// exists, or after the form is disposed, the call does nothing, because Invoke would
         /// throw.
         /// </summary>
-        public void EnableNotifyPrescriptionsPending(bool bEnable)
+        public void EnableNotifyPrescriptionsPending(bool enable)
         {
             if (!IsHandleCreated || IsDisposed)
                 return;
 
             if (InvokeRequired)
             {
-                Invoke(new MethodInvoker(() => PingTimer_Activity(bEnable))); // force creazione handles DEVE avvenire in main thread
+                Invoke(new MethodInvoker(() => PingTimer_Activity(enable))); // force creazione handles DEVE avvenire in main thread
             }
             else
-                PingTimer_Activity(bEnable);
+                PingTimer_Activity(enable);
         }
 
         public void PingTimer_Activity(bool run)
@@ -846,6 +846,7 @@ namespace Elvetia.PDS.Framework
             {
                 ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.Sent);
                 ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.InWaitingRequest);
+                ret.Add(Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.FailedTransmission);
             }
 
             if (chk_prescrCancellate.Checked)

@@ -286,6 +286,10 @@ namespace Elvetia.PDS.Framework
 						}
 
 						break;
+					case PrescriptionStatus.FailedTransmission:
+						// A row refused by the regional service shows the service's message.
+						infoText = prescription.Note;
+						break;
 					case PrescriptionStatus.Deleted:
 						// Deleted rows show their Note, or a default text when the Note is empty.
 						infoText = !string.IsNullOrEmpty(prescription.Note) ? (infoText = prescription.Note) : "Prescrizione Annullata.";

@@ -169,7 +169,7 @@ namespace Elvetia.PDS.Framework
 				// failed.
 				ping_timer.Interval = 10000;
 				this.Cursor = Cursors.Default;
-				EnableNotifyPrescriptionsPending(bEnable: true);
+				EnableNotifyPrescriptionsPending(enable: true);
 			}
 		}
 
@@ -344,7 +344,7 @@ namespace Elvetia.PDS.Framework
 			DateTime end = _pdSpam.End;
 			try
 			{
-				EnableNotifyPrescriptionsPending(bEnable: false);
+				EnableNotifyPrescriptionsPending(enable: false);
 				LoadPrescriptionListview(forceRefresh, start, end);
 			}
 			catch (Exception)
@@ -352,7 +352,7 @@ namespace Elvetia.PDS.Framework
 			}
 			finally
 			{
-				EnableNotifyPrescriptionsPending(bEnable: true);
+				EnableNotifyPrescriptionsPending(enable: true);
 			}
 		}
 
@@ -417,7 +417,7 @@ namespace Elvetia.PDS.Framework
 			{
 				if (ucPrescriprion1.SelectedPrescriptionsCount() != 0)
 				{
-					EnableNotifyPrescriptionsPending(bEnable: false);
+					EnableNotifyPrescriptionsPending(enable: false);
 					bool forceRefresh = false;
 					_stampa_ricette_selezionate(out forceRefresh);
 					ucPrescriprion1.UncheckPrescriptions();
@@ -432,7 +432,7 @@ namespace Elvetia.PDS.Framework
 			}
 			finally
 			{
-				EnableNotifyPrescriptionsPending(bEnable: true);
+				EnableNotifyPrescriptionsPending(enable: true);
 			}
 		}
 
@@ -626,7 +626,7 @@ namespace Elvetia.PDS.Framework
 			{
 				return;
 			}
-			EnableNotifyPrescriptionsPending(bEnable: false);
+			EnableNotifyPrescriptionsPending(enable: false);
 			User user = (User)cmb_utenti.SelectedItem;
 			SelectedID = user.IdMw;
 			Cursor = Cursors.WaitCursor;
@@ -678,7 +678,7 @@ namespace Elvetia.PDS.Framework
 				btn_presription_get_from_cloud.Enabled = enabled;
 			}
 			LoadAndShowPrescriptions();
-			EnableNotifyPrescriptionsPending(bEnable: true);
+			EnableNotifyPrescriptionsPending(enable: true);
 		}
 
 		private bool IsCloudEnabledForUser(string cffirmatario)

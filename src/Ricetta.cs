@@ -24,7 +24,6 @@ using Resources = Eu.Teltaza.MilleCommons.Resources.Resources;
 using Elvetia.PDS.Contract;
 using Elvetia.PDS.Framework;
 using Elvetia.PDS.Gate;
-using Elvetia.PDS.Contract;
 using File = System.IO.File;
 
 namespace Elvetia.PDS.Framework {

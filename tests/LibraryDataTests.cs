@@ -10,7 +10,6 @@ using Elvetia.PDS.Contract;
 using Elvetia.PDS.Framework;
 using Eu.Teltaza.MilleCommons.Beans;
 using MilleBridge.Queue;
-using Npgsql;
 using PdfSharp.Pdf;
 using Utility;
 using Xunit;
@@ -157,18 +156,18 @@ namespace PDS.Tests
         [Fact]
         public void Addons_are_refused_by_the_licence_service_and_nothing_is_registered()
         {
-            Sql("INSERT INTO mw_properties (sezione, chiave, valore) VALUES ('mw_gate', 'ASSO_lista_addons_consentiti', 'ALL')");
+            SessionTests.Sql("INSERT INTO mw_properties (sezione, chiave, valore) VALUES ('mw_gate', 'ASSO_lista_addons_consentiti', 'ALL')");
             try
             {
-                long prima = (long)Sql("SELECT count(*) FROM addon");
+                long prima = (long)SessionTests.Sql("SELECT count(*) FROM addon");
 
                 ((Pds)_pds).GetAndRegisterAssociatedUsersAddons("M001");
 
-                Assert.Equal(prima, (long)Sql("SELECT count(*) FROM addon"));
+                Assert.Equal(prima, (long)SessionTests.Sql("SELECT count(*) FROM addon"));
             }
             finally
             {
-                Sql("DELETE FROM mw_properties WHERE sezione = 'mw_gate' AND chiave = 'ASSO_lista_addons_consentiti'");
+                SessionTests.Sql("DELETE FROM mw_properties WHERE sezione = 'mw_gate' AND chiave = 'ASSO_lista_addons_consentiti'");
             }
         }
 
@@ -262,16 +261,6 @@ namespace PDS.Tests
         private Pds Studio()
         {
             return _studio = new Pds("Medico", "rossi", "rossi", BackEndConnectionsParams.CloneFromDbConnectionParams(_db));
-        }
-
-        private object Sql(string sql)
-        {
-            using (var conn = new NpgsqlConnection(_db.ConnectionString()))
-            using (var cmd = new NpgsqlCommand(sql, conn))
-            {
-                conn.Open();
-                return cmd.ExecuteScalar();
-            }
         }
 
         private string Temp(string name)

@@ -44,11 +44,8 @@ namespace PDS.Tests
         public void Dispose()
         {
             _medico.Dispose();
-            using (var dao = new AdoQueueDao(BackEnd.CloneToDbConnectionParams()))
-            {
-                dao.ExecuteScalarSQL("DELETE FROM app_queue WHERE prescription_id LIKE 'p4a%' OR prescription_id = '" + AsyncId.ConvertToHexIfNeeded(7) + "'");
-                dao.ExecuteScalarSQL("DELETE FROM impegnative_ext WHERE prescription_id LIKE 'p4a%'");
-            }
+            SessionTests.Sql("DELETE FROM app_queue WHERE prescription_id LIKE 'p4a%' OR prescription_id = @id", "id", AsyncId.ConvertToHexIfNeeded(7));
+            SessionTests.Sql("DELETE FROM impegnative_ext WHERE prescription_id LIKE 'p4a%'");
         }
 
         private static bool Push(IPdsCom pds, string id, string receiver = "M001", string dataset = "2.0", string project = "DEMAT", string ext = null, string iup = "")
@@ -113,6 +110,7 @@ namespace PDS.Tests
 
             QueueRow own = Row("p4aS1"), other = Row("p4aS2"), paper = Row("p4aS3");
             Assert.Equal(PrescriptionStatus.Sent, own.Status);
+            Assert.Equal(new IdMwPatient(Sample[3]).IdEsa, own.PatientId); // the form the window filters by
             Assert.Equal("PRONTA PER INVIO AL PROGETTO DEMAT VENETO", own.Note);
             Assert.False(own.PrintedBySender);
             Assert.Equal(new[] { "RSSMRA60A01H501U", "SI" }, new[] { own.TitolareCF, own.ConcessoSSN });
@@ -206,10 +204,7 @@ namespace PDS.Tests
             }
             finally
             {
-                using (var dao = new AdoQueueDao(BackEnd.CloneToDbConnectionParams()))
-                {
-                    dao.ExecuteScalarSQL("DELETE FROM mw_properties WHERE sezione = 'mw_gate' AND chiave = '" + timeout + "'");
-                }
+                SessionTests.Sql("DELETE FROM mw_properties WHERE sezione = 'mw_gate' AND chiave = @chiave", "chiave", timeout);
             }
         }
 

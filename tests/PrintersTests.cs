@@ -8,7 +8,6 @@ using Beans;
 using Elvetia.PDS.Contract;
 using Elvetia.PDS.Contract.Firma;
 using Elvetia.PDS.Framework;
-using Npgsql;
 using Utility;
 using Xunit;
 
@@ -24,9 +23,8 @@ namespace PDS.Tests
         private static readonly string HostCfg = Path.Combine(Application.StartupPath, "temp", "cfg.xml");
         private static readonly string Prefs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Elvetia", "GestioneStudio", "PdsPreferences.json");
 
-        private readonly string _connection = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()).ConnectionString();
         private readonly string _prefs = File.Exists(Prefs) ? File.ReadAllText(Prefs) : null;
-        private readonly bool _hostTemp = Directory.Exists(Path.GetDirectoryName(HostCfg));
+        private readonly string _hostCfg = File.Exists(HostCfg) ? File.ReadAllText(HostCfg) : null;
 
         public PrintersTests()
         {
@@ -45,13 +43,13 @@ namespace PDS.Tests
         public void Dispose()
         {
             Directory.Delete("PDS", true);
-            File.Delete(HostCfg);
-            if (!_hostTemp)
-                Directory.Delete(Path.GetDirectoryName(HostCfg));
+            Directory.CreateDirectory(Rooms);
+            if (_hostCfg != null)
+                File.WriteAllText(HostCfg, _hostCfg);
             if (_prefs != null)
                 File.WriteAllText(Prefs, _prefs);
-            Sql("DELETE FROM mille_testi WHERE titolo LIKE 'p6 %'");
-            Sql("DELETE FROM opzioni WHERE utente = 'M001' AND chiave = 'STAMPANTI\\ModuloC'");
+            SessionTests.Sql("DELETE FROM mille_testi WHERE titolo LIKE 'p6 %'");
+            SessionTests.Sql("DELETE FROM opzioni WHERE utente = 'M001' AND chiave = 'STAMPANTI\\ModuloC'");
         }
 
         #region P7 printers and rooms
@@ -60,7 +58,7 @@ namespace PDS.Tests
         public void ConfiguraStampanti_writes_the_chosen_printer_to_the_room_file_and_ReloadPrintersConfiguration_prints_with_it()
         {
             Pds pds = Session("rossi");
-            int rowid = Convert.ToInt32(Sql("INSERT INTO mille_testi (tipo, titolo, biblioteca) VALUES ('T', 'p6 Terapie', 0), ('T', 'p6 Biblioteca', 1) RETURNING rowid"));
+            int rowid = Convert.ToInt32(SessionTests.Sql("INSERT INTO mille_testi (tipo, titolo, biblioteca) VALUES ('T', 'p6 Terapie', 0), ('T', 'p6 Biblioteca', 1) RETURNING rowid"));
             pds.ReloadPrintersConfiguration();
             string room = Directory.GetFiles(Rooms).Single();
 
@@ -408,16 +406,6 @@ namespace PDS.Tests
         private static T Field<T>(object o, string name)
         {
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
-        }
-
-        private object Sql(string sql)
-        {
-            using (NpgsqlConnection c = new NpgsqlConnection(_connection))
-            {
-                c.Open();
-                using (NpgsqlCommand cmd = new NpgsqlCommand(sql, c))
-                    return cmd.ExecuteScalar();
-            }
         }
 
         #endregion

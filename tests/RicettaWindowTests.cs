@@ -83,7 +83,7 @@ namespace PDS.Tests
         [Fact]
         public void Invia_sends_the_checked_rows_and_prints_them_after()
         {
-            string id = Insert(PrescriptionStatus.Sent, "2.0");
+            string id = Insert(PrescriptionStatus.Sent, "2.0", change: r => r.Info = null); // as PrescriptionPush stores it
             Open("Medico", "rossi");
             Check(id);
 
@@ -95,6 +95,30 @@ namespace PDS.Tests
             Assert.StartsWith("050A", row.Nre);
             Assert.True(row.Printed);
             Assert.True(PrintedSince(start));
+            _ricetta.Riposiziona_su_ricetta_corrente(id);
+            Pump(500);
+            Assert.Equal(id, Field<ucRicettaAdv>("ucRicettaAdv1").PrescriptionId);
+            Assert.Contains(row.Nre, Field<TextBox>("txt_info").Text);
+        }
+
+        [Fact]
+        public void A_refused_send_stays_among_the_new_rows_with_its_note_and_Invia_sends_it_again()
+        {
+            string id = Insert(PrescriptionStatus.Sent, "2.0", change: r => r.DataInt = r.DataInt.Replace("RSSMRA60A01H501U", "RSSMRA"));
+            Open("Medico", "rossi");
+            Check(id);
+            Click("btnStampa");
+
+            QueueRow row = Row(id);
+            Assert.Equal(PrescriptionStatus.FailedTransmission, row.Status);
+            _ricetta.Riposiziona_su_ricetta_corrente(id);
+            Pump(500);
+            Assert.Equal(id, Field<ucRicettaAdv>("ucRicettaAdv1").PrescriptionId);
+            Assert.Equal("Codice fiscale del medico titolare non valido", Field<TextBox>("txt_info").Text);
+
+            Check(id);
+            Click("btnStampa");
+            Assert.True(Row(id).DateUpd > row.DateUpd);
         }
 
         [Fact]
@@ -159,8 +183,8 @@ namespace PDS.Tests
         [Fact]
         public void Prenotazione_Cup_books_the_checked_prescription_and_the_cancellation_removes_the_booking()
         {
-            string id = Insert(PrescriptionStatus.Processed, "2.0");
-            Open("Medico", "rossi");
+            string id = Insert(PrescriptionStatus.Processed, "2.0", "M003", r => r.ReceiverId = "M003"); // region 080
+            Open("Medico", "gialli");
             Check(id);
 
             string message = null;
@@ -176,6 +200,7 @@ namespace PDS.Tests
             Assert.True(Toolbar("Prenota CUP").Enabled);
 
             Check(id);
+            Assert.True(Field<ToolStripMenuItem>("annullaPrenotazioneCupToolStripMenuItem").Available);
             Field<ToolStripMenuItem>("annullaPrenotazioneCupToolStripMenuItem").PerformClick();
 
             Assert.Null(Row(id).DataExt.DecodeParameters().GetParameter("CupReservation"));

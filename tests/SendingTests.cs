@@ -79,14 +79,6 @@ namespace PDS.Tests
             }
         }
 
-        private static void Sql(string sql)
-        {
-            using (var dao = new AdoQueueDao(BackEnd.CloneToDbConnectionParams()))
-            {
-                dao.ExecuteScalarSQL(sql);
-            }
-        }
-
         private static QueueRow Row(string id)
         {
             using (var dao = new AdoQueueDao(BackEnd.CloneToDbConnectionParams()))
@@ -274,6 +266,7 @@ namespace PDS.Tests
             Directory.CreateDirectory(Path.Combine(portale, "pazienti", "VRDGPP50A01H501Z"));
             string a = Insert("P001", PrescriptionStatus.Processed, "2.0"), b = Insert("P002", PrescriptionStatus.Processed, "2.0");
             var pds = Tieni(new Pds("Medico", "rossi", "rossi", BackEnd));
+            Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HealthBook.dll"))); // what the window looks for beside Gestione Studio
 
             foreach (string id in new[] { a, b })
             {
@@ -292,7 +285,7 @@ namespace PDS.Tests
         [Fact]
         public void One_Emergenza_gets_the_NRE_sheet_by_mail_and_the_patients_record_gets_a_note()
         {
-            Sql("INSERT INTO mw_properties (sezione, chiave, valore) VALUES ('mw_gate', 'VENETO_oneemergenza_email', 'p5.oneemergenza@example.org') ON CONFLICT DO NOTHING");
+            SessionTests.Sql("INSERT INTO mw_properties (sezione, chiave, valore) VALUES ('mw_gate', 'VENETO_oneemergenza_email', 'p5.oneemergenza@example.org') ON CONFLICT DO NOTHING");
             string a = Insert("P001", PrescriptionStatus.Processed, "2.0", param: "<Param Name=\"Branca\">ACC</Param>");
             Finestra();
             string[] prima = Files("MailPickupDirectory", "mail", "*.eml");
@@ -303,10 +296,7 @@ namespace PDS.Tests
             Assert.Equal(new[] { "Mail inviata correttamente." }, _messaggi);
             string mail = File.ReadAllText(Assert.Single(Files("MailPickupDirectory", "mail", "*.eml").Except(prima), f => File.ReadAllText(f).Contains("p5.oneemergenza@example.org")));
             Assert.Contains("_050A" + a.Substring(3) + ".pdf", mail);
-            using (var dao = new AdoQueueDao(BackEnd.CloneToDbConnectionParams()))
-            {
-                Assert.Equal("Inviato a OneEmergenza", dao.ExecuteScalarSQL("SELECT valore FROM cart_virtual WHERE virtual_sub_id = 'p5" + a.Substring(3) + "'"));
-            }
+            Assert.Equal("Inviato a OneEmergenza", SessionTests.Sql("SELECT valore FROM cart_virtual WHERE virtual_sub_id = @sub", "sub", "p5" + a.Substring(3)));
         }
 
         private const string Medico = "P5MED";
@@ -314,8 +304,8 @@ namespace PDS.Tests
         /// <summary>A doctor of the cloud tests, with RRSNet credentials, and the window opened as his Gestione Studio.</summary>
         private void MedicoCloud()
         {
-            Sql("INSERT INTO utenti (id, username, password, nome, cognome, codice_fiscale, tipo, codice_regione, rrsnet_username, rrsnet_password) " +
-                "VALUES ('" + Medico + "', 'p5med', 'p5med', 'Piero', 'Cloud', 'CLDPRI60A01H501K', 'Medico', '050', 'p5rrs', 'p5pwd') ON CONFLICT (id) DO NOTHING");
+            SessionTests.Sql("INSERT INTO utenti (id, username, password, nome, cognome, codice_fiscale, tipo, codice_regione, rrsnet_username, rrsnet_password) " +
+                "VALUES (@id, 'p5med', 'p5med', 'Piero', 'Cloud', 'CLDPRI60A01H501K', 'Medico', '050', 'p5rrs', 'p5pwd') ON CONFLICT (id) DO NOTHING", "id", Medico);
             Assert.True(_cloud = CommonFeature.IsCloudConfigurato(), "start the cloud stand-in: tools/start-cloud.sh");
         }
 
@@ -370,7 +360,7 @@ namespace PDS.Tests
             }
             finally
             {
-                Sql("DELETE FROM mail_inviate WHERE id_invio = '" + Guid.Parse(id) + "'");
+                SessionTests.Sql("DELETE FROM mail_inviate WHERE id_invio = @id", "id", Guid.Parse(id).ToString());
             }
         }
 
@@ -396,11 +386,11 @@ namespace PDS.Tests
             }
             _daChiudere.Reverse();
             _daChiudere.ForEach(d => d.Dispose());
-            Sql("DELETE FROM app_queue WHERE id LIKE 'p5-%'");
-            Sql("DELETE FROM cart_virtual WHERE virtual_sub_id LIKE 'p5%'");
-            Sql("DELETE FROM user_opzioni WHERE user_id = 'M001' AND opzione = 'mail_promemoria_in_chiaro'");
-            Sql("DELETE FROM mw_properties WHERE chiave = 'VENETO_oneemergenza_email' AND valore LIKE 'p5.%'");
-            Sql("DELETE FROM utenti WHERE id = '" + Medico + "'");
+            SessionTests.Sql("DELETE FROM app_queue WHERE id LIKE 'p5-%'");
+            SessionTests.Sql("DELETE FROM cart_virtual WHERE virtual_sub_id LIKE 'p5%'");
+            SessionTests.Sql("DELETE FROM user_opzioni WHERE user_id = 'M001' AND opzione = 'mail_promemoria_in_chiaro'");
+            SessionTests.Sql("DELETE FROM mw_properties WHERE chiave = 'VENETO_oneemergenza_email' AND valore LIKE 'p5.%'");
+            SessionTests.Sql("DELETE FROM utenti WHERE id = @id", "id", Medico);
         }
     }
 }

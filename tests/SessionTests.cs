@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Beans;
@@ -56,6 +58,63 @@ namespace PDS.Tests
             {
                 GenericUtils.FindAndKillProcess("PDS.ThinChatClient");
             }
+        }
+
+        [Fact]
+        public void OpenCloudConfiguration_stores_the_typed_credentials_and_the_reopened_window_uses_the_cloud()
+        {
+            Sql("UPDATE utenti SET rrsnet_username = NULL, rrsnet_password = NULL WHERE id = 'M001'");
+            var gestioneStudio = new GestioneStudioLauncher(); // Gestione Studio, run here: its functions as the host sends them
+            Func<string, string, string> funzione = (nome, parametri) =>
+            {
+                var func = new RGRegoleFuncProt(nome);
+                func.AddParamByRef(parametri);
+                func.JsonConnectionParameters = BackEnd().GetJsonConnectionParameters(false, string.Empty).ToString();
+                return (string)typeof(GestioneStudioLauncher).GetMethod("Execute", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(gestioneStudio, new object[] { func });
+            };
+            try
+            {
+                Assert.Equal("READY", funzione("LOGIN", "{\"username\":\"rossi\",\"password\":\"rossi\",\"role\":\"Medico\"}"));
+                Rispondi("");
+                Assert.Equal(string.Empty, funzione("OPEN_CLOUD_CONFIG", "{\"codice\":\"M001\",\"origine\":\"MILLEWIN\"}"));
+                Assert.Equal(DBNull.Value, Sql("SELECT rrsnet_username FROM utenti WHERE id = 'M001'"));
+
+                Rispondi("rrsrossi", "segreta");
+                Assert.Equal("OK", funzione("OPEN_CLOUD_CONFIG", "{\"codice\":\"M001\",\"origine\":\"MILLEWIN\"}"));
+                Assert.Equal("segreta", Sql("SELECT rrsnet_password FROM utenti WHERE id = 'M001' AND rrsnet_username = 'rrsrossi'"));
+                var ricetta = (Form)typeof(GestioneStudioLauncher).GetField("_ricetta", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(gestioneStudio);
+                Button cloud = ricetta.Controls.Find("btn_cloudExplorer", true).OfType<Button>().Single();
+                for (int i = 0; i < 100 && cloud.Text.Length == 0; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                Assert.Matches("^[0-9]+$", cloud.Text);
+            }
+            finally
+            {
+                typeof(GestioneStudioLauncher).GetMethod("Chiudi", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(gestioneStudio, null);
+                ((HttpListener)typeof(GestioneStudioLauncher).GetField("_listener", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(gestioneStudio)).Close();
+                Sql("UPDATE utenti SET rrsnet_username = NULL, rrsnet_password = NULL WHERE id = 'M001'");
+            }
+        }
+
+        /// <summary>Answers the next input boxes, one text each, with OK.</summary>
+        private static void Rispondi(params string[] testi)
+        {
+            var coda = new System.Collections.Generic.Queue<string>(testi);
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Controls.OfType<TextBox>().Any());
+                if (box == null)
+                    return;
+                box.Controls.OfType<TextBox>().Single().Text = coda.Dequeue();
+                if (coda.Count == 0)
+                    timer.Dispose();
+                box.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+            };
+            timer.Start();
         }
 
         [Fact]
@@ -116,7 +175,9 @@ namespace PDS.Tests
             var pds = new Pds("Segretaria", "bianchi", "bianchi", BackEnd());
             IPdsCom com = pds;
             Assert.Equal("M001", com.GetMySostituteIdMwEsa("M001"));
+            Sql("DROP TABLE IF EXISTS versione_schema"); // a database at the base version
             com.UpdateDbSchema();
+            Assert.Equal(new Utility.Schema.AggiornamentoSchemaDll().DammiUltimaVersioneSchema(), Sql("SELECT versione FROM versione_schema"));
             Assert.Contains("<nome>Mario</nome>", Pds.get_user_figure_info(IdMwUser.GetIdMw("S001")));
         }
 
@@ -142,7 +203,7 @@ namespace PDS.Tests
 
                     Menu(list, "attivaFiltroPazienteToolStripMenuItem").PerformClick();
                     window.SelectPatient("P002");
-                    Assert.Equal(new[] { "SESS2" }, list.Prescriptions.Select(r => r.Id));
+                    Assert.Equal(new[] { "SESS2" }, list.Prescriptions.Select(r => r.Id).Where(id => id.StartsWith("SESS")));
 
                     Menu(list, "cercaPazienteToolStripMenuItem").PerformClick();
                     var cerca = Application.OpenForms.OfType<FindPatient>().Single();
@@ -152,7 +213,7 @@ namespace PDS.Tests
                     Assert.Equal(new[] { "P001", "P003" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag).OrderBy(t => t));
                     grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Tag == "P001").Cells[0];
                     cerca.Controls.OfType<Button>().Single(b => b.Text == "Seleziona").PerformClick();
-                    Assert.Equal(new[] { "SESS1", "SESS5" }, list.Prescriptions.Select(r => r.Id).OrderBy(id => id));
+                    Assert.Equal(new[] { "SESS1", "SESS5" }, list.Prescriptions.Select(r => r.Id).Where(id => id.StartsWith("SESS")).OrderBy(id => id));
                     cerca.CloseForm();
 
                     Menu(list, "eliminaFiltroPazienteToolStripMenuItem").PerformClick();

@@ -1,8 +1,10 @@
--- Host-side data that a run needs: a doctor, his secretary, two patients (one with a duplicate to merge).
+-- Host-side data that a run needs: a doctor, his secretary, a doctor of region 080 (CUP booking with cancellation),
+-- two patients (one with a duplicate to merge).
 -- Applied by examples/host/seed.sh after db/setup.sh.
 INSERT INTO utenti (id, username, password, nome, cognome, codice_fiscale, tipo, qualifica, codice_regione, codice_asl)
 VALUES ('M001', 'rossi', 'rossi', 'Mario', 'Rossi', 'RSSMRA60A01H501U', 'Medico', 'MMG', '050', '103'),
-       ('S001', 'bianchi', 'bianchi', 'Anna', 'Bianchi', 'BNCNNA70A41H501X', 'Segretaria', 'Segretaria', '050', '103')
+       ('S001', 'bianchi', 'bianchi', 'Anna', 'Bianchi', 'BNCNNA70A41H501X', 'Segretaria', 'Segretaria', '050', '103'),
+       ('M003', 'gialli', 'gialli', 'Paolo', 'Gialli', 'GLLPLA65C03A944K', 'Medico', 'MMG', '080', '101')
 ON CONFLICT (id) DO NOTHING;
 INSERT INTO figure (codice_medico, codice_utente, tipo_utente)
 VALUES ('M001', 'S001', 'Segretaria')

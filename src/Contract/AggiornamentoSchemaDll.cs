@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Windows.Forms;
 using log4net;
 using Npgsql;
 
@@ -17,7 +16,7 @@ namespace Utility.Schema
         private static readonly ILog logger = LogManager.GetLogger(typeof(AggiornamentoSchemaDll));
 
         /// <summary>La versione di db/schema.sql: il minore sale per ogni modifica compatibile.</summary>
-        private const string VersioneSchema = "1.0";
+        private const string VersioneSchema = "1.1";
         private const string VersioneBase = "1.0";
 
         public string DammiUltimaVersioneSchema()
@@ -44,7 +43,7 @@ namespace Utility.Schema
             }
         }
 
-        /// <summary>Applica lo schema (idempotente) e ne registra la versione; se non silenzioso lo dice all'utente.</summary>
+        /// <summary>Applica lo schema (idempotente) e ne registra la versione, senza chiedere nulla all'utente.</summary>
         public void AggiornaSchema(bool silenzioso)
         {
             string sql;
@@ -68,10 +67,6 @@ namespace Utility.Schema
                 tx.Commit();
             }
             logger.Info("Schema del database aggiornato alla versione " + VersioneSchema);
-            if (!silenzioso)
-            {
-                MessageBox.Show("Schema del database aggiornato alla versione " + VersioneSchema, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
         }
 
         private static NpgsqlConnection Connessione()

@@ -172,6 +172,7 @@ namespace Elvetia.PDS.Framework
             row.Status = esito.Codice == ServizioRicette.Accettata ? PrescriptionStatus.Processed : PrescriptionStatus.FailedTransmission;
             row.Nre = esito.Nre ?? row.Nre;
             row.Note = esito.Messaggio;
+            row.Info = esito.Messaggio;
             using (AdoQueueDao dao = new AdoQueueDao(_backEnd.CloneToDbConnectionParams()))
             {
                 dao.Update(row);

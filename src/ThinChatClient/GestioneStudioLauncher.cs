@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Beans;
 using Elvetia.PDS.Contract;
+using Eu.Teltaza.MilleCommons.Utility;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -119,6 +120,8 @@ namespace Elvetia.PDS.Framework
                         return "OK";
                     case "NOTIFICA_EVENTO":
                         return NotificaEvento((string)parameters["s_nome_evento"], (string)parameters["s_dati_xml"]);
+                    case "OPEN_CLOUD_CONFIG":
+                        return ConfiguraCloud((string)parameters["codice"]);
                     default:
                         logger.Warn("Funzione sconosciuta: " + func.FuncName);
                         return string.Empty;
@@ -156,6 +159,14 @@ namespace Elvetia.PDS.Framework
                 _notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = "Gestione Studio", Visible = true };
                 _notifyIcon.DoubleClick += (s, e) => { _ricetta.Show(); _ricetta.Activate(); };
             }
+            _pds.SelectVisualPrescription += (s, e) => _ricetta.Riposiziona_su_ricetta_corrente(e.PrescriptionId);
+            ApriFinestra();
+            return "READY";
+        }
+
+        /// <summary>Apre (o riapre) la finestra Ricetta della sessione, col cloud collegato a CommonFeature.</summary>
+        private void ApriFinestra()
+        {
             _ricetta?.Dispose();
             _ricetta = new Ricetta(_notifyIcon, _pds, CommonFeature.IsCloudConfigurato(), null);
             var invio = new CommonFeature(_pds);
@@ -163,9 +174,27 @@ namespace Elvetia.PDS.Framework
             _ricetta.RetreivePrescriptionsFromCloud += invio.RecuperaDalCloud;
             _ricetta.GetPrescriptionsFromCloud += invio.LeggiDalCloud;
             _ricetta.MultiCountPrescriptionsFromCloud += invio.ContaSulCloud;
-            _pds.SelectVisualPrescription += (s, e) => _ricetta.Riposiziona_su_ricetta_corrente(e.PrescriptionId);
             _ricetta.Show();
-            return "READY";
+        }
+
+        /// <summary>
+        /// Chiede utente e password del cloud del medico e li salva (un utente vuoto non salva
+        /// nulla); la finestra riaperta li rilegge.
+        /// </summary>
+        private string ConfiguraCloud(string codice)
+        {
+            string utente = TopMostMessageBox.ShowInputBox("Utente: ", "Credenziali cloud", MessageBoxButtons.OKCancel, "", "", -1, false, "", false);
+            if (string.IsNullOrEmpty(utente))
+            {
+                return string.Empty;
+            }
+            string password = TopMostMessageBox.ShowInputBox("Password: ", "Credenziali cloud", MessageBoxButtons.OKCancel, "", "", -1, false, "", true);
+            using (var storage = new MilleBridge.MilleDbStorage(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
+            {
+                storage.SetCredenzialiRRSNet(new IdMwUser(codice).IdStr, utente, password);
+            }
+            ApriFinestra();
+            return "OK";
         }
 
         private static List<QueueRow> LoadRows(string ids)

@@ -51,7 +51,7 @@ namespace Elvetia.PDS.Framework.forms
           Prescriptions.Add(prescription);
           // Once set, ForceRefresh stays true: one self-sent row still in Sent or SendedToMailBox
           // is enough.
-          if (!ForceRefresh) ForceRefresh = ((prescription.Status == PrescriptionStatus.Sent || prescription.Status == PrescriptionStatus.Sent) && (prescription.SenderId == prescription.ReceiverId));
+          if (!ForceRefresh) ForceRefresh = (prescription.Status == PrescriptionStatus.Sent && (prescription.SenderId == prescription.ReceiverId));
           var check = new CheckBox();
           check.Name = prescription.Id;
           check.Appearance = Appearance.Normal;
@@ -288,11 +288,9 @@ namespace Elvetia.PDS.Framework.forms
         // A self-sent row waiting in Sent or SendedToMailBox is selected only once it has not been
         // updated for over 30 seconds.
         if (((prescription.SenderId == prescription.ReceiverId)
-          && ((prescription.DateUpd.AddSeconds(30) < DateTime.Now) && (Status == PrescriptionStatus.Sent || Status == PrescriptionStatus.Sent)))
+          && ((prescription.DateUpd.AddSeconds(30) < DateTime.Now) && Status == PrescriptionStatus.Sent))
           || (Status == PrescriptionStatus.Sent && prescription.SenderId != prescription.ReceiverId)
-          || (Status == PrescriptionStatus.Sent && prescription.SenderId != prescription.ReceiverId)
-          || (Status == PrescriptionStatus.FailedTransmission) //Indirizzo aut non valido IT224
-          || (Status == PrescriptionStatus.FailedTransmission) //Indirizzo non valido
+          || (Status == PrescriptionStatus.FailedTransmission) //Indirizzo aut non valido IT224, indirizzo non valido
           || (Status == PrescriptionStatus.Processed && stampata == false && prescription.PrintedBySender==false && (dsv.StartsWith("1.") || dsv.StartsWith("0."))))
           return true;
       } else {
@@ -321,7 +319,7 @@ namespace Elvetia.PDS.Framework.forms
         if (c.Checked) {
           var prescription = _prescriptionGetFromList(c);
           // Only checked rows still in Sent or SendedToMailBox are returned as erasable.
-          if (prescription.Status == PrescriptionStatus.Sent || prescription.Status == PrescriptionStatus.Sent) {
+          if (prescription.Status == PrescriptionStatus.Sent) {
             ret.Add(prescription);
           }
         }
