@@ -176,8 +176,11 @@ namespace Elvetia.PDS.Framework
                 {
                     try
                     {
-                        MilleBridge.Adapter.Interface.IUserAdapter<IUser> adapter = new MilleBridge.Adapter.UserAdapter(_connectionParams);
-                        var p = adapter.GetUserFromCF(t);
+                        IUser p;
+                        using (var adapter = new MilleBridge.Adapter.UserAdapter(_connectionParams))
+                        {
+                            p = adapter.GetUserFromCF(t);
+                        }
                         if (GlobalsPds.PrinterSettings.UserSelectedPrinters.FindAll(u => u.UserId == p.IdMw.IdStr).Count > 0)
                         {
                             ComboboxItem cmbi = new ComboboxItem();
@@ -314,6 +317,7 @@ namespace Elvetia.PDS.Framework
 
 
             treeView1.Nodes.Clear();
+            gridCollaboratori.Rows.Clear();
             treeView1.Nodes.Add("root", "Collaboratori");
 
             foreach (User o in list)
@@ -449,10 +453,11 @@ namespace Elvetia.PDS.Framework
             }
 
             pdsSelectedPrint = GlobalsPds.PrinterSettings.UserSelectedPrinter_get(currentUserId);
+            chkGrassetto.CheckStateChanged -= chkGrassetto_CheckStateChanged;
             chkGrassetto.Checked = pdsSelectedPrint.StampaMaiGrassetto;
             chkSelezionaStampante.Checked = pdsSelectedPrint.SelezionaStampantePrimaDiStampare;
-            // The bold-text handler is attached only after the initial Checked assignment, so
-            // loading does not write the session option.
+            // The bold-text handler is detached before the Checked assignment and attached again
+            // after it, so loading does not write the session option.
             chkGrassetto.CheckStateChanged += chkGrassetto_CheckStateChanged;
 
             // PageScaling codes: 0 = none, 1 = fit to printable area (chkAdatta), 2 = shrink to
@@ -478,7 +483,7 @@ namespace Elvetia.PDS.Framework
         {
             _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\stampa_mai_grassetto", chkGrassetto.Checked ? "1" : "0");
             PdsUserPrinterSettings sets = new PdsUserPrinterSettings();
-            GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw).StampaMaiGrassetto = chkGrassetto.Checked;
+            pdsSelectedPrint.StampaMaiGrassetto = chkGrassetto.Checked;
         }
 
         /// <summary>
@@ -490,7 +495,8 @@ namespace Elvetia.PDS.Framework
             try
             {
                 var tip = ((ToolStripMenuItem)sender).Tag;
-                Control ctlLabel = _ctlButton.Tag as Control;
+                // A right-click on button1 opens this menu as its context menu, without button_Click.
+                Control ctlLabel = (_ctlButton ?? menuStripStampanti.SourceControl).Tag as Control;
                 if (ctlLabel != null)
                 {
                     string printerName;
@@ -645,21 +651,22 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Only checked types are written. Unchecking a box does not remove a template that was
-        /// saved earlier.
+        /// saved earlier. A checked type with no template chosen is written empty, which means no
+        /// specific template.
         /// </summary>
         private void SalvaRicettari()
         {
             if (chkModuloTER.Checked)
             {
-                _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC", cmbModuloTER.SelectedValue.ToString());
+                _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC", Convert.ToString(cmbModuloTER.SelectedValue));
             }
             if (chkModuloACC.Checked)
             {
-                _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC_ACC", cmbModuloACC.SelectedValue.ToString());
+                _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC_ACC", Convert.ToString(cmbModuloACC.SelectedValue));
             }
             if (chkModuloRIC.Checked)
             {
-                _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC_RIA", cmbModuloRIC.SelectedValue.ToString());
+                _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC_RIA", Convert.ToString(cmbModuloRIC.SelectedValue));
             }
         }
 
@@ -760,7 +767,8 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Opens the tray, orientation and size menu for a slot button or a grid cell. The tray
-        /// submenu is rebuilt from the paper sources of that slot's current printer.
+        /// submenu is rebuilt from the paper sources of that slot's current printer, if it is
+        /// installed.
         /// </summary>
         private void button_set_Click(object sender, EventArgs e)
         {
@@ -787,12 +795,12 @@ namespace Elvetia.PDS.Framework
 
             if (sender is DataGridViewCell)
             {
-                // A grid cell may hold the placeholder text instead of a printer name. That text
-                // is then passed to PrintDocument as if it were a printer name.
+                // A grid cell may hold the placeholder text instead of a printer name. Like a
+                // printer no longer installed, it is no valid printer, so no trays are listed.
                 printerName = ((DataGridViewCell)sender).Value.ToString();
             }
 
-            if (printerName == string.Empty)
+            if (printerName == string.Empty || !CheckPrinter(printerName))
                 return;
 
             using (PrintDocument doc = new PrintDocument())
@@ -819,14 +827,14 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Maps the tray choice to a slot by the designer Name of the button. Renaming those
-        /// buttons silently stops the tray from being saved, and a grid-cell sender fails the
-        /// Button cast.
+        /// buttons silently stops the tray from being saved, and a grid-cell sender matches no
+        /// slot.
         /// </summary>
         void tsm_Click(object sender, EventArgs e)
         {
             var val = ((ToolStripMenuItem)sender).Text;
             var ctr = ((ToolStripMenuItem)sender).Tag;
-            string name_button = ((Button)ctr).Name;
+            string name_button = (ctr as Button)?.Name;
             switch (name_button)
             {
                 case "btnSetSSN":
@@ -857,7 +865,7 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         void SetAlignement(string align)
         {
-            Control ctlLabel = _ctlButton.Tag as Control;
+            Control ctlLabel = _ctlButton?.Tag as Control;
             if (ctlLabel != null && ctlLabel.Text.Length > 1)
             {
                 using (PrintDocument doc = new PrintDocument())
@@ -893,7 +901,7 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         void SetPaperSize(string papersize)
         {
-            Control ctlLabel = _ctlButton.Tag as Control;
+            Control ctlLabel = _ctlButton?.Tag as Control;
             if (ctlLabel != null && ctlLabel.Text.Length > 1)
             {
                 using (PrintDocument doc = new PrintDocument())
@@ -925,14 +933,19 @@ namespace Elvetia.PDS.Framework
         }
 
         /// <summary>
-        /// Shows the stored top and left margins of the chosen printer, or "0" for both if it has
-        /// no entry.
+        /// Shows the stored top and left margins of the chosen printer. A printer with no entry
+        /// gets one with "0" for both, which the margin boxes then edit.
         /// </summary>
         private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
             try
             {
                 PdsPrinterSettings printer = GlobalsPds.PrinterSettings.Printer_get(((Item)comboBox1.SelectedItem).Value, _millewin.User.IdMw);
+                if (printer == null)
+                {
+                    printer = new PdsPrinterSettings { Name = ((Item)comboBox1.SelectedItem).Value, UserId = _millewin.User.IdMw.IdStr, ML = "0", MT = "0" };
+                    GlobalsPds.PrinterSettings.Printer_add(printer);
+                }
                 txtMT.Text = printer.MT;
                 txtML.Text = printer.ML;
             }
@@ -952,7 +965,7 @@ namespace Elvetia.PDS.Framework
         {
             txtMT.Text = txtMT.Text.Replace(".", ",");
             double mt;
-            if (double.TryParse(txtMT.Text, NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out mt))
+            if (comboBox1.SelectedItem != null && double.TryParse(txtMT.Text, NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out mt))
             {
                 GlobalsPds.PrinterSettings.Printer_get(((Item)comboBox1.SelectedItem).Value, _millewin.User.IdMw).MT = mt.ToString();
                 var nomeOpzione = "stampanti\\" + ((Item)comboBox1.SelectedItem).Value + "\\formato_interno_MT";
@@ -967,7 +980,7 @@ namespace Elvetia.PDS.Framework
         private void txtML_TextChanged(object sender, EventArgs e)
         {
             double ml;
-            if (double.TryParse(txtML.Text.Replace(".", ","), NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out ml))
+            if (comboBox1.SelectedItem != null && double.TryParse(txtML.Text.Replace(".", ","), NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out ml))
             {
                 GlobalsPds.PrinterSettings.Printer_get(((Item)comboBox1.SelectedItem).Value, _millewin.User.IdMw).ML = ml.ToString();
                 var nomeOpzione = "stampanti\\" + ((Item)comboBox1.SelectedItem).Value + "\\formato_interno_ML";
@@ -977,14 +990,14 @@ namespace Elvetia.PDS.Framework
         }
 
         /// <summary>
-        /// Written to the session option at once, not on save, and also mirrored into the current
-        /// user's profile.
+        /// Written to the session option at once, not on save, and also mirrored into the edited
+        /// profile.
         /// </summary>
         private void chkSelezionaStampante_CheckedChanged(object sender, EventArgs e)
         {
             _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\formato_interno_printsetup", chkSelezionaStampante.Checked ? "1" : "0");
             PdsUserPrinterSettings sets = new PdsUserPrinterSettings();
-            GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw).SelezionaStampantePrimaDiStampare = chkSelezionaStampante.Checked;
+            pdsSelectedPrint.SelezionaStampantePrimaDiStampare = chkSelezionaStampante.Checked;
         }
 
         private void a4ToolStripMenuItem_Click(object sender, EventArgs e)
@@ -1010,7 +1023,7 @@ namespace Elvetia.PDS.Framework
         {
             if (chkAdatta.Checked) { chkRiduci.Checked = false; }
             PdsUserPrinterSettings ret = new PdsUserPrinterSettings();
-            ret = GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw);
+            ret = pdsSelectedPrint;
             SetPageScaling(ret);
         }
 
@@ -1041,7 +1054,7 @@ namespace Elvetia.PDS.Framework
         {
             if (chkRiduci.Checked) { chkAdatta.Checked = false; }
             PdsUserPrinterSettings ret = new PdsUserPrinterSettings();
-            ret = GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw);
+            ret = pdsSelectedPrint;
             SetPageScaling(ret);
         }
 
@@ -1095,7 +1108,7 @@ namespace Elvetia.PDS.Framework
             else
             {
                 // The "#" entry creates a room. An empty name or Cancel leaves everything
-                // unchanged.
+                // unchanged and reselects the room in use.
                 string strStab = Interaction.InputBox("Nuova configurazione stampanti ambulatorio", "Ambulatorio", "", -1, -1);
                 if (strStab != string.Empty)
                 {
@@ -1112,6 +1125,11 @@ namespace Elvetia.PDS.Framework
                     newfile = Path.Combine("PDS", "Ambulatori", newfile);
                     GlobalsPds.PrinterSettings.SaveXml(newfile);
                     Configura();
+                }
+                else
+                {
+                    // The room in use stays selected, so save and rename keep writing its file.
+                    cmbAmbulatori.SelectedItem = cmbAmbulatori.Items.Cast<ComboboxItem>().FirstOrDefault(i => i.Value.ToString() == GlobalsPds.PrinterSettings.FileName);
                 }
             }
             refreshDiasbled = false;

@@ -66,6 +66,21 @@ namespace Elvetia.PDS.Framework
         [DllImport("kernel32.dll")]
         private static extern bool FreeLibrary(IntPtr hModule);
 
+        // Verifica della firma Authenticode sul contenuto del file (WINTRUST_ACTION_GENERIC_VERIFY_V2)
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO { public uint cbStruct; public string pcwszFilePath; public IntPtr hFile; public IntPtr pgKnownSubject; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct; public IntPtr pPolicyCallbackData; public IntPtr pSIPClientData; public uint dwUIChoice; public uint fdwRevocationChecks;
+            public uint dwUnionChoice; public IntPtr pFile; public uint dwStateAction; public IntPtr hWVTStateData; public IntPtr pwszURLReference;
+            public uint dwProvFlags; public uint dwUIContext; public IntPtr pSignatureSettings;
+        }
+
         // Utente selezionato (in caso di sostituzione)
         private IdMwUser _userId = null;
 
@@ -382,6 +397,7 @@ namespace Elvetia.PDS.Framework
                         if (threadArray[i].IsBusy || threadArray[i].CancellationPending)
                         {
                             threadArray[i].CancelAsync();
+                            busy = true;
                             break;
                         }
                         else
@@ -392,7 +408,12 @@ namespace Elvetia.PDS.Framework
                         }
                     }
                 }
-                if (busy) System.Threading.Thread.Sleep(50);
+                if (busy)
+                {
+                    // Il completamento di un worker è recapitato al thread che lo ha avviato: lo si lascia eseguire durante l'attesa
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(50);
+                }
             }
         }
 
@@ -512,7 +533,7 @@ namespace Elvetia.PDS.Framework
                     Dictionary<String, QueueParameter> parameters = rowAfterStoreAndPush.DataExt.DecodeParameters();
 
                     // Se l'invio è verso SAASPE non dobbiamo stampare
-                    if (parameters.GetParameter("Servizio").Equals("SAASPE")) {
+                    if ("SAASPE".Equals(parameters.GetParameter("Servizio"))) {
 
                         printAllowed = false;
                     }
@@ -524,7 +545,7 @@ namespace Elvetia.PDS.Framework
                             String project_from_preferences = parameters.GetParameter("Progetto");
                             String ssn_concesso = parameters.GetParameter("ConcessoSsn");
 
-                            if (project_from_preferences.ToLower() == "siss")
+                            if ("siss".Equals(project_from_preferences, StringComparison.OrdinalIgnoreCase))
                             {
                                 // STAMPO LA FASCIA C
                                 if (ssn_concesso != "true" && Utils.GestioneStudio_CollaboratoreStampaNonConcessi())
@@ -669,7 +690,7 @@ namespace Elvetia.PDS.Framework
 
             // Do not change this code. 
             // Put cleanup code in Dispose(bool disposing) above.
-            Dispose(true);
+            Dispose(false);
         }
 
         /// <summary>
@@ -678,6 +699,7 @@ namespace Elvetia.PDS.Framework
         public void Dispose()
         {
             Dispose(true);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -1079,7 +1101,7 @@ namespace Elvetia.PDS.Framework
 
             if (onProp != null)
             {
-                onPropVal = "yes|si|1|true".Contains(onProp.ToLower());
+                onPropVal = "yes|si|1|true".Split('|').Contains(onProp.ToLower());
             }
             else
             {
@@ -1228,6 +1250,10 @@ namespace Elvetia.PDS.Framework
             catch (Exception e)
             {
                 throw e;
+            }
+            finally
+            {
+                p.Dispose();
             }
         }
         public string GetMySostituteIdMwEsa(string userId)
@@ -1633,6 +1659,7 @@ namespace Elvetia.PDS.Framework
             catch (Exception e)
             {
                 Core.logger.Error("_make_and_store_prescriptionMT Error", e);
+                throw;
             }
 
             return newRow;
@@ -3401,6 +3428,24 @@ namespace Elvetia.PDS.Framework
 
             try
             {
+                // La firma deve coprire il contenuto del file: un file modificato non passa anche se conserva il certificato
+                var fileInfo = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)), pcwszFilePath = dllPath };
+                IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+                int trust;
+                try
+                {
+                    Marshal.StructureToPtr(fileInfo, pFile, false);
+                    // WTD_UI_NONE = 2, WTD_REVOKE_NONE = 0 (la revoca è verificata sotto sulla catena), WTD_CHOICE_FILE = 1
+                    var trustData = new WINTRUST_DATA { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                    trust = WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref trustData);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(pFile);
+                }
+                if (trust != 0)
+                    throw new Exception("Firma non valida o revocata:\n0x" + trust.ToString("X8"));
+
                 var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(dllPath));
 
                 if (!cert.Subject.Contains(expectedSubject))

@@ -90,6 +90,10 @@ namespace Elvetia.PDS.Framework {
                         }
 
                         Paziente paziente = PdsFrmwk.DataManager.Base.GetPaziente(patient_id.ConvertToHexIfNeeded());
+                        // Patients that cannot be loaded are skipped, as in _send_mail.
+                        if (paziente == null) {
+                            continue;
+                        }
                         if ("yes".Equals((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_sms", null))) {
 
                             Dictionary<string, QueueParameter> parameters = rx_list.First().DataExt.DecodeParameters();
@@ -280,6 +284,8 @@ namespace Elvetia.PDS.Framework {
 
                             // Manda email
                             _commonFeature.Send_mail_do(patient_id, paziente.Email, ids);
+                            // Sent: these rows are no longer set back if a later patient fails.
+                            sended_rows.Clear();
 
                             // reload grid
                             reloadPrescriptions = true;
@@ -292,9 +298,9 @@ namespace Elvetia.PDS.Framework {
                 ucPrescriprion1.UncheckPrescriptions();
             } catch (System.Exception ex) {
 
-                // Every row added to sended_rows already had its status and dataset moved to the
-                // requested version; on any exception all of them, including patients whose mail
-                // went out, are set back to their own DataSetVersion and Printed values.
+                // Every row left in sended_rows had its status and dataset moved to the requested
+                // version but its mail did not go out; on any exception they are set back to their
+                // own DataSetVersion and Printed values.
                 foreach (Beans.QueueRow q in sended_rows) {
                     _commonFeature.adjust_status_and_dataset(q.Id, q.DataSetVersion, q.Printed);
                 }
@@ -433,8 +439,8 @@ namespace Elvetia.PDS.Framework {
         }
 
         /// <summary>
-        /// The UI is disabled before the check; on the early return only the cursor is reset, so
-        /// btn_aggiorna stays disabled and the status text stays in place.
+        /// The UI is disabled before the check; the early return enables btn_aggiorna again and
+        /// clears the status text, as the end of the handler does.
         /// </summary>
         private void ucRicettaAdv1_OnPrescriptionMail(object sender, EventHandler e) {
 
@@ -453,6 +459,8 @@ namespace Elvetia.PDS.Framework {
                 object res = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", key, PdsFrmwk.DataManager.Base.User.CodiceRegione);
                 if (!GenericUtils.string2logic(res == null ? "no" : res.ToString())) {
                     MessageBox.Show("La prescrizione selezionata non è valida per l'invio per email.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    btn_aggiorna.Enabled = true;
+                    toolStripStatusLabel1.Text = "";
                     this.Cursor = Cursors.Default;
                     return;
                 }
@@ -512,6 +520,8 @@ namespace Elvetia.PDS.Framework {
                 object res = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", key, PdsFrmwk.DataManager.Base.User.CodiceRegione);
                 if (!GenericUtils.string2logic(res == null ? "no" : res.ToString())) {
                     MessageBox.Show("La prescrizione selezionata non è valida per l'invio NRE per email.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    btn_aggiorna.Enabled = true;
+                    toolStripStatusLabel1.Text = "";
                     this.Cursor = Cursors.Default;
                     return;
                 }

@@ -100,9 +100,10 @@ namespace Elvetia.PDS.Framework
                 string nomeFile = Path.GetTempPath() + Guid.NewGuid() + ".pdf";
                 // The writer must be closed before Process.Start. Otherwise the PDF viewer could
                 // open a file that is still locked or only partly written.
-                BinaryWriter wr = new BinaryWriter(new FileStream(nomeFile, FileMode.Create));
-                wr.Write(vet, 0, vet.Length);
-                wr.Close();
+                using (BinaryWriter wr = new BinaryWriter(new FileStream(nomeFile, FileMode.Create)))
+                {
+                    wr.Write(vet, 0, vet.Length);
+                }
                 // Process.Start on a .pdf path opens it with the application that the shell has
                 // registered for that extension. If no handler is registered, the call throws and
                 // the error is shown in the message box.
@@ -200,7 +201,7 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Builds the list of users associated with the logged-in user. Any database error is
-        /// swallowed, so the caller gets an empty or partial list and never an exception.
+        /// logged and swallowed, so the caller gets an empty or partial list and never an exception.
         /// </summary>
         private List<User> _load_lista_associati()
         {
@@ -232,9 +233,9 @@ namespace Elvetia.PDS.Framework
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                logger.Error(ex);
             }
 
             return lista;

@@ -210,6 +210,8 @@ namespace Elvetia.PDS.Framework
             reloadPrescriptions = false;
             List<QueueRow> listToIterate = ucPrescriprion1.SelectedPrescriptions();
             List<QueueRow> l_not_printed_prescriptions = new List<QueueRow>();
+            // The versions the rows had before printing, given back to them if a print fails.
+            Dictionary<string, string> original_dataset_versions = new Dictionary<string, string>();
             if (listToIterate.Count > 0)
             {
 
@@ -232,6 +234,7 @@ namespace Elvetia.PDS.Framework
                                 if (!r.Printed)
                                 {
                                     l_not_printed_prescriptions.Add(r);
+                                    original_dataset_versions[r.Id] = r.DataSetVersion;
                                     // The stored dataset version is set to "2.0" before printing,
                                     // and the in-memory row is kept in step, so the print routine
                                     // sees the same version as the database.
@@ -267,15 +270,18 @@ namespace Elvetia.PDS.Framework
                                 }
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
                             // On failure, every row collected so far in this batch, not only the
-                            // current one, is passed back to adjust_status_and_dataset. The loop
-                            // then moves on to the next selected row.
+                            // current one, is passed back to adjust_status_and_dataset with the
+                            // version it had before printing. The user is told, and the loop then
+                            // moves on to the next selected row.
                             foreach (QueueRow nr in l_not_printed_prescriptions)
                             {
-                                _commonFeature.adjust_status_and_dataset(nr.Id, nr.DataSetVersion, nr.Printed);
+                                _commonFeature.adjust_status_and_dataset(nr.Id, original_dataset_versions[nr.Id], nr.Printed);
                             }
+                            logger.Error(ex);
+                            Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Errore nella stampa della prescrizione" + Environment.NewLine + ex.Message, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                     }
                 }
@@ -354,8 +360,8 @@ namespace Elvetia.PDS.Framework
         }
 
         /// <summary>
-        /// Disposes idle workers and sets their slots to null. When it reaches a busy or cancelling
-        /// worker it requests cancel and stops that pass. It loops only while the last pass
+        /// Disposes idle workers and sets their slots to null. A busy or cancelling worker is asked
+        /// to cancel and the pass goes on with the next one. It loops only while the last pass
         /// disposed something.
         /// </summary>
         private void FinalizeBackgoundWorkers()
@@ -371,7 +377,7 @@ namespace Elvetia.PDS.Framework
                         if (threadArray[id].IsBusy || threadArray[id].CancellationPending)
                         {
                             threadArray[id].CancelAsync();
-                            break;
+                            continue;
                         }
                         else
                         {
@@ -403,6 +409,8 @@ namespace Elvetia.PDS.Framework
             }
             catch
             {
+                // Passed on as e.Error: completion logs it and does not reload or reselect.
+                throw;
             }
         }
 

@@ -633,9 +633,11 @@ namespace Elvetia.PDS.Framework
 
 		private void anteprimaInStampaDirettaToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			// This handler only ever turns the preview off. It never turns it back on.
-			PdsPreferences.Current.PreviewStampaDiretta = false;
+			// Each click switches the preview on or off, and the menu item's check mark follows.
+			PdsPreferences.Current.PreviewStampaDiretta = !PdsPreferences.Current.PreviewStampaDiretta;
 			PdsPreferences.Current.Save();
+			if (sender is ToolStripMenuItem item)
+				item.Checked = PdsPreferences.Current.PreviewStampaDiretta;
 		}
 
 		private void Ricetta_FormClosed(object sender, FormClosedEventArgs e)
@@ -760,7 +762,9 @@ namespace Elvetia.PDS.Framework
 
 				//Se non è stato ancora selezionato dall'utente un paziente usa quello di default
 				IdMwUser idToGetPrescription = SelectedID ?? PdsFrmwk.DataManager.Base.User.IdMw;
-				User u = cmb_utenti.Items.Cast<User>().FirstOrDefault(usr => usr.IdMw == idToGetPrescription);
+				// With no doctor selected the id is the logged-in user's, who may not be in the combo
+				// (a collaborator never is); then the logged-in user is taken as he is.
+				User u = cmb_utenti.Items.Cast<User>().FirstOrDefault(usr => usr.IdMw == idToGetPrescription) ?? PdsFrmwk.DataManager.Base.User;
 
 				if (!SyncTokenJWT.IsCloudUsable(isSSOActive, u.CodiceFiscale, _rrs_user, _rrs_pwd))
 				{
@@ -777,9 +781,9 @@ namespace Elvetia.PDS.Framework
 			}
 			LoadAndShowPrescriptions(true);
 			int cnt = this.ucPrescriprion1.Prescriptions.Count;
-			// While the cloud is active, the button stays disabled until the background count
-			// completes.
-			if (!_cloudActive)
+			// While the background count runs, the button stays disabled until it completes; when
+			// no count was started, it is enabled here.
+			if (!_cloudActive || !background_LoadFromCloud.IsBusy)
 				btn_aggiorna.Enabled = true;
 
 			this.Cursor = Cursors.Default;

@@ -427,8 +427,10 @@ namespace Elvetia.PDS.Framework
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				logger.Error(this, ex);
+				TopMostMessageBox.Show(ex.Message, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			}
 			finally
 			{

@@ -156,11 +156,18 @@ namespace Elvetia.PDS.Framework
                 }
 
                 // The disable-timer flag is cleared just for this reload so the list refresh runs
-                // now, then restored to its previous value. It is not forced back on.
+                // now, then restored to its previous value, even when the reload throws. It is not
+                // forced back on.
                 var _old_disable_timer_activity = disableTimerActive;
                 disableTimerActive = false;
-                this.LoadAndShowPrescriptions(true);
-                disableTimerActive = _old_disable_timer_activity;
+                try
+                {
+                    this.LoadAndShowPrescriptions(true);
+                }
+                finally
+                {
+                    disableTimerActive = _old_disable_timer_activity;
+                }
 
             }
             catch (Exception ex)

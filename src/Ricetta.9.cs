@@ -566,10 +566,9 @@ namespace Elvetia.PDS.Framework
 			catch (Exception ex)
 			{
 				// Every failure, including timeouts, becomes a JSON object with ErrorMessage, so
-				// this method never throws. The exception text is inserted unescaped, so a message
-				// containing a double quote produces JSON that JObject.Parse in the caller will
-				// reject.
-				tb_response = "{ErrorMessage:\"" + ex.Message + "\"}"; ;
+				// this method never throws. The exception text is written as a JSON string, so a
+				// message containing a double quote or a backslash still parses in the caller.
+				tb_response = "{ErrorMessage:" + JsonConvert.ToString(ex.Message) + "}";
 			}
 			return tb_response;
 		}
@@ -594,13 +593,16 @@ namespace Elvetia.PDS.Framework
 			bool notConcession = false;
 			String sNotConcession = String.Empty;
 
-			RegistryKey oKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Elvetia-Dedalus", true);
+			RegistryKey oKey = null;
 			// CONTROLLO ESISTENZA CHIAVE DI REGISTRO, SE NON C'È LA CREO
 			try
 			{
+				// Opening HKLM for writing needs administrative rights; without them the open throws
+				// and the result stays false.
+				oKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Elvetia-Dedalus", true);
 				// GetValue returns null for a missing value, so ToString throws here and the catch
-				// creates it. If the key itself is missing, oKey is null and the SetValue in the
-				// catch throws as well.
+				// creates it. If the key itself is missing, oKey is null, this line throws too and
+				// the result stays false.
 				sNotConcession = oKey.GetValue("GestioneStudio_CollaboratoreStampaNonConcessi").ToString();
 				if (!String.IsNullOrEmpty(sNotConcession))
 				{
@@ -612,8 +614,14 @@ namespace Elvetia.PDS.Framework
 			catch (Exception)
 			{
 				// Creates the value empty so later reads find it; an empty value leaves
-				// notConcession false. Opening HKLM for writing needs administrative rights.
-				oKey.SetValue("GestioneStudio_CollaboratoreStampaNonConcessi", "");
+				// notConcession false.
+				if (oKey != null)
+					oKey.SetValue("GestioneStudio_CollaboratoreStampaNonConcessi", "");
+			}
+			finally
+			{
+				if (oKey != null)
+					oKey.Close();
 			}
 
 			return notConcession;

@@ -326,6 +326,7 @@ namespace Elvetia.PDS.Framework {
     /// had just before the lock, not a fixed state.
     /// </summary>
     private async void disableButtonsWithTimer() {
+      bool lockRunning = this.disableTimerActive;
       // Read by the selection handler: while this flag is set, a new selection re-enables the
       // locked buttons at once instead of waiting for the delay.
       this.disableTimerActive = true;
@@ -334,9 +335,13 @@ namespace Elvetia.PDS.Framework {
       // and is 5000 when unset or empty. A non-numeric value makes Convert.ToInt32 throw, and that
       // throw is lost inside an async void method.
       int adailyArchivingInterval = String.IsNullOrEmpty(settingsValue) ? 5000 : Convert.ToInt32(settingsValue);
-      tsPdfViewerStatus = this.ucRicettaAdv1.ucPdfViewer1.tsPdfViewer.Enabled;
-      btnSendToCloudStatus = this.btn_cloudExplorer.Enabled;
-      btnGetFromCloudStatus = this.btn_presription_get_from_cloud.Enabled;
+      // A lock still running has already saved the states from before it, and the buttons are
+      // now off, so a second call keeps those states.
+      if (!lockRunning) {
+        tsPdfViewerStatus = this.ucRicettaAdv1.ucPdfViewer1.tsPdfViewer.Enabled;
+        btnSendToCloudStatus = this.btn_cloudExplorer.Enabled;
+        btnGetFromCloudStatus = this.btn_presription_get_from_cloud.Enabled;
+      }
 
       this.ucRicettaAdv1.ucPdfViewer1.tsPdfViewer.Enabled = false;
       this.btn_cloudExplorer.Enabled = false;

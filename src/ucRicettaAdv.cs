@@ -270,6 +270,7 @@ namespace Elvetia.PDS.Framework
                                 {
                                     Graphics g = Graphics.FromImage(img);
                                     Font _oFont = new Font("Helvetica", 60);
+                                    SolidBrush _oBrush = new SolidBrush(Color.FromArgb(50, Color.Red));
                                     PointF _oPointF = new PointF(250, 0);
 
                                     g.RotateTransform(30);
@@ -280,17 +281,20 @@ namespace Elvetia.PDS.Framework
                                     if (sqlParameters?.GetParameter("Servizio")?.Equals("SAASPE") == true)
 
                                         g.DrawString("DA CANCELLARE", _oFont,
-                                                 new SolidBrush(Color.FromArgb(50, Color.Red)),
+                                                 _oBrush,
                                                  _oPointF);
                                     else if (rowRicetta.Status == PrescriptionStatus.Deleted)
 
                                         g.DrawString("ANNULLATA", _oFont,
-                                                 new SolidBrush(Color.FromArgb(50, Color.Red)),
+                                                 _oBrush,
                                                  _oPointF);
                                     else
                                         g.DrawString("ANTEPRIMA", _oFont,
-                                                 new SolidBrush(Color.FromArgb(50, Color.Red)),
+                                                 _oBrush,
                                                  _oPointF);
+                                    _oBrush.Dispose();
+                                    _oFont.Dispose();
+                                    g.Dispose();
                                     ucPdfViewer1.tsPdfViewer.Visible = false;
                                 }
 
@@ -381,8 +385,9 @@ namespace Elvetia.PDS.Framework
                         if (isPrintableWithQRCodes)
                         {
                             using (var ms = new System.IO.MemoryStream())
+                            using (Bitmap a4 = ConvertToA4(promemoria))
                             {
-                                ConvertToA4(promemoria).Save(ms, ImageFormat.Png);
+                                a4.Save(ms, ImageFormat.Png);
                                 List<byte[]> ls = new List<byte[]>() { ms.ToArray() };
                                 var ied = new PdfRenderEngine();
                                 _imgPdfArray = ied.ConvertImgToPdf(ls);

@@ -119,6 +119,10 @@ namespace PDS.Tests
             Assert.StartsWith("STAMPATA SU POSTAZIONE COLLABORATORE", other.Note);
             Assert.Equal(PrescriptionStatus.Processed, paper.Status);
             Assert.True(paper.Printed);
+
+            // A row that can't be stored (here no Progetto) is no success.
+            Assert.ThrowsAny<Exception>(() => Push(_medico, "p4aS4", receiver: "M002", dataset: "1.0", ext: Sample[0].Replace("<Param Name=\"Progetto\">VENETO</Param>", "")));
+            Assert.Null(Row("p4aS4"));
         }
 
         [Fact]

@@ -42,6 +42,7 @@ namespace PDS.Tests
 
         public void Dispose()
         {
+            GlobalsPds.UserIdPrinterSettings = null;
             Directory.Delete("PDS", true);
             Directory.CreateDirectory(Rooms);
             if (_hostCfg != null)
@@ -49,7 +50,7 @@ namespace PDS.Tests
             if (_prefs != null)
                 File.WriteAllText(Prefs, _prefs);
             SessionTests.Sql("DELETE FROM mille_testi WHERE titolo LIKE 'p6 %'");
-            SessionTests.Sql("DELETE FROM opzioni WHERE utente = 'M001' AND chiave = 'STAMPANTI\\ModuloC'");
+            SessionTests.Sql("DELETE FROM opzioni WHERE utente = 'M001' AND (chiave IN ('STAMPANTI\\ModuloC', 'STAMPANTI\\ModuloC_ACC') OR chiave LIKE 'stampanti\\\\PDF\\\\formato_interno_M_')");
         }
 
         #region P7 printers and rooms
@@ -71,12 +72,15 @@ namespace PDS.Tests
                     Assert.Equal(new[] { "p6 Terapie" }, modulo.Items.Cast<KeyValuePair<string, string>>().Select(i => i.Value).Where(t => t.StartsWith("p6")));
                     Field<CheckBox>(f, "chkModuloTER").Checked = true;
                     modulo.SelectedValue = rowid.ToString();
+                    Assert.Empty(Field<ComboBox>(f, "cmbModuloACC").Items); // checked with no template of its type
+                    Field<CheckBox>(f, "chkModuloACC").Checked = true;
                     Field<Button>(f, "button8").PerformClick();
                 });
 
             PrintersInfo saved = PrintersInfo.Deserialize(File.ReadAllText(room));
             Assert.Equal("PDF", saved.UserSelectedPrinter_get(new IdMwUser("M001")).Demat.Default.Name);
             Assert.Equal(rowid.ToString(), pds.DataManager.Base.GetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC"));
+            Assert.Equal("", pds.DataManager.Base.GetOpzione(TipoOpzione.Sessione, @"STAMPANTI\ModuloC_ACC"));
 
             GlobalsPds.PrinterSettings = null;
             pds.ReloadPrintersConfiguration();
@@ -109,6 +113,16 @@ namespace PDS.Tests
 
             Drive(pds.ConfiguraStampanti,
                 f => Field<ComboBox>(f, "cmbAmbulatori").SelectedIndex = 1,
+                f =>
+                {
+                    Controls(f).OfType<TextBox>().Single().Text = ""; // no name: the room in use stays selected
+                    f.AcceptButton.PerformClick();
+                },
+                f =>
+                {
+                    Assert.Equal("Ambulatorio", Field<ComboBox>(f, "cmbAmbulatori").Text);
+                    Field<ComboBox>(f, "cmbAmbulatori").SelectedIndex = 1;
+                },
                 f =>
                 {
                     Assert.Equal("Ambulatorio", f.Text);
@@ -154,6 +168,62 @@ namespace PDS.Tests
             Assert.Equal("PDF", GlobalsPds.PrinterSettings.UserSelectedPrinter_get(new IdMwUser("M001")).Demat.Default.Name);
         }
 
+        [Fact]
+        public void The_tray_button_of_a_slot_whose_printer_is_no_longer_installed_does_not_crash()
+        {
+            Pds pds = Session("rossi");
+            string room = Room("Sala 1", true, "Spenta");
+            pds.RetrievePrinterInfo();
+
+            Drive(pds.ConfiguraStampanti,
+                f => Field<Button>(f, "btnSetProm").PerformClick(),
+                f => Field<Button>(f, "button8").PerformClick());
+
+            Assert.Equal("Spenta", PrintersInfo.Deserialize(File.ReadAllText(room)).UserSelectedPrinter_get(new IdMwUser("M001")).Demat.Default.Name);
+        }
+
+        [Fact]
+        public void Margins_typed_before_choosing_a_printer_or_for_one_with_none_stored_go_to_its_entry()
+        {
+            Pds pds = Session("rossi");
+            pds.ReloadPrintersConfiguration();
+            GlobalsPds.PrinterSettings.Printers.Clear();
+
+            Drive(pds.ConfiguraStampanti,
+                f =>
+                {
+                    Field<TextBox>(f, "txtMT").Text = "3";
+                    ComboBox printers = Field<ComboBox>(f, "comboBox1");
+                    printers.SelectedIndex = printers.FindStringExact("PDF");
+                    Assert.Equal("0", Field<TextBox>(f, "txtMT").Text);
+                    Field<TextBox>(f, "txtML").Text = "4";
+                    Assert.Equal("4", GlobalsPds.PrinterSettings.Printer_get("PDF", new IdMwUser("M001")).ML);
+                    Field<Button>(f, "button8").PerformClick();
+                });
+        }
+
+        [Fact]
+        public void Editing_a_holder_s_profile_keeps_its_scaling_out_of_the_user_s_own_profile()
+        {
+            Pds pds = Session("rossi");
+            pds.ReloadPrintersConfiguration();
+            string room = Directory.GetFiles(Rooms).Single();
+            GlobalsPds.PrinterSettings.UserSelectedPrinter_add(new PdsUserPrinterSettings { UserId = "M003", PageScaling = 2 });
+            GlobalsPds.UserIdPrinterSettings = "M003";
+
+            Drive(pds.ConfiguraStampanti,
+                f =>
+                {
+                    Assert.True(Field<CheckBox>(f, "chkRiduci").Checked);
+                    Field<CheckBox>(f, "chkAdatta").Checked = true;
+                    Field<Button>(f, "button8").PerformClick();
+                });
+
+            PrintersInfo saved = PrintersInfo.Deserialize(File.ReadAllText(room));
+            Assert.Equal(1, saved.UserSelectedPrinter_get(new IdMwUser("M003")).PageScaling);
+            Assert.Equal(0, saved.UserSelectedPrinter_get(new IdMwUser("M001")).PageScaling);
+        }
+
         #endregion
 
         #region P7 pad barcodes
@@ -172,6 +242,20 @@ namespace PDS.Tests
 
             Assert.Equal("050261234567020", client.ReadBarcode("PDF", out bool inverso, out status));
             Assert.EndsWith("\tPDF\t050261234567020\trossi", File.ReadLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "blocchetti.log")).Last());
+        }
+
+        [Fact]
+        public void The_pad_dialog_built_with_its_own_client_saves_the_pad_code()
+        {
+            Barcode.Client.BarcodeClient client = new Barcode.Client.BarcodeClient();
+            client.SetBarcode("PDF", "", false, out int status);
+
+            Drive(() => new Elvetia.PDS.Framework.forms.BarcodeRicetta(client, "050", "26").ShowDialog(),
+                f => Field<ComboBox>(f, "cmbStampanti").SelectedItem = "PDF",
+                f => Pad(f, "050", "26", "1234567", "02", "0"),
+                f => Field<Button>(f, "btnOk").PerformClick());
+
+            Assert.Equal("050261234567020", client.ReadBarcode("PDF", out bool inverso, out status));
         }
 
         [Fact]

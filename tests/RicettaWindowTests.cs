@@ -288,6 +288,8 @@ namespace PDS.Tests
             string unsent = Insert(PrescriptionStatus.Sent, "2.0");
             string rtf = Insert(PrescriptionStatus.Processed, "3.0", change: r => { r.PrintBuffer = Rtf; r.ConcessoSSN = "NO"; r.DataExt = r.DataExt.DecodeParameters().AddParameter("Nrbe", "NRBE1").EncodeParameters(); });
             string red = Insert(PrescriptionStatus.Processed, "1.0", change: r => r.PrintBuffer = "FONT|0|" + "Arial".StringToHex() + "|12|700\r\nTESTO|100|130|0|0|0|0|" + "VERDI GIUSEPPE".StringToHex());
+            // an RTF row whose stored preview has an empty stream
+            string rtfPreview = Insert(PrescriptionStatus.Sent, "2.0", change: r => { r.PrintBuffer = Rtf; r.DataExt = r.DataExt.DecodeParameters().AddParameter("Anteprima", "<printStream><type>rossa</type><data></data></printStream>").EncodeParameters(); });
             Open("Medico", "rossi");
             ucRicettaAdv adv = Field<ucRicettaAdv>("ucRicettaAdv1");
 
@@ -300,6 +302,12 @@ namespace PDS.Tests
             Pump(500);
             Assert.Equal(rtf + "_FasciaCNRBE1.rtf", adv.ImgPdfFileName);
             Assert.True(Toolbar("Stampa").Enabled);
+
+            _ricetta.Riposiziona_su_ricetta_corrente(rtfPreview);
+            Pump(500);
+            Assert.Equal(rtfPreview + "_FasciaC050A0000001.rtf", adv.ImgPdfFileName);
+            Bitmap shown = (Bitmap)((PictureBox)adv.ucPdfViewer1.GetType().GetField("picture", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(adv.ucPdfViewer1)).Image;
+            Assert.True(shown != null && Enumerable.Range(0, shown.Width / 2).Any(x => Enumerable.Range(0, shown.Height / 2).Any(y => shown.GetPixel(x * 2, y * 2).GetBrightness() < 0.5f)), "the row's RTF is drawn");
 
             _ricetta.Riposiziona_su_ricetta_corrente(red);
             Pump(500);
@@ -374,6 +382,67 @@ namespace PDS.Tests
             Assert.Equal(PrescriptionStatus.Deleted, Row(sent).Status);
             Assert.Equal("Prescrizione eliminata dalla maschera del Gestione studio", Row(sent).Note);
             Assert.Equal(PrescriptionStatus.Processed, Row(processed).Status);
+        }
+
+        [Fact]
+        public void Stampa_promemoria_selezionati_tells_the_user_when_a_print_fails()
+        {
+            string id = Insert(PrescriptionStatus.Processed, "2.3", change: r => r.PrintBuffer = "<printStream><type>pdf</type><data>@@ non base64 @@</data></printStream>");
+            Open("Medico", "rossi");
+            Check(id);
+
+            string message = null;
+            Answer(f => { message = Texts(f); f.Close(); });
+            Field<ToolStripMenuItem>("stampaPromeoriaSelezionatitoolStripMenuItem").PerformClick();
+
+            Assert.Contains("Errore nella stampa della prescrizione", message);
+        }
+
+        [Fact]
+        public void Email_refused_for_a_prescription_not_granted_by_the_SSN_leaves_the_window_ready()
+        {
+            string id = Insert(PrescriptionStatus.Processed, "2.0", change: r => r.ConcessoSSN = "NO");
+            Open("Medico", "rossi");
+            _ricetta.Riposiziona_su_ricetta_corrente(id);
+            Pump(500);
+
+            string message = null;
+            Answer(f => { message = Texts(f); f.Close(); });
+            Toolbar("Email").PerformClick();
+            Assert.Contains("non è valida per l'invio per email", message);
+            Assert.True(Field<Button>("btn_aggiorna").Enabled);
+            Assert.Equal(string.Empty, Field<ToolStripStatusLabel>("toolStripStatusLabel1").Text);
+
+            // The NRE mail, which the toolbar offers only where the region switches it on.
+            message = null;
+            Answer(f => { message = Texts(f); f.Close(); });
+            typeof(Ricetta).GetMethod("ucRicettaAdv1_OnPrescriptionMailNRE", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_ricetta, new object[] { null, null });
+            Assert.Contains("non è valida per l'invio NRE per email", message);
+            Assert.True(Field<Button>("btn_aggiorna").Enabled);
+            Assert.Equal(string.Empty, Field<ToolStripStatusLabel>("toolStripStatusLabel1").Text);
+        }
+
+        [Fact]
+        public void Aggiorna_of_the_secretary_with_no_doctor_selected_enables_the_button_again_with_the_cloud_active()
+        {
+            Assert.True(CommonFeature.IsCloudConfigurato(), "start the cloud stand-in: tools/start-cloud.sh");
+            Open("Segretaria", "bianchi");
+            _ricetta.SelectedID = null;
+            typeof(Ricetta).GetField("isSSOActive", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_ricetta, true);
+            typeof(Ricetta).GetField("_cloudActive", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_ricetta, true);
+
+            Click("btn_aggiorna");
+
+            Assert.True(Field<Button>("btn_aggiorna").Enabled);
+        }
+
+        [Fact]
+        public void The_collaborator_print_setting_is_off_when_its_registry_key_is_missing()
+        {
+            Assert.Null(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Elvetia-Dedalus"));
+            MethodInfo check = typeof(Elvetia.PDS.Framework.Utils).GetMethod("GestioneStudio_CollaboratoreStampaNonConcessi", BindingFlags.Static | BindingFlags.NonPublic);
+
+            Assert.False((bool)check.Invoke(null, null));
         }
 
         #endregion

@@ -40,7 +40,10 @@ namespace PDS.Tests
             var pds = new Pds();
             try
             {
+                // The empty value that Login writes when the key is missing leaves A4 to A5 off.
+                Sql("INSERT INTO mw_properties (sezione, chiave, regione, valore) VALUES ('', 'GestioneStudio_Promemoria_A4_to_A5', '', '') ON CONFLICT (sezione, chiave, regione) DO UPDATE SET valore = ''");
                 Assert.True(pds.Login("rossi", "rossi", "M001", "Medico"));
+                Assert.False(Elvetia.PDS.Contract.GlobalsPds.A4toA5);
                 Assert.Equal("RUNNING", pds.GetChatStatus());
                 Assert.True(pds.SelectPatient("P001"));
                 string richiesta = System.IO.Path.Combine(System.IO.Directory.CreateDirectory("notifiche").FullName, "SISS_TOKEN_test");

@@ -220,9 +220,9 @@ namespace Elvetia.PDS.Framework.forms
                 }
 
                 // A pad already sent is also only a warning. _millewinDataManager is set only by
-                // the four-argument constructor; with the three-argument one this line has no data
-                // manager to call.
-                if (_millewinDataManager.Base.EsisteBarCodeInDB(barCode))
+                // the four-argument constructor; with the three-argument one there is no data
+                // manager to ask, and the test is skipped.
+                if (_millewinDataManager != null && _millewinDataManager.Base.EsisteBarCodeInDB(barCode))
                 {
                     if (MessageBox.Show(@"Risultano già inviate ricette appartenenti al blocchetto indicato."
                         + Environment.NewLine + @" Proseguire comunque?", @"Attenzione", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)

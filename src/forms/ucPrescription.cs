@@ -11,6 +11,7 @@ namespace Elvetia.PDS.Framework.forms
 {
   public partial class ucPrescription : UserControl {
     private Control _current_target = null;
+    private ToolTip _toolTip = null;
 
     public List<Beans.QueueRow> Prescriptions { get; private set; } = new List<Beans.QueueRow>();
     private bool isPrescriptionPreview = false;
@@ -24,11 +25,14 @@ namespace Elvetia.PDS.Framework.forms
 
     public int PrescriptionsCount() { return Prescriptions.Count; }
     /// <summary>
-    /// Rebuilds the list from scratch: old controls and the previous Prescriptions list are
-    /// dropped, so every entry in Controls is a CheckBox whose Name is an Id held in Prescriptions.
+    /// Rebuilds the list from scratch: old controls are disposed and the previous Prescriptions list
+    /// and current row are dropped, so every entry in Controls is a CheckBox whose Name is an Id held
+    /// in Prescriptions.
     /// </summary>
     public void RenderPrescriptions(List<Beans.QueueRow> prescriptions, bool onlySecretary = false, bool hideCheck = false) {
+      foreach (Control c in base.Controls.Cast<Control>().ToList()) c.Dispose();
       base.Controls.Clear();
+      _current_target = null;
 
       int top = 5;
       int controlwidth = hideCheck ? 0 : 15;
@@ -168,8 +172,8 @@ namespace Elvetia.PDS.Framework.forms
     private void btn_MouseHover(object sender, EventArgs e) {
       if (isPrescriptionPreview) return;
       var btn = sender as CheckBox;
-      var t = new ToolTip();
-      t.SetToolTip(btn,"Tasto destro del mouse per le funzionalità aggiuntive");
+      if (_toolTip == null) _toolTip = new ToolTip(components);
+      _toolTip.SetToolTip(btn,"Tasto destro del mouse per le funzionalità aggiuntive");
     }
 
     private System.Drawing.Image GetImage(Beans.QueueRow prescription) {
