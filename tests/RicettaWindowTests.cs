@@ -487,6 +487,8 @@ namespace PDS.Tests
             GlobalsPds.PrinterSettings = new PrintersInfo();
             GlobalsPds.PrinterSettings.UserSelectedPrinter_add(settings);
             WaitPrinterIdle();
+            // The window's awaits come back on this thread, as on Gestione Studio's, and not on the runner's pool.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             _ricetta = new Ricetta(new NotifyIcon(), pds, false, null);
             _ricetta.Show();
             Pump(1500);
