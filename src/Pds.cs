@@ -205,7 +205,7 @@ namespace Elvetia.PDS.Framework
 
         private void InitializeBackgoundWorkers()
         {
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < MAX_WORKERS; i++)
             {
                 threadArray[i] = new BackgroundWorker();
                 threadArray[i].DoWork += new DoWorkEventHandler(backgroundWorkerFiles_DoWork);
@@ -390,7 +390,7 @@ namespace Elvetia.PDS.Framework
             while (busy)
             {
                 busy = !busy;
-                for (int i = 0; i < 20; i++)
+                for (int i = 0; i < MAX_WORKERS; i++)
                 {
                     if (threadArray[i] != null)
                     {
@@ -464,7 +464,7 @@ namespace Elvetia.PDS.Framework
 
             while (busy)
             {
-                for (int i = 0; i < 20; i++)
+                for (int i = 0; i < MAX_WORKERS; i++)
                 {
                     if (!threadArray[i].IsBusy)
                     {
@@ -479,7 +479,7 @@ namespace Elvetia.PDS.Framework
                 }
                 if (busy)
                 {
-                    Core.logger.Warn("WARNING: ALL " + 20 + " THREADS ARE BUSY");
+                    Core.logger.Warn("WARNING: ALL " + MAX_WORKERS + " THREADS ARE BUSY");
                     System.Threading.Thread.Sleep(50);
                 }
             }
@@ -571,7 +571,7 @@ namespace Elvetia.PDS.Framework
                     && qDataExt.ToUpper().Contains("SAASPE")
                     && qDataExt.DecodeParameters().GetParameter("Servizio") == "SAASPE")
                 {
-                    return !(promemoria.Status == 4);
+                    return !(promemoria.Status == ESITO_RIFIUTATA);
                 }
             }
             catch (MailException mEx)
@@ -1494,22 +1494,22 @@ namespace Elvetia.PDS.Framework
                     if (t.Status == TaskStatus.RanToCompletion)
                     {
                         success = t.Result;
-                        outcome = success ? 1 : 0;
+                        outcome = success ? ASYNC_OUTCOME_SUCCESS : ASYNC_OUTCOME_FAIL;
                     }
                     else if (t.Status == TaskStatus.Faulted)
                     {
                         Core.logger.Error($"SAASPE Async: Task faulted {prescriptionId}", t.Exception);
-                        outcome = 0;
+                        outcome = ASYNC_OUTCOME_FAIL;
                     }
                     else if (t.Status == TaskStatus.Canceled)
                     {
                         Core.logger.Error($"SAASPE Async: Task cancelled {prescriptionId}");
-                        outcome = 0;
+                        outcome = ASYNC_OUTCOME_FAIL;
                     }
                     else
                     {
                         Core.logger.Error($"SAASPE Async: Task unexpected status {prescriptionId}: {t.Status}");
-                        outcome = 0;
+                        outcome = ASYNC_OUTCOME_FAIL;
                     }
 
                     // Conservo il risultato dell'invio, verrà letto in GetPrescriptionAsyncOutcome
@@ -1588,7 +1588,7 @@ namespace Elvetia.PDS.Framework
                 newRow.PrescriptionId = prescriptionId; // #4 PRE->prescriptionId,POST->?
                 newRow.ReceiverId = receiverId.IdStr; // #5 PRE->receiverIdMw,POST->?
                 newRow.SenderId = senderId.IdStr; // #6 PRE->senderIdMw,  POST->?
-                newRow.Status = (senderId.IdEsa == receiverId.IdEsa) ? PrescriptionStatus.Sent : PrescriptionStatus.Sent; // #7 PRE->PdsConst.PRE_PRESCRIPTION_STATUS,POST->?
+                newRow.Status = PrescriptionStatus.Sent; // #7 PRE->PdsConst.PRE_PRESCRIPTION_STATUS,POST->?
                 newRow.DateUpd = DateTime.Now; // #8 PRE->DateTime.Now, POST->?
                 newRow.TimeLast = DateTime.Now; //
                 newRow.PrintBuffer = qDataPrint; // #9 PRE->qDataPrint,   POST->?

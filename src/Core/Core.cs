@@ -22,7 +22,7 @@ namespace Elvetia.PDS.Framework
         protected static ILog logger = LogManager.GetLogger(typeof(Core));
 
         /// <summary>Numero dei worker per l'elaborazione in background delle righe di coda.</summary>
-        private const int MAX_WORKERS = 20;
+        protected const int MAX_WORKERS = 20;
 
         protected string _role;
         protected string _username;
