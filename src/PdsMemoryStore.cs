@@ -14,28 +14,28 @@ namespace Elvetia.PDS.Framework
 
         public PdsMemoryStore() { }
 
-        public QueueRow this[string elemetId]
+        public QueueRow this[string elementId]
         {
             get
             {
                 lock (_elements)
                 {
                     // A missing key returns null instead of throwing.
-                    if (!_elements.ContainsKey(elemetId))
+                    if (!_elements.ContainsKey(elementId))
                     {
                         return null;
                     }
 
-                    return _elements[elemetId];
+                    return _elements[elementId];
                 }
             }
         }
 
-        public QueueRow Load(string elemetId)
+        public QueueRow Load(string elementId)
         {
             lock (_elements)
             {
-                return _elements.ContainsKey(elemetId) ? _elements[elemetId] : null;
+                return _elements.ContainsKey(elementId) ? _elements[elementId] : null;
             }
         }
         public void Save(QueueRow element)
@@ -112,7 +112,7 @@ namespace Elvetia.PDS.Framework
 
                     if (enumerator.MoveNext())
                     {
-                        string elementId = (string)enumerator.Current;
+                        string elementId = enumerator.Current;
 
                         result = _elements[elementId];
 
