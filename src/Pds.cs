@@ -995,7 +995,6 @@ namespace Elvetia.PDS.Framework
                 func.AddParamByRef(parameters.ToString());
 
                 String str = JsonConvert.SerializeObject(func);
-                str = JsonConvert.SerializeObject(func);
                 SendAndWaitResponse(str);
             }
             catch (Exception e)
@@ -2655,10 +2654,9 @@ namespace Elvetia.PDS.Framework
         {
             X509Certificate2 cert;
             User user = new User { IdMw = new IdMwUser(idUtenteMw), CodiceFiscale = codiceFiscaleUtenteMw };
-            Credenziali _credentials = EncryptedCredentialsWrapper.GetCredenziali(credentialsId, isPinRequired, codiceFiscaleIntestatarioCredenziali, user, out cert, usernameSuffix);
-            String[] result = { _credentials.Username, _credentials.Password, _credentials.Pincode, _credentials.DataUltimoRinnovoPassword?.ToString("yyyy-MM-dd"), _credentials.DataUltimoRinnovoPincode?.ToString("yyyy-MM-dd") };
+            Credenziali credenziali = EncryptedCredentialsWrapper.GetCredenziali(credentialsId, isPinRequired, codiceFiscaleIntestatarioCredenziali, user, out cert, usernameSuffix);
 
-            return result;
+            return new String[] { credenziali.Username, credenziali.Password, credenziali.Pincode, credenziali.DataUltimoRinnovoPassword?.ToString("yyyy-MM-dd"), credenziali.DataUltimoRinnovoPincode?.ToString("yyyy-MM-dd") };
         }
 
         /// <summary>
@@ -2677,8 +2675,7 @@ namespace Elvetia.PDS.Framework
         public String GetUsername(String credentialsId, String codiceFiscaleIntestatarioCredenziali, String codiceFiscaleUtenteMw, String idUtenteMw, String usernameSuffix = "_uid")
         {
             User user = new User { IdMw = new IdMwUser(idUtenteMw), CodiceFiscale = codiceFiscaleUtenteMw };
-            String result = EncryptedCredentialsWrapper.GetUsername(credentialsId, codiceFiscaleIntestatarioCredenziali, user, usernameSuffix);
-            return result;
+            return EncryptedCredentialsWrapper.GetUsername(credentialsId, codiceFiscaleIntestatarioCredenziali, user, usernameSuffix);
         }
 
         /// <summary>
@@ -2696,8 +2693,7 @@ namespace Elvetia.PDS.Framework
         public String GetPassword(String credentialsId, String codiceFiscaleIntestatarioCredenziali, String codiceFiscaleUtenteMw, String idUtenteMw)
         {
             User user = new User { IdMw = new IdMwUser(idUtenteMw), CodiceFiscale = codiceFiscaleUtenteMw };
-            String result = EncryptedCredentialsWrapper.GetPassword(credentialsId, codiceFiscaleIntestatarioCredenziali, user);
-            return result;
+            return EncryptedCredentialsWrapper.GetPassword(credentialsId, codiceFiscaleIntestatarioCredenziali, user);
         }
 
         /// <summary>
@@ -2715,8 +2711,7 @@ namespace Elvetia.PDS.Framework
         public String GetPin(String credentialsId, String codiceFiscaleIntestatarioCredenziali, String codiceFiscaleUtenteMw, String idUtenteMw)
         {
             User user = new User { IdMw = new IdMwUser(idUtenteMw), CodiceFiscale = codiceFiscaleUtenteMw };
-            String result = EncryptedCredentialsWrapper.GetPin(credentialsId, codiceFiscaleIntestatarioCredenziali, user);
-            return result;
+            return EncryptedCredentialsWrapper.GetPin(credentialsId, codiceFiscaleIntestatarioCredenziali, user);
         }
 
         /// <summary>
