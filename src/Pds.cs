@@ -95,7 +95,7 @@ namespace Elvetia.PDS.Framework
         private PdsHttHelper _ThinChatClientHttpHelper;
 
         // MULTI THREAD RICETTE
-        private string _queueRowSb;
+        private string _queueRowIds;
         private DBConnectionParams _dbcp = null;
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace Elvetia.PDS.Framework
             try
             {
                 JObject parameters = new JObject();
-                parameters.Add("_rows", JsonConvert.SerializeObject(this._queueRowSb));
+                parameters.Add("_rows", JsonConvert.SerializeObject(this._queueRowIds));
 
                 RGRegoleFuncProt func = new RGRegoleFuncProt("PROCESS_ROW_LIST", true);
                 func.AddParamByRef(parameters.ToString());
@@ -503,7 +503,7 @@ namespace Elvetia.PDS.Framework
             }
             finally
             {
-                _queueRowSb = String.Empty;
+                _queueRowIds = String.Empty;
                 _inizioCiclo = false;
             }
         }
@@ -655,7 +655,7 @@ namespace Elvetia.PDS.Framework
             logger = LogManager.GetLogger(typeof(Pds));
 
             _ThinChatClientHttpHelper = new PdsHttHelper("127.0.0.1", 10101, false);
-            _queueRowSb = String.Empty;
+            _queueRowIds = String.Empty;
 
             logger.Info("PDS Inizializzato (millewin)");
         }
@@ -1348,7 +1348,7 @@ namespace Elvetia.PDS.Framework
                 //al termine della fase di inserimento le fasi verranno inviate a PDS che le metterà in coda di trasmissione
                 if (_inizioCiclo)
                 {
-                    _queueRowSb = _queueRowSb + "|" + row.Id;
+                    _queueRowIds = _queueRowIds + "|" + row.Id;
                 }
 
                 //Se non è in corso di generazione SAASPE mi interessa l'errore e esco con False
@@ -1605,12 +1605,12 @@ namespace Elvetia.PDS.Framework
                 newRow.TitolareNome = nome_titolare;
                 if (!string.IsNullOrEmpty(iup)) newRow.Iup = iup;
 
-                string aus = string.Empty;
+                string separatore = string.Empty;
 
                 if (!string.IsNullOrEmpty(notePrint))
                 {
                     newRow.Note = notePrint;
-                    aus = " - ";
+                    separatore = " - ";
                 }
 
                 parametri.AddParameter("stampaDiretta", stampaDiretta.ToString());
@@ -1626,20 +1626,20 @@ namespace Elvetia.PDS.Framework
                     string progetto = parametri.GetParameter("Progetto");
 
                     if (!newRow.DataSetVersion.StartsWith("3."))
-                        newRow.Note = newRow.Note + aus + "PRONTA PER INVIO AL PROGETTO DEMAT " + progetto;
+                        newRow.Note = newRow.Note + separatore + "PRONTA PER INVIO AL PROGETTO DEMAT " + progetto;
                     else
-                        newRow.Note = newRow.Note + aus + "RICETTA NON SSN PREDISPOSTA PER LA VALIDAZIONE E L'INVIO DIGITALE";
+                        newRow.Note = newRow.Note + separatore + "RICETTA NON SSN PREDISPOSTA PER LA VALIDAZIONE E L'INVIO DIGITALE";
                 }
                 else if (newRow.ProjectName.Equals("NO_DEMAT"))
                 {
-                    newRow.Note = newRow.Note + aus + "STAMPATA";
+                    newRow.Note = newRow.Note + separatore + "STAMPATA";
                     newRow.Printed = true;
                     newRow.PrintedBySender = true;
                     newRow.Status = PrescriptionStatus.Processed;
                 }
                 else
                 {
-                    newRow.Note = newRow.Note + aus + "PRONTA PER INVIO AL PROGETTO " + newRow.ProjectName;
+                    newRow.Note = newRow.Note + separatore + "PRONTA PER INVIO AL PROGETTO " + newRow.ProjectName;
                 }
 
                 //AGGIUNGO LA RICETTA AL QUEUENG _queue
@@ -1720,9 +1720,9 @@ namespace Elvetia.PDS.Framework
                         cfg = Configurazione.Deserialize(xml);
                     }
                 }
-                catch (Exception e1)
+                catch (Exception e)
                 {
-                    logger.Error(e1);
+                    logger.Error(e);
                 }
             }
             return cfg;
@@ -1935,8 +1935,8 @@ namespace Elvetia.PDS.Framework
             if (checkSubstitution)
                 GestioneUtenti.CheckGuestUserSubstitution();
 
-            GestioneUtenti frm_gs_ambulatorio = new GestioneUtenti();
-            frm_gs_ambulatorio.ShowDialog();
+            GestioneUtenti frm_gestione_utenti = new GestioneUtenti();
+            frm_gestione_utenti.ShowDialog();
         }
 
         public static string get_user_figure_info(IdMwUser userIdx)
@@ -2258,14 +2258,14 @@ namespace Elvetia.PDS.Framework
             else
             {
 
-                String plugin_name1 = "FlussiAcnVeneto.dll";
-                if (!File.Exists(Path.Combine(GlobalsPds.PluginPathDir, plugin_name1)))
+                String plugin_name = "FlussiAcnVeneto.dll";
+                if (!File.Exists(Path.Combine(GlobalsPds.PluginPathDir, plugin_name)))
                 {
-                    throw new Exception("Missing " + plugin_name1 + " file in working directory");
+                    throw new Exception("Missing " + plugin_name + " file in working directory");
                 }
-                var pluginAssembly1 = Assembly.LoadFile(Path.Combine(GlobalsPds.PluginPathDir, plugin_name1));
+                var pluginAssembly = Assembly.LoadFile(Path.Combine(GlobalsPds.PluginPathDir, plugin_name));
 
-                Type pluginType = pluginAssembly1.GetType("Elvetia.Veneto.FlussiGUI");
+                Type pluginType = pluginAssembly.GetType("Elvetia.Veneto.FlussiGUI");
 
                 try
                 {
@@ -2461,15 +2461,15 @@ namespace Elvetia.PDS.Framework
                 string ultimaVersioneSchema = schema.DammiUltimaVersioneSchema();
                 string versioneDatabase = schema.DammiVersioneDatabase();
 
-                string[] temp1 = ultimaVersioneSchema.Split('.');
-                string[] temp2 = versioneDatabase.Split('.');
+                string[] ultima = ultimaVersioneSchema.Split('.');
+                string[] database = versioneDatabase.Split('.');
 
                 //Stesso major number ma nuovo minor
-                if ((temp1[0] == temp2[0]) && (int.Parse(temp1[1]) > int.Parse(temp2[1])))
+                if ((ultima[0] == database[0]) && (int.Parse(ultima[1]) > int.Parse(database[1])))
                 {
                     schema.AggiornaSchema(true);
                 }
-                else if ((int.Parse(temp1[0]) > int.Parse(temp2[0])) && ((string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "DB_attiva_messaggi_per_aggiornamento_automatico_schema") != "no"))
+                else if ((int.Parse(ultima[0]) > int.Parse(database[0])) && ((string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "DB_attiva_messaggi_per_aggiornamento_automatico_schema") != "no"))
                 {
                     MessageBox.Show("È richiesto un aggiornamento del database." + Environment.NewLine + Environment.NewLine + "Procedere da Centrale di Controllo, menu:" + Environment.NewLine + "Manutenzione -> Schema Postgresql -> Aggiornamento disponibile -> Aggiorna Schema", "ATTENZIONE!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
@@ -3225,9 +3225,9 @@ namespace Elvetia.PDS.Framework
                 IUser user = ((IUserAdapter<IUser>)new UserAdapter(GlobalsPds.BackEnd.CloneToDbConnectionParams())).GetUserFromId(new IdMwUser(userId).IdStr);
                 string from = '"' + (string.IsNullOrEmpty(user.Qualifica) ? string.Empty : user.Qualifica + ' ') + ((IPdsUser)user).Nome + ' ' + ((IPdsUser)user).Cognome
                     + "\" <no-reply@studio-mailer.example>";
-                List<string> cf = JObject.Parse(jsonPazienti).SelectToken("lista").Children<JObject>().Select(obj => obj["email"].ToString()).ToList<string>();
-                List<string> toIvalidsMails = cf.FindAll(e => new EmailAddress(e).IsValid == false).ToList();
-                List<string> toValidMails = cf.Except(toIvalidsMails).ToList();
+                List<string> mails = JObject.Parse(jsonPazienti).SelectToken("lista").Children<JObject>().Select(paziente => paziente["email"].ToString()).ToList<string>();
+                List<string> toIvalidsMails = mails.FindAll(e => new EmailAddress(e).IsValid == false).ToList();
+                List<string> toValidMails = mails.Except(toIvalidsMails).ToList();
 
                 response = DAO_BASE.MessageDispatcherLogic.SendMailBulk(from, toValidMails, strSubject, strBody, filtro, attachBase64, attachName, ((IPdsUser)user).CodiceFiscale, ((IPdsUser)user).CodiceRegione, proxy);
 
