@@ -44,9 +44,8 @@ namespace Elvetia.PDS.Contract
         /// ricetta tradizionale sulla stampante di Millewin, con l'anteprima se chiesta o se la stampa
         /// diretta non è attiva.
         /// </summary>
-        public void PrintPrescription(QueueRow rowAfterStoreAndPush, bool anteprima, bool ristampa, bool forzaStampa)
+        public void PrintPrescription(QueueRow row, bool anteprima, bool ristampa, bool forzaStampa)
         {
-            QueueRow row = rowAfterStoreAndPush;
             if (row == null || !forzaStampa && (row.Status != PrescriptionStatus.Processed || row.Printed && !ristampa))
             {
                 return;

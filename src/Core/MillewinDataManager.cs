@@ -191,7 +191,7 @@ namespace Elvetia.PDS.BusinessLogic
             {
                 while (dr.Read())
                 {
-                    impegnativa.Add(new XElement(XmlConvert(dr.GetString(0)), MilleDb.Str(dr, "valore")));
+                    impegnativa.Add(new XElement(NomeElemento(dr.GetString(0)), MilleDb.Str(dr, "valore")));
                 }
             }
             var xml = new XElement("publ_impegnativa",
@@ -260,7 +260,7 @@ namespace Elvetia.PDS.BusinessLogic
             return tipo + "|" + utente + "|" + chiave;
         }
 
-        private static string XmlConvert(string nome)
+        private static string NomeElemento(string nome)
         {
             return System.Xml.XmlConvert.EncodeLocalName(nome);
         }
