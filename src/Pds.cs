@@ -758,7 +758,7 @@ namespace Elvetia.PDS.Framework
             catch (Exception e)
             {
                 ManagerProxy.getInstance().DebugMessageManager.MsgDbg("PDS IsPrescriptionLockedForCicloPrescrittivo", e.Message);
-                Core.logger.Error(e);;
+                Core.logger.Error(e);
             }
 
             return result;
@@ -955,17 +955,17 @@ namespace Elvetia.PDS.Framework
                 {
                     RetrievePrinterInfo();
 
-                    int timeout = 0;
+                    int tentativi = 0;
                     bool ret = true;
 
                     do
                     {
                         System.Threading.Thread.Sleep(250);
-                        timeout++;
+                        tentativi++;
 
                         ret = _login_to_pdsThinChatClient(_backEnd, _userId, username, password, role);
 
-                    } while (!ret && timeout < 4);
+                    } while (!ret && tentativi < 4);
 
 
                     logger.Info("Ritorno dal login: " + ret.ToString());
@@ -2133,7 +2133,7 @@ namespace Elvetia.PDS.Framework
                         regionalParams.Add("codice_struttura_firmatario", strutturaErogatrice);
                     }
 
-                    MilleAuth.IAuth authProvider = (new MilleAuth.MwinAuth2F() as MilleAuth.IAuth);
+                    MilleAuth.IAuth authProvider = new MilleAuth.MwinAuth2F();
                     authProvider.setCredenzialiPerDemat(credentials);
                     authProvider.setRegionalParams(regionalParams);
 
