@@ -20,7 +20,7 @@ namespace Elvetia.PDS.Framework
     internal class GestioneUtenti : Form
     {
         private static ILog logger = LogManager.GetLogger(typeof(GestioneUtenti));
-        private IdMwUser _cuurentUserId;
+        private IdMwUser _currentUserId;
         private string _objCfg = String.Empty;
         private DBConnectionParams _dbParams;
         private Boolean _isCloudActive;
@@ -36,13 +36,13 @@ namespace Elvetia.PDS.Framework
         private DataGridViewButtonColumn SceltaSostituto;
         private DataGridViewButtonColumn RimuoviSostituzione;
 
-        public String ObjectConfiguratio
+        public String ObjectConfiguration
         {
             get { return _objCfg; }
         }
         public GestioneUtenti(IdMwUser userId)
         {
-            _cuurentUserId = userId;
+            _currentUserId = userId;
             InitializeComponent();
             toolStripStatus_info.Text = "Non ci sono sostituzioni attive.";
             SynchronizeGuest();
@@ -77,15 +77,15 @@ namespace Elvetia.PDS.Framework
         {
             try
             {
-                if (_cuurentUserId == null)
+                if (_currentUserId == null)
                 {
                     // The parameterless constructor gets here with no user, so the id is taken
                     // from the session. If the session has none, the check is skipped.
                     string userId = MW_SessionParams.Get("PDS_LOGGED_USERID");
                     if (!string.IsNullOrEmpty(userId))
-                        _cuurentUserId = new IdMwUser(userId);
+                        _currentUserId = new IdMwUser(userId);
                 }
-                if (_cuurentUserId != null)
+                if (_currentUserId != null)
                 {
                     using (MilleBridge.Adapter.UserAdapter ua = new MilleBridge.Adapter.UserAdapter(_dbParams))
                     {
@@ -116,7 +116,7 @@ namespace Elvetia.PDS.Framework
                 logger.Error(e);
             }
         }
-        private void dataGridView1_CellClick(object sender, DataGridViewCellEventArgs e)
+        private void viewUtenti_CellClick(object sender, DataGridViewCellEventArgs e)
         {
             // Column 2 is the "Scegli" button. RowIndex -1 is the header row and is ignored.
             if (e.ColumnIndex == 2 && e.RowIndex >= 0)
@@ -310,9 +310,9 @@ namespace Elvetia.PDS.Framework
 
                             if (numFigureContate == 1)
                             {
-                                User sostituto = adoUserDao.FindById(utente.IdMw);
-                                sostituto.SostitutoAttualeIdMw = id;
-                                adoUserDao.SaveOrUpdateFromMW(sostituto, false);
+                                User ospite = adoUserDao.FindById(utente.IdMw);
+                                ospite.SostitutoAttualeIdMw = id;
+                                adoUserDao.SaveOrUpdateFromMW(ospite, false);
                             }
                         }
                     }
@@ -406,7 +406,7 @@ namespace Elvetia.PDS.Framework
             this.viewUtenti.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             this.viewUtenti.Size = new Size(566, 335);
             this.viewUtenti.TabIndex = 0;
-            this.viewUtenti.CellClick += new DataGridViewCellEventHandler(this.dataGridView1_CellClick);
+            this.viewUtenti.CellClick += new DataGridViewCellEventHandler(this.viewUtenti_CellClick);
             // 
             // MedicoTitolare
             // 
