@@ -93,7 +93,7 @@ namespace Elvetia.PDS.Framework
                         IList<string> list = JsonConvert.DeserializeObject<IList<string>>(MW_SessionParams.Get("PDS_LOGGED_USER_ASSOCIATI"));
                         foreach (string codiceFiscale in list)
                         {
-                            //vedo se al medico fiscale ?§ assegnato il repository
+                            //vedo se al medico fiscale è assegnato il repository
                             using (MilleBridge.MilleDbStorage mdbs = new MilleBridge.MilleDbStorage(_dbParams))
                             {
                                 string userIdMw = ua.GetUserFromCF(codiceFiscale).IdMw.IdStr;
@@ -164,7 +164,7 @@ namespace Elvetia.PDS.Framework
                             // database.
                             viewUtenti.Rows[e.RowIndex].Cells[1].Value = sostit.Nome;
                             viewUtenti.Rows[e.RowIndex].Cells[1].Tag = sostit;
-                            User medicoSostituito = adoUser.FindById(userIdMw);  // medico su cui ?? stato premuto il pulsante della sostituzione
+                            User medicoSostituito = adoUser.FindById(userIdMw);  // medico su cui è stato premuto il pulsante della sostituzione
                             medicoSostituito.SostitutoAttualeIdMw = sostit.IdMw;
                             adoUser.SaveOrUpdateFromMW(medicoSostituito, false);
                         }
@@ -247,7 +247,7 @@ namespace Elvetia.PDS.Framework
             {
                 users = adoUser.FindAll();
             }
-            // per ogni utente ospite, verifico se il suo sostituto attuale ?? lui stesso oppure null
+            // per ogni utente ospite, verifico se il suo sostituto attuale è lui stesso oppure null
             // Se per almeno un utente vera la condizione, restituisco false in modo da non far chiudere il popup.
             bool result = users.Where(u => u.Tipo == TipoUtente.Medico && u.SonoOspite && (u.SostitutoAttualeIdMw == null || u.SostitutoAttualeIdMw.IdStr == u.IdMw.IdStr)).Select(u => u.IdMw).Count() > 0;
 
@@ -261,7 +261,7 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Compila i campi Sostituto attuale per i medici ospiti sulla base della figura definita in Medico principale.
-        /// Questo perchè se un medico ?? associato come ospite a un solo medico significa che quella relazione ?? univoca 
+        /// Questo perchè se un medico è associato come ospite a un solo medico significa che quella relazione è univoca 
         /// e tutti i pazienti creati/modificati dal medico ospite devono essere associati al medico di riferimento.
         /// </summary>
         private void SynchronizeGuest()
