@@ -45,7 +45,7 @@ namespace Elvetia.PDS.Framework
         /// While true, the room and holder combo handlers return at once. Configura reloads those
         /// combos, so without this guard the reload would call Configura again.
         /// </summary>
-        bool refreshDiasbled = false;
+        bool refreshDisabled = false;
         private IContainer components;
         private Button button8;
         private TabControl tabControl1;
@@ -136,13 +136,13 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Rebuilds the whole window from GlobalsPds.PrinterSettings. It runs on open and again
-        /// after each room or holder change, with refreshDiasbled raised for the duration.
+        /// after each room or holder change, with refreshDisabled raised for the duration.
         /// </summary>
         private void Configura()
         {
-            refreshDiasbled = true;
+            refreshDisabled = true;
             // Rooms load first. Selecting the one marked InUso would otherwise fire
-            // comboBox2_SelectedIndexChanged while settings are still half loaded.
+            // cmbAmbulatori_SelectedIndexChanged while settings are still half loaded.
             CaricaAmbulatori();
             CaricaMenuStampanti();
             if (_userMw.Tipo != TipoUtente.Segretaria)
@@ -188,7 +188,7 @@ namespace Elvetia.PDS.Framework
                             cmbi.Value = p.IdMw.IdEsa;
                             cmbSost.Items.Add(cmbi);
                             // Preselects the holder whose settings are currently loaded. This
-                            // happens while refreshDiasbled is true, so it does not trigger a
+                            // happens while refreshDisabled is true, so it does not trigger a
                             // reload.
                             if (p.IdMw.IdStr == new IdMwUser(GlobalsPds.UserIdPrinterSettings).IdStr)
                             {
@@ -203,7 +203,7 @@ namespace Elvetia.PDS.Framework
                 }
             }
 
-            refreshDiasbled = false;
+            refreshDisabled = false;
         }
 
         /// <summary>
@@ -1078,12 +1078,12 @@ namespace Elvetia.PDS.Framework
         /// Switching rooms rewrites every room file so that only the chosen one has InUso = true.
         /// The chosen one also becomes the live settings object.
         /// </summary>
-        private void comboBox2_SelectedIndexChanged(object sender, EventArgs e)
+        private void cmbAmbulatori_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (refreshDiasbled == true)
+            if (refreshDisabled == true)
                 return;
 
-            refreshDiasbled = true;
+            refreshDisabled = true;
             if (((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString() != "#")
             {
                 var files = Directory.GetFiles(Path.Combine("PDS", "Ambulatori"), "*.xml");
@@ -1132,7 +1132,7 @@ namespace Elvetia.PDS.Framework
                     cmbAmbulatori.SelectedItem = cmbAmbulatori.Items.Cast<ComboboxItem>().FirstOrDefault(i => i.Value.ToString() == GlobalsPds.PrinterSettings.FileName);
                 }
             }
-            refreshDiasbled = false;
+            refreshDisabled = false;
         }
 
         /// <summary>
@@ -1152,9 +1152,9 @@ namespace Elvetia.PDS.Framework
         /// Renames the selected room in its file and in the combo. An empty answer keeps the old
         /// name.
         /// </summary>
-        private void button7_Click(object sender, EventArgs e)
+        private void btnRinominaAmb_Click(object sender, EventArgs e)
         {
-            refreshDiasbled = true;
+            refreshDisabled = true;
             string StabNew = Interaction.InputBox("Rinomina ambulatorio", "Rinomina", ((ComboboxItem)cmbAmbulatori.SelectedItem).Text, -1, -1);
             if (StabNew != string.Empty)
             {
@@ -1162,7 +1162,7 @@ namespace Elvetia.PDS.Framework
                 GlobalsPds.PrinterSettings.SaveXml(((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString());
                 ((ComboboxItem)cmbAmbulatori.SelectedItem).Text = StabNew;
             }
-            refreshDiasbled = false;
+            refreshDisabled = false;
             Configura();
         }
 
@@ -1170,14 +1170,14 @@ namespace Elvetia.PDS.Framework
         /// Deletes the selected room's file and entry, selects the first entry with the guard raised, then
         /// runs the selection handler once to load it and mark it in use.
         /// </summary>
-        private void button9_Click(object sender, EventArgs e)
+        private void btnEliminaAmb_Click(object sender, EventArgs e)
         {
-            refreshDiasbled = true;
+            refreshDisabled = true;
             File.Delete(((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString());
             cmbAmbulatori.Items.Remove(cmbAmbulatori.SelectedItem);
             cmbAmbulatori.SelectedIndex = 0;
-            refreshDiasbled = false;
-            comboBox2_SelectedIndexChanged(null, null);
+            refreshDisabled = false;
+            cmbAmbulatori_SelectedIndexChanged(null, null);
         }
 
         private Button btnStrumenti;
@@ -1292,7 +1292,7 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         private void cmbSost_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (refreshDiasbled == true)
+            if (refreshDisabled == true)
                 return;
             GlobalsPds.UserIdPrinterSettings = ((ComboboxItem)cmbSost.SelectedItem).Value.ToString();
             Configura();
@@ -2268,7 +2268,7 @@ namespace Elvetia.PDS.Framework
             this.btnEliminaAmb.Text = "ELIMINA";
             this.btnEliminaAmb.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageBeforeText;
             this.btnEliminaAmb.UseVisualStyleBackColor = true;
-            this.btnEliminaAmb.Click += new System.EventHandler(this.button9_Click);
+            this.btnEliminaAmb.Click += new System.EventHandler(this.btnEliminaAmb_Click);
             // 
             // btnRinominaAmb
             // 
@@ -2280,7 +2280,7 @@ namespace Elvetia.PDS.Framework
             this.btnRinominaAmb.Text = "RINOMINA";
             this.btnRinominaAmb.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageBeforeText;
             this.btnRinominaAmb.UseVisualStyleBackColor = true;
-            this.btnRinominaAmb.Click += new System.EventHandler(this.button7_Click);
+            this.btnRinominaAmb.Click += new System.EventHandler(this.btnRinominaAmb_Click);
             // 
             // cmbAmbulatori
             // 
@@ -2290,7 +2290,7 @@ namespace Elvetia.PDS.Framework
             this.cmbAmbulatori.Name = "cmbAmbulatori";
             this.cmbAmbulatori.Size = new System.Drawing.Size(415, 21);
             this.cmbAmbulatori.TabIndex = 1;
-            this.cmbAmbulatori.SelectedIndexChanged += new System.EventHandler(this.comboBox2_SelectedIndexChanged);
+            this.cmbAmbulatori.SelectedIndexChanged += new System.EventHandler(this.cmbAmbulatori_SelectedIndexChanged);
             // 
             // pictureBox7
             // 
