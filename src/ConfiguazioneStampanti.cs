@@ -482,7 +482,6 @@ namespace Elvetia.PDS.Framework
         private void chkGrassetto_CheckStateChanged(object sender, EventArgs e)
         {
             _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\stampa_mai_grassetto", chkGrassetto.Checked ? "1" : "0");
-            PdsUserPrinterSettings sets = new PdsUserPrinterSettings();
             pdsSelectedPrint.StampaMaiGrassetto = chkGrassetto.Checked;
         }
 
@@ -996,7 +995,6 @@ namespace Elvetia.PDS.Framework
         private void chkSelezionaStampante_CheckedChanged(object sender, EventArgs e)
         {
             _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\formato_interno_printsetup", chkSelezionaStampante.Checked ? "1" : "0");
-            PdsUserPrinterSettings sets = new PdsUserPrinterSettings();
             pdsSelectedPrint.SelezionaStampantePrimaDiStampare = chkSelezionaStampante.Checked;
         }
 
@@ -1022,9 +1020,7 @@ namespace Elvetia.PDS.Framework
         private void chkAdatta_CheckedChanged(object sender, EventArgs e)
         {
             if (chkAdatta.Checked) { chkRiduci.Checked = false; }
-            PdsUserPrinterSettings ret = new PdsUserPrinterSettings();
-            ret = pdsSelectedPrint;
-            SetPageScaling(ret);
+            SetPageScaling(pdsSelectedPrint);
         }
 
         /// <summary>
@@ -1053,9 +1049,7 @@ namespace Elvetia.PDS.Framework
         private void chkRiduci_CheckedChanged(object sender, EventArgs e)
         {
             if (chkRiduci.Checked) { chkAdatta.Checked = false; }
-            PdsUserPrinterSettings ret = new PdsUserPrinterSettings();
-            ret = pdsSelectedPrint;
-            SetPageScaling(ret);
+            SetPageScaling(pdsSelectedPrint);
         }
 
         private void btnSetSSN_Click(object sender, EventArgs e)
