@@ -295,11 +295,11 @@ namespace Elvetia.PDS.Framework
         /// Builds a connection through the registered "Npgsql" provider factory. GetFactory throws
         /// if that provider is not registered in the configuration.
         /// </summary>
-        static private DbConnection CreateConnection(string _connectionString)
+        static private DbConnection CreateConnection(string connectionString)
         {
             var factory = DbProviderFactories.GetFactory("Npgsql");
             var ris = factory.CreateConnection();
-            ris.ConnectionString = _connectionString;
+            ris.ConnectionString = connectionString;
             return ris;
         }
 
