@@ -347,21 +347,21 @@ namespace Elvetia.PDS.Framework
                     }
 
                     treeView1.Nodes["root"].Nodes.Add(o.IdMw.IdStr, o.Nome);
-                    var ret = GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw, o.IdMw);
+                    var collaboratorSettings = GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw, o.IdMw);
                     // Creates and registers an empty settings entry for a collaborator who has
                     // none. This lets the tree node tags point at live objects that the property
                     // grid can edit in place.
-                    if (ret == null)
+                    if (collaboratorSettings == null)
                     {
-                        ret = new PdsUserPrinterSettings();
-                        ret.AssociatedId = o.IdMw.IdStr;
-                        ret.UserId = _millewin.User.IdMw.IdStr;
-                        GlobalsPds.PrinterSettings.UserSelectedPrinter_add(ret);
+                        collaboratorSettings = new PdsUserPrinterSettings();
+                        collaboratorSettings.AssociatedId = o.IdMw.IdStr;
+                        collaboratorSettings.UserId = _millewin.User.IdMw.IdStr;
+                        GlobalsPds.PrinterSettings.UserSelectedPrinter_add(collaboratorSettings);
                     }
 
-                    TreeNode tn_Red = new TreeNode() { Text = "Ricetta Rossa", Tag = ret.Red.Default, Name = "prnRed" };
-                    TreeNode tn_White = new TreeNode() { Text = "Ricetta Bianca", Tag = ret.White.Default, Name = "prnWhite" };
-                    TreeNode tn_Proms = new TreeNode() { Text = "Ricetta Dematerializzata", Tag = ret.Demat.Default, Name = "prnDem" };
+                    TreeNode tn_Red = new TreeNode() { Text = "Ricetta Rossa", Tag = collaboratorSettings.Red.Default, Name = "prnRed" };
+                    TreeNode tn_White = new TreeNode() { Text = "Ricetta Bianca", Tag = collaboratorSettings.White.Default, Name = "prnWhite" };
+                    TreeNode tn_Proms = new TreeNode() { Text = "Ricetta Dematerializzata", Tag = collaboratorSettings.Demat.Default, Name = "prnDem" };
                     treeView1.Nodes["root"].Nodes[o.IdMw.IdStr].Nodes.Add(tn_Red);
                     treeView1.Nodes["root"].Nodes[o.IdMw.IdStr].Nodes.Add(tn_White);
                     treeView1.Nodes["root"].Nodes[o.IdMw.IdStr].Nodes.Add(tn_Proms);
