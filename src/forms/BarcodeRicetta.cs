@@ -102,11 +102,9 @@ namespace Elvetia.PDS.Framework.forms
             bool ordineInverso = cbOrdineInverso.Checked;
             _client.SetBarcode(stampante, brcData, ordineInverso, out status);
 
-            var user = string.Empty;
-            user = _userId;
             // The pad log is written before status is checked, so it also records codes the
             // printer refused.
-            Barcode.Client.BarcodeClient.ScriviLogBlocchetto(stampante, brcData, user);
+            Barcode.Client.BarcodeClient.ScriviLogBlocchetto(stampante, brcData, _userId);
 
             if (status != 0)
             {
