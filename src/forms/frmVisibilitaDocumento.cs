@@ -65,9 +65,9 @@ namespace Elvetia.PDS.Framework.forms
 
                     for (int i = 1; i < currentValue.Length; i++)
                     {
-                        riservatezza = currentValue[i];
+                        var oscuramento = currentValue[i];
 
-                        switch (riservatezza)
+                        switch (oscuramento)
                         {
                             case "P97":
                                 this.chkP97.Checked = true;
