@@ -84,14 +84,14 @@ namespace PDS.Framework
 			{
 				using (AdoUserDao adoUserDao = new AdoUserDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
 				{
-					foreach (Figura item in adoFiguraDao.getFigureFromMedico(doctor))
+					foreach (Figura figure in adoFiguraDao.getFigureFromMedico(doctor))
 					{
 						// Only patients and assisted persons are listed; every other figure type
 						// is skipped.
-						if (item.TipoUtente == TipoUtente.PAZIENTE || item.TipoUtente == TipoUtente.ASSISTITO)
+						if (figure.TipoUtente == TipoUtente.PAZIENTE || figure.TipoUtente == TipoUtente.ASSISTITO)
 						{
-							User user = adoUserDao.FindById(item.CodiceUtente);
-							User user2 = adoUserDao.FindById(item.CodiceMedico);
+							User user = adoUserDao.FindById(figure.CodiceUtente);
+							User doctorUser = adoUserDao.FindById(figure.CodiceMedico);
 							// The exclusion check runs only after both lookups, so excluded
 							// patients still cost two database reads.
 							if (excluded == null || excluded.Count == 0 || !excluded.Contains(user.IdMw))
@@ -99,9 +99,9 @@ namespace PDS.Framework
 								ListViewItem listViewItem = new ListViewItem();
 								// Here the substitute only marks the row's text; the Tag stays on
 								// the patient, unlike in LoadUsers.
-								if (user2.SostitutoAttualeIdMw != null)
+								if (doctorUser.SostitutoAttualeIdMw != null)
 								{
-									listViewItem.Text = user.Nome + TdUDhdODASeK5DBh00G.P389f3OTlrMyFo6DmY3.qRWlBT7f9g(49700) + user2.Nome + TdUDhdODASeK5DBh00G.P389f3OTlrMyFo6DmY3.qRWlBT7f9g(4904);
+									listViewItem.Text = user.Nome + TdUDhdODASeK5DBh00G.P389f3OTlrMyFo6DmY3.qRWlBT7f9g(49700) + doctorUser.Nome + TdUDhdODASeK5DBh00G.P389f3OTlrMyFo6DmY3.qRWlBT7f9g(4904);
 									listViewItem.SubItems.Add(user.Tipo.ToString());
 									listViewItem.Tag = user.IdMw.IdStr;
 								}
@@ -154,7 +154,7 @@ namespace PDS.Framework
 
 		private void InitializeComponent()
 		{
-			ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(UserSelectionForm));
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(UserSelectionForm));
 			lvwUsers = new System.Windows.Forms.ListView();
 			colName = new System.Windows.Forms.ColumnHeader();
 			colType = new System.Windows.Forms.ColumnHeader();
@@ -181,7 +181,7 @@ namespace PDS.Framework
 			base.ClientSize = new Size(544, 269);
 			base.Controls.Add(lvwUsers);
 			base.FormBorderStyle = FormBorderStyle.FixedDialog;
-			base.Icon = (Icon)componentResourceManager.GetObject(TdUDhdODASeK5DBh00G.P389f3OTlrMyFo6DmY3.qRWlBT7f9g(17260));
+			base.Icon = (Icon)resources.GetObject(TdUDhdODASeK5DBh00G.P389f3OTlrMyFo6DmY3.qRWlBT7f9g(17260));
 			base.MaximizeBox = false;
 			base.Name = TdUDhdODASeK5DBh00G.P389f3OTlrMyFo6DmY3.qRWlBT7f9g(50318);
 			base.StartPosition = FormStartPosition.CenterScreen;
