@@ -171,7 +171,7 @@ namespace Elvetia.PDS.Framework
                     }
                 }
             }
-            if (e.ColumnIndex == 3 && e.RowIndex >= 0 && (User)(viewUtenti.Rows[e.RowIndex].Cells[1].Tag) != null)
+            if (e.ColumnIndex == 3 && e.RowIndex >= 0 && viewUtenti.Rows[e.RowIndex].Cells[1].Tag != null)
             {
                 using (AdoUserDao adoUser = new AdoUserDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                 {
