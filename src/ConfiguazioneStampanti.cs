@@ -45,7 +45,7 @@ namespace Elvetia.PDS.Framework
         /// While true, the room and holder combo handlers return at once. Configura reloads those
         /// combos, so without this guard the reload would call Configura again.
         /// </summary>
-        bool refreshDiasbled = false;
+        bool refreshDisabled = false;
         private IContainer components;
         private Button button8;
         private TabControl tabControl1;
@@ -136,13 +136,13 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Rebuilds the whole window from GlobalsPds.PrinterSettings. It runs on open and again
-        /// after each room or holder change, with refreshDiasbled raised for the duration.
+        /// after each room or holder change, with refreshDisabled raised for the duration.
         /// </summary>
         private void Configura()
         {
-            refreshDiasbled = true;
+            refreshDisabled = true;
             // Rooms load first. Selecting the one marked InUso would otherwise fire
-            // comboBox2_SelectedIndexChanged while settings are still half loaded.
+            // cmbAmbulatori_SelectedIndexChanged while settings are still half loaded.
             CaricaAmbulatori();
             CaricaMenuStampanti();
             if (_userMw.Tipo != TipoUtente.Segretaria)
@@ -188,7 +188,7 @@ namespace Elvetia.PDS.Framework
                             cmbi.Value = p.IdMw.IdEsa;
                             cmbSost.Items.Add(cmbi);
                             // Preselects the holder whose settings are currently loaded. This
-                            // happens while refreshDiasbled is true, so it does not trigger a
+                            // happens while refreshDisabled is true, so it does not trigger a
                             // reload.
                             if (p.IdMw.IdStr == new IdMwUser(GlobalsPds.UserIdPrinterSettings).IdStr)
                             {
@@ -203,7 +203,7 @@ namespace Elvetia.PDS.Framework
                 }
             }
 
-            refreshDiasbled = false;
+            refreshDisabled = false;
         }
 
         /// <summary>
@@ -295,11 +295,11 @@ namespace Elvetia.PDS.Framework
         /// Builds a connection through the registered "Npgsql" provider factory. GetFactory throws
         /// if that provider is not registered in the configuration.
         /// </summary>
-        static private DbConnection CreateConnection(string _connectionString)
+        static private DbConnection CreateConnection(string connectionString)
         {
             var factory = DbProviderFactories.GetFactory("Npgsql");
             var ris = factory.CreateConnection();
-            ris.ConnectionString = _connectionString;
+            ris.ConnectionString = connectionString;
             return ris;
         }
 
@@ -347,21 +347,21 @@ namespace Elvetia.PDS.Framework
                     }
 
                     treeView1.Nodes["root"].Nodes.Add(o.IdMw.IdStr, o.Nome);
-                    var ret = GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw, o.IdMw);
+                    var collaboratorSettings = GlobalsPds.PrinterSettings.UserSelectedPrinter_get(_millewin.User.IdMw, o.IdMw);
                     // Creates and registers an empty settings entry for a collaborator who has
                     // none. This lets the tree node tags point at live objects that the property
                     // grid can edit in place.
-                    if (ret == null)
+                    if (collaboratorSettings == null)
                     {
-                        ret = new PdsUserPrinterSettings();
-                        ret.AssociatedId = o.IdMw.IdStr;
-                        ret.UserId = _millewin.User.IdMw.IdStr;
-                        GlobalsPds.PrinterSettings.UserSelectedPrinter_add(ret);
+                        collaboratorSettings = new PdsUserPrinterSettings();
+                        collaboratorSettings.AssociatedId = o.IdMw.IdStr;
+                        collaboratorSettings.UserId = _millewin.User.IdMw.IdStr;
+                        GlobalsPds.PrinterSettings.UserSelectedPrinter_add(collaboratorSettings);
                     }
 
-                    TreeNode tn_Red = new TreeNode() { Text = "Ricetta Rossa", Tag = ret.Red.Default, Name = "prnRed" };
-                    TreeNode tn_White = new TreeNode() { Text = "Ricetta Bianca", Tag = ret.White.Default, Name = "prnWhite" };
-                    TreeNode tn_Proms = new TreeNode() { Text = "Ricetta Dematerializzata", Tag = ret.Demat.Default, Name = "prnDem" };
+                    TreeNode tn_Red = new TreeNode() { Text = "Ricetta Rossa", Tag = collaboratorSettings.Red.Default, Name = "prnRed" };
+                    TreeNode tn_White = new TreeNode() { Text = "Ricetta Bianca", Tag = collaboratorSettings.White.Default, Name = "prnWhite" };
+                    TreeNode tn_Proms = new TreeNode() { Text = "Ricetta Dematerializzata", Tag = collaboratorSettings.Demat.Default, Name = "prnDem" };
                     treeView1.Nodes["root"].Nodes[o.IdMw.IdStr].Nodes.Add(tn_Red);
                     treeView1.Nodes["root"].Nodes[o.IdMw.IdStr].Nodes.Add(tn_White);
                     treeView1.Nodes["root"].Nodes[o.IdMw.IdStr].Nodes.Add(tn_Proms);
@@ -482,7 +482,6 @@ namespace Elvetia.PDS.Framework
         private void chkGrassetto_CheckStateChanged(object sender, EventArgs e)
         {
             _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\stampa_mai_grassetto", chkGrassetto.Checked ? "1" : "0");
-            PdsUserPrinterSettings sets = new PdsUserPrinterSettings();
             pdsSelectedPrint.StampaMaiGrassetto = chkGrassetto.Checked;
         }
 
@@ -996,7 +995,6 @@ namespace Elvetia.PDS.Framework
         private void chkSelezionaStampante_CheckedChanged(object sender, EventArgs e)
         {
             _millewin.SetOpzione(TipoOpzione.Sessione, @"STAMPANTI\formato_interno_printsetup", chkSelezionaStampante.Checked ? "1" : "0");
-            PdsUserPrinterSettings sets = new PdsUserPrinterSettings();
             pdsSelectedPrint.SelezionaStampantePrimaDiStampare = chkSelezionaStampante.Checked;
         }
 
@@ -1022,9 +1020,7 @@ namespace Elvetia.PDS.Framework
         private void chkAdatta_CheckedChanged(object sender, EventArgs e)
         {
             if (chkAdatta.Checked) { chkRiduci.Checked = false; }
-            PdsUserPrinterSettings ret = new PdsUserPrinterSettings();
-            ret = pdsSelectedPrint;
-            SetPageScaling(ret);
+            SetPageScaling(pdsSelectedPrint);
         }
 
         /// <summary>
@@ -1053,9 +1049,7 @@ namespace Elvetia.PDS.Framework
         private void chkRiduci_CheckedChanged(object sender, EventArgs e)
         {
             if (chkRiduci.Checked) { chkAdatta.Checked = false; }
-            PdsUserPrinterSettings ret = new PdsUserPrinterSettings();
-            ret = pdsSelectedPrint;
-            SetPageScaling(ret);
+            SetPageScaling(pdsSelectedPrint);
         }
 
         private void btnSetSSN_Click(object sender, EventArgs e)
@@ -1078,12 +1072,12 @@ namespace Elvetia.PDS.Framework
         /// Switching rooms rewrites every room file so that only the chosen one has InUso = true.
         /// The chosen one also becomes the live settings object.
         /// </summary>
-        private void comboBox2_SelectedIndexChanged(object sender, EventArgs e)
+        private void cmbAmbulatori_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (refreshDiasbled == true)
+            if (refreshDisabled == true)
                 return;
 
-            refreshDiasbled = true;
+            refreshDisabled = true;
             if (((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString() != "#")
             {
                 var files = Directory.GetFiles(Path.Combine("PDS", "Ambulatori"), "*.xml");
@@ -1132,7 +1126,7 @@ namespace Elvetia.PDS.Framework
                     cmbAmbulatori.SelectedItem = cmbAmbulatori.Items.Cast<ComboboxItem>().FirstOrDefault(i => i.Value.ToString() == GlobalsPds.PrinterSettings.FileName);
                 }
             }
-            refreshDiasbled = false;
+            refreshDisabled = false;
         }
 
         /// <summary>
@@ -1152,9 +1146,9 @@ namespace Elvetia.PDS.Framework
         /// Renames the selected room in its file and in the combo. An empty answer keeps the old
         /// name.
         /// </summary>
-        private void button7_Click(object sender, EventArgs e)
+        private void btnRinominaAmb_Click(object sender, EventArgs e)
         {
-            refreshDiasbled = true;
+            refreshDisabled = true;
             string StabNew = Interaction.InputBox("Rinomina ambulatorio", "Rinomina", ((ComboboxItem)cmbAmbulatori.SelectedItem).Text, -1, -1);
             if (StabNew != string.Empty)
             {
@@ -1162,7 +1156,7 @@ namespace Elvetia.PDS.Framework
                 GlobalsPds.PrinterSettings.SaveXml(((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString());
                 ((ComboboxItem)cmbAmbulatori.SelectedItem).Text = StabNew;
             }
-            refreshDiasbled = false;
+            refreshDisabled = false;
             Configura();
         }
 
@@ -1170,14 +1164,14 @@ namespace Elvetia.PDS.Framework
         /// Deletes the selected room's file and entry, selects the first entry with the guard raised, then
         /// runs the selection handler once to load it and mark it in use.
         /// </summary>
-        private void button9_Click(object sender, EventArgs e)
+        private void btnEliminaAmb_Click(object sender, EventArgs e)
         {
-            refreshDiasbled = true;
+            refreshDisabled = true;
             File.Delete(((ComboboxItem)cmbAmbulatori.SelectedItem).Value.ToString());
             cmbAmbulatori.Items.Remove(cmbAmbulatori.SelectedItem);
             cmbAmbulatori.SelectedIndex = 0;
-            refreshDiasbled = false;
-            comboBox2_SelectedIndexChanged(null, null);
+            refreshDisabled = false;
+            cmbAmbulatori_SelectedIndexChanged(null, null);
         }
 
         private Button btnStrumenti;
@@ -1292,7 +1286,7 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         private void cmbSost_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (refreshDiasbled == true)
+            if (refreshDisabled == true)
                 return;
             GlobalsPds.UserIdPrinterSettings = ((ComboboxItem)cmbSost.SelectedItem).Value.ToString();
             Configura();
@@ -2268,7 +2262,7 @@ namespace Elvetia.PDS.Framework
             this.btnEliminaAmb.Text = "ELIMINA";
             this.btnEliminaAmb.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageBeforeText;
             this.btnEliminaAmb.UseVisualStyleBackColor = true;
-            this.btnEliminaAmb.Click += new System.EventHandler(this.button9_Click);
+            this.btnEliminaAmb.Click += new System.EventHandler(this.btnEliminaAmb_Click);
             // 
             // btnRinominaAmb
             // 
@@ -2280,7 +2274,7 @@ namespace Elvetia.PDS.Framework
             this.btnRinominaAmb.Text = "RINOMINA";
             this.btnRinominaAmb.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageBeforeText;
             this.btnRinominaAmb.UseVisualStyleBackColor = true;
-            this.btnRinominaAmb.Click += new System.EventHandler(this.button7_Click);
+            this.btnRinominaAmb.Click += new System.EventHandler(this.btnRinominaAmb_Click);
             // 
             // cmbAmbulatori
             // 
@@ -2290,7 +2284,7 @@ namespace Elvetia.PDS.Framework
             this.cmbAmbulatori.Name = "cmbAmbulatori";
             this.cmbAmbulatori.Size = new System.Drawing.Size(415, 21);
             this.cmbAmbulatori.TabIndex = 1;
-            this.cmbAmbulatori.SelectedIndexChanged += new System.EventHandler(this.comboBox2_SelectedIndexChanged);
+            this.cmbAmbulatori.SelectedIndexChanged += new System.EventHandler(this.cmbAmbulatori_SelectedIndexChanged);
             // 
             // pictureBox7
             // 

@@ -20,7 +20,7 @@ namespace Elvetia.PDS.Framework
     internal class GestioneUtenti : Form
     {
         private static ILog logger = LogManager.GetLogger(typeof(GestioneUtenti));
-        private IdMwUser _cuurentUserId;
+        private IdMwUser _currentUserId;
         private string _objCfg = String.Empty;
         private DBConnectionParams _dbParams;
         private Boolean _isCloudActive;
@@ -36,13 +36,13 @@ namespace Elvetia.PDS.Framework
         private DataGridViewButtonColumn SceltaSostituto;
         private DataGridViewButtonColumn RimuoviSostituzione;
 
-        public String ObjectConfiguratio
+        public String ObjectConfiguration
         {
             get { return _objCfg; }
         }
         public GestioneUtenti(IdMwUser userId)
         {
-            _cuurentUserId = userId;
+            _currentUserId = userId;
             InitializeComponent();
             toolStripStatus_info.Text = "Non ci sono sostituzioni attive.";
             SynchronizeGuest();
@@ -77,15 +77,15 @@ namespace Elvetia.PDS.Framework
         {
             try
             {
-                if (_cuurentUserId == null)
+                if (_currentUserId == null)
                 {
                     // The parameterless constructor gets here with no user, so the id is taken
                     // from the session. If the session has none, the check is skipped.
                     string userId = MW_SessionParams.Get("PDS_LOGGED_USERID");
                     if (!string.IsNullOrEmpty(userId))
-                        _cuurentUserId = new IdMwUser(userId);
+                        _currentUserId = new IdMwUser(userId);
                 }
-                if (_cuurentUserId != null)
+                if (_currentUserId != null)
                 {
                     using (MilleBridge.Adapter.UserAdapter ua = new MilleBridge.Adapter.UserAdapter(_dbParams))
                     {
@@ -93,7 +93,7 @@ namespace Elvetia.PDS.Framework
                         IList<string> list = JsonConvert.DeserializeObject<IList<string>>(MW_SessionParams.Get("PDS_LOGGED_USER_ASSOCIATI"));
                         foreach (string codiceFiscale in list)
                         {
-                            //vedo se al medico fiscale ?§ assegnato il repository
+                            //vedo se al medico fiscale è assegnato il repository
                             using (MilleBridge.MilleDbStorage mdbs = new MilleBridge.MilleDbStorage(_dbParams))
                             {
                                 string userIdMw = ua.GetUserFromCF(codiceFiscale).IdMw.IdStr;
@@ -116,7 +116,7 @@ namespace Elvetia.PDS.Framework
                 logger.Error(e);
             }
         }
-        private void dataGridView1_CellClick(object sender, DataGridViewCellEventArgs e)
+        private void viewUtenti_CellClick(object sender, DataGridViewCellEventArgs e)
         {
             // Column 2 is the "Scegli" button. RowIndex -1 is the header row and is ignored.
             if (e.ColumnIndex == 2 && e.RowIndex >= 0)
@@ -164,14 +164,14 @@ namespace Elvetia.PDS.Framework
                             // database.
                             viewUtenti.Rows[e.RowIndex].Cells[1].Value = sostit.Nome;
                             viewUtenti.Rows[e.RowIndex].Cells[1].Tag = sostit;
-                            User medicoSostituito = adoUser.FindById(userIdMw);  // medico su cui ?? stato premuto il pulsante della sostituzione
+                            User medicoSostituito = adoUser.FindById(userIdMw);  // medico su cui è stato premuto il pulsante della sostituzione
                             medicoSostituito.SostitutoAttualeIdMw = sostit.IdMw;
                             adoUser.SaveOrUpdateFromMW(medicoSostituito, false);
                         }
                     }
                 }
             }
-            if (e.ColumnIndex == 3 && e.RowIndex >= 0 && (User)(viewUtenti.Rows[e.RowIndex].Cells[1].Tag) != null)
+            if (e.ColumnIndex == 3 && e.RowIndex >= 0 && viewUtenti.Rows[e.RowIndex].Cells[1].Tag != null)
             {
                 using (AdoUserDao adoUser = new AdoUserDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                 {
@@ -247,7 +247,7 @@ namespace Elvetia.PDS.Framework
             {
                 users = adoUser.FindAll();
             }
-            // per ogni utente ospite, verifico se il suo sostituto attuale ?? lui stesso oppure null
+            // per ogni utente ospite, verifico se il suo sostituto attuale è lui stesso oppure null
             // Se per almeno un utente vera la condizione, restituisco false in modo da non far chiudere il popup.
             bool result = users.Where(u => u.Tipo == TipoUtente.Medico && u.SonoOspite && (u.SostitutoAttualeIdMw == null || u.SostitutoAttualeIdMw.IdStr == u.IdMw.IdStr)).Select(u => u.IdMw).Count() > 0;
 
@@ -261,7 +261,7 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Compila i campi Sostituto attuale per i medici ospiti sulla base della figura definita in Medico principale.
-        /// Questo perchè se un medico ?? associato come ospite a un solo medico significa che quella relazione ?? univoca 
+        /// Questo perchè se un medico è associato come ospite a un solo medico significa che quella relazione è univoca 
         /// e tutti i pazienti creati/modificati dal medico ospite devono essere associati al medico di riferimento.
         /// </summary>
         private void SynchronizeGuest()
@@ -310,9 +310,9 @@ namespace Elvetia.PDS.Framework
 
                             if (numFigureContate == 1)
                             {
-                                User sostituto = adoUserDao.FindById(utente.IdMw);
-                                sostituto.SostitutoAttualeIdMw = id;
-                                adoUserDao.SaveOrUpdateFromMW(sostituto, false);
+                                User ospite = adoUserDao.FindById(utente.IdMw);
+                                ospite.SostitutoAttualeIdMw = id;
+                                adoUserDao.SaveOrUpdateFromMW(ospite, false);
                             }
                         }
                     }
@@ -406,7 +406,7 @@ namespace Elvetia.PDS.Framework
             this.viewUtenti.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             this.viewUtenti.Size = new Size(566, 335);
             this.viewUtenti.TabIndex = 0;
-            this.viewUtenti.CellClick += new DataGridViewCellEventHandler(this.dataGridView1_CellClick);
+            this.viewUtenti.CellClick += new DataGridViewCellEventHandler(this.viewUtenti_CellClick);
             // 
             // MedicoTitolare
             // 
