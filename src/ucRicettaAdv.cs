@@ -274,11 +274,11 @@ namespace Elvetia.PDS.Framework
                                     PointF _oPointF = new PointF(250, 0);
 
                                     g.RotateTransform(30);
-                                    var sqlParameters = QueueParameterExtensionMethods.DecodeParameters(rowRicetta.DataExt);
+                                    var queueParameters = QueueParameterExtensionMethods.DecodeParameters(rowRicetta.DataExt);
                                     // The SAASPE service check comes before the cancelled status,
                                     // so a SAASPE row is stamped "DA CANCELLARE" even when it is
                                     // cancelled.
-                                    if (sqlParameters?.GetParameter("Servizio")?.Equals("SAASPE") == true)
+                                    if (queueParameters?.GetParameter("Servizio")?.Equals("SAASPE") == true)
 
                                         g.DrawString("DA CANCELLARE", _oFont,
                                                  _oBrush,
@@ -389,8 +389,8 @@ namespace Elvetia.PDS.Framework
                             {
                                 a4.Save(ms, ImageFormat.Png);
                                 List<byte[]> ls = new List<byte[]>() { ms.ToArray() };
-                                var ied = new PdfRenderEngine();
-                                _imgPdfArray = ied.ConvertImgToPdf(ls);
+                                var renderEngine = new PdfRenderEngine();
+                                _imgPdfArray = renderEngine.ConvertImgToPdf(ls);
                             }
                         }
                         // Rossa rows get no toolbar actions at all, since both flags are false.
@@ -625,23 +625,23 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         internal static Bitmap ImageFromPrintBuffer(string printBuffer, bool nre, bool noBackgroundImage = false)
         {
-            Bitmap tb = null;
+            Bitmap bitmap = null;
             if (noBackgroundImage)
             {
                 using (var ricetta = new Bitmap(Resources.ricetta))
                 {
-                    tb = new Bitmap(ricetta.Width, ricetta.Height, ricetta.PixelFormat);
-                    using (Graphics gs = Graphics.FromImage(tb))
+                    bitmap = new Bitmap(ricetta.Width, ricetta.Height, ricetta.PixelFormat);
+                    using (Graphics gs = Graphics.FromImage(bitmap))
                     {
-                        using (var dummyBrush = new SolidBrush(Color.FromArgb(255, 255, 255)))
+                        using (var whiteBrush = new SolidBrush(Color.FromArgb(255, 255, 255)))
                         {
-                            gs.FillRectangle(dummyBrush, 0, 0, ricetta.Width, ricetta.Height);
+                            gs.FillRectangle(whiteBrush, 0, 0, ricetta.Width, ricetta.Height);
                         }
                     }
                 }
             }
             else
-                tb = new Bitmap(Resources.ricetta);
+                bitmap = new Bitmap(Resources.ricetta);
 
 
 
@@ -698,7 +698,7 @@ namespace Elvetia.PDS.Framework
                 }
             }
 
-            using (Graphics ricetta = Graphics.FromImage(tb))
+            using (Graphics ricetta = Graphics.FromImage(bitmap))
             {
                 SolidBrush black = new SolidBrush(Color.FromArgb(255, 0, 0, 0));
                 SolidBrush grey = new SolidBrush(Color.FromArgb(40, 0, 0, 0));
@@ -752,7 +752,7 @@ namespace Elvetia.PDS.Framework
                 }
             }
 
-            return tb;
+            return bitmap;
         }
 
 
@@ -763,8 +763,8 @@ namespace Elvetia.PDS.Framework
         internal static Bitmap ImageFromRTF(string plainTextRtf)
         {
             plainTextRtf = plainTextRtf.StartsWith("RTF") ? RichTextBoxExtensions.DecodeFrom64(plainTextRtf.Substring(3)) : plainTextRtf;
-            var tb = MillePdf.Utils.RtfToPdfStream(plainTextRtf);
-            byte[] rtfBase64 = MillePdf.Utils.StreamToByteArray(tb);
+            var pdfStream = MillePdf.Utils.RtfToPdfStream(plainTextRtf);
+            byte[] pdfBytes = MillePdf.Utils.StreamToByteArray(pdfStream);
 
             System.Drawing.Image outImage = null;
 
@@ -772,7 +772,7 @@ namespace Elvetia.PDS.Framework
             {
                 using (MillePDF.PdfRenderEngine pdfRen = new MillePDF.PdfRenderEngine())
                 {
-                    outImage = pdfRen.Render(rtfBase64, "", 150, MillePDF.PdfRenderImageFormat.Bmp,1);
+                    outImage = pdfRen.Render(pdfBytes, "", 150, MillePDF.PdfRenderImageFormat.Bmp,1);
                     return outImage as System.Drawing.Bitmap;
                 }
             }
@@ -834,16 +834,16 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Renders page 1 at 150 DPI as PNG and returns the engine's PDF source bytes through
-        /// bitmapdata.
+        /// pdfSource.
         /// </summary>
-        private System.Drawing.Image _render_pdf_to_image(byte[] pdfData, out byte[] bitmapdata)
+        private System.Drawing.Image _render_pdf_to_image(byte[] pdfData, out byte[] pdfSource)
         {
             System.Drawing.Image image = null;
-            bitmapdata = null;
-            using (MillePDF.PdfRenderEngine ied = new MillePDF.PdfRenderEngine())
+            pdfSource = null;
+            using (MillePDF.PdfRenderEngine renderEngine = new MillePDF.PdfRenderEngine())
             {
-                image = ied.Render(pdfData, "", 150, MillePDF.PdfRenderImageFormat.Png,1);
-                bitmapdata = ied.PdfSource;
+                image = renderEngine.Render(pdfData, "", 150, MillePDF.PdfRenderImageFormat.Png,1);
+                pdfSource = renderEngine.PdfSource;
 
             }
 
@@ -876,11 +876,11 @@ namespace Elvetia.PDS.Framework
 
             Dictionary<string, QueueParameter> prescrizioneParameters = _rowRicetta.DataExt.DecodeParameters();
             string _xslFileName = prescrizioneParameters.GetParameter("XslPerVisualizzazioneCda");
-            string queryResult = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativa")));         //Visualizza la CDA originale
-            if (string.IsNullOrEmpty(queryResult))
-                queryResult = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativaPerAnteprimaPromemoria")));  //Visualizza l'antepima dalla demat (accade se l'impegnativa non è stata firmata)
+            string cdaXml = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativa")));         //Visualizza la CDA originale
+            if (string.IsNullOrEmpty(cdaXml))
+                cdaXml = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativaPerAnteprimaPromemoria")));  //Visualizza l'antepima dalla demat (accade se l'impegnativa non è stata firmata)
             _xslFileName = System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "XSLT"), _xslFileName));
-            string pdsViewerInputXml = MilleUtils.TransformXml(queryResult, _xslFileName);
+            string pdsViewerInputXml = MilleUtils.TransformXml(cdaXml, _xslFileName);
 
             IPdsViewer pdsViewer;
             string assemblyName = "PDS.Viewer.dll";
