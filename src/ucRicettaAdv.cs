@@ -467,7 +467,7 @@ namespace Elvetia.PDS.Framework
                         valAbilitaTest = (string)rk.GetValue("MARCHE_Attiva_Servizi_CUP");
                         if (!string.IsNullOrEmpty(valAbilitaTest))
                         {
-                            abilita_test = valAbilitaTest.ToString().Contains("yes");
+                            abilita_test = valAbilitaTest.Contains("yes");
                         }
                     }
                 }
@@ -517,12 +517,12 @@ namespace Elvetia.PDS.Framework
             if (TipoImpegnativa.Equals("TER"))
             {
                 bool concessoSsnIsFalse = QueueParameterExtensionMethods.GetParameter(keys, "ConcessoSsn").Trim().ToLower() == "false";
-                isSmsEnabled = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
+                isSmsEnabled = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                     concessoSsnIsFalse ? "DEMAT_attiva_dematerializzata_fascia_c_farmaceutica_sms" : "DEMAT_attiva_dematerializzata_farmaceutica_sms", regionCode) == "yes";
             }
             else
             {
-                isSmsEnabled = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
+                isSmsEnabled = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                 "DEMAT_attiva_dematerializzata_specialistica_sms", regionCode) == "yes";
 
 
@@ -538,7 +538,7 @@ namespace Elvetia.PDS.Framework
                     }
                     args = args?.TrimEnd(',');
 
-                    isSmsEnabled = !((string)DAO_BASE.RGRegole.get_opzione_rgregole_s("NASCONDI_DEMAT_ACC", "false", regionCode, string.Empty, "sms=true", args, string.Empty)).StringToLogic();
+                    isSmsEnabled = !DAO_BASE.RGRegole.get_opzione_rgregole_s("NASCONDI_DEMAT_ACC", "false", regionCode, string.Empty, "sms=true", args, string.Empty).StringToLogic();
                 }
 
             }
@@ -611,8 +611,8 @@ namespace Elvetia.PDS.Framework
                 return false;
             }
             string TipoImpegnativa = keys["TipoImpegnativa"].Value;
-            string farma = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_farmaceutica_email_solo_nre", regionCode);
-            string speciali = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_specialistica_email_solo_nre", regionCode);
+            string farma = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_farmaceutica_email_solo_nre", regionCode);
+            string speciali = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_specialistica_email_solo_nre", regionCode);
 
             return ((TipoImpegnativa == "TER" && farma == "yes") || (TipoImpegnativa != "TER" && speciali == "yes"));
 
@@ -687,11 +687,11 @@ namespace Elvetia.PDS.Framework
                         // width, [6] the font index, and [7] the hex-encoded text.
                         Beans.Commons.PrintBufferText pb = new Beans.Commons.PrintBufferText();
                         pb.FontIndex = int.Parse(elements[6]);
-                        pb.PointX = (float)int.Parse(elements[1]);
-                        pb.PointY = (float)int.Parse(elements[2]);
+                        pb.PointX = int.Parse(elements[1]);
+                        pb.PointY = int.Parse(elements[2]);
                         pb.Testo = elements[7].HexToString();
                         pb.Spacing = int.Parse(elements[3]);
-                        pb.Width = (float)int.Parse(elements[4]);
+                        pb.Width = int.Parse(elements[4]);
 
                         printBufferTextList.Add(pb);
                     }
@@ -713,12 +713,11 @@ namespace Elvetia.PDS.Framework
                         {
                             // Every text is shifted 5 px right and 30 px up from its buffer
                             // coordinates.
-                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF((float)pb.PointX + 5, (float)pb.PointY - 30));
+                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF(pb.PointX + 5, pb.PointY - 30));
                         }
                         else
                         {
-                            SizeF textSize = new SizeF();
-                            textSize = ricetta.MeasureString(pb.Testo, fonts[pb.FontIndex]);
+                            SizeF textSize = ricetta.MeasureString(pb.Testo, fonts[pb.FontIndex]);
 
                             while (textSize.Width > pb.Width)
                             {
@@ -729,7 +728,7 @@ namespace Elvetia.PDS.Framework
                                 textSize = ricetta.MeasureString(pb.Testo, fonts[pb.FontIndex]);
                             }
 
-                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF((float)pb.PointX + 5, (float)pb.PointY - 30));
+                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF(pb.PointX + 5, pb.PointY - 30));
                         }
                     }
                     else
@@ -740,7 +739,7 @@ namespace Elvetia.PDS.Framework
 
                         for (int c = 0; c <= pb.Testo.Length - 1; c++)
                         {
-                            ricetta.DrawString(pb.Testo[c].ToString(), fonts[pb.FontIndex], black, new PointF((float)pb.PointX + x, (float)pb.PointY - 30));
+                            ricetta.DrawString(pb.Testo[c].ToString(), fonts[pb.FontIndex], black, new PointF(pb.PointX + x, pb.PointY - 30));
                             x += (float)(pb.Spacing / 25.4);
                         }
                     }
