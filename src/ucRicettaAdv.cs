@@ -262,7 +262,7 @@ namespace Elvetia.PDS.Framework
                             using (Image img = _render_pdf_to_image(pdfData, out _imgPdfArray))
                             {
                                 ucPdfViewer1.tsPdfViewer.Visible = true;
-                                // Only generated, printed or cancelled rows get a watermark, and
+                                // Only new, sent or cancelled rows get a watermark, and
                                 // those rows also have their viewer toolbar hidden.
                                 if (rowRicetta.Status == PrescriptionStatus.InWaitingRequest ||
                                     rowRicetta.Status == PrescriptionStatus.Sent ||

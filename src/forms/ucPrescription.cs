@@ -53,7 +53,7 @@ namespace Elvetia.PDS.Framework.forms
         // With onlySecretary, rows whose sender and receiver match are left out.
         if (!onlySecretary || !(prescription.SenderId.Equals(prescription.ReceiverId))) {
           Prescriptions.Add(prescription);
-          // Once set, ForceRefresh stays true: one self-sent row still in Sent or SendedToMailBox
+          // Once set, ForceRefresh stays true: one self-sent row still in Sent
           // is enough.
           if (!ForceRefresh) ForceRefresh = (prescription.Status == PrescriptionStatus.Sent && (prescription.SenderId == prescription.ReceiverId));
           var check = new CheckBox();
@@ -289,7 +289,7 @@ namespace Elvetia.PDS.Framework.forms
             || (Status == PrescriptionStatus.Processed && stampata == false && dsv.StartsWith("1.")))
             return true;
         }
-        // A self-sent row waiting in Sent or SendedToMailBox is selected only once it has not been
+        // A self-sent row waiting in Sent is selected only once it has not been
         // updated for over 30 seconds.
         if (((prescription.SenderId == prescription.ReceiverId)
           && ((prescription.DateUpd.AddSeconds(30) < DateTime.Now) && Status == PrescriptionStatus.Sent))
@@ -322,7 +322,7 @@ namespace Elvetia.PDS.Framework.forms
       foreach (CheckBox c in Controls) {
         if (c.Checked) {
           var prescription = _prescriptionGetFromList(c);
-          // Only checked rows still in Sent or SendedToMailBox are returned as erasable.
+          // Only checked rows still in Sent are returned as erasable.
           if (prescription.Status == PrescriptionStatus.Sent) {
             ret.Add(prescription);
           }
