@@ -93,10 +93,10 @@ namespace Elvetia.PDS.Framework.forms
       return _prescriptionGetFromList(c.Name);
     }
 
-    private Beans.QueueRow _prescriptionGetFromList(string iD) {
+    private Beans.QueueRow _prescriptionGetFromList(string id) {
       // Single throws if no entry or more than one entry has this Id, so two rows with the same Id
       // in one render make any later lookup throw.
-      return Prescriptions.Single(r => r.Id.Equals(iD));
+      return Prescriptions.Single(r => r.Id.Equals(id));
     }
 
     private void btn_KeyDown(object sender, KeyEventArgs e) {
@@ -179,7 +179,6 @@ namespace Elvetia.PDS.Framework.forms
     private System.Drawing.Image GetImage(Beans.QueueRow prescription) {
       System.Drawing.Image ret = null;
 
-      var Status = prescription.Status.ToString();
       string dsv = prescription.DataSetVersion;
 
       // The checks run in order and later ones win: the else-if chain overrides the 2.0 to 2.2
@@ -225,7 +224,6 @@ namespace Elvetia.PDS.Framework.forms
       check.BackColor = Color.Black;
       check.ForeColor = Color.Black;
       var Status = "NSPDEO"[(int)prescription.Status].ToString();
-      string dsv = prescription.DataSetVersion;
       var stampata = prescription.Printed;
       var stampataOrigine = prescription.PrintedBySender;
 
@@ -270,9 +268,9 @@ namespace Elvetia.PDS.Framework.forms
       _show_prescription(Controls[index]);
     }
 
-    public void ShowPrescription(string Id) {
+    public void ShowPrescription(string id) {
       if (Controls.Count == 0) return;
-      var ctrs = Controls.Find(Id, false);
+      var ctrs = Controls.Find(id, false);
       if (ctrs.Length == 0) return;
       deselectPrescription();
       //Active new prescription
