@@ -68,10 +68,10 @@ namespace Elvetia.PDS.Framework.forms
 
         private ToolStripButton AggiungiComando(string text, EventHandler click)
         {
-            ToolStripButton b = new ToolStripButton(text) { DisplayStyle = ToolStripItemDisplayStyle.Text };
-            b.Click += click;
-            _tsPdfViewer.Items.Add(b);
-            return b;
+            ToolStripButton button = new ToolStripButton(text) { DisplayStyle = ToolStripItemDisplayStyle.Text };
+            button.Click += click;
+            _tsPdfViewer.Items.Add(button);
+            return button;
         }
 
         protected override void Dispose(bool disposing)
