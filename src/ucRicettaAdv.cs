@@ -262,7 +262,7 @@ namespace Elvetia.PDS.Framework
                             using (Image img = _render_pdf_to_image(pdfData, out _imgPdfArray))
                             {
                                 ucPdfViewer1.tsPdfViewer.Visible = true;
-                                // Only generated, printed or cancelled rows get a watermark, and
+                                // Only new, sent or cancelled rows get a watermark, and
                                 // those rows also have their viewer toolbar hidden.
                                 if (rowRicetta.Status == PrescriptionStatus.InWaitingRequest ||
                                     rowRicetta.Status == PrescriptionStatus.Sent ||
@@ -274,11 +274,11 @@ namespace Elvetia.PDS.Framework
                                     PointF _oPointF = new PointF(250, 0);
 
                                     g.RotateTransform(30);
-                                    var sqlParameters = QueueParameterExtensionMethods.DecodeParameters(rowRicetta.DataExt);
+                                    var queueParameters = QueueParameterExtensionMethods.DecodeParameters(rowRicetta.DataExt);
                                     // The SAASPE service check comes before the cancelled status,
                                     // so a SAASPE row is stamped "DA CANCELLARE" even when it is
                                     // cancelled.
-                                    if (sqlParameters?.GetParameter("Servizio")?.Equals("SAASPE") == true)
+                                    if (queueParameters?.GetParameter("Servizio")?.Equals("SAASPE") == true)
 
                                         g.DrawString("DA CANCELLARE", _oFont,
                                                  _oBrush,
@@ -389,8 +389,8 @@ namespace Elvetia.PDS.Framework
                             {
                                 a4.Save(ms, ImageFormat.Png);
                                 List<byte[]> ls = new List<byte[]>() { ms.ToArray() };
-                                var ied = new PdfRenderEngine();
-                                _imgPdfArray = ied.ConvertImgToPdf(ls);
+                                var renderEngine = new PdfRenderEngine();
+                                _imgPdfArray = renderEngine.ConvertImgToPdf(ls);
                             }
                         }
                         // Rossa rows get no toolbar actions at all, since both flags are false.
@@ -467,7 +467,7 @@ namespace Elvetia.PDS.Framework
                         valAbilitaTest = (string)rk.GetValue("MARCHE_Attiva_Servizi_CUP");
                         if (!string.IsNullOrEmpty(valAbilitaTest))
                         {
-                            abilita_test = valAbilitaTest.ToString().Contains("yes");
+                            abilita_test = valAbilitaTest.Contains("yes");
                         }
                     }
                 }
@@ -517,12 +517,12 @@ namespace Elvetia.PDS.Framework
             if (TipoImpegnativa.Equals("TER"))
             {
                 bool concessoSsnIsFalse = QueueParameterExtensionMethods.GetParameter(keys, "ConcessoSsn").Trim().ToLower() == "false";
-                isSmsEnabled = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
+                isSmsEnabled = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                     concessoSsnIsFalse ? "DEMAT_attiva_dematerializzata_fascia_c_farmaceutica_sms" : "DEMAT_attiva_dematerializzata_farmaceutica_sms", regionCode) == "yes";
             }
             else
             {
-                isSmsEnabled = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
+                isSmsEnabled = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                 "DEMAT_attiva_dematerializzata_specialistica_sms", regionCode) == "yes";
 
 
@@ -538,7 +538,7 @@ namespace Elvetia.PDS.Framework
                     }
                     args = args?.TrimEnd(',');
 
-                    isSmsEnabled = !((string)DAO_BASE.RGRegole.get_opzione_rgregole_s("NASCONDI_DEMAT_ACC", "false", regionCode, string.Empty, "sms=true", args, string.Empty)).StringToLogic();
+                    isSmsEnabled = !DAO_BASE.RGRegole.get_opzione_rgregole_s("NASCONDI_DEMAT_ACC", "false", regionCode, string.Empty, "sms=true", args, string.Empty).StringToLogic();
                 }
 
             }
@@ -611,8 +611,8 @@ namespace Elvetia.PDS.Framework
                 return false;
             }
             string TipoImpegnativa = keys["TipoImpegnativa"].Value;
-            string farma = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_farmaceutica_email_solo_nre", regionCode);
-            string speciali = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_specialistica_email_solo_nre", regionCode);
+            string farma = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_farmaceutica_email_solo_nre", regionCode);
+            string speciali = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_dematerializzata_specialistica_email_solo_nre", regionCode);
 
             return ((TipoImpegnativa == "TER" && farma == "yes") || (TipoImpegnativa != "TER" && speciali == "yes"));
 
@@ -625,23 +625,23 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         internal static Bitmap ImageFromPrintBuffer(string printBuffer, bool nre, bool noBackgroundImage = false)
         {
-            Bitmap tb = null;
+            Bitmap bitmap = null;
             if (noBackgroundImage)
             {
                 using (var ricetta = new Bitmap(Resources.ricetta))
                 {
-                    tb = new Bitmap(ricetta.Width, ricetta.Height, ricetta.PixelFormat);
-                    using (Graphics gs = Graphics.FromImage(tb))
+                    bitmap = new Bitmap(ricetta.Width, ricetta.Height, ricetta.PixelFormat);
+                    using (Graphics gs = Graphics.FromImage(bitmap))
                     {
-                        using (var dummyBrush = new SolidBrush(Color.FromArgb(255, 255, 255)))
+                        using (var whiteBrush = new SolidBrush(Color.FromArgb(255, 255, 255)))
                         {
-                            gs.FillRectangle(dummyBrush, 0, 0, ricetta.Width, ricetta.Height);
+                            gs.FillRectangle(whiteBrush, 0, 0, ricetta.Width, ricetta.Height);
                         }
                     }
                 }
             }
             else
-                tb = new Bitmap(Resources.ricetta);
+                bitmap = new Bitmap(Resources.ricetta);
 
 
 
@@ -687,18 +687,18 @@ namespace Elvetia.PDS.Framework
                         // width, [6] the font index, and [7] the hex-encoded text.
                         Beans.Commons.PrintBufferText pb = new Beans.Commons.PrintBufferText();
                         pb.FontIndex = int.Parse(elements[6]);
-                        pb.PointX = (float)int.Parse(elements[1]);
-                        pb.PointY = (float)int.Parse(elements[2]);
+                        pb.PointX = int.Parse(elements[1]);
+                        pb.PointY = int.Parse(elements[2]);
                         pb.Testo = elements[7].HexToString();
                         pb.Spacing = int.Parse(elements[3]);
-                        pb.Width = (float)int.Parse(elements[4]);
+                        pb.Width = int.Parse(elements[4]);
 
                         printBufferTextList.Add(pb);
                     }
                 }
             }
 
-            using (Graphics ricetta = Graphics.FromImage(tb))
+            using (Graphics ricetta = Graphics.FromImage(bitmap))
             {
                 SolidBrush black = new SolidBrush(Color.FromArgb(255, 0, 0, 0));
                 SolidBrush grey = new SolidBrush(Color.FromArgb(40, 0, 0, 0));
@@ -713,12 +713,11 @@ namespace Elvetia.PDS.Framework
                         {
                             // Every text is shifted 5 px right and 30 px up from its buffer
                             // coordinates.
-                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF((float)pb.PointX + 5, (float)pb.PointY - 30));
+                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF(pb.PointX + 5, pb.PointY - 30));
                         }
                         else
                         {
-                            SizeF textSize = new SizeF();
-                            textSize = ricetta.MeasureString(pb.Testo, fonts[pb.FontIndex]);
+                            SizeF textSize = ricetta.MeasureString(pb.Testo, fonts[pb.FontIndex]);
 
                             while (textSize.Width > pb.Width)
                             {
@@ -729,7 +728,7 @@ namespace Elvetia.PDS.Framework
                                 textSize = ricetta.MeasureString(pb.Testo, fonts[pb.FontIndex]);
                             }
 
-                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF((float)pb.PointX + 5, (float)pb.PointY - 30));
+                            ricetta.DrawString(pb.Testo, fonts[pb.FontIndex], black, new PointF(pb.PointX + 5, pb.PointY - 30));
                         }
                     }
                     else
@@ -740,7 +739,7 @@ namespace Elvetia.PDS.Framework
 
                         for (int c = 0; c <= pb.Testo.Length - 1; c++)
                         {
-                            ricetta.DrawString(pb.Testo[c].ToString(), fonts[pb.FontIndex], black, new PointF((float)pb.PointX + x, (float)pb.PointY - 30));
+                            ricetta.DrawString(pb.Testo[c].ToString(), fonts[pb.FontIndex], black, new PointF(pb.PointX + x, pb.PointY - 30));
                             x += (float)(pb.Spacing / 25.4);
                         }
                     }
@@ -752,7 +751,7 @@ namespace Elvetia.PDS.Framework
                 }
             }
 
-            return tb;
+            return bitmap;
         }
 
 
@@ -763,8 +762,8 @@ namespace Elvetia.PDS.Framework
         internal static Bitmap ImageFromRTF(string plainTextRtf)
         {
             plainTextRtf = plainTextRtf.StartsWith("RTF") ? RichTextBoxExtensions.DecodeFrom64(plainTextRtf.Substring(3)) : plainTextRtf;
-            var tb = MillePdf.Utils.RtfToPdfStream(plainTextRtf);
-            byte[] rtfBase64 = MillePdf.Utils.StreamToByteArray(tb);
+            var pdfStream = MillePdf.Utils.RtfToPdfStream(plainTextRtf);
+            byte[] pdfBytes = MillePdf.Utils.StreamToByteArray(pdfStream);
 
             System.Drawing.Image outImage = null;
 
@@ -772,7 +771,7 @@ namespace Elvetia.PDS.Framework
             {
                 using (MillePDF.PdfRenderEngine pdfRen = new MillePDF.PdfRenderEngine())
                 {
-                    outImage = pdfRen.Render(rtfBase64, "", 150, MillePDF.PdfRenderImageFormat.Bmp,1);
+                    outImage = pdfRen.Render(pdfBytes, "", 150, MillePDF.PdfRenderImageFormat.Bmp,1);
                     return outImage as System.Drawing.Bitmap;
                 }
             }
@@ -834,16 +833,16 @@ namespace Elvetia.PDS.Framework
 
         /// <summary>
         /// Renders page 1 at 150 DPI as PNG and returns the engine's PDF source bytes through
-        /// bitmapdata.
+        /// pdfSource.
         /// </summary>
-        private System.Drawing.Image _render_pdf_to_image(byte[] pdfData, out byte[] bitmapdata)
+        private System.Drawing.Image _render_pdf_to_image(byte[] pdfData, out byte[] pdfSource)
         {
             System.Drawing.Image image = null;
-            bitmapdata = null;
-            using (MillePDF.PdfRenderEngine ied = new MillePDF.PdfRenderEngine())
+            pdfSource = null;
+            using (MillePDF.PdfRenderEngine renderEngine = new MillePDF.PdfRenderEngine())
             {
-                image = ied.Render(pdfData, "", 150, MillePDF.PdfRenderImageFormat.Png,1);
-                bitmapdata = ied.PdfSource;
+                image = renderEngine.Render(pdfData, "", 150, MillePDF.PdfRenderImageFormat.Png,1);
+                pdfSource = renderEngine.PdfSource;
 
             }
 
@@ -876,11 +875,11 @@ namespace Elvetia.PDS.Framework
 
             Dictionary<string, QueueParameter> prescrizioneParameters = _rowRicetta.DataExt.DecodeParameters();
             string _xslFileName = prescrizioneParameters.GetParameter("XslPerVisualizzazioneCda");
-            string queryResult = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativa")));         //Visualizza la CDA originale
-            if (string.IsNullOrEmpty(queryResult))
-                queryResult = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativaPerAnteprimaPromemoria")));  //Visualizza l'antepima dalla demat (accade se l'impegnativa non è stata firmata)
+            string cdaXml = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativa")));         //Visualizza la CDA originale
+            if (string.IsNullOrEmpty(cdaXml))
+                cdaXml = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(prescrizioneParameters.GetParameter("PublImpegnativaPerAnteprimaPromemoria")));  //Visualizza l'antepima dalla demat (accade se l'impegnativa non è stata firmata)
             _xslFileName = System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "XSLT"), _xslFileName));
-            string pdsViewerInputXml = MilleUtils.TransformXml(queryResult, _xslFileName);
+            string pdsViewerInputXml = MilleUtils.TransformXml(cdaXml, _xslFileName);
 
             IPdsViewer pdsViewer;
             string assemblyName = "PDS.Viewer.dll";

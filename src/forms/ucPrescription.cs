@@ -53,7 +53,7 @@ namespace Elvetia.PDS.Framework.forms
         // With onlySecretary, rows whose sender and receiver match are left out.
         if (!onlySecretary || !(prescription.SenderId.Equals(prescription.ReceiverId))) {
           Prescriptions.Add(prescription);
-          // Once set, ForceRefresh stays true: one self-sent row still in Sent or SendedToMailBox
+          // Once set, ForceRefresh stays true: one self-sent row still in Sent
           // is enough.
           if (!ForceRefresh) ForceRefresh = (prescription.Status == PrescriptionStatus.Sent && (prescription.SenderId == prescription.ReceiverId));
           var check = new CheckBox();
@@ -93,10 +93,10 @@ namespace Elvetia.PDS.Framework.forms
       return _prescriptionGetFromList(c.Name);
     }
 
-    private Beans.QueueRow _prescriptionGetFromList(string iD) {
+    private Beans.QueueRow _prescriptionGetFromList(string id) {
       // Single throws if no entry or more than one entry has this Id, so two rows with the same Id
       // in one render make any later lookup throw.
-      return Prescriptions.Single(r => r.Id.Equals(iD));
+      return Prescriptions.Single(r => r.Id.Equals(id));
     }
 
     private void btn_KeyDown(object sender, KeyEventArgs e) {
@@ -179,7 +179,6 @@ namespace Elvetia.PDS.Framework.forms
     private System.Drawing.Image GetImage(Beans.QueueRow prescription) {
       System.Drawing.Image ret = null;
 
-      var Status = prescription.Status.ToString();
       string dsv = prescription.DataSetVersion;
 
       // The checks run in order and later ones win: the else-if chain overrides the 2.0 to 2.2
@@ -225,7 +224,6 @@ namespace Elvetia.PDS.Framework.forms
       check.BackColor = Color.Black;
       check.ForeColor = Color.Black;
       var Status = "NSPDEO"[(int)prescription.Status].ToString();
-      string dsv = prescription.DataSetVersion;
       var stampata = prescription.Printed;
       var stampataOrigine = prescription.PrintedBySender;
 
@@ -270,9 +268,9 @@ namespace Elvetia.PDS.Framework.forms
       _show_prescription(Controls[index]);
     }
 
-    public void ShowPrescription(string Id) {
+    public void ShowPrescription(string id) {
       if (Controls.Count == 0) return;
-      var ctrs = Controls.Find(Id, false);
+      var ctrs = Controls.Find(id, false);
       if (ctrs.Length == 0) return;
       deselectPrescription();
       //Active new prescription
@@ -289,7 +287,7 @@ namespace Elvetia.PDS.Framework.forms
             || (Status == PrescriptionStatus.Processed && stampata == false && dsv.StartsWith("1.")))
             return true;
         }
-        // A self-sent row waiting in Sent or SendedToMailBox is selected only once it has not been
+        // A self-sent row waiting in Sent is selected only once it has not been
         // updated for over 30 seconds.
         if (((prescription.SenderId == prescription.ReceiverId)
           && ((prescription.DateUpd.AddSeconds(30) < DateTime.Now) && Status == PrescriptionStatus.Sent))
@@ -322,7 +320,7 @@ namespace Elvetia.PDS.Framework.forms
       foreach (CheckBox c in Controls) {
         if (c.Checked) {
           var prescription = _prescriptionGetFromList(c);
-          // Only checked rows still in Sent or SendedToMailBox are returned as erasable.
+          // Only checked rows still in Sent are returned as erasable.
           if (prescription.Status == PrescriptionStatus.Sent) {
             ret.Add(prescription);
           }
