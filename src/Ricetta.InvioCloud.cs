@@ -53,12 +53,12 @@ namespace Elvetia.PDS.Framework
 				}
 			}
 			idMwUser = SelectedID ?? PdsFrmwk.DataManager.Base.User.IdMw;
-			// The doctor is looked up in the combo items. If the id is not in the list, user2 is
+			// The doctor is looked up in the combo items. If the id is not in the list, selectedUser is
 			// null and the next line throws before the try block.
-			User user2 = (from u in Enumerable.Cast<User>(cmb_utenti.Items)
+			User selectedUser = (from u in Enumerable.Cast<User>(cmb_utenti.Items)
 			where u.IdMw == idMwUser
 			select u).FirstOrDefault();
-			if (!Utility.SyncTokenJWT.IsCloudUsable(this.isSSOActive, user2.CodiceFiscale, _rrs_user, _rrs_pwd))
+			if (!Utility.SyncTokenJWT.IsCloudUsable(this.isSSOActive, selectedUser.CodiceFiscale, _rrs_user, _rrs_pwd))
 			{
 				TopMostMessageBox.Show("ATTENZIONE: verificare le credenziali inserite per l'accesso alle funzionalità cloud.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				_cloudActive = false;
@@ -90,14 +90,14 @@ namespace Elvetia.PDS.Framework
 						{
 							return;
 						}
-						using (MilleDbStorage milleDbStorage2 = new MilleDbStorage(PdsFrmwk.BackEnd.CloneToDbConnectionParams()))
+						using (MilleDbStorage milleDbStorage = new MilleDbStorage(PdsFrmwk.BackEnd.CloneToDbConnectionParams()))
 						{
 							// Loads this user's queue from the "app_queue" array in the JSON
 							// reply. The argument values are passed as the call expects them.
-							List<app_queue> list = JsonConvert.DeserializeObject<List<app_queue>>((string)JObject.Parse(milleDbStorage2.GetPrescriptions(userFromId.IdMw.IdStr, 0.ToString(), 0, false, 2, 0.ToString()))["app_queue"]);
+							List<app_queue> list = JsonConvert.DeserializeObject<List<app_queue>>((string)JObject.Parse(milleDbStorage.GetPrescriptions(userFromId.IdMw.IdStr, "0", 0, false, 2, "0"))["app_queue"]);
 							foreach (app_queue item in list)
 							{
-								List<pazienti_nos02> patientsInfoFromIdentifiers = milleDbStorage2.LoadPatientsInfoFromIdentifiers(new List<string>
+								List<pazienti_nos02> patientsInfoFromIdentifiers = milleDbStorage.LoadPatientsInfoFromIdentifiers(new List<string>
 								{
 									new IdMwPatient(item.patient_id).IdStr
 								});
@@ -113,9 +113,9 @@ namespace Elvetia.PDS.Framework
 									// and reloads the substitution state of the logged-in user. A
 									// failed reload is only logged, so the handover still goes
 									// ahead.
-									User user3 = adoUserDao.FindById(new IdMwUser(patientsInfoFromIdentifiers[0].pa_medi));
-									user3.SostitutoAttualeIdMw = null;
-									adoUserDao.SaveOrUpdateFromMW(user3, false);
+									User medico = adoUserDao.FindById(new IdMwUser(patientsInfoFromIdentifiers[0].pa_medi));
+									medico.SostitutoAttualeIdMw = null;
+									adoUserDao.SaveOrUpdateFromMW(medico, false);
 									try
 									{
 										string user_figure_info = Pds.get_user_figure_info(PdsFrmwk.DataManager.Base.User.IdMw);
@@ -130,17 +130,17 @@ namespace Elvetia.PDS.Framework
 								// parameter is removed before it is added, so it appears only once
 								// in data_ext.
 								item.receiver_id = new IdMwUser(patientsInfoFromIdentifiers[0].pa_medi).IdStr;
-								Dictionary<string, QueueParameter> dictionary = item.data_ext.DecodeParameters();
-								dictionary.Remove("IdFirmatarioPrescrizioneMw");
-								dictionary.AddParameter("IdFirmatarioPrescrizioneMw", new IdMwUser(patientsInfoFromIdentifiers[0].pa_medi).IdStr);
-								item.data_ext = dictionary.EncodeParameters();
+								Dictionary<string, QueueParameter> parameters = item.data_ext.DecodeParameters();
+								parameters.Remove("IdFirmatarioPrescrizioneMw");
+								parameters.AddParameter("IdFirmatarioPrescrizioneMw", new IdMwUser(patientsInfoFromIdentifiers[0].pa_medi).IdStr);
+								item.data_ext = parameters.EncodeParameters();
 							}
-							List<object> list2 = new List<object>();
-							list2.Add(list);
+							List<object> beans = new List<object>();
+							beans.Add(list);
 							// All changed items are saved in one call after the loop. An exception
 							// part way through skips this call, so none of the edits in memory are
 							// stored.
-							milleDbStorage2.SaveBeans(list2, DateTime.Now, false);
+							milleDbStorage.SaveBeans(beans, DateTime.Now, false);
 						}
 					}
 				}
@@ -159,9 +159,9 @@ namespace Elvetia.PDS.Framework
 				}
 				LoadAndShowPrescriptions(forceRefresh: true);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				logger.Error(ex2);
+				logger.Error(ex);
 			}
 			finally
 			{
@@ -211,7 +211,7 @@ namespace Elvetia.PDS.Framework
 		private void _pdsMonthCalendar_OnUndoDateInterval(object sender, EventHandler e)
 		{
 			DateTime now = DateTime.Now.Date;
-			PrescriptionsDateSpam prescriptionsDateSpam = (_pdSpam = new PrescriptionsDateSpam(now, now));
+			_pdSpam = new PrescriptionsDateSpam(now, now);
 			btn_DataPicker.TextAlign = ContentAlignment.MiddleCenter;
 			btn_DataPicker.Text = now.ToShortDateString();
 			Cursor = Cursors.WaitCursor;
@@ -221,7 +221,7 @@ namespace Elvetia.PDS.Framework
 
 		private void _pdsMonthCalendar_OnSetDateInterval(object sender, DateIntervalArgs e)
 		{
-			PrescriptionsDateSpam prescriptionsDateSpam = (_pdSpam = new PrescriptionsDateSpam(e.Start, e.End));
+			_pdSpam = new PrescriptionsDateSpam(e.Start, e.End);
 			// A one-day range shows a single centred date. A longer range shows "[start] [end]"
 			// aligned to the right.
 			if (_pdSpam.Start.Date.Equals(_pdSpam.End.Date))
@@ -466,10 +466,7 @@ namespace Elvetia.PDS.Framework
 		/// </summary>
 		private void _send_mail_to_one_emergenza(List<QueueRow> selectedPrescriptions)
 		{
-			if (selectedPrescriptions.Select(delegate(QueueRow x)
-			{
-				return x.PatientId;
-			}).Distinct().Count() > 1)
+			if (selectedPrescriptions.Select(x => x.PatientId).Distinct().Count() > 1)
 			{
 				MessageBox.Show(this, "ATTENZIONE: Selezionare ricette relative ad un unico paziente per utilizzare questa funzionalità!", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				return;
@@ -490,18 +487,18 @@ namespace Elvetia.PDS.Framework
 				// The patient id is converted with length 22 before the lookup. The PDF carries
 				// the logged-in user's fiscal code, not the signer's.
 				Paziente paziente = PdsFrmwk.DataManager.Base.GetPaziente(Utility.Tools.ConvertToHexIfNeeded(selectedPrescriptions[0].PatientId, 22));
-				List<string> list = new List<string>();
+				List<string> ids = new List<string>();
 				foreach (QueueRow selectedPrescription in selectedPrescriptions)
 				{
-					list.Add(selectedPrescription.Id);
+					ids.Add(selectedPrescription.Id);
 				}
-				List<PrescriptionSummary> source = _commonFeature.PrescriptionInfoGetById(list, true);
-				byte[] bytes = GetPDF_OneEmergenza(source.ToList(), PdsFrmwk.DataManager.Base.User.CodiceFiscale, paziente.CodiceFiscale);
+				List<PrescriptionSummary> summaries = _commonFeature.PrescriptionInfoGetById(ids, true);
+				byte[] pdf = GetPDF_OneEmergenza(summaries, PdsFrmwk.DataManager.Base.User.CodiceFiscale, paziente.CodiceFiscale);
 				// The name prefix is D1 when the resource value is "103", otherwise D2. Example:
 				// D2_03152024_<NRE>, where the date comes from the first summary as MMddyyyy.
-				string format = ((string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "VENETO_asl_pre_accorpamento") == "103") ? "D1" : "D2";
-				string name = format + "_" + source.First().DataInserimento.ToString("MMddyyyy") + "_" + selectedPrescriptions[0].Nre;
-				_commonFeature.Send_mail_to_OneEmergenza(bytes, name, selectedPrescriptions[0].PatientId);
+				string prefix = ((string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "VENETO_asl_pre_accorpamento") == "103") ? "D1" : "D2";
+				string name = prefix + "_" + summaries.First().DataInserimento.ToString("MMddyyyy") + "_" + selectedPrescriptions[0].Nre;
+				_commonFeature.Send_mail_to_OneEmergenza(pdf, name, selectedPrescriptions[0].PatientId);
 				MessageBox.Show(this, "Mail inviata correttamente.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				// The note is written only after a successful send. A note failure is logged for
 				// each item and does not undo the mail.
@@ -535,8 +532,8 @@ namespace Elvetia.PDS.Framework
 						// Skips the insert when a OneEmergenza note already exists for this
 						// prescription. ilike matches case-insensitively, so the note is not
 						// duplicated if the mail is sent again.
-						object obj = adoQueueDao.ExecuteScalarSQL("select * from cart_virtual where codice = '" + patientCode + "' and virtual_sub_id = '" + subId + "' and valore ilike '%oneemergenza%'");
-						if (obj == null)
+						object existingNote = adoQueueDao.ExecuteScalarSQL("select * from cart_virtual where codice = '" + patientCode + "' and virtual_sub_id = '" + subId + "' and valore ilike '%oneemergenza%'");
+						if (existingNote == null)
 						{
 							adoQueueDao.InsertNoteInCartVirtual("Inviato a OneEmergenza", new IdMwPatient(selectedPrescription.PatientId), PdsFrmwk.DataManager.Base.User.IdMw, selectedPrescription.PrescriptionId.HexToString());
 						}
@@ -569,40 +566,40 @@ namespace Elvetia.PDS.Framework
 			xmlElement = xmlDocument.CreateElement("CFPaziente");
 			xmlElement.InnerText = cfPaziente;
 			xmlDocument.DocumentElement.AppendChild(xmlElement);
-			XmlElement xmlElement2 = xmlDocument.CreateElement("ElencoNre");
+			XmlElement elencoNre = xmlDocument.CreateElement("ElencoNre");
 			foreach (PrescriptionSummary selectedPrescription in selectedPrescriptions)
 			{
-				XmlElement xmlElement3 = xmlDocument.CreateElement("Nre");
+				XmlElement nreElement = xmlDocument.CreateElement("Nre");
 				// The NRE is split after 5 characters into two barcodes. An NRE shorter than 5
 				// characters makes Substring throw.
-				string text = selectedPrescription.NRE.Substring(0, 5);
-				string text2 = selectedPrescription.NRE.Substring(5);
+				string nre1 = selectedPrescription.NRE.Substring(0, 5);
+				string nre2 = selectedPrescription.NRE.Substring(5);
 				xmlElement = xmlDocument.CreateElement("Nre128_1");
-				xmlElement.InnerText = MilleUtils.Code128(text);
+				xmlElement.InnerText = MilleUtils.Code128(nre1);
 				if (xmlElement.InnerText.Contains("Ï"))
 				{
-					xmlElement.InnerText = MilleUtils.Code128(text, MilleUtils.C128StartType.B);
+					xmlElement.InnerText = MilleUtils.Code128(nre1, MilleUtils.C128StartType.B);
 				}
-				xmlElement3.AppendChild(xmlElement);
+				nreElement.AppendChild(xmlElement);
 				xmlElement = xmlDocument.CreateElement("Nre_1");
-				xmlElement.InnerText = text;
-				xmlElement3.AppendChild(xmlElement);
+				xmlElement.InnerText = nre1;
+				nreElement.AppendChild(xmlElement);
 				xmlElement = xmlDocument.CreateElement("Nre128_2");
-				xmlElement.InnerText = MilleUtils.Code128(text2);
+				xmlElement.InnerText = MilleUtils.Code128(nre2);
 				if (xmlElement.InnerText.Contains("Ï"))
 				{
-					xmlElement.InnerText = MilleUtils.Code128(text2, MilleUtils.C128StartType.B);
+					xmlElement.InnerText = MilleUtils.Code128(nre2, MilleUtils.C128StartType.B);
 				}
-				xmlElement3.AppendChild(xmlElement);
+				nreElement.AppendChild(xmlElement);
 				xmlElement = xmlDocument.CreateElement("Nre_2");
-				xmlElement.InnerText = text2;
-				xmlElement3.AppendChild(xmlElement);
+				xmlElement.InnerText = nre2;
+				nreElement.AppendChild(xmlElement);
 				xmlElement = xmlDocument.CreateElement("Data");
 				xmlElement.InnerText = selectedPrescription.DataInserimento.ToString("dd/MM/yyyy");
-				xmlElement3.AppendChild(xmlElement);
-				xmlElement2.AppendChild(xmlElement3);
+				nreElement.AppendChild(xmlElement);
+				elencoNre.AppendChild(nreElement);
 			}
-			xmlDocument.DocumentElement.AppendChild(xmlElement2);
+			xmlDocument.DocumentElement.AppendChild(elencoNre);
 			xmlElement = xmlDocument.CreateElement("CFMedico128");
 			xmlElement.InnerText = MilleUtils.Code128(cfMedico);
 			if (xmlElement.InnerText.Contains("Ï"))
@@ -616,9 +613,9 @@ namespace Elvetia.PDS.Framework
 			string resource = ManagerProxy.getInstance().XsltManager.getResource("NRE_to_OneEmergenza.xsl");
 			string s = MilleUtils.TransformXml(xmlDocument.InnerXml, resource, ManagerProxy.getInstance().XmlResolver);
 			byte[] bytes = Encoding.UTF8.GetBytes(s);
-			ElveTia.Fo.FOEngine fOEngine = new ElveTia.Fo.FOEngine();
+			ElveTia.Fo.FOEngine foEngine = new ElveTia.Fo.FOEngine();
 			string xslt = ManagerProxy.getInstance().XsltManager.getResource("XML_COPY.xsl");
-			return Convert.FromBase64String(fOEngine.RenderBase64(xslt, Encoding.UTF8.GetString(bytes)));
+			return Convert.FromBase64String(foEngine.RenderBase64(xslt, Encoding.UTF8.GetString(bytes)));
 		}
 
 		private void cmb_utenti_SelectedIndexChanged(object sender, EventArgs e)
@@ -654,28 +651,28 @@ namespace Elvetia.PDS.Framework
 			{
 				// For a secretary, cloud rights come from the acting substitute's fiscal code when
 				// one is set. The option is read fresh each time and cached per fiscal code.
-				string str = user.CodiceFiscale;
+				string codiceFiscale = user.CodiceFiscale;
 				if (user.SostitutoAttualeIdMw != null)
 				{
 					using (AdoUserDao adoUserDao = new AdoUserDao(Elvetia.PDS.Contract.GlobalsPds.BackEnd.CloneToDbConnectionParams()))
 					{
-						User user2 = adoUserDao.FindById(user.SostitutoAttualeIdMw);
-						if (user2 != null && !string.IsNullOrEmpty(user2.CodiceFiscale))
+						User sostituto = adoUserDao.FindById(user.SostitutoAttualeIdMw);
+						if (sostituto != null && !string.IsNullOrEmpty(sostituto.CodiceFiscale))
 						{
-							str = user2.CodiceFiscale;
+							codiceFiscale = sostituto.CodiceFiscale;
 						}
 					}
 				}
-				if (!isCloudEnabledForUser.ContainsKey(str))
+				if (!isCloudEnabledForUser.ContainsKey(codiceFiscale))
 				{
-					isCloudEnabledForUser.Add(str, PdsFrmwk.DataManager.Base.GetOpzionePerAssociante(str, "PSSP_RRS_9").Length != 0);
+					isCloudEnabledForUser.Add(codiceFiscale, PdsFrmwk.DataManager.Base.GetOpzionePerAssociante(codiceFiscale, "PSSP_RRS_9").Length != 0);
 				}
 				else
 				{
-					isCloudEnabledForUser[str] = PdsFrmwk.DataManager.Base.GetOpzionePerAssociante(str, "PSSP_RRS_9").Length != 0;
+					isCloudEnabledForUser[codiceFiscale] = PdsFrmwk.DataManager.Base.GetOpzionePerAssociante(codiceFiscale, "PSSP_RRS_9").Length != 0;
 				}
 				// Both cloud buttons need the option and a working cloud connection.
-				bool enabled = isCloudEnabledForUser[str] && _cloudActive;
+				bool enabled = isCloudEnabledForUser[codiceFiscale] && _cloudActive;
 				btn_cloudExplorer.Enabled = enabled;
 				btn_presription_get_from_cloud.Enabled = enabled;
 			}
