@@ -334,7 +334,7 @@ namespace Elvetia.PDS.Framework {
       // The duration comes from the "GestioneStudio_disabilita_tasti_ms" setting in milliseconds
       // and is 5000 when unset or empty. A non-numeric value makes Convert.ToInt32 throw, and that
       // throw is lost inside an async void method.
-      int adailyArchivingInterval = String.IsNullOrEmpty(settingsValue) ? 5000 : Convert.ToInt32(settingsValue);
+      int lockDurationMs = String.IsNullOrEmpty(settingsValue) ? 5000 : Convert.ToInt32(settingsValue);
       // A lock still running has already saved the states from before it, and the buttons are
       // now off, so a second call keeps those states.
       if (!lockRunning) {
@@ -348,7 +348,7 @@ namespace Elvetia.PDS.Framework {
       this.btn_presription_get_from_cloud.Enabled = false;
       // The continuation runs again on the UI thread, because await keeps the WinForms
       // synchronization context, so the controls below are touched on the thread that owns them.
-      await Task.Delay(adailyArchivingInterval);
+      await Task.Delay(lockDurationMs);
       this.ucRicettaAdv1.ucPdfViewer1.tsPdfViewer.Enabled = this.tsPdfViewerStatus;
       this.btn_cloudExplorer.Enabled = this.btnSendToCloudStatus;
       this.btn_presription_get_from_cloud.Enabled = this.btnGetFromCloudStatus;
@@ -363,21 +363,21 @@ namespace Elvetia.PDS.Framework {
           // The row is reloaded by id and marked printed before printing. PrintedBySender is true
           // only when the current user is a secretary. If the id no longer exists, the print still
           // goes ahead from the row held in memory.
-          rowRicetta = (QueueRow)dao.FindById(this.ucRicettaAdv1.PrescriptionId);
+          rowRicetta = dao.FindById(this.ucRicettaAdv1.PrescriptionId);
 
           if (rowRicetta != null) {
             rowRicetta.Printed = true;
             rowRicetta.PrintedBySender = this.PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria;
 
-            dao.Update((QueueRow)rowRicetta);
+            dao.Update(rowRicetta);
           }
         }
 
 
-        // The flag passed to the print call is true only when ConcessoSSN is exactly "NO".
-        bool flag = this.ucRicettaAdv1.RowRicetta.ConcessoSSN == "NO" ? true : false;
+        // The white paper is used only when ConcessoSSN is exactly "NO".
+        bool bianca = this.ucRicettaAdv1.RowRicetta.ConcessoSSN == "NO";
         using (MwPrint mwPrint = new MwPrint(this.PdsFrmwk.DataManager.Base)) {
-          mwPrint.Print(this.ucRicettaAdv1.RowRicetta, flag, false, true, "");
+          mwPrint.Print(this.ucRicettaAdv1.RowRicetta, bianca, false, true, "");
         }
 
         // The list is reloaded so the Printed flag just written shows up in the list.
@@ -391,7 +391,7 @@ namespace Elvetia.PDS.Framework {
     private void ucPrescriprion1_OnSelectPrescriptions(object sender, selectPrescriptionsArgs e) {
       // The patient id goes into the title only when exactly one prescription is selected; with
       // more, the title gets null. The row shown is always the first one in the event arguments.
-      IdMwPatient pid = this.ucPrescriprion1.SelectedPrescriptions().Count == 1 ? new IdMwPatient(e.Prescriptions[0].PatientId) : (IdMwPatient)null;
+      IdMwPatient pid = this.ucPrescriprion1.SelectedPrescriptions().Count == 1 ? new IdMwPatient(e.Prescriptions[0].PatientId) : null;
       this.Text = this._getWndTitle(pid);
       this._showPrescriptionRow(e.Prescriptions[0]);
       this.ucRicettaAdv1.ShowToolBar(e.ShowToolBar);
@@ -417,16 +417,16 @@ namespace Elvetia.PDS.Framework {
 
       QueueRow rowRicetta = ucRicettaAdv1.RowRicetta;
 
-      List<string> id = new List<string>();
-      id.Add(rowRicetta.Id);
+      List<string> ids = new List<string>();
+      ids.Add(rowRicetta.Id);
       // The patient id is converted with ConvertToHexIfNeeded to length 22 before the lookup,
       // which is the form GetPaziente is given here.
       string patient_id_app = Utility.Tools.ConvertToHexIfNeeded(patient_id, 22);
 
-      this._send_mail_for_selected_item_core(ref reloadPrescriptions, rowRicetta, id, patient_id_app);
+      this._send_mail_for_selected_item_core(ref reloadPrescriptions, rowRicetta, ids, patient_id_app);
     }
 
-    public void _send_mail_for_selected_item_core(ref bool reloadPrescriptions, QueueRow rowRicetta, List<string> id, string patient_id_app) {
+    public void _send_mail_for_selected_item_core(ref bool reloadPrescriptions, QueueRow rowRicetta, List<string> ids, string patient_id_app) {
       // identifico il paziente 
       Paziente paziente = this.PdsFrmwk.DataManager.Base.GetPaziente(patient_id_app);
 
@@ -447,7 +447,7 @@ namespace Elvetia.PDS.Framework {
         string mail;
         if (DAO.Millewin.DaoTools.GetEmailAddress(this.PdsFrmwk.DataManager.Base.GeneraPublImpegnativaString(IdMwPatient.GetIdMw(dic.GetParameter("IdAssistitoMw")), dic.GetParameter("IdImpegnativaMw")), default(DAO.Millewin.DaoTools.Silent), true, out mail, rowRicetta.DataExt.DecodeParameters().GetParameter("EMAIL_address"))) {
           paziente.Email = mail;
-          _commonFeature.Send_mail_do(patient_id_app, paziente.Email, id);
+          _commonFeature.Send_mail_do(patient_id_app, paziente.Email, ids);
           reloadPrescriptions = true;
           TopMostMessageBox.Show("Email inviate correttamente per " + paziente.Cognome + " " + paziente.Nome, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
@@ -461,7 +461,7 @@ namespace Elvetia.PDS.Framework {
           // for this call.
           if (frmNetServiceGui.DialogResult == DialogResult.OK) {
             paziente.Email = frmNetServiceGui.email_address;
-            _commonFeature.Send_mail_do(patient_id_app, paziente.Email, id);
+            _commonFeature.Send_mail_do(patient_id_app, paziente.Email, ids);
             reloadPrescriptions = true;
             TopMostMessageBox.Show("Email inviate correttamente per " + paziente.Cognome + " " + paziente.Nome, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
           }
@@ -483,8 +483,8 @@ namespace Elvetia.PDS.Framework {
 
       QueueRow rowRicetta = ucRicettaAdv1.RowRicetta;
 
-      List<string> id = new List<string>();
-      id.Add(rowRicetta.Id);
+      List<string> ids = new List<string>();
+      ids.Add(rowRicetta.Id);
       // This test always passes, because telephone_number was just set to empty. The number is
       // therefore first taken from the "SMS_number" parameter of the row.
       if (string.IsNullOrEmpty(telephone_number)) {
@@ -503,7 +503,7 @@ namespace Elvetia.PDS.Framework {
         string phoneNumber;
         if (DAO.Millewin.DaoTools.GetSmsNumber(this.PdsFrmwk.DataManager.Base.GeneraPublImpegnativaString(IdMwPatient.GetIdMw(dic.GetParameter("IdAssistitoMw")), dic.GetParameter("IdImpegnativaMw")), default(DAO.Millewin.DaoTools.Silent), true, out phoneNumber, telephone_number)) {
           telephone_number = phoneNumber;
-          _commonFeature.Send_sms_do(patient_id_app, telephone_number, id);
+          _commonFeature.Send_sms_do(patient_id_app, telephone_number, ids);
           reloadPrescriptions = true;
           TopMostMessageBox.Show("NRE inviato per " + paziente.Cognome + " " + paziente.Nome, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
@@ -523,7 +523,7 @@ namespace Elvetia.PDS.Framework {
           if (frmNetServiceGui.DialogResult == DialogResult.OK) {
             // The SMS dialog returns the entered number through its email_address property.
             telephone_number = frmNetServiceGui.email_address;
-            _commonFeature.Send_sms_do(patient_id_app, telephone_number, id);
+            _commonFeature.Send_sms_do(patient_id_app, telephone_number, ids);
             reloadPrescriptions = true;
 
             TopMostMessageBox.Show("NRE inviato per " + paziente.Cognome + " " + paziente.Nome, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
