@@ -38,7 +38,7 @@ namespace Elvetia.PDS.Framework {
                 toolStripStatusLabel1.Text = "Invio sms in corso......";
                 List<Beans.QueueRow> selected_prescriptions = ucPrescriprion1.SelectedPrescriptions();
 
-                int num_recordipendenti = 0;
+                int num_no_nre = 0;
                 if (selected_prescriptions.Count > 0) {
                     foreach (Beans.QueueRow g in selected_prescriptions) {
                         // Only confirmed 2.x prescriptions qualify for SMS; 3.x rows and facsimile
@@ -50,7 +50,7 @@ namespace Elvetia.PDS.Framework {
                             // The parameter is trimmed and lower-cased first, so "True " also
                             // counts; a missing parameter gives null and does not match.
                             if ("true".Equals(no_nre)) {
-                                num_recordipendenti++;
+                                num_no_nre++;
                                 continue;
                             }
 
@@ -65,7 +65,7 @@ namespace Elvetia.PDS.Framework {
                 // The warning appears whenever any selected row was dropped, but processing goes
                 // on with the rows that passed.
                 if (selected_prescriptions.Count != queue_prescriptions.Count) {
-                    TopMostMessageBox.Show(num_recordipendenti > 0 ? "Non tutte le prescrizioni selezionate sono valide per l'invio dell'NRE per SMS." : "Non tutte le prescrizioni selezionate sono valide per l'invio per SMS.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    TopMostMessageBox.Show(num_no_nre > 0 ? "Non tutte le prescrizioni selezionate sono valide per l'invio dell'NRE per SMS." : "Non tutte le prescrizioni selezionate sono valide per l'invio per SMS.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
 
                 // OrderBy returns a new sequence, so this line leaves queue_prescriptions in
@@ -174,7 +174,7 @@ namespace Elvetia.PDS.Framework {
             try {
                 toolStripStatusLabel1.Text = "Invio mail in corso......";
                 List<Beans.QueueRow> selected_prescriptions = ucPrescriprion1.SelectedPrescriptions();
-                int num_recordipendenti = 0;
+                int num_no_nre = 0;
                 if (selected_prescriptions.Count > 0) {
                     foreach (Beans.QueueRow p in selected_prescriptions) {
                         if (p.Status != PrescriptionStatus.Processed) {
@@ -188,7 +188,7 @@ namespace Elvetia.PDS.Framework {
                         // Facsimile prescriptions (Stampa_facsimile = "true") are excluded only
                         // for the NRE-only 2.7 mail; for any other datasetVersion they are sent.
                         if ("true".Equals(no_nre) && "2.7".Equals(datasetVersion)) {
-                            num_recordipendenti++;
+                            num_no_nre++;
                             continue;
                         }
 
@@ -222,7 +222,7 @@ namespace Elvetia.PDS.Framework {
                 }
 
                 if (selected_prescriptions.Count != queue_prescriptions.Count) {
-                    TopMostMessageBox.Show(num_recordipendenti > 0 ? "Non tutte le prescrizioni selezionate sono valide per l'invio dell'NRE per email." : "Non tutte le prescrizioni selezionate sono valide per l'invio per email.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    TopMostMessageBox.Show(num_no_nre > 0 ? "Non tutte le prescrizioni selezionate sono valide per l'invio dell'NRE per email." : "Non tutte le prescrizioni selezionate sono valide per l'invio per email.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
 
                 // OrderBy returns a new sequence, so the list keeps selection order; per-patient
