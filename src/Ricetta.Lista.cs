@@ -76,7 +76,7 @@ namespace Elvetia.PDS.Framework
             try
             {
                 // Info regionali
-                if (((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione == "110")
+                if (PdsFrmwk.DataManager.Base.User.CodiceRegione == "110")
                 {
                     // In region "110" no stored CupDocument is read. The return is needed, because
                     // the PDF steps below would otherwise also run and look up a "CupDocument"
@@ -145,57 +145,52 @@ namespace Elvetia.PDS.Framework
         /// </summary>
         private void ping_timer_Tick(object sender, EventArgs e)
         {
+            try
             {
-                var withBlock = this;
-                try
+                // Disablito il tick del tmer
+                EnableNotifyPrescriptionsPending(false);
+                // The first tick uses the short start-up interval PERIODO_INIT. After that the
+                // timer switches to the normal polling period _ping_period, so the first check
+                // happens soon after the window opens.
+                if (ping_timer.Interval == PERIODO_INIT)
                 {
-                    // Disablito il tick del tmer
-                    withBlock.EnableNotifyPrescriptionsPending(false);
-                    // The first tick uses the short start-up interval PERIODO_INIT. After that the
-                    // timer switches to the normal polling period _ping_period, so the first check
-                    // happens soon after the window opens.
-                    if (withBlock.ping_timer.Interval == PERIODO_INIT)
-                    {
-                        withBlock.ping_timer.Interval = withBlock._ping_period;
-                    }
+                    ping_timer.Interval = _ping_period;
+                }
 
+                if (_cloudActive)
+                {
+                    // recupero le credenziali manualmente inserite per la connessione al cloud (SOLO se non sto usando il sso)
+                    if (!isSSOActive)
                     {
-                        if (withBlock._cloudActive)
+                        // The credentials are read again on every tick. If the user
+                        // changes the stored username or password, the next poll uses the
+                        // new values without reopening the window.
+                        using (MilleDbStorage _milleDb = new MilleDbStorage(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                         {
-                            // recupero le credenziali manualmente inserite per la connessione al cloud (SOLO se non sto usando il sso)
-                            if (!isSSOActive)
-                            {
-                                // The credentials are read again on every tick. If the user
-                                // changes the stored username or password, the next poll uses the
-                                // new values without reopening the window.
-                                using (MilleDbStorage _milleDb = new MilleDbStorage(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
-                                {
-                                    _milleDb.GetCredenzialiRRSNet(PdsFrmwk.DataManager.Base.User.IdMw.IdStr, ref _rrs_user, ref _rrs_pwd);
-                                }
-                            }
-
-                            // The owner is the user in the combo whose IdMw is the same object as
-                            // SelectedID, because the two are compared as references, not by
-                            // value. If none matches, window_owner is null, the next line throws,
-                            // and the catch only logs the error, so the pending check is skipped
-                            // for this tick.
-                            User window_owner = cmb_utenti.Items.Cast<User>().FirstOrDefault(u => (object)u.IdMw == (object)SelectedID);
-                            // appena effettuo il login ricordarsi di aggiornare la variabile di stato con l'esito dell'operazione; devo mettere un timer controlli
-                            withBlock._cloudActive = GenericUtils.IsCloudUsable(isSSOActive, window_owner.CodiceFiscale, _rrs_user, _rrs_pwd);
+                            _milleDb.GetCredenzialiRRSNet(PdsFrmwk.DataManager.Base.User.IdMw.IdStr, ref _rrs_user, ref _rrs_pwd);
                         }
-
-                        withBlock._check_pendings(false);
                     }
+
+                    // The owner is the user in the combo whose IdMw is the same object as
+                    // SelectedID, because the two are compared as references, not by
+                    // value. If none matches, window_owner is null, the next line throws,
+                    // and the catch only logs the error, so the pending check is skipped
+                    // for this tick.
+                    User window_owner = cmb_utenti.Items.Cast<User>().FirstOrDefault(u => (object)u.IdMw == (object)SelectedID);
+                    // appena effettuo il login ricordarsi di aggiornare la variabile di stato con l'esito dell'operazione; devo mettere un timer controlli
+                    _cloudActive = GenericUtils.IsCloudUsable(isSSOActive, window_owner.CodiceFiscale, _rrs_user, _rrs_pwd);
                 }
-                catch (Exception ex)
-                {
-                    logger.Error(ex);
-                }
-                finally
-                {
-                    // Riabilito il tick del tmer
-                    withBlock.EnableNotifyPrescriptionsPending(true);
-                }
+
+                _check_pendings(false);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex);
+            }
+            finally
+            {
+                // Riabilito il tick del tmer
+                EnableNotifyPrescriptionsPending(true);
             }
         }
 
@@ -291,24 +286,24 @@ namespace Elvetia.PDS.Framework
             // seleziono il medico corrente
             if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segretaria)
             {
-                int i = -1;
+                int selectedIndex = -1;
 
-                for (int ii = 0; ii < users_to_show.Count; ii++)
+                for (int i = 0; i < users_to_show.Count; i++)
                 {
-                    if (String.Equals(users_to_show[ii].IdMw.IdStr, PdsFrmwk.DataManager.Base.User.IdMw.IdStr))
+                    if (String.Equals(users_to_show[i].IdMw.IdStr, PdsFrmwk.DataManager.Base.User.IdMw.IdStr))
                     {
-                        i = ii;
+                        selectedIndex = i;
                         break;
                     }
                 }
 
-                if (i >= 0)
+                if (selectedIndex >= 0)
                 {
                     // If the wanted index is already selected, setting it again would not raise
                     // the event. In that case the handler is called directly, so the prescriptions
                     // for that doctor are still loaded.
-                    if (i != cmb_utenti.SelectedIndex)
-                        cmb_utenti.SelectedIndex = i;
+                    if (selectedIndex != cmb_utenti.SelectedIndex)
+                        cmb_utenti.SelectedIndex = selectedIndex;
                     else
                         cmb_utenti_SelectedIndexChanged(null, null);
                 }
@@ -418,22 +413,22 @@ namespace Elvetia.PDS.Framework
             btnStampa.Enabled = true;
 
             // Cup
-            bool is_visible = Elvetia.PDS.Contract.CommonFeature.IsPrenotazioneCupAttiva(((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione, ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceAsl, PdsFrmwk.DataManager.Base.User.Tipo);
+            bool is_visible = Elvetia.PDS.Contract.CommonFeature.IsPrenotazioneCupAttiva(PdsFrmwk.DataManager.Base.User.CodiceRegione, PdsFrmwk.DataManager.Base.User.CodiceAsl, PdsFrmwk.DataManager.Base.User.Tipo);
             oltreCupToolStripMenuItem.Visible = is_visible;
             annullaPrenotazioneCupToolStripMenuItem.Visible = is_visible;
             // Region-specific label for the CUP menu. In regions "050", "070" and "110" only the
             // booking entry is offered, and the cancel entry stays hidden even if CUP is active.
-            if (is_visible && ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione == "050")
+            if (is_visible && PdsFrmwk.DataManager.Base.User.CodiceRegione == "050")
             {
                 oltreCupToolStripMenuItem.Text = "OltreCup";
                 annullaPrenotazioneCupToolStripMenuItem.Visible = false;
             }
-            else if (is_visible && ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione == "070")
+            else if (is_visible && PdsFrmwk.DataManager.Base.User.CodiceRegione == "070")
             {
                 oltreCupToolStripMenuItem.Text = "Prenotazione Cup - PIUMAWeb";
                 annullaPrenotazioneCupToolStripMenuItem.Visible = false;
             }
-            else if (is_visible && ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione == "110")
+            else if (is_visible && PdsFrmwk.DataManager.Base.User.CodiceRegione == "110")
             {
                 oltreCupToolStripMenuItem.Text = "Prenotazione CUPMarche";
                 annullaPrenotazioneCupToolStripMenuItem.Visible = false;
@@ -443,12 +438,12 @@ namespace Elvetia.PDS.Framework
             string asl_pre_accorpamento = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "VENETO_asl_pre_accorpamento");
             // The menu item is shown only in region "050", and only when the configured pre-merger
             // ASL is "103" or "104".
-            inviaMailAOneEmergenzaToolStripMenuItem.Visible = ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione == "050"
+            inviaMailAOneEmergenzaToolStripMenuItem.Visible = PdsFrmwk.DataManager.Base.User.CodiceRegione == "050"
                 && (asl_pre_accorpamento == "103" || asl_pre_accorpamento == "104");
 
             object attiva_nre_email_res = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                                                                             "DEMAT_attiva_dematerializzata_farmaceutica_email_solo_nre",
-                                                                            ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione);
+                                                                            PdsFrmwk.DataManager.Base.User.CodiceRegione);
             // A missing setting counts as "no". The specialistic setting is read only when the
             // pharmaceutical one is off, so either setting alone is enough to show the menu.
             bool attiva_nre_email = Utility.GenericUtils.string2logic(attiva_nre_email_res == null ? "no" : attiva_nre_email_res.ToString());
@@ -456,7 +451,7 @@ namespace Elvetia.PDS.Framework
             {
                 attiva_nre_email_res = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                                                                             "DEMAT_attiva_dematerializzata_specialistica_email_solo_nre",
-                                                                            ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione);
+                                                                            PdsFrmwk.DataManager.Base.User.CodiceRegione);
                 attiva_nre_email = Utility.GenericUtils.string2logic(attiva_nre_email_res == null ? "no" : attiva_nre_email_res.ToString());
             }
             inviaNREPerMailPerRicetteSelezionateToolStripMenuItem.Visible = attiva_nre_email;
@@ -464,7 +459,7 @@ namespace Elvetia.PDS.Framework
             // Fascia C in chiaro non firmata
             object attiva_fascia_c_email_res = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                                                                             "DEMAT_attiva_fascia_c_farmaceutica_email",
-                                                                            ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione);
+                                                                            PdsFrmwk.DataManager.Base.User.CodiceRegione);
             bool attiva_fascia_c_email_farmaceutica = Utility.GenericUtils.string2logic(attiva_fascia_c_email_res == null ? "no" : attiva_fascia_c_email_res.ToString());
 
             firmaFasciaCToolStripMenuItem.Visible = attiva_fascia_c_email_farmaceutica;
@@ -542,11 +537,11 @@ namespace Elvetia.PDS.Framework
 
                     object attiva_demat_farma_email_chiaro = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                                                                                     "DEMAT_attiva_dematerializzata_farmaceutica_in_chiaro",
-                                                                                    ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione);
+                                                                                    PdsFrmwk.DataManager.Base.User.CodiceRegione);
 
                     object attiva_demat_spec_email_chiaro = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate",
                                                                                     "DEMAT_attiva_dematerializzata_specialistica_in_chiaro",
-                                                                                    ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione);
+                                                                                    PdsFrmwk.DataManager.Base.User.CodiceRegione);
 
                     bool attiva_invio_email_farma = Utility.GenericUtils.string2logic(attiva_demat_farma_email_chiaro == null ? "no" : attiva_demat_farma_email_chiaro.ToString());
                     bool attiva_invio_email_spec = Utility.GenericUtils.string2logic(attiva_demat_spec_email_chiaro == null ? "no" : attiva_demat_spec_email_chiaro.ToString());
@@ -564,7 +559,7 @@ namespace Elvetia.PDS.Framework
                             mnuMailConPromemoriaInChiaro.Text = "Specialistica: " + mnuMailConPromemoriaInChiaro.Text;
 
                         // The check mark comes from the doctor's saved option.
-                        // SendPromemoriaByMailInCharo returns true when the option is missing.
+                        // SendPromemoriaByMailInChiaro returns true when the option is missing.
                         mnuMailConPromemoriaInChiaro.Checked = SendPromemoriaByMailInChiaro(PdsFrmwk.DataManager.Base.User.IdMw);
                     }
                 }
@@ -577,7 +572,7 @@ namespace Elvetia.PDS.Framework
                 // Region "030" has no "print during" option. If neither "no print" nor "print
                 // after" is checked, "print after" is checked here. The preference is then copied
                 // into "print after" on the next line anyway.
-                if (((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione == "030")
+                if (PdsFrmwk.DataManager.Base.User.CodiceRegione == "030")
                 {
                     mnuPrintDemaDuring.Checked = false;
                     mnuPrintDemaDuring.Visible = false;
@@ -655,11 +650,11 @@ namespace Elvetia.PDS.Framework
             string testo = string.Empty;
             try
             {
-                WindowsHelper.FlashWindowFlags vars = new WindowsHelper.FlashWindowFlags();
+                WindowsHelper.FlashWindowFlags flags = new WindowsHelper.FlashWindowFlags();
                 //'flasho la finestra 
                 if (!stop)
                 {
-                    vars = WindowsHelper.FlashWindowFlags.FLASHW_TRAY;
+                    flags = WindowsHelper.FlashWindowFlags.FLASHW_TRAY;
                     if (PdsFrmwk.DataManager.Base.User.Tipo != TipoUtente.Segretaria)
                     {
                         testo = (nrPrescrizioniInAttesa == 1) ? "C'è una prescrizione in attesa!" : String.Format("Ci sono {0} prescrizioni in attesa!", nrPrescrizioniInAttesa.ToString());
@@ -669,15 +664,15 @@ namespace Elvetia.PDS.Framework
                         testo = (nrPrescrizioniInAttesa == 1) ? "C'è una prescrizione da stampare/inviare per e-mail, recuperare dal cloud" : String.Format("Ci sono {0} prescrizioni da stampare/inviare per e-mail, recuperare dal cloud", nrPrescrizioniInAttesa.ToString());
                     }
 
-                    Font tmFont = new Font("Segoe UI", 12f, FontStyle.Bold);
-                    Font tmFont2 = new Font("Segoe UI", 12f, FontStyle.Regular);
+                    Font fontTitolo = new Font("Segoe UI", 12f, FontStyle.Bold);
+                    Font fontTesto = new Font("Segoe UI", 12f, FontStyle.Regular);
                     // The popup stays visible for _ping_period minus 4000 ms, so it closes before
                     // the next poll shows another one. With a 10000 ms period, that is 6000 ms.
-                    Elvetia.PDS.Contract.CommonFeature.NotifyPrescriptionMessase(titolo, testo, (_ping_period - 4000), 3000, tmFont, tmFont2, Elvetia.PDS.Framework.Utils.ScaleImage(Framework.Properties.Resources.ricetta, 36, 36));
+                    Elvetia.PDS.Contract.CommonFeature.NotifyPrescriptionMessase(titolo, testo, (_ping_period - 4000), 3000, fontTitolo, fontTesto, Elvetia.PDS.Framework.Utils.ScaleImage(Framework.Properties.Resources.ricetta, 36, 36));
                 }
                 else
-                    vars = WindowsHelper.FlashWindowFlags.FLASHW_STOP;
-                WindowsHelper.FlashWindow(this.Handle, vars, 1000, 1000);
+                    flags = WindowsHelper.FlashWindowFlags.FLASHW_STOP;
+                WindowsHelper.FlashWindow(this.Handle, flags, 1000, 1000);
             }
             catch (Exception ex)
             {
@@ -721,7 +716,7 @@ namespace Elvetia.PDS.Framework
 
                     // 120319 - se non ho ne prescrizioni da visualizzare nè niente da stampare, devo pulire anche la textbox della prescrizione attiva
                     ucPrescriprion1.RenderPrescriptions(p, false, false);
-                    ucRicettaAdv1.ShowPrescription(null, new KeyValuePair<string, string>(), ((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione);
+                    ucRicettaAdv1.ShowPrescription(null, new KeyValuePair<string, string>(), PdsFrmwk.DataManager.Base.User.CodiceRegione);
                 }
                 else
                 {
@@ -794,11 +789,11 @@ namespace Elvetia.PDS.Framework
             {
                 try
                 {
-                    IPazienteBase tp = new PazienteBaseAdapter(PdsFrmwk.BackEnd.CloneToDbConnectionParams())
+                    IPazienteBase paziente = new PazienteBaseAdapter(PdsFrmwk.BackEnd.CloneToDbConnectionParams())
                         .GetPatientFromId(IdPaziente.IdStr);
-                    if (tp != null)
+                    if (paziente != null)
                     {
-                        nominativo = tp.Cognome + " " + tp.Nome;
+                        nominativo = paziente.Cognome + " " + paziente.Nome;
                     }
                 }
                 catch { }
@@ -838,7 +833,7 @@ namespace Elvetia.PDS.Framework
         //          le dematerializzate a seconda dello status
         private List<Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus> get_status_from_check()
         {
-            // Statuses used by the local query, based on the filter checkboxes. MILLE_Prepared is
+            // Statuses used by the local query, based on the filter checkboxes. ReadyForCollaborator is
             // always included, so prepared demat prescriptions stay visible even when "new" is
             // unchecked.
             List<Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus> ret = new List<Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus>();
@@ -891,7 +886,7 @@ namespace Elvetia.PDS.Framework
 
                 if (GetPrescriptionsFromCloud != null)
                 {
-                    prescriptionCloudArgs @params = new prescriptionCloudArgs(selected_user, user.RrsnetUsername, ((IPdsUser)user).CodiceFiscale,
+                    prescriptionCloudArgs @params = new prescriptionCloudArgs(selected_user, user.RrsnetUsername, user.CodiceFiscale,
                         Eu.Teltaza.MilleCommons.Beans.PrescriptionStatus.Processed);
 
                     GetPrescriptionsFromCloud(null, @params);
@@ -904,7 +899,7 @@ namespace Elvetia.PDS.Framework
                         // so it is parsed twice.
                         prescriptionStream = prescriptionStream.UncompressedString();
 
-                        List<app_queue> app_queues = JsonConvert.DeserializeObject<List<app_queue>>((string)((JObject)JObject.Parse(prescriptionStream))["app_queue"]);
+                        List<app_queue> app_queues = JsonConvert.DeserializeObject<List<app_queue>>((string)JObject.Parse(prescriptionStream)["app_queue"]);
 
                         foreach (app_queue reader in app_queues)
                             p.Add(NewRow(reader));
@@ -933,7 +928,7 @@ namespace Elvetia.PDS.Framework
         {
             try
             {
-                QueueRow row = new QueueRow()
+                return new QueueRow()
                 {
                     Id = reader.id.ToString(),
                     // valori non chiavi...
@@ -962,8 +957,6 @@ namespace Elvetia.PDS.Framework
                     ReceiverId = reader.receiver_id,
                     Info = reader.info
                 };
-
-                return row;
             }
             catch (Exception ex)
             {
