@@ -556,7 +556,7 @@ namespace Elvetia.PDS.Framework
                                 // until a worker is free.
                                 if (mnuPrintDemaDuring.Checked)
                                 {
-                                    QueueRow row = _get_prescriptionRowsFromPromemoriaList(loSummary[0]);
+                                    QueueRow row = _get_prescriptionRowFromPromemoria(loSummary[0]);
                                     if (!row.isTrueDematPrescription())
                                     {
                                         _process_prescription_with_bw(row);
@@ -626,7 +626,7 @@ namespace Elvetia.PDS.Framework
             }
             return lista_result;
         }
-        private QueueRow _get_prescriptionRowsFromPromemoriaList(PrescriptionSummary promemoria)
+        private QueueRow _get_prescriptionRowFromPromemoria(PrescriptionSummary promemoria)
         {
             QueueRow result = null;
             using (AdoQueueDao m_QueueDao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
@@ -778,7 +778,7 @@ namespace Elvetia.PDS.Framework
                                     String manager_message = string.Empty;
 
                                     //IMPLEMENTAZIONE DELLA PRENOTAZIONE MULTIPLA SOLO PER REGIONE LIGURIA
-                                    if (((IPdsUser)PdsFrmwk.DataManager.Base.User).CodiceRegione == "070")
+                                    if (PdsFrmwk.DataManager.Base.User.CodiceRegione == "070")
                                     {
                                         try
                                         {
