@@ -43,8 +43,8 @@ namespace Elvetia.PDS.Framework
                 private void seleziona_ricette(bool elaborate)
                 {
                         // Collaborators select with a separate rule in the prescription control.
-                        bool is_cf = PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria;
-                        ucPrescriprion1.SelectPrescriptions(elaborate, is_cf);
+                        bool is_segretaria = PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria;
+                        ucPrescriprion1.SelectPrescriptions(elaborate, is_segretaria);
                 }
 
                 /// <summary>
@@ -292,7 +292,7 @@ namespace Elvetia.PDS.Framework
 						break;
 					case PrescriptionStatus.Deleted:
 						// Deleted rows show their Note, or a default text when the Note is empty.
-						infoText = !string.IsNullOrEmpty(prescription.Note) ? (infoText = prescription.Note) : "Prescrizione Annullata.";
+						infoText = !string.IsNullOrEmpty(prescription.Note) ? prescription.Note : "Prescrizione Annullata.";
 						break;
 				}
 
@@ -393,13 +393,13 @@ namespace Elvetia.PDS.Framework
 
 			// The service returns a JSON object from the status number to its count. The default
 			// "{}" deserializes to an empty map, so every count keeps its initial value.
-			Dictionary<int, int> cloudRes = JsonConvert.DeserializeObject<Dictionary<int, int>>(MultiCountPrescriptionFromCloud(mwId, user.RrsnetUsername, user.CodiceFiscale, status));
+			Dictionary<int, int> counts = JsonConvert.DeserializeObject<Dictionary<int, int>>(MultiCountPrescriptionFromCloud(mwId, user.RrsnetUsername, user.CodiceFiscale, status));
 
 			foreach (PrescriptionStatus s in status)
 			{
 				// Statuses missing from the response are not set on the result.
-				if (cloudRes.ContainsKey((int)s))
-					cloud_res.SetValue(s, cloudRes[(int)s]);
+				if (counts.ContainsKey((int)s))
+					cloud_res.SetValue(s, counts[(int)s]);
 			}
 
 			return cloud_res;
@@ -509,7 +509,7 @@ namespace Elvetia.PDS.Framework
 			_check_pendings(false);
 		}
 
-		private void ReadTimerFromRegistry()
+		private void ReadTimerFromProperties()
 		{
 			string str_svalue = null;
 			str_svalue = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("",
@@ -780,7 +780,6 @@ namespace Elvetia.PDS.Framework
 
 			}
 			LoadAndShowPrescriptions(true);
-			int cnt = this.ucPrescriprion1.Prescriptions.Count;
 			// While the background count runs, the button stays disabled until it completes; when
 			// no count was started, it is enabled here.
 			if (!_cloudActive || !background_LoadFromCloud.IsBusy)
@@ -870,7 +869,6 @@ namespace Elvetia.PDS.Framework
 			}
 			logger.Info("prescription_get_cloud(" + user_id + ") called");
 
-			CloudPrescriptions cloudPrescriptions = new CloudPrescriptions();
 			try
 			{
 				// The cloud count runs only once every prescription_check_cycle + 1 calls. With a
@@ -904,8 +902,7 @@ namespace Elvetia.PDS.Framework
 			// This runs on the worker thread, so it must not touch controls. Results reach the UI
 			// only through e.Result.
 			IdMwUser user_id = (IdMwUser)e.Argument;
-			CloudPrescriptions cloudPrescriptions = CountPrescriptionsOnCloud(user_id);
-			e.Result = cloudPrescriptions;
+			e.Result = CountPrescriptionsOnCloud(user_id);
 		}
 		private void background_LoadFromCloud_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{

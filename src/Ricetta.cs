@@ -157,7 +157,7 @@ namespace Elvetia.PDS.Framework {
     public Ricetta(NotifyIcon nIcon, Pds pds, bool bCloudActive, WebProxy proxy) {
       InitializeComponent();
       this.InitializeBackgoundWorkers();
-      ReadTimerFromRegistry();
+      ReadTimerFromProperties();
       // Double buffering on the detail control reduces flicker while the prescription preview is
       // redrawn.
       SetDoubleBuffered(this.ucRicettaAdv1);
@@ -167,7 +167,7 @@ namespace Elvetia.PDS.Framework {
 
       this.NotifyIcon = nIcon;
 
-      // The interval comes from _ping_period, 30000 ms by default. ReadTimerFromRegistry has
+      // The interval comes from _ping_period, 30000 ms by default. ReadTimerFromProperties has
       // already run by this point, so whatever it sets is applied here.
       this.ping_timer.Interval = _ping_period;
       this.ping_timer.Tick += new EventHandler(this.ping_timer_Tick);
@@ -197,7 +197,7 @@ namespace Elvetia.PDS.Framework {
       InitializeComponent();
       this.InitializeBackgoundWorkers();
       this.isPrescriptionViewer = true;
-      ReadTimerFromRegistry();
+      ReadTimerFromProperties();
       SetDoubleBuffered(this.ucRicettaAdv1);
 
       this.PdsFrmwk = pds;
