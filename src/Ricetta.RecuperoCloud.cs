@@ -44,9 +44,9 @@ namespace Elvetia.PDS.Framework
             // the static fields. The cloud usability check below needs them.
             if (!this.isSSOActive)
             {
-                using (var queue = new MilleDbStorage(Elvetia.PDS.Contract.GlobalsPds.BackEnd.CloneToDbConnectionParams()))
+                using (var storage = new MilleDbStorage(Elvetia.PDS.Contract.GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                 {
-                    queue.GetCredenzialiRRSNet(PdsFrmwk.DataManager.Base.User.IdMw.IdStr, ref Ricetta._rrs_user, ref Ricetta._rrs_pwd);
+                    storage.GetCredenzialiRRSNet(PdsFrmwk.DataManager.Base.User.IdMw.IdStr, ref Ricetta._rrs_user, ref Ricetta._rrs_pwd);
                 }
             }
 
@@ -254,19 +254,16 @@ namespace Elvetia.PDS.Framework
 
                 if (PdsFrmwk.localPrenotazioneCupInstance != null)
                 {
-                    if (PdsFrmwk.localPrenotazioneCupInstance != null)
+                    List<Beans.QueueRow> prescriptions = null;
+
+                    if (useCurrentRow)
+                        prescriptions = new List<Beans.QueueRow> { this.ucRicettaAdv1.RowRicetta };
+                    else
                     {
-                        List<Beans.QueueRow> prescriptions = null;
-
-                        if (useCurrentRow)
-                            prescriptions = new List<Beans.QueueRow> { this.ucRicettaAdv1.RowRicetta };
-                        else
-                        {
-                            prescriptions = this.ucPrescriprion1.SelectedPrescriptions();
-                        }
-
-                        _OltreCup_SlotManager(PdsFrmwk.localPrenotazioneCupInstance, prescriptions);
+                        prescriptions = this.ucPrescriprion1.SelectedPrescriptions();
                     }
+
+                    _OltreCup_SlotManager(PdsFrmwk.localPrenotazioneCupInstance, prescriptions);
                 }
             }
             catch (Exception ex)
@@ -369,9 +366,7 @@ namespace Elvetia.PDS.Framework
             var today = DateTime.Now.Date;
 
             // Going to today sets a range of a single day, with today as both start and end.
-            var pd = new PrescriptionsDateSpam(today, today);
-
-            _pdSpam = pd;
+            _pdSpam = new PrescriptionsDateSpam(today, today);
             this.btn_DataPicker.Text = today.ToShortDateString();
 
             this.Cursor = Cursors.WaitCursor;
@@ -392,10 +387,7 @@ namespace Elvetia.PDS.Framework
 
                 if (PdsFrmwk.localPrenotazioneCupInstance != null)
                 {
-                    if (PdsFrmwk.localPrenotazioneCupInstance != null)
-                    {
-                        _CUP_Cancellation(PdsFrmwk.localPrenotazioneCupInstance);
-                    }
+                    _CUP_Cancellation(PdsFrmwk.localPrenotazioneCupInstance);
                 }
             }
             catch (Exception ex)
@@ -432,12 +424,12 @@ namespace Elvetia.PDS.Framework
 
         private void inviaSmsPerPromemoriaSelezionatiToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            bool lazySearch;
+            bool reloadPrescriptions;
 
             // The list is reloaded only when the sender reports that statuses changed.
-            _send_sms(out lazySearch);
+            _send_sms(out reloadPrescriptions);
 
-            if (lazySearch)
+            if (reloadPrescriptions)
             {
                 this.LoadAndShowPrescriptions(true);
             }
@@ -460,11 +452,11 @@ namespace Elvetia.PDS.Framework
 
         private void inviaNREPerMailPerRicetteSelezionateToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            bool lazySearch;
+            bool reloadPrescriptions;
 
-            _send_mail(out lazySearch, "2.7");
+            _send_mail(out reloadPrescriptions, "2.7");
 
-            if (lazySearch)
+            if (reloadPrescriptions)
             {
                 this.LoadAndShowPrescriptions(true);
             }
@@ -472,11 +464,11 @@ namespace Elvetia.PDS.Framework
 
         private void stampaNREPerRicetteSelezionateToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            bool lazySearch;
+            bool reloadPrescriptions;
 
-            _stampaNRE(out lazySearch);
+            _stampaNRE(out reloadPrescriptions);
 
-            if (lazySearch)
+            if (reloadPrescriptions)
             {
                 this.LoadAndShowPrescriptions(true);
             }
