@@ -530,17 +530,17 @@ namespace Elvetia.PDS.Framework
 			string auth = rrs_usr +  ":" +  rrs_pwd;
 			// The 5000 ms timeout keeps a slow cloud from freezing the count refresh for long.
 			string res = BsRestApiCaller(url, "GetPrescriptionMultiCount", param, auth, 5000, proxy);
-            JToken jt;
+            JToken errorMessage;
             // A reply carrying an ErrorMessage key is treated as failed. Credential errors
             // (expired, invalid or locked password) are rethrown so the caller can stop and ask
             // for new credentials; any other non-empty message becomes the fallback counts below.
-            if (JObject.Parse(res).TryGetValue("ErrorMessage", out jt))
+            if (JObject.Parse(res).TryGetValue("ErrorMessage", out errorMessage))
             {
-                if (jt.ToString().ToLower().Contains("password scaduta") || jt.ToString().ToLower().Contains("password invalida") || jt.ToString().ToLower().Contains("credenziali bloccate"))
+                if (errorMessage.ToString().ToLower().Contains("password scaduta") || errorMessage.ToString().ToLower().Contains("password invalida") || errorMessage.ToString().ToLower().Contains("credenziali bloccate"))
                 {
-                    throw new Exception(jt.ToString());
+                    throw new Exception(errorMessage.ToString());
                 }
-                else if (!String.IsNullOrEmpty(jt.ToString()))
+                else if (!String.IsNullOrEmpty(errorMessage.ToString()))
                 {
                     // Fallback reply with -1 for statuses 0, 2 and 3, so callers can tell "count
                     // unavailable" from a real zero without parsing an error.
@@ -657,11 +657,11 @@ namespace Elvetia.PDS.Framework
 		/// Only uppercase hex digits plus CR and LF are accepted, and at least one character; an
 		/// empty string fails the match.
 		/// </summary>
-		private static readonly System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(
+		private static readonly System.Text.RegularExpressions.Regex hexPattern = new System.Text.RegularExpressions.Regex(
 		  "^[0-9A-F\\r\\n]+$");
-		public static bool VerifyHex(string _hex)
+		public static bool VerifyHex(string hex)
 		{
-		    return r.Match(_hex).Success;
+		    return hexPattern.Match(hex).Success;
 		}
 	}
 
