@@ -699,23 +699,23 @@ namespace Elvetia.PDS.Framework
                 // The whole body runs on the UI thread through Invoke, because it reads checkboxes
                 // and redraws grids. If the handle does not exist yet, Invoke throws back to the
                 // caller.
-                List<QueueRow> p = new List<QueueRow>();
+                List<QueueRow> rows;
 
                 // 060219 - se è attivo il check pending, allora scarico solo le ricette in sospeso
                 if (chk_pending.Checked)
-                    p = GetPrescriptionsFromDbPending();
+                    rows = GetPrescriptionsFromDbPending();
                 else
-                    p = GetPrescriptionsFromDB(start, end, PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria, (int)nupd_dgQueryLimit.Value); // 190314
+                    rows = GetPrescriptionsFromDB(start, end, PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria, (int)nupd_dgQueryLimit.Value); // 190314
 
                 // Se non ci sono dati ritornati, svuoto anche il rowricetta
-                if (p.Count == 0)
+                if (rows.Count == 0)
                 {
-                    _numeroTotalePrescizioniEstratte = p.Count;
+                    _numeroTotalePrescizioniEstratte = rows.Count;
 
                     txt_info.Text = string.Empty;
 
                     // 120319 - se non ho ne prescrizioni da visualizzare nè niente da stampare, devo pulire anche la textbox della prescrizione attiva
-                    ucPrescriprion1.RenderPrescriptions(p, false, false);
+                    ucPrescriprion1.RenderPrescriptions(rows, false, false);
                     ucRicettaAdv1.ShowPrescription(null, new KeyValuePair<string, string>(), PdsFrmwk.DataManager.Base.User.CodiceRegione);
                 }
                 else
@@ -723,17 +723,17 @@ namespace Elvetia.PDS.Framework
                     // The list is redrawn only when the number of rows has changed or a refresh is
                     // forced. If the content changes but the count stays the same, the grid is not
                     // updated.
-                    if (p.Count == _numeroTotalePrescizioniEstratte && !forceRefresh)
+                    if (rows.Count == _numeroTotalePrescizioniEstratte && !forceRefresh)
                         return;
 
                     QueueRow row_of_pres = ucRicettaAdv1.RowRicetta;
 
                     try
                     {
-                        _numeroTotalePrescizioniEstratte = p.Count;
+                        _numeroTotalePrescizioniEstratte = rows.Count;
                         ucRicettaAdv1.Refreshing = true;
 
-                        ucPrescriprion1.RenderPrescriptions(p, rbt_prescriptions_to_show_secretary.Checked, false);
+                        ucPrescriprion1.RenderPrescriptions(rows, rbt_prescriptions_to_show_secretary.Checked, false);
                     }
                     catch (Exception ex)
                     {
@@ -743,7 +743,7 @@ namespace Elvetia.PDS.Framework
                     {
                         ucRicettaAdv1.Refreshing = false;
 
-                        if (p.Count > 0)
+                        if (rows.Count > 0)
                         {
                             // The first prescription is selected when nothing was selected before
                             // or when a refresh is forced. Otherwise the selection goes back to
@@ -751,8 +751,8 @@ namespace Elvetia.PDS.Framework
                             if (row_of_pres == null || forceRefresh)
                             {
                                 // elimino i placeholder creati per l'ottimizzazione
-                                p.RemoveAll(d => d.PrintBuffer.Equals("PLACE_HOLDER_SAASPE"));
-                                ucPrescriprion1.ShowPrescription(p[0].Id); // panel dinamico spostato su PdsUserControlViewERicette
+                                rows.RemoveAll(d => d.PrintBuffer.Equals("PLACE_HOLDER_SAASPE"));
+                                ucPrescriprion1.ShowPrescription(rows[0].Id); // panel dinamico spostato su PdsUserControlViewERicette
                             }
                             else
                                 Riposiziona_su_ricetta_corrente(row_of_pres.Id);
@@ -760,7 +760,7 @@ namespace Elvetia.PDS.Framework
                     }
                 }
 
-                p.Clear();
+                rows.Clear();
             }));
 
         }
@@ -863,13 +863,13 @@ namespace Elvetia.PDS.Framework
         //' 211016 - flag SoloOdierne (viene ignorata quando è attiva la visualizzazione multipaziente, che implica in un certo senso le stesse operazioni)
         private List<QueueRow> GetPrescriptionsFromCloudEX(bool SoloOdierne, bool isSegretaria)
         {
-            List<QueueRow> p = new List<QueueRow>();
+            List<QueueRow> rows = new List<QueueRow>();
             IdMwUser selected_user = null;
 
             // A secretary with no doctor selected gets an empty list. For other users, the
             // logged-in user is used.
             if (SelectedID == null && PdsFrmwk.DataManager.Base.User.Tipo == TipoUtente.Segretaria)
-                return p;
+                return rows;
 
             selected_user = SelectedID == null ? PdsFrmwk.DataManager.Base.User.IdMw : SelectedID;
 
@@ -902,7 +902,7 @@ namespace Elvetia.PDS.Framework
                         List<app_queue> app_queues = JsonConvert.DeserializeObject<List<app_queue>>((string)JObject.Parse(prescriptionStream)["app_queue"]);
 
                         foreach (app_queue reader in app_queues)
-                            p.Add(NewRow(reader));
+                            rows.Add(NewRow(reader));
                     }
                 }
             }
@@ -916,7 +916,7 @@ namespace Elvetia.PDS.Framework
                 PingTimer_Activity(true);
             }
 
-            return p;
+            return rows;
         }
 
         /// <summary>
