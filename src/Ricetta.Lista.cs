@@ -28,35 +28,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using Utility;
-#pragma warning disable CS0219 // The variable '_patient' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'IsSenderOk' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'idx_position' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'is_validate_signature_on' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'is_cessata_prima' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'wndText' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'fiterCodiceRegione' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable '_browser_timer_count' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'extendedWarningMessageDurationSeconds' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'reader' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'yearStartDt' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'yearEndDt' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'row_of_pres' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'dt_query' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'before' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'query_selectedIdAssistito' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'startDateBup' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'endDateBup' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'unComparableStatus' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'parameterValue' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'UseProprietaryNotificationPence' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable '_srNomeFarmErogate' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable '_conta_farmaci_in_offerta_prezzo_massimo' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable '_numero_campioni_nel_modulo' is assigned but its value is never used
-#pragma warning disable CS0219 // The variable 'itemMilleDbStorage' is assigned but its value is never used
-#pragma warning disable CS0162 // Unreachable code detected
-#pragma warning disable CS0168 // The variable 'ex' is declared but never used
-#pragma warning disable CS0618 // 'Hashtable' is obsolete
-#pragma warning disable CS0618 // 'ArrayList' is obsolete
 
 namespace Elvetia.PDS.Framework
 {
