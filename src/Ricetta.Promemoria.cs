@@ -113,16 +113,16 @@ namespace Elvetia.PDS.Framework {
                             // Falls back to the patient record's mobile number only when no row
                             // carried an SMS_number; the dialog lets the user edit it.
                             mobilenumber = string.IsNullOrEmpty(mobilenumber) ? paziente.Cellulare : mobilenumber;
-                            using (frmNetServiceGui frmNetServiceGui = new frmNetServiceGui(mobilenumber, paziente.Cognome + " " + paziente.Nome, enFrmNetType.sms)) {
+                            using (frmNetServiceGui dialog = new frmNetServiceGui(mobilenumber, paziente.Cognome + " " + paziente.Nome, enFrmNetType.sms)) {
 
-                                frmNetServiceGui.Owner = this.ParentForm;
-                                frmNetServiceGui.TopMost = true;
-                                frmNetServiceGui.ShowDialog();
-                                frmNetServiceGui.BringToFront();
-                                if (frmNetServiceGui.DialogResult == DialogResult.OK) {
+                                dialog.Owner = this.ParentForm;
+                                dialog.TopMost = true;
+                                dialog.ShowDialog();
+                                dialog.BringToFront();
+                                if (dialog.DialogResult == DialogResult.OK) {
                                     // The SMS dialog returns the chosen number through its
                                     // email_address property.
-                                    mobilenumber = frmNetServiceGui.email_address;
+                                    mobilenumber = dialog.email_address;
                                 } else {
                                     continue;
                                 }
@@ -260,13 +260,13 @@ namespace Elvetia.PDS.Framework {
 
                             } else {
 
-                                using (frmNetServiceGui frmNetServiceGui = new frmNetServiceGui(paziente.Email, paziente.Cognome + " " + paziente.Nome, enFrmNetType.mail)) {
-                                    frmNetServiceGui.Owner = this.ParentForm;
-                                    frmNetServiceGui.TopMost = true;
-                                    frmNetServiceGui.ShowDialog();
-                                    frmNetServiceGui.BringToFront();
-                                    if (frmNetServiceGui.DialogResult == DialogResult.OK) {
-                                        paziente.Email = frmNetServiceGui.email_address;
+                                using (frmNetServiceGui dialog = new frmNetServiceGui(paziente.Email, paziente.Cognome + " " + paziente.Nome, enFrmNetType.mail)) {
+                                    dialog.Owner = this.ParentForm;
+                                    dialog.TopMost = true;
+                                    dialog.ShowDialog();
+                                    dialog.BringToFront();
+                                    if (dialog.DialogResult == DialogResult.OK) {
+                                        paziente.Email = dialog.email_address;
                                     } else {
                                         continue;
                                     }

@@ -452,15 +452,15 @@ namespace Elvetia.PDS.Framework {
           TopMostMessageBox.Show("Email inviate correttamente per " + paziente.Cognome + " " + paziente.Nome, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
       } else {
-        using (frmNetServiceGui frmNetServiceGui = new frmNetServiceGui(paziente.Email, paziente.Cognome + " " + paziente.Nome, enFrmNetType.mail)) {
-          frmNetServiceGui.Owner = this.ParentForm;
-          frmNetServiceGui.TopMost = true;
-          frmNetServiceGui.ShowDialog();
-          frmNetServiceGui.BringToFront();
+        using (frmNetServiceGui dialog = new frmNetServiceGui(paziente.Email, paziente.Cognome + " " + paziente.Nome, enFrmNetType.mail)) {
+          dialog.Owner = this.ParentForm;
+          dialog.TopMost = true;
+          dialog.ShowDialog();
+          dialog.BringToFront();
           // Mail goes out only on OK. The address typed in the dialog overwrites paziente.Email
           // for this call.
-          if (frmNetServiceGui.DialogResult == DialogResult.OK) {
-            paziente.Email = frmNetServiceGui.email_address;
+          if (dialog.DialogResult == DialogResult.OK) {
+            paziente.Email = dialog.email_address;
             _commonFeature.Send_mail_do(patient_id_app, paziente.Email, ids);
             reloadPrescriptions = true;
             TopMostMessageBox.Show("Email inviate correttamente per " + paziente.Cognome + " " + paziente.Nome, "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -515,14 +515,14 @@ namespace Elvetia.PDS.Framework {
 
         string title = paziente.Cognome + " " + paziente.Nome;
 
-        using (frmNetServiceGui frmNetServiceGui = new frmNetServiceGui(telephone_number, title, enFrmNetType.sms)) {
-          frmNetServiceGui.Owner = this.ParentForm;
-          frmNetServiceGui.TopMost = true;
-          frmNetServiceGui.ShowDialog();
-          frmNetServiceGui.BringToFront();
-          if (frmNetServiceGui.DialogResult == DialogResult.OK) {
+        using (frmNetServiceGui dialog = new frmNetServiceGui(telephone_number, title, enFrmNetType.sms)) {
+          dialog.Owner = this.ParentForm;
+          dialog.TopMost = true;
+          dialog.ShowDialog();
+          dialog.BringToFront();
+          if (dialog.DialogResult == DialogResult.OK) {
             // The SMS dialog returns the entered number through its email_address property.
-            telephone_number = frmNetServiceGui.email_address;
+            telephone_number = dialog.email_address;
             _commonFeature.Send_sms_do(patient_id_app, telephone_number, ids);
             reloadPrescriptions = true;
 
