@@ -55,9 +55,7 @@ namespace Elvetia.PDS.Framework
 			idMwUser = SelectedID ?? PdsFrmwk.DataManager.Base.User.IdMw;
 			// The doctor is looked up in the combo items. If the id is not in the list, selectedUser is
 			// null and the next line throws before the try block.
-			User selectedUser = (from u in Enumerable.Cast<User>(cmb_utenti.Items)
-			where u.IdMw == idMwUser
-			select u).FirstOrDefault();
+			User selectedUser = cmb_utenti.Items.Cast<User>().FirstOrDefault(u => u.IdMw == idMwUser);
 			if (!Utility.SyncTokenJWT.IsCloudUsable(this.isSSOActive, selectedUser.CodiceFiscale, _rrs_user, _rrs_pwd))
 			{
 				TopMostMessageBox.Show("ATTENZIONE: verificare le credenziali inserite per l'accesso alle funzionalità cloud.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
