@@ -374,7 +374,7 @@ namespace Elvetia.PDS.Framework {
         }
 
 
-        // The white paper is used only when ConcessoSSN is exactly "NO".
+        // The white (fascia C) printer is chosen only when ConcessoSSN is exactly "NO".
         bool bianca = this.ucRicettaAdv1.RowRicetta.ConcessoSSN == "NO";
         using (MwPrint mwPrint = new MwPrint(this.PdsFrmwk.DataManager.Base)) {
           mwPrint.Print(this.ucRicettaAdv1.RowRicetta, bianca, false, true, "");
