@@ -9,7 +9,6 @@ using Beans;
 using Beans.Commons;
 using Elvetia.Millewin.Contract;
 using Elvetia.PDS.Contract;
-using Eu.Teltaza.MilleCommons.Beans;
 using log4net;
 using MilleBridge.Queue;
 using MillePDF;

@@ -1,5 +1,4 @@
 // Stand-in for the maker's Beans library: encoding of the queue row parameters (DataExt) as XML.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;

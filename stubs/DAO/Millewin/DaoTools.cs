@@ -1,17 +1,9 @@
 // Stand-in for the maker's DAO library: DaoTools, Millewin lookups and small jobs used by the PDS.
 using System;
-using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
-using System.Linq;
 using System.Net;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.Xml;
-using System.Xml.Linq;
 using Beans;
-using Elvetia.Millewin.Contract;
-using Eu.Teltaza.MilleCommons.Utility;
 using log4net;
 using MilleBridge;
 using Utility;

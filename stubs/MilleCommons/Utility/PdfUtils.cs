@@ -1,7 +1,6 @@
 // Stand-in for the maker's MilleCommons PDF/A tools (PdfUtils): PDFsharp writes the PDF/A parts (sRGB output intent, XMP identification, PDF/A-3 embedded files), LibreOffice headless lays out HTML as PDF/A, XSLT turns XML into that HTML.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
