@@ -8,7 +8,6 @@ using System.Net.Mail;
 using log4net;
 using MilleBridge;
 using Newtonsoft.Json;
-using Utility;
 using Utility.SMTPEmail;
 
 namespace DAO_BASE
@@ -22,11 +21,6 @@ namespace DAO_BASE
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(MessageDispatcherLogic));
 
-        private static MilleDb Open()
-        {
-            return new MilleDb(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
-        }
-
         /// <summary>
         /// Invia la stessa mail (con l'allegato, se c'è) a ogni destinatario, una per uno. Restituisce
         /// JSON {"id": id dell'invio, "msg": "OK ..." o l'elenco degli errori, "inviate": n}.
@@ -36,7 +30,7 @@ namespace DAO_BASE
             string idInvio = Guid.NewGuid().ToString();
             var errori = new List<string>();
             int inviate = 0;
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 foreach (string to in toValidMails)
                 {
@@ -77,7 +71,7 @@ namespace DAO_BASE
         /// <summary>Gli invii del medico: JSON [{"id", "data", "totale", "inviate", "errori"}], i più recenti prima.</summary>
         public static string EmailStatus(string cfMedico, WebProxy proxy)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 var invii = db.Query("SELECT id_invio, min(data_invio) AS data, count(*) AS totale, count(*) FILTER (WHERE stato = 'INVIATA') AS inviate, count(*) FILTER (WHERE stato = 'ERRORE') AS errori " +
                     "FROM mail_inviate WHERE cf_medico = @cf GROUP BY id_invio ORDER BY min(data_invio) DESC",
@@ -95,7 +89,7 @@ namespace DAO_BASE
         {
             DateTime? inizio = ParseData(dataInizio);
             DateTime? fine = ParseData(dataFine);
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 var mail = db.Query("SELECT id_invio, destinatario, oggetto, stato, errore, data_invio FROM mail_inviate WHERE cf_medico = @cf " +
                     "AND (@id = '' OR id_invio = @id) AND (@stato = '' OR upper(stato) = upper(@stato)) " +

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MilleBridge;
-using Utility;
 
 namespace DAO_BASE
 {
@@ -19,7 +18,7 @@ namespace DAO_BASE
             HashSet<string> inGioco = new HashSet<string>(
                 (codici ?? string.Empty).Split(',').Select(c => c.Trim().Trim('\'').Trim()).Where(c => c.Length > 0),
                 StringComparer.OrdinalIgnoreCase);
-            using (var db = new MilleDb(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString())))
+            using (var db = MilleDb.OpenMillePs())
             {
                 var regole = db.Query("SELECT codici, valore FROM rg_regole WHERE nome = @nome AND regione IN ('', @regione) AND contesto IN ('', @contesto) ORDER BY regione DESC, contesto DESC, id",
                     r => new { Codici = MilleDb.Str(r, "codici"), Valore = MilleDb.Str(r, "valore") },

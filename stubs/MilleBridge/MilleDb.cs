@@ -5,6 +5,7 @@ using System.Data;
 using Beans;
 using Eu.Teltaza.MilleCommons.Beans;
 using Npgsql;
+using Utility;
 
 namespace MilleBridge
 {
@@ -24,6 +25,12 @@ namespace MilleBridge
             }
             _conn = new NpgsqlConnection(p.ConnectionString());
             _conn.Open();
+        }
+
+        /// <summary>La connessione al database del DSN MillePs del programma.</summary>
+        public static MilleDb OpenMillePs()
+        {
+            return new MilleDb(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
         }
 
         public NpgsqlConnection Connection

@@ -8,6 +8,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Beans;
 using Eu.Teltaza.MilleCommons.Utility;
+using MilleBridge;
 
 namespace DAO.Millewin
 {
@@ -64,7 +65,7 @@ namespace DAO.Millewin
             {
                 return;
             }
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 db.Execute("UPDATE pazienti SET " + colonna + " = @indirizzo WHERE codice = @codice", "indirizzo", indirizzo, "codice", new IdMwPatient(idPaziente).IdStr);
             }

@@ -42,7 +42,7 @@ namespace DAO.Millewin
         /// <summary>Il dizionario (codice: descrizione) in JSON; stringa vuota se non c'è.</summary>
         public static string GetFseDictionary(string dictionaryName)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 Dictionary<string, string> voci = db.Query("SELECT codice, descrizione FROM fse_dizionari WHERE dizionario = @d ORDER BY codice",
                     r => new KeyValuePair<string, string>(MilleDb.Str(r, "codice"), MilleDb.Str(r, "descrizione")), "d", dictionaryName).ToDictionary(v => v.Key, v => v.Value);
@@ -73,7 +73,7 @@ namespace DAO.Millewin
         /// <summary>La descrizione del codice nel dizionario; stringa vuota se il codice non c'è.</summary>
         private static string Descrizione(string dizionario, string codice)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 return (string)db.Scalar("SELECT descrizione FROM fse_dizionari WHERE dizionario = @d AND codice = @c", "d", dizionario, "c", codice) ?? string.Empty;
             }
@@ -82,7 +82,7 @@ namespace DAO.Millewin
         /// <summary>Il codice della descrizione (maiuscole e minuscole uguali); stringa vuota se non c'è.</summary>
         private static string Codice(string dizionario, string descrizione)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 return (string)db.Scalar("SELECT codice FROM fse_dizionari WHERE dizionario = @d AND lower(descrizione) = lower(@t) ORDER BY codice LIMIT 1", "d", dizionario, "t", descrizione) ?? string.Empty;
             }
@@ -110,7 +110,7 @@ namespace DAO.Millewin
 
         private static List<AnalitaResult> Analiti(string condizione, object valore, string regione)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 return db.Query("SELECT codice, descrizione, codice_loinc, codice_padre FROM analiti_mw WHERE " + condizione + " AND regione IN ('', @r) ORDER BY codice",
                     r => new AnalitaResult { Codice = MilleDb.Str(r, "codice"), Descrizione = MilleDb.Str(r, "descrizione"), CodiceLoinc = MilleDb.Str(r, "codice_loinc"), CodicePadre = MilleDb.Str(r, "codice_padre") },

@@ -21,11 +21,6 @@ namespace DAO.Millewin
             Yes = 1
         }
 
-        private static MilleDb Open()
-        {
-            return new MilleDb(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
-        }
-
         /// <summary>Con PdsLaunchDebugger attivo nel .config apre il debugger, se non ce n'è già uno.</summary>
         public static void LaunchDebugger()
         {
@@ -38,7 +33,7 @@ namespace DAO.Millewin
         /// <summary>Segna come annullata l'impegnativa del paziente in Millewin (PROTOCOLLO = ANNULLATA).</summary>
         public static void CancellaImpegnativaInMillewin(string prescriptionId, IdMwPatient patient, IdMwUser user)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 db.Execute("INSERT INTO impegnative_ext (patient_id, prescription_id, chiave, valore) VALUES (@patient, @prescription, 'PROTOCOLLO', 'ANNULLATA') " +
                     "ON CONFLICT (patient_id, prescription_id, chiave) DO UPDATE SET valore = EXCLUDED.valore",
@@ -50,7 +45,7 @@ namespace DAO.Millewin
         /// <summary>Registra (o rinnova) l'add-on per l'utente fino a dataFine.</summary>
         public static void RegisterAddon(string idAddon, string idUtente, string dataFine)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 db.Execute("INSERT INTO addon (id_addon, id_utente, data_fine) VALUES (@addon, @utente, @fine) ON CONFLICT (id_addon, id_utente) DO UPDATE SET data_fine = EXCLUDED.data_fine",
                     "addon", idAddon, "utente", idUtente, "fine", dataFine);

@@ -137,7 +137,7 @@ namespace DAO.Millewin
         /// <summary>Il valore della regione, se c'è, altrimenti quello nazionale.</summary>
         public string getResourceForRegion(string sezione, string chiave, string regione)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 return (string)db.Scalar("SELECT valore FROM mw_properties WHERE sezione = @sezione AND chiave = @chiave AND regione IN ('', @regione) ORDER BY regione DESC LIMIT 1",
                     "sezione", sezione ?? string.Empty, "chiave", chiave, "regione", regione ?? string.Empty);
@@ -146,16 +146,11 @@ namespace DAO.Millewin
 
         public void setResourceForNation(string sezione, string chiave, string valore)
         {
-            using (var db = Open())
+            using (var db = MilleDb.OpenMillePs())
             {
                 db.Execute("INSERT INTO mw_properties (sezione, chiave, regione, valore) VALUES (@sezione, @chiave, '', @valore) ON CONFLICT (sezione, chiave, regione) DO UPDATE SET valore = EXCLUDED.valore",
                     "sezione", sezione ?? string.Empty, "chiave", chiave, "valore", valore);
             }
-        }
-
-        private static MilleDb Open()
-        {
-            return new MilleDb(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
         }
     }
 

@@ -2,7 +2,6 @@
 using System;
 using log4net;
 using MilleBridge;
-using Utility;
 
 namespace DAO.Millewin
 {
@@ -20,7 +19,7 @@ namespace DAO.Millewin
         public void Connetti(string programma, string modulo, string username, string password, object parametri)
         {
             Disconnetti();
-            MilleDb db = new MilleDb(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
+            MilleDb db = MilleDb.OpenMillePs();
             if (db.Scalar("SELECT id FROM utenti WHERE lower(username) = lower(@username) AND password = @password",
                     "username", username, "password", password ?? string.Empty) == null)
             {
