@@ -1,10 +1,10 @@
 // Stand-in for the regional DEMAT viewing plug-in (project MEF): answers from what the regional service stand-in stored.
 using System;
-using System.Configuration;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Beans.Commons;
 using Elvetia.Millewin.Contract;
+using Regione;
 
 namespace Elvetia.Millewin.Demat
 {
@@ -25,8 +25,7 @@ namespace Elvetia.Millewin.Demat
             string nre = previewParameters.DecodeParameters().GetParameter("NRE");
             DelegateLogFunction?.Invoke("Visualizzazione DEMAT NRE " + nre + " da " + urlPreview + (cert != null ? " con il certificato " + cert.Subject : " senza certificato"));
             DelegateLogFileFunction?.Invoke(previewParameters, "VISUALIZZA_REQUEST_" + nre + ".xml");
-            string dir = ConfigurationManager.AppSettings["ServizioRicetteFolder"];
-            string file = Path.Combine(string.IsNullOrEmpty(dir) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "regione") : dir, nre + ".xml");
+            string file = ServizioRicette.FileRicetta(nre);
             string ret = !string.IsNullOrEmpty(nre) && File.Exists(file) ? File.ReadAllText(file) : "ERRORE: prescrizione con NRE " + nre + " non trovata";
             DelegateLogFileFunction?.Invoke(ret, "VISUALIZZA_RESPONSE_" + nre + ".xml");
             return ret;

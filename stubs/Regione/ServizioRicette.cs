@@ -39,7 +39,8 @@ namespace Regione
             }
         }
 
-        private static string FileRicetta(string nre)
+        /// <summary>Il file della ricetta registrata con l'NRE dato.</summary>
+        public static string FileRicetta(string nre)
         {
             return Path.Combine(Cartella, nre + ".xml");
         }
