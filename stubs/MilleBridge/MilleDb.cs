@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Beans;
+using Beans.Commons;
 using Eu.Teltaza.MilleCommons.Beans;
 using Npgsql;
 using Utility;
@@ -125,7 +126,7 @@ namespace MilleBridge
         /// <summary>Un utente dalla tabella utenti; i titolari associati sono i medici delle sue figure.</summary>
         public User ReadUser(IDataRecord r)
         {
-            var u = new User
+            return new User
             {
                 IdMw = IdUser(r, "id"),
                 Nome = Str(r, "nome"),
@@ -141,7 +142,6 @@ namespace MilleBridge
                 DefaultPrinterDematColl = Str(r, "default_printer_demat_coll"),
                 RrsnetUsername = Str(r, "rrsnet_username")
             };
-            return u;
         }
 
         /// <summary>Gli utenti che soddisfano la condizione, coi codici fiscali dei titolari associati.</summary>
@@ -190,11 +190,11 @@ namespace MilleBridge
                 Note = Str(r, "note"),
                 Info = Str(r, "info")
             };
-            var parametri = Beans.Commons.QueueParameterExtensionMethods.DecodeParameters(row.DataExt);
+            var parametri = row.DataExt.DecodeParameters();
             if (parametri != null)
             {
-                row.Nrbe = Beans.Commons.QueueParameterExtensionMethods.GetParameter(parametri, "Nrbe");
-                row.PinNrbe = Beans.Commons.QueueParameterExtensionMethods.GetParameter(parametri, "PinNrbe");
+                row.Nrbe = parametri.GetParameter("Nrbe");
+                row.PinNrbe = parametri.GetParameter("PinNrbe");
             }
             return row;
         }

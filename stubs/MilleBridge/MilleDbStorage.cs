@@ -121,13 +121,13 @@ namespace MilleBridge
         {
             foreach (object o in items)
             {
-                if (o is app_queue)
+                if (o is app_queue riga)
                 {
-                    yield return (app_queue)o;
+                    yield return riga;
                 }
-                else if (o is IEnumerable && !(o is string))
+                else if (o is IEnumerable elenco && !(o is string))
                 {
-                    foreach (app_queue q in Flatten((IEnumerable)o))
+                    foreach (app_queue q in Flatten(elenco))
                     {
                         yield return q;
                     }

@@ -61,7 +61,7 @@ namespace MillePDF
                     SizeF size = new SizeF(part.Width * 100f / Dpi, part.Height * 100f / Dpi);
                     // Mono gives no printable area: the whole page is used then.
                     RectangleF area = e.PageSettings.PrintableArea;
-                    SizeF room = area.IsEmpty ? (SizeF)e.PageBounds.Size : e.PageSettings.Landscape ? new SizeF(area.Height, area.Width) : area.Size;
+                    SizeF room = area.IsEmpty ? e.PageBounds.Size : e.PageSettings.Landscape ? new SizeF(area.Height, area.Width) : area.Size;
                     float scale = Math.Min(room.Width / size.Width, room.Height / size.Height);
                     if (pageScaling == 0 || (pageScaling == 2 && scale > 1f))
                         scale = 1f;

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Xml.Linq;
 using Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 using log4net;
 
 namespace Utility
@@ -196,7 +197,7 @@ namespace Utility
         /// <summary>"si", "s", "yes", "y", "true", "1" (maiuscole indifferenti) sono vere; il resto è falso.</summary>
         public static bool string2logic(string value)
         {
-            return Eu.Teltaza.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToLogic(value);
+            return value.StringToLogic();
         }
 
         public static byte[] base64Decode(string data)

@@ -5,6 +5,7 @@ using System.Data;
 using System.Linq;
 using Beans;
 using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 using log4net;
 
 namespace MilleBridge.Queue
@@ -209,7 +210,7 @@ namespace MilleBridge.Queue
         {
             try
             {
-                return Eu.Teltaza.MilleCommons.Beans.Beans.HexExtensionMethods.HexToString(id);
+                return id.HexToString();
             }
             catch (FormatException)
             {
