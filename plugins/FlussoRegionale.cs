@@ -52,18 +52,18 @@ namespace Elvetia.PDS.Plugins
         /// <summary>Scrive il flusso del medico per i giorni da dal ad al e ne restituisce il file.</summary>
         public static string Genera(string flusso, string userId, DateTime dal, DateTime al)
         {
-            DBConnectionParams db = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString());
+            DBConnectionParams connessione = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString());
             User medico;
             List<QueueRow> righe;
-            using (var utenti = new AdoUserDao(db))
+            using (var utenti = new AdoUserDao(connessione))
             {
                 medico = utenti.FindById(IdMwUser.GetIdMw(userId)) ?? throw new ArgumentException("Utente " + userId + " non trovato");
             }
-            using (var coda = new AdoQueueDao(db))
+            using (var coda = new AdoQueueDao(connessione))
             {
                 righe = coda.GetList(new List<PrescriptionStatus> { PrescriptionStatus.Processed }, new List<IdMwUser> { medico.IdMw }, string.Empty, string.Empty, 0, dal, al, 0);
             }
-            XElement x = new XElement("flusso", new XAttribute("tipo", flusso), new XAttribute("medico", medico.CodiceFiscale ?? string.Empty),
+            XElement documento = new XElement("flusso", new XAttribute("tipo", flusso), new XAttribute("medico", medico.CodiceFiscale ?? string.Empty),
                 new XAttribute("regione", medico.CodiceRegione ?? string.Empty), new XAttribute("dal", dal.ToString("yyyy-MM-dd")), new XAttribute("al", al.ToString("yyyy-MM-dd")),
                 righe.Select(r => new XElement("prescrizione", new XAttribute("nre", r.Nre ?? string.Empty), new XAttribute("assistito", r.PatientId ?? string.Empty),
                     new XAttribute("progetto", r.ProjectName ?? string.Empty), new XAttribute("data", r.DataPrescrizione.ToString("yyyy-MM-dd")))));
@@ -71,7 +71,7 @@ namespace Elvetia.PDS.Plugins
             dir = string.IsNullOrEmpty(dir) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "flussi") : dir;
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, string.Format("{0}_{1}_{2:yyyyMMdd}_{3:yyyyMMdd}.xml", flusso, medico.CodiceFiscale, dal, al));
-            x.Save(file);
+            documento.Save(file);
             return file;
         }
     }

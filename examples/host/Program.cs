@@ -55,7 +55,7 @@ namespace PdsHost
             {
                 Type type = pars[i].ParameterType.IsByRef ? pars[i].ParameterType.GetElementType() : pars[i].ParameterType;
                 if (i < values.Length)
-                    callArgs[i] = Convert(values[i], type);
+                    callArgs[i] = ParseArgument(values[i], type);
                 else if (pars[i].HasDefaultValue)
                     callArgs[i] = pars[i].DefaultValue;
                 else
@@ -69,7 +69,7 @@ namespace PdsHost
                     Print(callArgs[i]);
         }
 
-        private static object Convert(string value, Type type)
+        private static object ParseArgument(string value, Type type)
         {
             if (type == typeof(string))
                 return value;
@@ -82,16 +82,16 @@ namespace PdsHost
                 string[] items = value.Split('|');
                 Array array = Array.CreateInstance(type.GetElementType(), items.Length);
                 for (int i = 0; i < items.Length; i++)
-                    array.SetValue(Convert(items[i], type.GetElementType()), i);
+                    array.SetValue(ParseArgument(items[i], type.GetElementType()), i);
                 return array;
             }
-            return System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
+            return Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private static void Print(object value)
         {
             if (value is byte[] bytes)
-                Console.WriteLine(System.Convert.ToBase64String(bytes));
+                Console.WriteLine(Convert.ToBase64String(bytes));
             else if (value is IEnumerable items && !(value is string))
                 foreach (object item in items)
                     Console.WriteLine(item);

@@ -30,9 +30,9 @@ namespace Elvetia.PDS.Framework
                 string scelta = string.Empty;
                 void Pulsante(string testoPulsante, string valore)
                 {
-                    var b = new Button { Text = testoPulsante, AutoSize = true };
-                    b.Click += (s, e) => { scelta = valore; form.Close(); };
-                    pulsanti.Controls.Add(b);
+                    var bottone = new Button { Text = testoPulsante, AutoSize = true };
+                    bottone.Click += (s, e) => { scelta = valore; form.Close(); };
+                    pulsanti.Controls.Add(bottone);
                 }
                 Pulsante("Chiudi", string.Empty);
                 foreach (string custom in new[] { customButton3, customButton2, customButton1 }.Where(c => !string.IsNullOrEmpty(c)))

@@ -14,7 +14,7 @@ namespace Beans
         /// <summary>Stringa di connessione Npgsql: Host=...;Port=...;Database=...;Username=...;Password=...</summary>
         public string ConnectionString()
         {
-            var b = new NpgsqlConnectionStringBuilder
+            var builder = new NpgsqlConnectionStringBuilder
             {
                 Host = HostName,
                 Port = PortNumber,
@@ -22,7 +22,7 @@ namespace Beans
                 Username = UserName,
                 Password = UserPassword
             };
-            return b.ConnectionString;
+            return builder.ConnectionString;
         }
     }
 }

@@ -99,8 +99,8 @@ namespace BackService
                     {
                         using (var gzip = new GZipStream(ms, CompressionMode.Compress))
                         {
-                            byte[] b = Encoding.UTF8.GetBytes(json);
-                            gzip.Write(b, 0, b.Length);
+                            byte[] dati = Encoding.UTF8.GetBytes(json);
+                            gzip.Write(dati, 0, dati.Length);
                         }
                         return new JObject { { "PrescriptionStream", Convert.ToBase64String(ms.ToArray()) } }.ToString();
                     }

@@ -49,20 +49,20 @@ namespace Utility
             {
                 throw new ConfigurationErrorsException("DSN '" + MillePsName + "' non configurato");
             }
-            var b = new DbConnectionStringBuilder { ConnectionString = dsn };
+            var builder = new DbConnectionStringBuilder { ConnectionString = dsn };
             Func<string[], string> get = keys =>
             {
                 foreach (string k in keys)
                 {
                     object v;
-                    if (b.TryGetValue(k, out v) && !string.IsNullOrEmpty(Convert.ToString(v)))
+                    if (builder.TryGetValue(k, out v) && !string.IsNullOrEmpty(Convert.ToString(v)))
                     {
                         return Convert.ToString(v);
                     }
                 }
                 return null;
             };
-            var p = new DBConnectionParams
+            var parametri = new DBConnectionParams
             {
                 HostName = get(new[] { "Server", "Servername", "Host", "Data Source" }) ?? "127.0.0.1",
                 DataBaseName = get(new[] { "Database", "Initial Catalog" }),
@@ -72,9 +72,9 @@ namespace Utility
             string port = get(new[] { "Port" });
             if (!string.IsNullOrEmpty(port))
             {
-                p.PortNumber = int.Parse(port);
+                parametri.PortNumber = int.Parse(port);
             }
-            return p;
+            return parametri;
         }
 
         #endregion
