@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Xml.Linq;
 using Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 using log4net;
 
 namespace Utility
@@ -48,20 +49,20 @@ namespace Utility
             {
                 throw new ConfigurationErrorsException("DSN '" + MillePsName + "' non configurato");
             }
-            var b = new DbConnectionStringBuilder { ConnectionString = dsn };
+            var builder = new DbConnectionStringBuilder { ConnectionString = dsn };
             Func<string[], string> get = keys =>
             {
                 foreach (string k in keys)
                 {
                     object v;
-                    if (b.TryGetValue(k, out v) && !string.IsNullOrEmpty(Convert.ToString(v)))
+                    if (builder.TryGetValue(k, out v) && !string.IsNullOrEmpty(Convert.ToString(v)))
                     {
                         return Convert.ToString(v);
                     }
                 }
                 return null;
             };
-            var p = new DBConnectionParams
+            var parametri = new DBConnectionParams
             {
                 HostName = get(new[] { "Server", "Servername", "Host", "Data Source" }) ?? "127.0.0.1",
                 DataBaseName = get(new[] { "Database", "Initial Catalog" }),
@@ -71,9 +72,9 @@ namespace Utility
             string port = get(new[] { "Port" });
             if (!string.IsNullOrEmpty(port))
             {
-                p.PortNumber = int.Parse(port);
+                parametri.PortNumber = int.Parse(port);
             }
-            return p;
+            return parametri;
         }
 
         #endregion
@@ -196,7 +197,7 @@ namespace Utility
         /// <summary>"si", "s", "yes", "y", "true", "1" (maiuscole indifferenti) sono vere; il resto è falso.</summary>
         public static bool string2logic(string value)
         {
-            return Eu.Teltaza.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToLogic(value);
+            return value.StringToLogic();
         }
 
         public static byte[] base64Decode(string data)
