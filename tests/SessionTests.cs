@@ -131,6 +131,9 @@ namespace PDS.Tests
             }
             finally
             {
+                // Login starts Gestione Studio before it checks the user: it is ended once it runs.
+                for (int i = 0; i < 50 && !GenericUtils.IsProcessRunningByName("PDS.ThinChatClient"); i++)
+                    Thread.Sleep(100);
                 GenericUtils.FindAndKillProcess("PDS.ThinChatClient");
             }
         }
