@@ -162,7 +162,7 @@ namespace Elvetia.PDS.Framework
             try
             {
                 esito = annullamento ? ServizioRicette.Annulla(row.Iup)
-                    : ServizioRicette.Invia(((IPdsUser)_dataManager.Base.User).CodiceRegione, row.PatientId, row.PrescriptionId, row.DataInt);
+                    : ServizioRicette.Invia(_dataManager.Base.User.CodiceRegione, row.PatientId, row.PrescriptionId, row.DataInt);
             }
             catch (Exception ex)
             {

@@ -290,7 +290,7 @@ namespace Elvetia.PDS.Framework
                                 bool proceed = true;
                                 if (localPrenotazioneCupInstance == null)
                                 {
-                                    localPrenotazioneCupInstance = CommonFeature.GetPrenotazioneCupInstance(((IPdsUser)DataManager.Base.User).CodiceRegione);
+                                    localPrenotazioneCupInstance = CommonFeature.GetPrenotazioneCupInstance(DataManager.Base.User.CodiceRegione);
                                 }
                                 if (localPrenotazioneCupInstance != null)
                                 {
@@ -733,7 +733,7 @@ namespace Elvetia.PDS.Framework
                     if (row != null && row.DataExt.Contains("locked_per_avvio_ciclo_prescrittivo"))
                     {
                         int timeout = 0;
-                        string tmout = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "gestionestudio_timeout_lock_prescription_for_delete_secondi", "");
+                        string tmout = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "gestionestudio_timeout_lock_prescription_for_delete_secondi", "");
                         if (!string.IsNullOrEmpty(tmout))
                         {
                             timeout = Convert.ToInt32(tmout);
@@ -2093,24 +2093,24 @@ namespace Elvetia.PDS.Framework
                         case "SARDEGNA":
                             if (codiceRegione == "150")
                             {
-                                urlPreview = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", !isSsn ? "SORESA_urltest_visua_demat_non_ssn" : "MEF_urltest_visua_demat");
+                                urlPreview = ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", !isSsn ? "SORESA_urltest_visua_demat_non_ssn" : "MEF_urltest_visua_demat");
                             }
                             else
                             {
-                                urlPreview = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", !isSsn ? "MEF_urltest_visua_demat_non_ssn" : "MEF_urltest_visua_demat");
+                                urlPreview = ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", !isSsn ? "MEF_urltest_visua_demat_non_ssn" : "MEF_urltest_visua_demat");
                             }
                             break;
                         case "BOLZANO":
-                            urlPreview = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SAP_Bolzano_url_visualizza_demat", user.CodiceRegione);
+                            urlPreview = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SAP_Bolzano_url_visualizza_demat", user.CodiceRegione);
                             break;
                         case "VENETO":
-                            urlPreview = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "VENETO_url_visualizza_demat", user.CodiceRegione);
+                            urlPreview = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "VENETO_url_visualizza_demat", user.CodiceRegione);
                             break;
                         case "FVG":
-                            urlPreview = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "FVG_Url_VisualizzaDemat", user.CodiceRegione);
+                            urlPreview = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "FVG_Url_VisualizzaDemat", user.CodiceRegione);
                             break;
                         case "LIGURIA":
-                            urlPreview = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SAL_url_visua_demat_non_ssn", user.CodiceRegione);
+                            urlPreview = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SAL_url_visua_demat_non_ssn", user.CodiceRegione);
                             break;
                         default:
                             urlPreview = string.Empty;
@@ -2213,7 +2213,7 @@ namespace Elvetia.PDS.Framework
         {
 
             Boolean estrattoreAcn;
-            string codiceRegione = ((IPdsUser)DataManager.Base.User).CodiceRegione;
+            string codiceRegione = DataManager.Base.User.CodiceRegione;
 
             if (codiceRegione == "160" || codiceRegione == "150" || codiceRegione == "120")
             {
@@ -2469,7 +2469,7 @@ namespace Elvetia.PDS.Framework
                 {
                     schema.AggiornaSchema(true);
                 }
-                else if ((int.Parse(ultima[0]) > int.Parse(database[0])) && ((string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "DB_attiva_messaggi_per_aggiornamento_automatico_schema") != "no"))
+                else if ((int.Parse(ultima[0]) > int.Parse(database[0])) && (ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "DB_attiva_messaggi_per_aggiornamento_automatico_schema") != "no"))
                 {
                     MessageBox.Show("È richiesto un aggiornamento del database." + Environment.NewLine + Environment.NewLine + "Procedere da Centrale di Controllo, menu:" + Environment.NewLine + "Manutenzione -> Schema Postgresql -> Aggiornamento disponibile -> Aggiorna Schema", "ATTENZIONE!", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
@@ -2999,7 +2999,7 @@ namespace Elvetia.PDS.Framework
                 IUser currentUser = dao.FindById(new IdMwUser(userId));
                 if (currentUser.Tipo == TipoUtente.DIPENDENTE_STATO_MASTER)
                 {
-                    cfList.Add(((IPdsUser)currentUser).CodiceFiscale);
+                    cfList.Add(currentUser.CodiceFiscale);
                 }
                 else
                 {
@@ -3223,13 +3223,13 @@ namespace Elvetia.PDS.Framework
                 }
 
                 IUser user = ((IUserAdapter<IUser>)new UserAdapter(GlobalsPds.BackEnd.CloneToDbConnectionParams())).GetUserFromId(new IdMwUser(userId).IdStr);
-                string from = '"' + (string.IsNullOrEmpty(user.Qualifica) ? string.Empty : user.Qualifica + ' ') + ((IPdsUser)user).Nome + ' ' + ((IPdsUser)user).Cognome
+                string from = '"' + (string.IsNullOrEmpty(user.Qualifica) ? string.Empty : user.Qualifica + ' ') + user.Nome + ' ' + user.Cognome
                     + "\" <no-reply@studio-mailer.example>";
                 List<string> mails = JObject.Parse(jsonPazienti).SelectToken("lista").Children<JObject>().Select(paziente => paziente["email"].ToString()).ToList<string>();
                 List<string> toIvalidsMails = mails.FindAll(e => new EmailAddress(e).IsValid == false).ToList();
                 List<string> toValidMails = mails.Except(toIvalidsMails).ToList();
 
-                response = DAO_BASE.MessageDispatcherLogic.SendMailBulk(from, toValidMails, strSubject, strBody, filtro, attachBase64, attachName, ((IPdsUser)user).CodiceFiscale, ((IPdsUser)user).CodiceRegione, proxy);
+                response = DAO_BASE.MessageDispatcherLogic.SendMailBulk(from, toValidMails, strSubject, strBody, filtro, attachBase64, attachName, user.CodiceFiscale, ((IPdsUser)user).CodiceRegione, proxy);
 
                 try //effettuo la manipolazione del JObject solo se possibile
                 {

@@ -512,7 +512,7 @@ namespace Elvetia.PDS.Framework
 		private void ReadTimerFromProperties()
 		{
 			string str_svalue = null;
-			str_svalue = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("",
+			str_svalue = ManagerProxy.getInstance().PropertiesManager.getResourceForNation("",
 				"GestioneStudio_Timer_secondi");
 
 			if (!string.IsNullOrEmpty(str_svalue) && str_svalue != "0")
@@ -522,7 +522,7 @@ namespace Elvetia.PDS.Framework
 				_ping_period = Convert.ToInt32(str_svalue) * 1000;
 			}
 
-			str_svalue = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation(""
+			str_svalue = ManagerProxy.getInstance().PropertiesManager.getResourceForNation(""
 				, "CLOUD_IntervalliPerRecuperoPrescrizioni");
 			// An empty or "0" value keeps the current cycle length.
 			if (!string.IsNullOrEmpty(str_svalue) && str_svalue != "0")

@@ -494,7 +494,7 @@ namespace Elvetia.PDS.Framework
 				byte[] pdf = GetPDF_OneEmergenza(summaries, PdsFrmwk.DataManager.Base.User.CodiceFiscale, paziente.CodiceFiscale);
 				// The name prefix is D1 when the resource value is "103", otherwise D2. Example:
 				// D2_03152024_<NRE>, where the date comes from the first summary as MMddyyyy.
-				string prefix = ((string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "VENETO_asl_pre_accorpamento") == "103") ? "D1" : "D2";
+				string prefix = (ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "VENETO_asl_pre_accorpamento") == "103") ? "D1" : "D2";
 				string name = prefix + "_" + summaries.First().DataInserimento.ToString("MMddyyyy") + "_" + selectedPrescriptions[0].Nre;
 				_commonFeature.Send_mail_to_OneEmergenza(pdf, name, selectedPrescriptions[0].PatientId);
 				MessageBox.Show(this, "Mail inviata correttamente.", "Gestione Studio", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);

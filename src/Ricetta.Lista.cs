@@ -406,7 +406,7 @@ namespace Elvetia.PDS.Framework
             }
 
             // Ricette NRE per invio mail
-            string asl_pre_accorpamento = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "VENETO_asl_pre_accorpamento");
+            string asl_pre_accorpamento = ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw_gate", "VENETO_asl_pre_accorpamento");
             // The menu item is shown only in region "050", and only when the configured pre-merger
             // ASL is "103" or "104".
             inviaMailAOneEmergenzaToolStripMenuItem.Visible = PdsFrmwk.DataManager.Base.User.CodiceRegione == "050"

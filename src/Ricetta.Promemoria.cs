@@ -94,7 +94,7 @@ namespace Elvetia.PDS.Framework {
                         if (paziente == null) {
                             continue;
                         }
-                        if ("yes".Equals((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_sms", null))) {
+                        if ("yes".Equals(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_sms", null))) {
 
                             Dictionary<string, QueueParameter> parameters = rx_list.First().DataExt.DecodeParameters();
                             // With recipient management enabled, the number comes from this
@@ -245,7 +245,7 @@ namespace Elvetia.PDS.Framework {
                         Paziente paziente = PdsFrmwk.DataManager.Base.GetPaziente(patient_id.ConvertToHexIfNeeded());
                         // Patients that cannot be loaded are skipped silently.
                         if (paziente != null) {
-                            if ("yes".Equals((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_email", PdsFrmwk.DataManager.Base.User.CodiceRegione))) {
+                            if ("yes".Equals(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_email", PdsFrmwk.DataManager.Base.User.CodiceRegione))) {
 
                                 Dictionary<string, QueueParameter> parameters = el_list.First().DataExt.DecodeParameters();
                                 if (!DAO.Millewin.DaoTools.GetEmailAddress(PdsFrmwk.DataManager.Base.GeneraPublImpegnativaString(IdMwPatient.GetIdMw(parameters.GetParameter("IdAssistitoMw")), parameters.GetParameter("IdImpegnativaMw")),

@@ -330,7 +330,7 @@ namespace Elvetia.PDS.Framework {
       // Read by the selection handler: while this flag is set, a new selection re-enables the
       // locked buttons at once instead of waiting for the delay.
       this.disableTimerActive = true;
-      string settingsValue = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "GestioneStudio_disabilita_tasti_ms", null);
+      string settingsValue = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "GestioneStudio_disabilita_tasti_ms", null);
       // The duration comes from the "GestioneStudio_disabilita_tasti_ms" setting in milliseconds
       // and is 5000 when unset or empty. A non-numeric value makes Convert.ToInt32 throw, and that
       // throw is lost inside an async void method.
@@ -437,7 +437,7 @@ namespace Elvetia.PDS.Framework {
         return;
       }
 
-      string prop = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_email", null);
+      string prop = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_email", null);
       // With "DEMAT_attiva_gestione_destinatari_email" set to exactly "yes", the address comes
       // from DaoTools.GetEmailAddress, seeded with the "EMAIL_address" parameter of the row. Any
       // other value, including null, opens the manual entry dialog prefilled with the registry
@@ -497,7 +497,7 @@ namespace Elvetia.PDS.Framework {
       // further down on both branches.
       Paziente paziente = this.PdsFrmwk.DataManager.Base.GetPaziente(patient_id_app);
 
-      string prop = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_sms", null);
+      string prop = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "DEMAT_attiva_gestione_destinatari_sms", null);
       if ("yes".Equals(prop)) {
         Dictionary<string, QueueParameter> dic = rowRicetta.DataExt.DecodeParameters();
         string phoneNumber;
