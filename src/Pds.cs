@@ -1033,7 +1033,7 @@ namespace Elvetia.PDS.Framework
 
                 String str = JsonConvert.SerializeObject(func);
                 
-                ret = SendAndWaitResponse(str) == "READY" ? true : false;
+                ret = SendAndWaitResponse(str) == "READY";
             }
             catch (Exception e)
             {

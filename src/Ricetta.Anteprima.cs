@@ -300,8 +300,7 @@ namespace Elvetia.PDS.Framework
 				// stream.
 				KeyValuePair<string, string> res = default(KeyValuePair<string, string>);
 
-				var parameters2 = prescription.DataExt.DecodeParameters();
-				if (parameters2?.GetParameter("Servizio")?.Equals("SAASPE") == true)
+				if (parameters?.GetParameter("Servizio")?.Equals("SAASPE") == true)
 				{
 					using (var queueDao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
 					{
