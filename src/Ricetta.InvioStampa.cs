@@ -127,9 +127,7 @@ namespace Elvetia.PDS.Framework
             {
                 using (AdoQueueDao dao = new AdoQueueDao(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                 {
-                    List<IdMwUser> idmw_list = new List<IdMwUser>();
-
-                    idmw_list = _list_assosciati;
+                    List<IdMwUser> idmw_list = _list_assosciati;
                     List<PrescriptionStatus> statuses = new List<PrescriptionStatus>();
                     statuses.Add(PrescriptionStatus.Deleted);
                     // A limit of 0 is passed here, unlike the caller-supplied limit used in
