@@ -522,15 +522,15 @@ namespace Elvetia.PDS.Framework
                         List<PrescriptionSummary> loSummary = PdsFrmwk.SendSelectedPrescriptionsMgr(r);
                         if (loSummary.Count > 0)
                         {
-                            // Any summary status other than 2 releases the lock held on the
-                            // prescription id. Rows with status 2 stay locked.
-                            if (loSummary[0].Status != 2)
+                            // Any summary status other than ESITO_IN_SOSPESO releases the lock held on the
+                            // prescription id. Rows in that status stay locked.
+                            if (loSummary[0].Status != Core.ESITO_IN_SOSPESO)
                             {
                                 Byte dummy;
                                 PdsFrmwk.LockedPrescriptions.TryRemove(loSummary[0].IdPrescrizione, out dummy);
                             }
 
-                            if (loSummary[0].Status != 8) // se non in errore
+                            if (loSummary[0].Status != Core.ESITO_ERRORE) // se non in errore
                             {
                                 lista_promemoria.Add(loSummary[0]);
 
@@ -694,7 +694,7 @@ namespace Elvetia.PDS.Framework
                         List<PrescriptionSummary> loSummary = PdsFrmwk.SendSelectedPrescriptionsMgr(r);
                         if (loSummary.Count > 0)
                         {
-                            if (loSummary[0].Status != 8) // se non in errore
+                            if (loSummary[0].Status != Core.ESITO_ERRORE) // se non in errore
                             {
                                 lista_promemoria.Add(loSummary[0]);
                             }

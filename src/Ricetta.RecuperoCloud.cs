@@ -179,9 +179,9 @@ namespace Elvetia.PDS.Framework
             finally
             {
                 Cursor = Cursors.Default;
-                // A 100 ms interval makes the next ping tick fire almost at once after the
+                // The start-up interval PERIODO_INIT makes the next ping tick fire almost at once after the
                 // download.
-                ping_timer.Interval = 100;
+                ping_timer.Interval = PERIODO_INIT;
 
                 this.EnableNotifyPrescriptionsPending(true);
             }
@@ -221,7 +221,7 @@ namespace Elvetia.PDS.Framework
             }
             finally
             {
-                ping_timer.Interval = 100;
+                ping_timer.Interval = PERIODO_INIT;
                 this.PingTimer_Activity(true);
             }
         }
