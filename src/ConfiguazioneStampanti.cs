@@ -384,7 +384,8 @@ namespace Elvetia.PDS.Framework
             ToolStripMenuItem tsm1 = new ToolStripMenuItem("<Nessuna Stampante>");
             tsm1.Tag = "EMPTY";
             tsm1.Click += tspPrinter_Click;
-            menuStripStampanti.Items.Add(tsm1); foreach (string p in PrinterSettings.InstalledPrinters)
+            menuStripStampanti.Items.Add(tsm1);
+            foreach (string p in PrinterSettings.InstalledPrinters)
             {
                 ToolStripMenuItem tsm = new ToolStripMenuItem(p);
                 tsm.Click += tspPrinter_Click;
