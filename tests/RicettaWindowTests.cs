@@ -487,36 +487,16 @@ namespace PDS.Tests
             GlobalsPds.PrinterSettings = new PrintersInfo();
             GlobalsPds.PrinterSettings.UserSelectedPrinter_add(settings);
             WaitPrinterIdle();
-            // The window's awaits come back on this thread, as on Gestione Studio's, and not on the runner's pool.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new ThisThreadContext());
+            // The window's awaits come back on this thread, as on Gestione Studio's. Mono's
+            // WindowsFormsSynchronizationContext posts to one control of its own, made on the thread that first
+            // used WinForms, which the runner's pool need not give to this test: that control is made here again.
+            var control = new Control();
+            control.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, control);
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             _ricetta = new Ricetta(new NotifyIcon(), pds, false, null);
             _ricetta.Show();
             Pump(1500);
-        }
-
-        /// <summary>
-        /// Posts to the thread that runs the test, which pumps the window's messages. Mono's
-        /// WindowsFormsSynchronizationContext posts to the thread that first used it, which the runner's
-        /// pool need not give to this test.
-        /// </summary>
-        private sealed class ThisThreadContext : System.Threading.SynchronizationContext
-        {
-            private readonly Control _control = new Control();
-
-            public ThisThreadContext()
-            {
-                _control.CreateControl();
-            }
-
-            public override void Post(System.Threading.SendOrPostCallback d, object state)
-            {
-                _control.BeginInvoke(d, new[] { state });
-            }
-
-            public override System.Threading.SynchronizationContext CreateCopy()
-            {
-                return this;
-            }
         }
 
         private T Field<T>(string name)
